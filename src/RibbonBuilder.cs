@@ -1,0 +1,1533 @@
+namespace ZentaRel.RenmeTo
+{
+    using Microsoft.SharePoint;
+    using Microsoft.SharePoint.Utilities;
+    using Microsoft.SharePoint.WebControls;
+    using ZentaRel.RenmeTo.Data;
+    using ZentaRel.RenmeTo.Utilities;
+    using System;
+    using System.Collections.Generic;
+    using System.Globalization;
+    using System.IO;
+    using System.Linq;
+    using System.Net;
+    using System.Security;
+    using System.Text;
+    using System.Text.RegularExpressions;
+    using System.Web;
+    using System.Web.Script.Serialization;
+    using System.Web.UI;
+    using System.Web.UI.HtmlControls;
+    using System.Xml;
+
+    internal class RibbonBuilder
+    {
+        private const int PublishingPagesLibraryTemplateId = 850;
+        private const int CommunityCategoriesTemplateId = 500;
+        private const int CommunityMembersTemplateId = 880;
+        private const int CommunityReportsTemplateId = 925;
+
+        private static string FixLargeText(string text)
+        {
+            string str;
+            string str2 = "<br />";
+            int index = text.LastIndexOf("\x200b\x200b");
+            int num2 = text.LastIndexOf(' ');
+            if (index != -1)
+            {
+                str = HttpUtility.HtmlEncode(text.Substring(0, index)) + str2;
+                if (index < text.Length)
+                {
+                    str = str + HttpUtility.HtmlEncode(text.Substring(index + 2));
+                }
+                return str;
+            }
+            if (num2 != -1)
+            {
+                str = HttpUtility.HtmlEncode(text.Substring(0, num2)) + str2;
+                if (num2 < text.Length)
+                {
+                    str = str + HttpUtility.HtmlEncode(text.Substring(num2 + 1));
+                }
+                return str;
+            }
+            return HttpUtility.HtmlEncode(text);
+        }
+
+        public static List<InlineHelpItem> GetInlineHelpItems(License license, string source)
+        {
+            if (SPContext.Current == null)
+            {
+                return null;
+            }
+            if (license == null)
+            {
+                throw new SPException(GeneralUtilities.GetResourceString("License_GenericInvalid"));
+            }
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> items = null;
+            items = GetItems(license, null, true, true);
+            if ((items == null) || (items.Count == 0))
+            {
+                return null;
+            }
+            int defaultLocale = GeneralUtilities.GetDefaultLocale();
+            if (!items.ContainsKey(defaultLocale))
+            {
+                return null;
+            }
+            SortedDictionary<string, List<RibbonItem>> positions = items[defaultLocale];
+            if (positions.Count == 0)
+            {
+                return null;
+            }
+            List<RibbonItem.GroupInfo> list3 = GetPrioritizedGroups(positions);
+            List<RibbonItem> list4 = new List<RibbonItem>();
+            foreach (List<RibbonItem> list5 in positions.Values)
+            {
+                list4.AddRange(list5);
+            }
+            positions.Clear();
+            positions.Add("", list4);
+            list3.Clear();
+            RibbonItem.GroupInfo item = new RibbonItem.GroupInfo {
+                Name = "",
+                Sequence = 1
+            };
+            list3.Add(item);
+            List<InlineHelpItem> list6 = new List<InlineHelpItem>();
+            int num2 = 0;
+            bool isInEditMode = SettingsUtilities.IsInEditMode();
+            foreach (RibbonItem item2 in from ri in positions[""]
+                orderby ri.Size, (ri.Sequence == 0) ? 0x270f : ri.Sequence, ri.Title
+                select ri)
+            {
+                if (HasPermissions(null, item2, defaultLocale))
+                {
+                    bool flag2;
+                    string input = item2.RegularExpressionInlineHelpFilterValue;
+                    if (string.IsNullOrEmpty(input))
+                    {
+                        flag2 = true;
+                    }
+                    else
+                    {
+                        if ((string.IsNullOrEmpty(source) && (HttpContext.Current.Request != null)) && (HttpContext.Current.Request.UrlReferrer != null))
+                        {
+                            source = HttpContext.Current.Request.UrlReferrer.ToString();
+                        }
+                        flag2 = false;
+                        if (!string.IsNullOrEmpty(source))
+                        {
+                            try
+                            {
+                                Regex regex = new Regex(input, RegexOptions.IgnoreCase);
+                                flag2 = regex.IsMatch(source);
+                            }
+                            catch (Exception exception)
+                            {
+                                LoggingService.LogError(LoggingCategories.Analytics, "Unable to process the regular expression. Pattern: " + input + "; Source: " + source, exception);
+                            }
+                        }
+                    }
+                    if (flag2)
+                    {
+                        num2++;
+                        InlineHelpItem item3 = new InlineHelpItem(item2) {
+                            Id = num2
+                        };
+                        bool flag3 = false;
+                        if (isInEditMode)
+                        {
+                            EditInfo editInfo = SettingsUtilities.GetEditInfo();
+                            if (((editInfo.LocalProviderList != null) && (item2.RibbonProviderListId == editInfo.LocalProviderList.ID)) && editInfo.CanEditLocalProviderList())
+                            {
+                                flag3 = true;
+                            }
+                            else if (((editInfo.WebAppProviderList != null) && (item2.RibbonProviderListId == editInfo.WebAppProviderList.ID)) && editInfo.CanEditWebAppProviderList())
+                            {
+                                flag3 = true;
+                            }
+                            else if (((editInfo.FarmProviderList != null) && (item2.RibbonProviderListId == editInfo.FarmProviderList.ID)) && editInfo.CanEditFarmProviderList())
+                            {
+                                flag3 = true;
+                            }
+                        }
+                        if (flag3 && !string.IsNullOrEmpty(item3.EditUrl))
+                        {
+                            item3.Editable = true;
+                        }
+                        list6.Add(item3);
+                    }
+                }
+            }
+            return list6;
+        }
+
+        public static HtmlGenericControl GetRibbonHtml(License license, List<string> customFilterValues, List<string> groupsFilter, bool ignorePermissionCheck, bool ignoreContextualFilter, bool noGrouping, out List<RibbonItem> loadedRibbonItems)
+        {
+            loadedRibbonItems = new List<RibbonItem>();
+            if (SPContext.Current == null)
+            {
+                return null;
+            }
+            if (license == null)
+            {
+                throw new SPException(GeneralUtilities.GetResourceString("License_GenericInvalid"));
+            }
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary = GetItems(license, customFilterValues, ignoreContextualFilter, false);
+            if ((dictionary == null) || (dictionary.Count == 0))
+            {
+                return null;
+            }
+            int defaultLocale = GeneralUtilities.GetDefaultLocale();
+            if (!dictionary.ContainsKey(defaultLocale))
+            {
+                return null;
+            }
+            SortedDictionary<string, List<RibbonItem>> sorteds = dictionary[defaultLocale];
+            if ((groupsFilter != null) && (groupsFilter.Count > 0))
+            {
+                foreach (string str in sorteds.Keys.ToList<string>())
+                {
+                    if (!groupsFilter.Contains<string>(str, StringComparer.InvariantCultureIgnoreCase))
+                    {
+                        string groupName = (from k in sorteds.Keys
+                            where k.ToLowerInvariant() == str.ToLowerInvariant()
+                            select k).FirstOrDefault<string>();
+                        sorteds.Remove(groupName);
+                    }
+                }
+            }
+            if (sorteds.Count == 0)
+            {
+                return null;
+            }
+            EditInfo editInfo = SettingsUtilities.GetEditInfo();
+            bool isInEditMode = SettingsUtilities.IsInEditMode();
+            bool addEditGroup = ((editInfo.CanEditLocalProviderList() || editInfo.CanEditWebAppProviderList()) || editInfo.CanEditFarmProviderList());
+            AddEditButtons(defaultLocale, sorteds, editInfo, isInEditMode, addEditGroup);
+            List<RibbonItem.GroupInfo> list3 = GetPrioritizedGroups(sorteds);
+            HtmlGenericControl child = new HtmlGenericControl("ul");
+            child.Attributes.Add("class", "ms-cui-tabBody ms-cui-tabBody-or");
+            child.Attributes.Add("style", "height:auto");
+            SPList contextList = null;
+            if (SPContext.Current.List != null)
+            {
+                using (SPSite site = new SPSite(SPContext.Current.Site.ID))
+                {
+                    using (SPWeb web = site.OpenWeb(SPContext.Current.Web.ID))
+                    {
+                        contextList = web.Lists[SPContext.Current.List.ID];
+                    }
+                }
+            }
+            int num2 = 0;
+            if (noGrouping)
+            {
+                List<RibbonItem> collection = new List<RibbonItem>();
+                foreach (List<RibbonItem> list2 in sorteds.Values)
+                {
+                    collection.AddRange(list2);
+                }
+                sorteds.Clear();
+                sorteds.Add("", collection);
+                list3.Clear();
+                RibbonItem.GroupInfo item = new RibbonItem.GroupInfo {
+                    Name = "",
+                    Sequence = 1
+                };
+                list3.Add(item);
+            }
+            foreach (RibbonItem.GroupInfo info2 in list3)
+            {
+                num2++;
+                string str3 = "Ribbon_RenmeTo_HelpWebPart_Groups_HelpGroup" + num2;
+                HtmlGenericControl control2 = new HtmlGenericControl("li");
+                child.Controls.Add(control2);
+                control2.Attributes.Add("id", str3);
+                control2.Attributes.Add("class", "ms-cui-group");
+                control2.Attributes.Add("style", "height:auto; text-align: left;padding:10px;");
+                HtmlGenericControl control3 = new HtmlGenericControl("span");
+                control2.Controls.Add(control3);
+                control3.Attributes.Add("class", "ms-cui-groupContainer");
+                HtmlGenericControl control4 = new HtmlGenericControl("span");
+                control3.Controls.Add(control4);
+                control4.Attributes.Add("class", "ms-cui-groupBody");
+                control4.Attributes.Add("style", "height:auto; text-align:left");
+                if (!noGrouping)
+                {
+                    HtmlGenericControl control5 = new HtmlGenericControl("span");
+                    control3.Controls.Add(control5);
+                    control5.Attributes.Add("title", info2.Name);
+                    control5.Attributes.Add("class", "ms-cui-groupTitle");
+                    control5.Attributes.Add("style", "border-top:solid 1px gray;");
+                    control5.InnerText = info2.Name;
+                }
+                HtmlGenericControl control6 = new HtmlGenericControl("span");
+                control4.Controls.Add(control6);
+                control6.Attributes.Add("class", "ms-cui-layout");
+                List<HtmlGenericControl> list4 = new List<HtmlGenericControl>();
+                List<HtmlGenericControl> list5 = new List<HtmlGenericControl>();
+                List<HtmlGenericControl> list6 = new List<HtmlGenericControl>();
+                int num3 = 0;
+                List<RibbonItem> ribbonItems = null;
+                if (noGrouping)
+                {
+                    ribbonItems = sorteds[""];
+                }
+                else
+                {
+                    ribbonItems = sorteds[info2.Name];
+                }
+                IOrderedEnumerable<RibbonItem> enumerable = from ri in ribbonItems
+                    orderby ri.Size, (ri.Sequence == 0) ? 0x270f : ri.Sequence, ri.Title
+                    select ri;
+                bool flag2 = (addEditGroup && (from r in enumerable
+                    where r.Viewer == "[EDIT MODE]"
+                    select r).Any<RibbonItem>()) ? true : false;
+                foreach (RibbonItem item3 in enumerable)
+                {
+                    if (!(flag2 || ignorePermissionCheck) && !HasPermissions(contextList, item3, defaultLocale))
+                    {
+                        continue;
+                    }
+                    loadedRibbonItems.Add(item3);
+                    bool flag3 = false;
+                    if (isInEditMode)
+                    {
+                        if (((editInfo.LocalProviderList != null) && (item3.RibbonProviderListId == editInfo.LocalProviderList.ID)) && editInfo.CanEditLocalProviderList())
+                        {
+                            flag3 = true;
+                        }
+                        else if (((editInfo.WebAppProviderList != null) && (item3.RibbonProviderListId == editInfo.WebAppProviderList.ID)) && editInfo.CanEditWebAppProviderList())
+                        {
+                            flag3 = true;
+                        }
+                        else if (((editInfo.FarmProviderList != null) && (item3.RibbonProviderListId == editInfo.FarmProviderList.ID)) && editInfo.CanEditFarmProviderList())
+                        {
+                            flag3 = true;
+                        }
+                    }
+                    num3++;
+                    HtmlGenericControl buttonControl = new HtmlGenericControl("a");
+                    HtmlGenericControl control8 = new HtmlGenericControl("span");
+                    HtmlGenericControl control9 = new HtmlGenericControl("span");
+                    HtmlGenericControl control10 = new HtmlGenericControl("span");
+                    HtmlGenericControl control11 = new HtmlGenericControl("img");
+                    buttonControl.Controls.Add(control8);
+                    control8.Controls.Add(control10);
+                    control10.Controls.Add(control11);
+                    string str7 = str3 + "_Controls_RenmeToButton" + num3;
+                    buttonControl.Attributes.Add("id", str7);
+                    control9.InnerText = item3.Title;
+                    control11.Attributes.Add("src", item3.Icon);
+                    control11.Attributes.Add("border", "0");
+                    if (item3.Size == "Large")
+                    {
+                        buttonControl.Attributes.Add("class", "ms-cui-ctl-large");
+                        control8.Attributes.Add("class", "ms-cui-ctl-largeIconContainer");
+                        control9.Attributes.Add("class", "ms-cui-ctl-largelabel");
+                        control9.InnerHtml = FixLargeText(item3.Title);
+                        control10.Attributes.Add("class", "ms-cui-img-32by32 ms-cui-img-cont-float");
+                        buttonControl.Controls.Add(control9);
+                        list4.Add(buttonControl);
+                    }
+                    else if (item3.Size == "Medium")
+                    {
+                        buttonControl.Attributes.Add("class", "ms-cui-ctl-medium");
+                        control8.Attributes.Add("class", "ms-cui-ctl-iconContainer");
+                        control9.Attributes.Add("class", "ms-cui-ctl-mediumlabel");
+                        control10.Attributes.Add("class", "ms-cui-img-16by16 ms-cui-img-cont-float");
+                        buttonControl.Controls.Add(control9);
+                        list5.Add(buttonControl);
+                    }
+                    else
+                    {
+                        buttonControl.Attributes.Add("class", "ms-cui-ctl");
+                        control8.Attributes.Add("class", "ms-cui-ctl-iconContainer");
+                        control10.Attributes.Add("class", "ms-cui-img-16by16 ms-cui-img-cont-float");
+                        list6.Add(buttonControl);
+                    }
+                    if (!LicenseManagement.IsNotExpired(license))
+                    {
+                        if (license.IsTrial)
+                        {
+                            buttonControl.Attributes.Add("onclick", string.Format("alert('{0}'); return false;", GeneralUtilities.GetResourceString("TrialPeriodExpiredMessage").Replace("'", @"\'")));
+                        }
+                        else
+                        {
+                            buttonControl.Attributes.Add("onclick", string.Format("alert('{0}'); return false;", GeneralUtilities.GetResourceString("LicenseExpiredMessage").Replace("'", @"\'")));
+                        }
+                    }
+                    else
+                    {
+                        SetHyperlinkButtonAttributes(license, item3, buttonControl);
+                        if (item3.Viewer == "[EDIT MODE]")
+                        {
+                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.toggleHelpTabEditMode(); return false;", new object[0]);
+                        }
+                        else if ((item3.Viewer == "[ADD LOCAL]") && (editInfo.LocalProviderList != null))
+                        {
+                            string str8 = SPUrlUtility.CombineUrl(editInfo.LocalProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", str8);
+                        }
+                        else if ((item3.Viewer == "[ADD WEBAPP]") && (editInfo.WebAppProviderList != null))
+                        {
+                            string str9 = SPUrlUtility.CombineUrl(editInfo.WebAppProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", str9);
+                        }
+                        else if ((item3.Viewer == "[ADD FARM]") && (editInfo.FarmProviderList != null))
+                        {
+                            string str10 = SPUrlUtility.CombineUrl(editInfo.FarmProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", str10);
+                        }
+                        else if (isInEditMode && flag3)
+                        {
+                            if (!string.IsNullOrEmpty(item3.RibbonProviderWebUrl))
+                            {
+                                string str11 = SPUrlUtility.CombineUrl(item3.RibbonProviderWebUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=edit&id=" + item3.RibbonProviderItemId);
+                                buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.editHelpTabItem('{0}'); return false;", str11);
+                            }
+                        }
+                    }
+                }
+                if (list4.Count > 0)
+                {
+                    HtmlGenericControl control12 = new HtmlGenericControl("span");
+                    control6.Controls.Add(control12);
+                    control12.Attributes.Add("class", "ms-cui-section");
+                    HtmlGenericControl control13 = new HtmlGenericControl("span");
+                    control12.Controls.Add(control13);
+                    control13.Attributes.Add("class", "ms-cui-row-onerow");
+                    foreach (HtmlGenericControl control14 in list4)
+                    {
+                        control13.Controls.Add(control14);
+                    }
+                }
+                if (list5.Count > 0)
+                {
+                    HtmlGenericControl control15 = null;
+                    foreach (HtmlGenericControl control16 in list5)
+                    {
+                        if ((control15 == null) || (control15.Controls.Count >= 3))
+                        {
+                            control15 = new HtmlGenericControl("span");
+                            control6.Controls.Add(control15);
+                            control15.Attributes.Add("class", "ms-cui-section");
+                        }
+                        HtmlGenericControl control17 = new HtmlGenericControl("span");
+                        control15.Controls.Add(control17);
+                        control17.Attributes.Add("class", "ms-cui-row");
+                        control17.Controls.Add(control16);
+                    }
+                    if (control15 != null)
+                    {
+                        while (control15.Controls.Count < 3)
+                        {
+                            HtmlGenericControl control18 = new HtmlGenericControl("span");
+                            control15.Controls.Add(control18);
+                            control18.Attributes.Add("class", "ms-cui-row");
+                        }
+                    }
+                }
+                if (list6.Count > 0)
+                {
+                    HtmlGenericControl control19 = null;
+                    foreach (HtmlGenericControl control20 in list6)
+                    {
+                        if ((control19 == null) || (control19.Controls.Count >= 3))
+                        {
+                            control19 = new HtmlGenericControl("span");
+                            control6.Controls.Add(control19);
+                            control19.Attributes.Add("class", "ms-cui-section");
+                        }
+                        HtmlGenericControl control21 = new HtmlGenericControl("span");
+                        control19.Controls.Add(control21);
+                        control21.Attributes.Add("class", "ms-cui-row");
+                        control21.Controls.Add(control20);
+                    }
+                    if (control19 != null)
+                    {
+                        while (control19.Controls.Count < 3)
+                        {
+                            HtmlGenericControl control22 = new HtmlGenericControl("span");
+                            control19.Controls.Add(control22);
+                            control22.Attributes.Add("class", "ms-cui-row");
+                        }
+                    }
+                }
+            }
+            return child;
+        }
+
+        private static void AddEditButtons(int locale, SortedDictionary<string, List<RibbonItem>> ribbonItemsByLocale, EditInfo editInfo, bool isInEditMode, bool addEditGroup)
+        {
+            if (!addEditGroup)
+            {
+                return;
+            }
+            string groupLabel = GeneralUtilities.GetResourceString("Edit_RibbonTab_GroupLabel", (uint)locale);
+            string largeIcon = "/" + GeneralUtilities.GetLayoutsFolder() + "images/ZentaRel.RenmeTo/RibbonIcons/RenmeTo_32x32.png";
+            string smallIcon = "/" + GeneralUtilities.GetLayoutsFolder() + "images/ZentaRel.RenmeTo/RibbonIcons/RenmeTo_16x16.png";
+            List<RibbonItem> editItems = new List<RibbonItem>();
+            editItems.Add(CreateEditButton(groupLabel, locale,
+                isInEditMode ? "Edit_RibbonTab_DisableEditButtonTitle" : "Edit_RibbonTab_EnableEditButtonTitle",
+                isInEditMode ? "Edit_RibbonTab_DisableEditButtonDescription" : "Edit_RibbonTab_EnableEditButtonDescription",
+                "[EDIT MODE]", "Large", largeIcon, "0"));
+            if (isInEditMode && editInfo.CanEditFarmProviderList())
+            {
+                editItems.Add(CreateEditButton(groupLabel, locale, "Edit_RibbonTab_AddFarmButtonTitle", "Edit_RibbonTab_AddFarmButtonDescription", "[ADD FARM]", "Medium", smallIcon, "3"));
+            }
+            if (isInEditMode && editInfo.CanEditWebAppProviderList())
+            {
+                editItems.Add(CreateEditButton(groupLabel, locale, "Edit_RibbonTab_AddWebAppButtonTitle", "Edit_RibbonTab_AddWebAppButtonDescription", "[ADD WEBAPP]", "Medium", smallIcon, "2"));
+            }
+            if (isInEditMode && editInfo.CanEditLocalProviderList())
+            {
+                editItems.Add(CreateEditButton(groupLabel, locale, "Edit_RibbonTab_AddLocalButtonTitle", "Edit_RibbonTab_AddLocalButtonDescription", "[ADD LOCAL]", "Medium", smallIcon, "1"));
+            }
+            ribbonItemsByLocale.Add(groupLabel, editItems);
+        }
+
+        private static RibbonItem CreateEditButton(string groupLabel, int locale, string titleKey, string descriptionKey, string viewer, string size, string icon, string sequence)
+        {
+            return new RibbonItem {
+                Group = groupLabel,
+                Description = GeneralUtilities.GetResourceString(descriptionKey, (uint)locale),
+                Locale = locale,
+                GroupSequence = -1,
+                Title = GeneralUtilities.GetResourceString(titleKey, (uint)locale),
+                Viewer = viewer,
+                Size = size,
+                Icon = icon,
+                Metadata = RibbonItem.SetMetadataValue(string.Empty, "Sequence", sequence),
+                FilterValue = string.Empty
+            };
+        }
+
+        internal static void SetHyperlinkButtonAttributes(License license, RibbonItem ribbonItem, HtmlGenericControl buttonControl)
+        {
+            buttonControl.Attributes.Add("href", "javascript:;");
+            buttonControl.Attributes.Add("title", ribbonItem.Description);
+            string filterValue = ribbonItem.FilterValue;
+            if (filterValue.Contains("RegularExpression"))
+            {
+                filterValue = filterValue.Replace("RegularExpression;", "").Replace(";RegularExpression", "").TrimEnd(new char[] { ';' });
+                string pattern = ribbonItem.RegularExpressionHelpTabFilterValue;
+                if (!string.IsNullOrEmpty(pattern))
+                {
+                    string currentUrl = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
+                    Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
+                    if (regex.IsMatch(currentUrl))
+                    {
+                        filterValue = filterValue + ";RegularExpression;";
+                    }
+                }
+            }
+            string logActivity = string.Format("RenmeToLogActivity(\"{0}\", \"{1}\", \"{2}\", \"{3}\", \"{4}\", \"{5}\", \"{6}\", \"{7}\", \"{8}\", \"{9}\", \"{10}\");", new object[] {
+                SPHttpUtility.HtmlEncode(SPContext.Current.Site.MakeFullUrl(HttpContext.Current.Request.RawUrl)),
+                ribbonItem.RibbonProviderWebApplicationId.ToString(),
+                ribbonItem.RibbonProviderSiteId.ToString(),
+                ribbonItem.RibbonProviderWebId.ToString(),
+                ribbonItem.RibbonProviderListId.ToString(),
+                ribbonItem.RibbonProviderItemId,
+                ribbonItem.UniqueId.ToString(),
+                ribbonItem.Locale,
+                filterValue,
+                "",
+                "Web Part (ribbon view)" });
+            if (!LicenseManagement.IsAnalyticsSuported(license))
+            {
+                logActivity = string.Empty;
+            }
+            if (ribbonItem.Viewer.ToLower() == "image")
+            {
+                buttonControl.Attributes.Add("onclick", string.Format("RenmeToOpenImage(\"{0}?ItemId={1}&ListId={2}&WebId={3}&SiteId={4}&Locale={5}&IsDlg={8}\", \"{7}\", {6}); {9} return false;", new object[] { SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/MediaPage.aspx"), HttpUtility.UrlEncode(ribbonItem.RibbonProviderItemId.ToString()), HttpUtility.UrlEncode(ribbonItem.RibbonProviderListId.ToString()), HttpUtility.UrlEncode(ribbonItem.RibbonProviderWebId.ToString()), HttpUtility.UrlEncode(ribbonItem.RibbonProviderSiteId.ToString()), ribbonItem.Locale, ribbonItem.ShowInNewWindow.ToString().ToLower(), HttpUtility.JavaScriptStringEncode(ribbonItem.Title), ribbonItem.ShowInNewWindow ? "0&PopOut=true" : "1", logActivity }));
+                return;
+            }
+            if ((ribbonItem.Viewer.ToLower() == "document") || (ribbonItem.Viewer.ToLower() == "webpage"))
+            {
+                buttonControl.Attributes.Add("onclick", string.Format("RenmeToOpenPageOrDocument(\"{0}\", \"{1}\", {2}); {3} return false", new object[] { HttpUtility.JavaScriptStringEncode(ribbonItem.Link), HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(ribbonItem.Title)), ribbonItem.ShowInNewWindow.ToString().ToLower(), logActivity }));
+                return;
+            }
+            buttonControl.Attributes.Add("onclick", string.Format("RenmeToCallMediaPage(\"{0}?ItemId={1}&ListId={2}&WebId={3}&SiteId={4}&Locale={5}&IsDlg={8}\", \"{7}\", {6}); {9} return false;", new object[] { SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/MediaPage.aspx"), HttpUtility.UrlEncode(ribbonItem.RibbonProviderItemId.ToString()), HttpUtility.UrlEncode(ribbonItem.RibbonProviderListId.ToString()), HttpUtility.UrlEncode(ribbonItem.RibbonProviderWebId.ToString()), HttpUtility.UrlEncode(ribbonItem.RibbonProviderSiteId.ToString()), ribbonItem.Locale, ribbonItem.ShowInNewWindow.ToString().ToLower(), EncodeTitle(ribbonItem.Title), ribbonItem.ShowInNewWindow ? "0&PopOut=true" : "1", logActivity }));
+        }
+
+        public static List<RibbonItem.GroupInfo> GetPrioritizedGroups(SortedDictionary<string, List<RibbonItem>> ribbonItems)
+        {
+            List<RibbonItem.GroupInfo> groups = new List<RibbonItem.GroupInfo>();
+            foreach (string groupName in ribbonItems.Keys)
+            {
+                RibbonItem.GroupInfo group = groups.FirstOrDefault<RibbonItem.GroupInfo>(g => g.Name == groupName);
+                if (group == null)
+                {
+                    group = new RibbonItem.GroupInfo {
+                        Name = groupName,
+                        Sequence = 0
+                    };
+                    groups.Add(group);
+                }
+                RibbonItem sequencedItem = ribbonItems[groupName].OrderBy<RibbonItem, int>(r => r.GroupSequence).FirstOrDefault<RibbonItem>(r => r.GroupSequence != 0);
+                if (sequencedItem != null)
+                {
+                    group.Sequence = sequencedItem.GroupSequence;
+                }
+            }
+            return (from g in groups
+                orderby (g.Sequence == 0) ? 0x270f : g.Sequence, g.Name
+                select g).ToList<RibbonItem.GroupInfo>();
+        }
+
+        public static List<RibbonItem> GetRibbonTab(License license, out XmlDocument tabXml, out XmlDocument groupTemplateXml, out List<IRibbonCommand> ribbonCommands, string context)
+        {
+            return GetRibbonTab(license, out tabXml, out groupTemplateXml, out ribbonCommands, null, null, false, false, context);
+        }
+
+        public static List<RibbonItem> GetRibbonTab(License license, out XmlDocument tabXml, out XmlDocument groupTemplateXml, out List<IRibbonCommand> ribbonCommands, List<string> customFilterValues, List<string> groupsFilter, bool ignorePermissionCheck, bool ignoreContextualFilter, string context)
+        {
+            if (license == null)
+            {
+                throw new SPException(GeneralUtilities.GetResourceString("License_GenericInvalid"));
+            }
+            List<RibbonItem> list = new List<RibbonItem>();
+            tabXml = null;
+            groupTemplateXml = null;
+            ribbonCommands = new List<IRibbonCommand>();
+            if (SPContext.Current == null)
+            {
+                return list;
+            }
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary = GetItems(license, customFilterValues, ignoreContextualFilter, false);
+            if ((dictionary == null) || (dictionary.Count == 0))
+            {
+                return list;
+            }
+            int defaultLocale = GeneralUtilities.GetDefaultLocale();
+            if (!dictionary.ContainsKey(defaultLocale))
+            {
+                return list;
+            }
+            SortedDictionary<string, List<RibbonItem>> sorteds = dictionary[defaultLocale];
+            if ((groupsFilter != null) && (groupsFilter.Count > 0))
+            {
+                foreach (string str in sorteds.Keys.ToList<string>())
+                {
+                    if (!groupsFilter.Contains<string>(str, StringComparer.InvariantCultureIgnoreCase))
+                    {
+                        string groupName = (from k in sorteds.Keys
+                            where k.ToLowerInvariant() == str.ToLowerInvariant()
+                            select k).FirstOrDefault<string>();
+                        sorteds.Remove(groupName);
+                    }
+                }
+            }
+            if (sorteds.Count == 0)
+            {
+                return list;
+            }
+            EditInfo editInfo = SettingsUtilities.GetEditInfo();
+            bool isInEditMode = SettingsUtilities.IsInEditMode();
+            bool addEditGroup = ((editInfo.CanEditLocalProviderList() || editInfo.CanEditWebAppProviderList()) || editInfo.CanEditFarmProviderList());
+            AddEditButtons(defaultLocale, sorteds, editInfo, isInEditMode, addEditGroup);
+            List<RibbonItem.GroupInfo> list6 = GetPrioritizedGroups(sorteds);
+            tabXml = new XmlDocument();
+            string str3 = "Ribbon.RenmeTo.HelpTab" + context;
+            string innerText = null;
+            string str6 = null;
+            SettingsUtilities.GetTabLabelDesc(license, (uint)defaultLocale, out innerText, out str6);
+            tabXml.LoadXml("<Tab Id=\"" + str3 + "\" Sequence=\"5005\"></Tab>");
+            tabXml.DocumentElement.SetAttribute("Title", innerText);
+            tabXml.DocumentElement.SetAttribute("Description", string.Format("{0} (Version: {1})", str6, LicenseManagement.GetLicenseInfo(license, false)));
+            groupTemplateXml = new XmlDocument();
+            groupTemplateXml.LoadXml("\r\n      <GroupTemplate Id=\"" + str3 + ".Groups.HelpGroupTemplate\">\r\n        <Layout Title=\"LargeMediumSmall\">\r\n          <OverflowSection Type=\"OneRow\" TemplateAlias=\"Large\" DisplayMode=\"Large\"/>\r\n          <OverflowSection Type=\"ThreeRow\" TemplateAlias=\"Medium\" DisplayMode=\"Medium\"/>\r\n          <OverflowSection Type=\"ThreeRow\" TemplateAlias=\"Small\" DisplayMode=\"Small\"/>\r\n        </Layout>\r\n        <Layout Title=\"Popup\" LayoutTitle=\"LargeMediumSmall\" />\r\n      </GroupTemplate>\r\n");
+            XmlElement newChild = tabXml.CreateElement("Scaling");
+            if (tabXml.DocumentElement != null)
+            {
+                tabXml.DocumentElement.AppendChild(newChild);
+            }
+            newChild.SetAttribute("Id", str3 + ".Scaling");
+            XmlElement element3 = tabXml.CreateElement("Groups");
+            if (tabXml.DocumentElement != null)
+            {
+                tabXml.DocumentElement.AppendChild(element3);
+            }
+            element3.SetAttribute("Id", str3 + ".Groups");
+            int num2 = 0;
+            SPList contextList = null;
+            if (SPContext.Current.List != null)
+            {
+                using (SPSite site = new SPSite(SPContext.Current.Site.ID))
+                {
+                    using (SPWeb web = site.OpenWeb(SPContext.Current.Web.ID))
+                    {
+                        contextList = web.Lists[SPContext.Current.List.ID];
+                    }
+                }
+            }
+            foreach (RibbonItem.GroupInfo info in list6)
+            {
+                num2++;
+                IOrderedEnumerable<RibbonItem> enumerable = from ri in sorteds[info.Name]
+                    orderby ri.Size, (ri.Sequence == 0) ? 0x270f : ri.Sequence, ri.Title
+                    select ri;
+                string name = str3 + ".Groups.HelpGroup" + num2;
+                XmlElement element4 = tabXml.CreateElement("Group");
+                element3.AppendChild(element4);
+                element4.SetAttribute("Id", name);
+                element4.SetAttribute("Title", info.Name);
+                element4.SetAttribute("Sequence", (num2 * 5).ToString(CultureInfo.InvariantCulture));
+                element4.SetAttribute("Template", str3 + ".Groups.HelpGroupTemplate");
+                XmlElement element5 = tabXml.CreateElement("MaxSize");
+                newChild.AppendChild(element5);
+                element5.SetAttribute("Id", str3 + ".Scaling.MaxSize");
+                element5.SetAttribute("Sequence", (num2 * 5).ToString(CultureInfo.InvariantCulture));
+                element5.SetAttribute("GroupId", name);
+                element5.SetAttribute("Size", "LargeMediumSmall");
+                XmlElement element6 = tabXml.CreateElement("Scale");
+                newChild.AppendChild(element6);
+                element6.SetAttribute("Id", str3 + ".Scaling.Scale");
+                element6.SetAttribute("Sequence", (num2 * 5).ToString(CultureInfo.InvariantCulture));
+                element6.SetAttribute("GroupId", name);
+                element6.SetAttribute("Size", "Popup");
+                XmlElement element7 = tabXml.CreateElement("Controls");
+                element4.AppendChild(element7);
+                element7.SetAttribute("Id", name + ".Controls");
+                int num3 = 0;
+                bool isExpired = !LicenseManagement.IsNotExpired(license);
+                bool flag4 = (addEditGroup && (from r in enumerable
+                    where r.Viewer == "[EDIT MODE]"
+                    select r).Any<RibbonItem>()) ? true : false;
+                foreach (RibbonItem item in enumerable)
+                {
+                    if (!(flag4 || ignorePermissionCheck) && !HasPermissions(contextList, item, defaultLocale))
+                    {
+                        continue;
+                    }
+                    num3++;
+                    XmlElement element8 = tabXml.CreateElement("Button");
+                    element7.AppendChild(element8);
+                    string str8 = name + ".Controls.RenmeToButton" + num3;
+                    element8.SetAttribute("Id", str8);
+                    element8.SetAttribute("Command", str8 + ".Command");
+                    element8.SetAttribute("Sequence", (num3 * 5).ToString(CultureInfo.InvariantCulture));
+                    element8.SetAttribute("ToolTipTitle", item.Title);
+                    element8.SetAttribute("ToolTipDescription", item.Description);
+                    element8.SetAttribute("LabelText", item.Title);
+                    element8.SetAttribute("TemplateAlias", item.Size);
+                    element8.SetAttribute("Image16by16", item.Icon);
+                    element8.SetAttribute("Image32by32", item.Icon);
+                    if (isExpired)
+                    {
+                        if (license.IsTrial)
+                        {
+                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("alert('{0}');", GeneralUtilities.GetResourceString("TrialPeriodExpiredMessage").Replace("'", @"\'")), "true"));
+                        }
+                        else
+                        {
+                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("alert('{0}');", GeneralUtilities.GetResourceString("LicenseExpiredMessage").Replace("'", @"\'")), "true"));
+                        }
+                    }
+                    else
+                    {
+                        list.Add(item);
+                        bool flag5 = false;
+                        if (isInEditMode)
+                        {
+                            if (((editInfo.LocalProviderList != null) && (item.RibbonProviderListId == editInfo.LocalProviderList.ID)) && editInfo.CanEditLocalProviderList())
+                            {
+                                flag5 = true;
+                            }
+                            else if (((editInfo.WebAppProviderList != null) && (item.RibbonProviderListId == editInfo.WebAppProviderList.ID)) && editInfo.CanEditWebAppProviderList())
+                            {
+                                flag5 = true;
+                            }
+                            else if (((editInfo.FarmProviderList != null) && (item.RibbonProviderListId == editInfo.FarmProviderList.ID)) && editInfo.CanEditFarmProviderList())
+                            {
+                                flag5 = true;
+                            }
+                        }
+                        string str9 = item.FilterValue;
+                        if (str9.Contains("RegularExpression"))
+                        {
+                            str9 = str9.Replace("RegularExpression;", "").Replace(";RegularExpression", "").TrimEnd(new char[] { ';' });
+                            string input = item.RegularExpressionHelpTabFilterValue;
+                            if (!string.IsNullOrEmpty(input))
+                            {
+                                string text = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
+                                Regex regex = new Regex(input, RegexOptions.IgnoreCase);
+                                bool flag6 = regex.IsMatch(text);
+                                if (flag6)
+                                {
+                                    str9 = str9 + ";RegularExpression;";
+                                }
+                            }
+                        }
+                        string str11 = "RenmeToLogActivity(\"{0}\", \"{1}\", \"{2}\", \"{3}\", \"{4}\", \"{5}\", \"{6}\", \"{7}\", \"{8}\", \"{9}\", \"{10}\");";
+                        object[] objArray = new object[11];
+                        objArray[0] = SPHttpUtility.HtmlEncode(SPContext.Current.Site.MakeFullUrl(HttpContext.Current.Request.RawUrl));
+                        objArray[1] = item.RibbonProviderWebApplicationId.ToString();
+                        objArray[2] = item.RibbonProviderSiteId.ToString();
+                        objArray[3] = item.RibbonProviderWebId.ToString();
+                        objArray[4] = item.RibbonProviderListId.ToString();
+                        objArray[5] = item.RibbonProviderItemId;
+                        objArray[6] = item.UniqueId.ToString();
+                        objArray[7] = item.Locale;
+                        objArray[8] = str9;
+                        objArray[9] = "";
+                        objArray[10] = "Ribbon";
+                        string str12 = string.Format(str11, objArray);
+                        if (!LicenseManagement.IsAnalyticsSuported(license))
+                        {
+                            str12 = string.Empty;
+                        }
+                        if (item.Viewer == "[EDIT MODE]")
+                        {
+                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.toggleHelpTabEditMode();", new object[0]), "true"));
+                        }
+                        else if ((item.Viewer == "[ADD LOCAL]") && (editInfo.LocalProviderList != null))
+                        {
+                            string str13 = SPUrlUtility.CombineUrl(editInfo.LocalProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", str13), "true"));
+                        }
+                        else if ((item.Viewer == "[ADD WEBAPP]") && (editInfo.WebAppProviderList != null))
+                        {
+                            string str14 = SPUrlUtility.CombineUrl(editInfo.WebAppProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", str14), "true"));
+                        }
+                        else if ((item.Viewer == "[ADD FARM]") && (editInfo.FarmProviderList != null))
+                        {
+                            string str15 = SPUrlUtility.CombineUrl(editInfo.FarmProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", str15), "true"));
+                        }
+                        else if (((isInEditMode && flag5) && ((item.RibbonProviderWebUrl != null) && (item.RibbonProviderWebUrl.Length > 0))) && (item.RibbonProviderWebUrl != string.Empty))
+                        {
+                            string str16 = SPUrlUtility.CombineUrl(item.RibbonProviderWebUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=edit&id=" + item.RibbonProviderItemId);
+                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.editHelpTabItem('{0}');", str16), "true"));
+                        }
+                        else if (item.Viewer.ToLower() == "image")
+                        {
+                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeToOpenImage(\"{0}?ItemId={1}&ListId={2}&WebId={3}&SiteId={4}&Locale={5}&IsDlg={8}\", \"{7}\", {6});{9}", new object[] { SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/MediaPage.aspx"), HttpUtility.UrlEncode(item.RibbonProviderItemId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderListId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderWebId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderSiteId.ToString()), item.Locale, item.ShowInNewWindow.ToString().ToLower(), HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(item.Title)), item.ShowInNewWindow ? "0&PopOut=true" : "1", str12 }), "true"));
+                        }
+                        else if ((item.Viewer.ToLower() == "document") || (item.Viewer.ToLower() == "webpage"))
+                        {
+                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeToOpenPageOrDocument(\"{0}\", \"{1}\", {2});{3}", new object[] { HttpUtility.JavaScriptStringEncode(item.Link), HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(item.Title)), item.ShowInNewWindow.ToString().ToLower(), str12 }), "true"));
+                        }
+                        else
+                        {
+                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeToCallMediaPage(\"{0}?ItemId={1}&ListId={2}&WebId={3}&SiteId={4}&Locale={5}&IsDlg={8}\", \"{7}\", {6});{9}", new object[] { SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/MediaPage.aspx"), HttpUtility.UrlEncode(item.RibbonProviderItemId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderListId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderWebId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderSiteId.ToString()), item.Locale, item.ShowInNewWindow.ToString().ToLower(), EncodeTitle(item.Title), item.ShowInNewWindow ? "0&PopOut=true" : "1", str12 }), "true"));
+                        }
+                    }
+                }
+            }
+            if (ribbonCommands.Count == 0)
+            {
+                tabXml = null;
+                groupTemplateXml = null;
+            }
+            return list;
+        }
+
+        private static string EncodeTitle(string title)
+        {
+            return HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlAttributeEncode(title).Replace("&#39;", "'"));
+        }
+
+        public static Dictionary<int, SortedDictionary<string, List<RibbonItem>>> GetItemsFromService(License license, List<string> customFilterValues, bool ignoreContextualFilter)
+        {
+            int defaultLocale = GeneralUtilities.GetDefaultLocale();
+            int version = 0x7e0;
+            string str = null;
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary = new Dictionary<int, SortedDictionary<string, List<RibbonItem>>>();
+            string key = string.Format("{0}HelpItems::RemoteItems", "RenmeTo::");
+            if (HttpContext.Current != null)
+            {
+                str = HttpContext.Current.Cache[key] as string;
+            }
+            if (string.IsNullOrEmpty(str))
+            {
+                try
+                {
+                    Microsoft.SharePoint.Utilities.SPMonitoredScope scope = new Microsoft.SharePoint.Utilities.SPMonitoredScope("RenmeTo RibbonBuilder - GetItemsFromService() - Web Request");
+                    try
+                    {
+                        WebRequest request = WebRequest.Create(string.Format("https://helpitems.example/HelpApp.svc/GetLiteHelpItems?locale={0}&version={1}", defaultLocale, version));
+                        WebResponse response = request.GetResponse();
+                        StreamReader reader = new StreamReader(response.GetResponseStream());
+                        str = reader.ReadToEnd();
+                    }
+                    finally
+                    {
+                        if (scope != null)
+                        {
+                            scope.Dispose();
+                        }
+                    }
+                }
+                catch (Exception exception)
+                {
+                    LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to retrieve remote help items.", exception);
+                    return dictionary;
+                }
+                if (HttpContext.Current != null)
+                {
+                    if (!string.IsNullOrEmpty(str))
+                    {
+                        if (HttpContext.Current.Cache[key] != null)
+                        {
+                            HttpContext.Current.Cache.Remove(key);
+                        }
+                        HttpContext.Current.Cache.Add(key, str, null, DateTime.Now.AddHours(8.0), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
+                    }
+                    else if (HttpContext.Current.Cache[key] != null)
+                    {
+                        HttpContext.Current.Cache.Remove(key);
+                    }
+                }
+            }
+            JavaScriptSerializer serializer = new JavaScriptSerializer();
+            RemoteHelpItem[] collection = serializer.Deserialize<RemoteHelpItem[]>(str);
+            List<string> filterValues = GetFilterValues(customFilterValues, false);
+            if (ignoreContextualFilter)
+            {
+                filterValues.Clear();
+            }
+            if (((customFilterValues == null) || (customFilterValues.Count == 0)) && (filterValues.Count == 0))
+            {
+                return dictionary;
+            }
+            if (customFilterValues != null)
+            {
+                filterValues.AddRange(customFilterValues);
+            }
+            dictionary.Add(defaultLocale, new SortedDictionary<string, List<RibbonItem>>());
+            var groups = from itemGroup in (from item in collection
+                    where item.RenmeToScope.Any<string>(s => filterValues.Contains<string>(s, StringComparer.InvariantCultureIgnoreCase))
+                    select item).GroupBy<RemoteHelpItem, string>(item => item.RenmeToGroup)
+                select new { Group = itemGroup.Key, Items = itemGroup };
+            foreach (var group in groups)
+            {
+                List<RibbonItem> list5 = new List<RibbonItem>();
+                dictionary[defaultLocale].Add(group.Group, list5);
+                foreach (RemoteHelpItem item2 in group.Items)
+                {
+                    try
+                    {
+                        RibbonItem item3 = new RibbonItem();
+                        item3.Description = item2.RenmeToDescription;
+                        item3.Group = item2.RenmeToGroup;
+                        item3.GroupSequence = item2.RenmeToGroupSequence;
+                        item3.Icon = item2.RenmeToIcon;
+                        item3.Link = item2.RenmeToMedia;
+                        item3.Locale = defaultLocale;
+                        item3.ShowInNewWindow = item2.RenmeToShowInNewWindow;
+                        item3.UniqueId = new Guid(item2.RenmeToSourceId);
+                        item3.Viewer = item2.RenmeToViewer;
+                        item3.Title = item2.Title;
+                        item3.RibbonProviderItemId = item2.Id;
+                        item3.Size = item2.RenmeToSize;
+                        item3.RibbonProviderListId = Guid.Empty;
+                        item3.RibbonProviderSiteId = Guid.Empty;
+                        item3.RibbonProviderWebApplicationId = Guid.Empty;
+                        item3.RibbonProviderWebId = Guid.Empty;
+                        item3.Metadata = item2.RenmeToMetadataXml;
+                        SPFieldMultiChoiceValue value2 = new SPFieldMultiChoiceValue();
+                        foreach (string str4 in item2.RenmeToScope)
+                        {
+                            value2.Add(str4);
+                        }
+                        item3.Scope = value2.ToString();
+                        item3.Permissions = item2.RenmeToPermissions.ToList<string>();
+                        list5.Add(item3);
+                        if ((((item3.Viewer.ToLower() == "silverlight") || (item3.Viewer.ToLower() == "image")) || (item3.Viewer.ToLower() == "defaultvideo")) && (HttpContext.Current.Request.Url.Scheme == "http"))
+                        {
+                            item3.Link = item3.Link.Replace("https://", "http://");
+                        }
+                    }
+                    catch (Exception exception2)
+                    {
+                        LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process remote help item: " + item2.RenmeToSourceId, exception2);
+                    }
+                }
+            }
+            return dictionary;
+        }
+
+        public static Dictionary<int, SortedDictionary<string, List<RibbonItem>>> GetItems(License license, List<string> customFilterValues, bool ignoreContextualFilter, bool isTargetInlineHelp)
+        {
+            if (license == null)
+            {
+                throw new SPException(GeneralUtilities.GetResourceString("License_GenericInvalid"));
+            }
+            SPList list = null;
+            SPList list2 = null;
+            using (SPSite site = new SPSite(SPContext.Current.Site.ID, SPContext.Current.Site.Zone))
+            {
+                list = SettingsUtilities.GetRenmeToHelpProviderList(site);
+                list2 = SettingsUtilities.GetRenmeToHelpProviderWebApplicationHubList(site);
+            }
+            SPList farmProviderList = null;
+            if ((license.LicenseType != LicenseType.Express) && (license.LicenseType != LicenseType.Trial))
+            {
+                farmProviderList = SettingsUtilities.GetRenmeToHelpProviderFarmHubList();
+                if (((farmProviderList != null) && (list2 != null)) && ((farmProviderList.ID == list2.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(list2)))
+                {
+                    farmProviderList = null;
+                }
+                if (((list2 != null) && (list != null)) && ((list2.ID == list.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(list)))
+                {
+                    list2 = null;
+                }
+                if (((farmProviderList != null) && (list != null)) && ((list2 == null) && ((farmProviderList.ID == list.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(list))))
+                {
+                    farmProviderList = null;
+                }
+            }
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary = null;
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary2 = null;
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> ribbonItems = null;
+            if (list != null)
+            {
+                ribbonItems = GetItems(list, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
+            }
+            if ((license.LicenseType != LicenseType.Express) && (license.LicenseType != LicenseType.Trial))
+            {
+                if (list2 != null)
+                {
+                    dictionary2 = GetItems(list2, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
+                }
+                if (farmProviderList != null)
+                {
+                    dictionary = GetItems(farmProviderList, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
+                }
+            }
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> mergedRibbonItems = new Dictionary<int, SortedDictionary<string, List<RibbonItem>>>();
+            MergeRibbonItems(mergedRibbonItems, dictionary);
+            MergeRibbonItems(mergedRibbonItems, dictionary2);
+            MergeRibbonItems(mergedRibbonItems, ribbonItems);
+            return mergedRibbonItems;
+        }
+
+        private static void MergeRibbonItems(Dictionary<int, SortedDictionary<string, List<RibbonItem>>> mergedRibbonItems, Dictionary<int, SortedDictionary<string, List<RibbonItem>>> ribbonItems)
+        {
+            if (ribbonItems != null)
+            {
+                foreach (int num in ribbonItems.Keys)
+                {
+                    if (ribbonItems[num] != null)
+                    {
+                        if (!mergedRibbonItems.ContainsKey(num))
+                        {
+                            mergedRibbonItems.Add(num, new SortedDictionary<string, List<RibbonItem>>());
+                        }
+                        foreach (string str in ribbonItems[num].Keys)
+                        {
+                            if (ribbonItems[num][str] != null)
+                            {
+                                if (!mergedRibbonItems[num].ContainsKey(str))
+                                {
+                                    mergedRibbonItems[num].Add(str, new List<RibbonItem>());
+                                }
+                                foreach (RibbonItem item in ribbonItems[num][str])
+                                {
+                                    if ((from ri in mergedRibbonItems[num][str] select ri).All<RibbonItem>(ri => ri.UniqueId != item.UniqueId))
+                                    {
+                                        mergedRibbonItems[num][str].Add(item);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        public static bool HasPermissions(SPList contextList, RibbonItem ribbonItem, int locale)
+        {
+            List<string> permissions = ribbonItem.Permissions;
+            if ((permissions.Contains("AnyListPermission") && permissions.Contains("AnyListSettingPermission")) && permissions.Contains("AnySiteSettingPermission"))
+            {
+                return true;
+            }
+            if ((permissions.Contains("AnyListPermission") && permissions.Contains("AnyPersonalPermission")) && permissions.Contains("AnySiteSettingPermission"))
+            {
+                return true;
+            }
+            List<string> standardListPermissions = RibbonItem.GetStandardListPermissions(locale).Keys.ToList<string>();
+            List<string> standardPersonalPermissions = RibbonItem.GetStandardPersonalPermissions(locale).Keys.ToList<string>();
+            List<string> standardSiteSettingsPermissions = RibbonItem.GetStandardSiteSettingsPermissions(locale).Keys.ToList<string>();
+            List<string> list4 = new List<string>();
+            if (permissions.Contains("AnyListPermission"))
+            {
+                list4.AddRange(standardListPermissions);
+            }
+            if (permissions.Contains("AnyPersonalPermission"))
+            {
+                list4.AddRange(standardPersonalPermissions);
+            }
+            if (permissions.Contains("AnySiteSettingPermission"))
+            {
+                list4.AddRange(standardSiteSettingsPermissions);
+            }
+            if (permissions.Contains("AnyListSettingPermission"))
+            {
+                if (!list4.Contains("ManageAlerts"))
+                {
+                    list4.Add("ManageAlerts");
+                }
+                if (!list4.Contains("ManagePermissions"))
+                {
+                    list4.Add("ManagePermissions");
+                }
+                if (permissions.Contains("AnyListPermission") && !list4.Contains("AddAndCustomizePages"))
+                {
+                    list4.Add("AddAndCustomizePages");
+                }
+                if (permissions.Contains("AnySiteSettingPermission") && !list4.Contains("ManageLists"))
+                {
+                    list4.Add("ManageLists");
+                }
+            }
+            foreach (string str in permissions)
+            {
+                if (((((str != "AnyListPermission") && (str != "AnyListSettingPermission")) && ((str != "AnyPersonalPermission") && (str != "AnySiteSettingPermission"))) && !list4.Contains(str)) && !list4.Contains(str))
+                {
+                    list4.Add(str);
+                }
+            }
+            bool flag = false;
+            foreach (string str2 in list4)
+            {
+                try
+                {
+                    flag = SPContext.Current.Web.DoesUserHavePermissions((SPBasePermissions)Enum.Parse(typeof(SPBasePermissions), str2));
+                    if (flag)
+                    {
+                        break;
+                    }
+                }
+                catch
+                {
+                    flag = false;
+                }
+            }
+            return flag;
+        }
+
+        private static void SaveRibbonItemsToCache(Dictionary<int, SortedDictionary<string, List<RibbonItem>>> ribbonItems, SPList list, string filterValue)
+        {
+            if (HttpContext.Current != null)
+            {
+                int num;
+                bool flag = SettingsUtilities.GetHelpProviderListCacheSettings(list, out num);
+                if (flag)
+                {
+                    if (string.IsNullOrEmpty(filterValue))
+                    {
+                        filterValue = "__empty__";
+                    }
+                    LoggingService.LogMessage(LoggingCategories.RibbonBuilder, string.Format("Saving help items to cache for help provider list \"{0}\" and filter \"{1}\".", list.ID, filterValue));
+                    string key = string.Format("{0}HelpItems::{1}::{2}", "RenmeTo::", list.ID, filterValue.ToLower());
+                    if ((ribbonItems != null) && (HttpContext.Current.Cache[key] == null))
+                    {
+                        HttpContext.Current.Cache.Add(key, ribbonItems, null, DateTime.Now.AddMinutes((double)num), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
+                    }
+                    else if ((ribbonItems != null) && (HttpContext.Current.Cache[key] != null))
+                    {
+                        HttpContext.Current.Cache[key] = ribbonItems;
+                    }
+                    else if ((ribbonItems == null) && (HttpContext.Current.Cache[key] != null))
+                    {
+                        HttpContext.Current.Cache.Remove(key);
+                    }
+                }
+            }
+        }
+
+        private static Dictionary<int, SortedDictionary<string, List<RibbonItem>>> GetRibbonItemsFromCache(SPList list, string filterValue)
+        {
+            if (HttpContext.Current == null)
+            {
+                return null;
+            }
+            if (string.IsNullOrEmpty(filterValue))
+            {
+                filterValue = "__empty__";
+            }
+            string key = string.Format("{0}HelpItems::{1}::{2}", "RenmeTo::", list.ID, filterValue.ToLower());
+            return (HttpContext.Current.Cache[key] as Dictionary<int, SortedDictionary<string, List<RibbonItem>>>);
+        }
+
+        private static string GetRenmeToScopeQuery(List<string> filterValues, List<string> customFilterValues, bool ignoreContextualFilter)
+        {
+            if ((filterValues.Count == 0) || (ignoreContextualFilter && (customFilterValues.Count == 0)))
+            {
+                return null;
+            }
+            StringBuilder builder = new StringBuilder();
+            if (ignoreContextualFilter)
+            {
+                filterValues = customFilterValues;
+            }
+            filterValues.Add("");
+            builder.Append("<Where>");
+            int num = 0;
+            int num2 = 0;
+            if (filterValues.Count > 1)
+            {
+                builder.Append("<Or>");
+                num++;
+            }
+            foreach (string str in filterValues)
+            {
+                if (string.IsNullOrEmpty(str))
+                {
+                    builder.Append("<IsNull><FieldRef Name='RenmeToScope' /></IsNull>");
+                }
+                else
+                {
+                    builder.AppendFormat("<Eq><FieldRef Name='RenmeToScope' /><Value Type='Choice'>{0}</Value></Eq>", SecurityElement.Escape(str));
+                }
+                if (num2 < (filterValues.Count - 2))
+                {
+                    builder.Append("<Or>");
+                    num++;
+                }
+                num2++;
+            }
+            for (int i = 0; i < num; i++)
+            {
+                builder.Append("</Or>");
+            }
+            builder.Append("</Where>");
+            LoggingService.LogMessage(LoggingCategories.RibbonBuilder, "CAML Query for RenmeToScope Filter: " + builder);
+            return builder.ToString();
+        }
+
+        public static Dictionary<int, SortedDictionary<string, List<RibbonItem>>> GetItems(SPList list, List<string> customFilterValues, bool ignoreContextualFilter, bool isTargetInlineHelp)
+        {
+            if ((list == null) || (list.ItemCount == 0))
+            {
+                return null;
+            }
+            int defaultLocale = GeneralUtilities.GetDefaultLocale();
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> ribbonItems = new Dictionary<int, SortedDictionary<string, List<RibbonItem>>>();
+            SPQuery query = new SPQuery();
+            List<string> filterValues = new List<string>();
+            if (!ignoreContextualFilter)
+            {
+                filterValues = GetFilterValues(customFilterValues, isTargetInlineHelp);
+            }
+            if (((customFilterValues == null) || (customFilterValues.Count == 0)) && (((filterValues.Count == 0) && !ignoreContextualFilter) && !isTargetInlineHelp))
+            {
+                return null;
+            }
+            if (customFilterValues != null)
+            {
+                filterValues.AddRange(customFilterValues);
+            }
+            filterValues.Sort();
+            string str = string.Join("||", filterValues.ToArray());
+            if (isTargetInlineHelp)
+            {
+                str = "||isTargetInlineHelp||";
+            }
+            LoggingService.LogMessage(LoggingCategories.RibbonBuilder, string.Format("Using filter value \"{1}\" for help provider list \"{0}\".", list.ID, str));
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary2 = GetRibbonItemsFromCache(list, str);
+            if (dictionary2 != null)
+            {
+                LoggingService.LogMessage(LoggingCategories.RibbonBuilder, string.Format("Using cached help items for help provider list \"{0}\" and filter \"{1}\".", list.ID, str));
+                if (isTargetInlineHelp)
+                {
+                    return dictionary2;
+                }
+                return FilterByRegex(dictionary2, filterValues, customFilterValues, ignoreContextualFilter);
+            }
+            if (isTargetInlineHelp)
+            {
+                query.Query = string.Format("<Where><And><IsNotNull><FieldRef Name='{0}' /></IsNotNull><Neq><FieldRef Name='{0}' /><Value Type='Text'></Value></Neq></And></Where>", "RenmeToSelector");
+            }
+            else
+            {
+                query.Query = GetRenmeToScopeQuery(filterValues, customFilterValues, ignoreContextualFilter);
+            }
+            bool flag = (((filterValues.Count == 1) && (filterValues[0] == "RegularExpression")) && !isTargetInlineHelp) || (((filterValues.Count == 1) && (filterValues[0] == "RegularExpressionInlineHelp")) && isTargetInlineHelp);
+            foreach (SPListItem item in list.GetItems(query))
+            {
+                string str2 = "";
+                if (item[list.Fields.GetFieldByInternalName("RenmeToMetadataXml").Id] != null)
+                {
+                    str2 = item[list.Fields.GetFieldByInternalName("RenmeToMetadataXml").Id].ToString();
+                }
+                if ((!ignoreContextualFilter && flag) && string.IsNullOrEmpty(str2))
+                {
+                    continue;
+                }
+                string str3 = "";
+                if (item[list.Fields.GetFieldByInternalName("RenmeToScope").Id] != null)
+                {
+                    str3 = item[list.Fields.GetFieldByInternalName("RenmeToScope").Id].ToString();
+                }
+                if (!isTargetInlineHelp && string.IsNullOrEmpty(str3))
+                {
+                    continue;
+                }
+                string str4 = "";
+                if (item[list.Fields.GetFieldByInternalName("RenmeToSelector").Id] != null)
+                {
+                    str4 = item[list.Fields.GetFieldByInternalName("RenmeToSelector").Id].ToString();
+                }
+                if (isTargetInlineHelp && string.IsNullOrEmpty(str4))
+                {
+                    continue;
+                }
+                List<RibbonItem> list2 = RibbonItem.GetRibbonItems(item, isTargetInlineHelp, defaultLocale);
+                if (list2 != null)
+                {
+                    foreach (RibbonItem item2 in list2)
+                    {
+                        item2.FilterValue = string.Join(";", filterValues.ToArray());
+                        if (!ribbonItems.ContainsKey(item2.Locale))
+                        {
+                            ribbonItems.Add(item2.Locale, new SortedDictionary<string, List<RibbonItem>>());
+                        }
+                        if (!ribbonItems[item2.Locale].ContainsKey(item2.Group))
+                        {
+                            ribbonItems[item2.Locale].Add(item2.Group, new List<RibbonItem>());
+                        }
+                        if ((from ri in ribbonItems[item2.Locale][item2.Group] select ri).All<RibbonItem>(ri => ri.UniqueId != item2.UniqueId))
+                        {
+                            ribbonItems[item2.Locale][item2.Group].Add(item2);
+                        }
+                    }
+                }
+            }
+            SaveRibbonItemsToCache(ribbonItems, list, str);
+            if (isTargetInlineHelp)
+            {
+                return ribbonItems;
+            }
+            return FilterByRegex(ribbonItems, filterValues, customFilterValues, ignoreContextualFilter);
+        }
+
+        private static Dictionary<int, SortedDictionary<string, List<RibbonItem>>> FilterByRegex(Dictionary<int, SortedDictionary<string, List<RibbonItem>>> ribbonItems, List<string> filterValues, List<string> customFilterValues, bool ignoreContextualFilter)
+        {
+            if (ignoreContextualFilter && (filterValues.Count == 0))
+            {
+                return ribbonItems;
+            }
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary = new Dictionary<int, SortedDictionary<string, List<RibbonItem>>>();
+            foreach (int num in ribbonItems.Keys)
+            {
+                foreach (string str in ribbonItems[num].Keys)
+                {
+                    foreach (RibbonItem item in ribbonItems[num][str])
+                    {
+                        bool flag3;
+                        string input = item.RegularExpressionHelpTabFilterValue;
+                        if (string.IsNullOrEmpty(input))
+                        {
+                            flag3 = true;
+                        }
+                        else
+                        {
+                            string text = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
+                            Regex regex = new Regex(input, RegexOptions.IgnoreCase);
+                            flag3 = regex.IsMatch(text);
+                        }
+                        if (ignoreContextualFilter && (customFilterValues.Count == 0))
+                        {
+                            flag3 = true;
+                        }
+                        if (!flag3)
+                        {
+                            if (ignoreContextualFilter)
+                            {
+                                foreach (string str2 in customFilterValues)
+                                {
+                                    if (item.Scope.ToLowerInvariant().Contains(";#" + str2.ToLowerInvariant() + ";#"))
+                                    {
+                                        flag3 = true;
+                                        break;
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                foreach (string str3 in filterValues)
+                                {
+                                    if (((str3 != "RegularExpression") && (str3 != "RegularExpressionInlineHelp")) && item.Scope.ToLowerInvariant().Contains(";#" + str3.ToLowerInvariant() + ";#"))
+                                    {
+                                        flag3 = true;
+                                        break;
+                                    }
+                                }
+                            }
+                        }
+                        if (flag3)
+                        {
+                            if (!dictionary.ContainsKey(item.Locale))
+                            {
+                                dictionary.Add(item.Locale, new SortedDictionary<string, List<RibbonItem>>());
+                            }
+                            if (!dictionary[item.Locale].ContainsKey(item.Group))
+                            {
+                                dictionary[item.Locale].Add(item.Group, new List<RibbonItem>());
+                            }
+                            dictionary[item.Locale][item.Group].Add(item);
+                        }
+                    }
+                }
+            }
+            return dictionary;
+        }
+
+        private static List<string> GetFilterValues(List<string> customFilterValues, bool isTargetInlineHelp)
+        {
+            List<string> list = new List<string>();
+            if ((customFilterValues == null) || (customFilterValues.Count == 0))
+            {
+                if (SPContext.Current.List != null)
+                {
+                    if (IsLayoutsPageMatch("listedit.aspx") || IsLayoutsPageMatch("survedit.aspx"))
+                    {
+                        if (SPContext.Current.List is SPDocumentLibrary)
+                        {
+                            list.Add("LibrarySettingsPage");
+                        }
+                        else
+                        {
+                            list.Add("ListSettingsPage");
+                        }
+                    }
+                    else if (IsLayoutsPageMatch("user.aspx"))
+                    {
+                        list.Add("ListPermissionsPage");
+                    }
+                    else
+                    {
+                        string str = SPContext.Current.List.BaseTemplate.ToString();
+                        int baseTemplateId = (int)SPContext.Current.List.BaseTemplate;
+                        if (SPContext.Current.List.BaseTemplate == SPListTemplateType.WebPageLibrary)
+                        {
+                            if ((SPContext.Current.ContextPageInfo != null) && ((SPContext.Current.ViewContext == null) || (SPContext.Current.ViewContext.View == null)))
+                            {
+                                str = "WebPage";
+                            }
+                        }
+                        else if (baseTemplateId == PublishingPagesLibraryTemplateId)
+                        {
+                            str = "PublishingPagesLibrary";
+                            if ((SPContext.Current.ContextPageInfo != null) && ((SPContext.Current.ViewContext == null) || (SPContext.Current.ViewContext.View == null)))
+                            {
+                                str = "PublishingPage";
+                            }
+                        }
+                        else if (SPContext.Current.List.BaseTemplate == SPListTemplateType.SlideLibrary)
+                        {
+                            str = "SlideLibrary";
+                        }
+                        else if (SPContext.Current.List.BaseTemplate == SPListTemplateType.PromotedLinks)
+                        {
+                            str = "PromotedLinks";
+                        }
+                        else if (baseTemplateId == CommunityCategoriesTemplateId)
+                        {
+                            str = "CommunityCategories";
+                        }
+                        else if (baseTemplateId == CommunityMembersTemplateId)
+                        {
+                            str = "CommunityMembers";
+                        }
+                        else if (baseTemplateId == CommunityReportsTemplateId)
+                        {
+                            str = "CommunityReportsList";
+                        }
+                        else if ((SPContext.Current.List.BaseTemplate == SPListTemplateType.DiscussionBoard) && (SPContext.Current.Web.WebTemplate.ToLowerInvariant() == "community"))
+                        {
+                            str = "CommunityDiscussionBoard";
+                        }
+                        else if (((SPContext.Current.List.BaseTemplate == SPListTemplateType.GenericList) && (SPContext.Current.Web.WebTemplate.ToLowerInvariant() == "community")) && (SPContext.Current.List.RootFolder.Name == "Badges"))
+                        {
+                            str = "CommunityBadges";
+                        }
+                        else
+                        {
+                            list.Add(((int)SPContext.Current.List.BaseTemplate).ToString());
+                        }
+                        if (str == "Announcements")
+                        {
+                            str = "AnnouncementList";
+                        }
+                        else if (str == "TasksWithTimelineAndHierarchy")
+                        {
+                            str = "Tasks";
+                        }
+                        list.Add(str);
+                    }
+                }
+                else if (IsLayoutsPageMatch("settings.aspx"))
+                {
+                    list.Add("SiteSettingsPage");
+                }
+                else if (IsLayoutsPageMatch("viewlsts.aspx"))
+                {
+                    list.Add("SiteContentsPage");
+                }
+                else if (IsLayoutsPageMatch("user.aspx"))
+                {
+                    list.Add("SitePermissionsPage");
+                }
+                else if (IsLayoutsPageMatch("people.aspx"))
+                {
+                    list.Add("PeopleAndGroupsPage");
+                }
+                else if (IsLayoutsPageMatch("nintexworkflow/"))
+                {
+                    list.Add("NintexPage");
+                }
+                else if (HttpContext.Current.Request.Url.ToString().ToLower().Contains("/default.aspx") && (SPContext.Current.Web.WebTemplate == "BLOG"))
+                {
+                    list.Add("Posts");
+                }
+                else if (HttpContext.Current.Request.Url.ToString().ToLower().Contains("/default.aspx") && (SPContext.Current.Web.WebTemplate == "PROJECTSITE"))
+                {
+                    list.Add("ProjectSitesPages");
+                }
+                else if (HttpContext.Current.Request.Url.ToString().ToLower().Contains("/default.aspx") && (SPContext.Current.Web.WebTemplate == "SPSMSITEHOST"))
+                {
+                    list.Add("MySitesNewsfeedPage");
+                }
+                else if ((HttpContext.Current.Request.Url.ToString().ToLower().Contains("/person.aspx") && (SPContext.Current.Web.WebTemplate == "SPSMSITEHOST")))
+                {
+                    list.Add("MySitesAboutMePage");
+                }
+                else if (HttpContext.Current.Request.Url.ToString().ToLower().Contains("zentarel.renmeto/managerenmetohelpitem"))
+                {
+                    list.Add("RenmeTo");
+                }
+                else if (!IsLayoutsPageMatch(""))
+                {
+                    list.Add("WebPage");
+                }
+                if (!isTargetInlineHelp)
+                {
+                    list.Add("RegularExpression");
+                }
+                else
+                {
+                    list.Add("RegularExpressionInlineHelp");
+                }
+            }
+            return list;
+        }
+
+        private static bool IsLayoutsPageMatch(string layoutsPage)
+        {
+            if ((HttpContext.Current.Request.Url.ToString().ToLower().Contains(GeneralUtilities.GetLayoutsFolder(14) + layoutsPage) || HttpContext.Current.Request.Url.ToString().ToLower().Contains(GeneralUtilities.GetLayoutsFolder(15) + layoutsPage)) || HttpContext.Current.Request.Url.ToString().ToLower().Contains(GeneralUtilities.GetLayoutsFolder(15) + "start.aspx#/_layouts/15/" + layoutsPage))
+            {
+                return true;
+            }
+            return false;
+        }
+    }
+}
