@@ -966,7 +966,7 @@ namespace ZentaRel.RenmeTo
                 list2 = SettingsUtilities.GetRenmeToHelpProviderWebApplicationHubList(site);
             }
             SPList farmProviderList = null;
-            if ((license.LicenseType != LicenseType.Express) && (license.LicenseType != LicenseType.Trial))
+            if ((license.LicenseType != LicenseType.Express) && (license.LicenseType != LicenseType.ExpressTrial))
             {
                 farmProviderList = SettingsUtilities.GetRenmeToHelpProviderFarmHubList();
                 if (((farmProviderList != null) && (list2 != null)) && ((farmProviderList.ID == list2.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(list2)))
@@ -989,7 +989,7 @@ namespace ZentaRel.RenmeTo
             {
                 ribbonItems = GetItems(list, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
             }
-            if ((license.LicenseType != LicenseType.Express) && (license.LicenseType != LicenseType.Trial))
+            if ((license.LicenseType != LicenseType.Express) && (license.LicenseType != LicenseType.ExpressTrial))
             {
                 if (list2 != null)
                 {

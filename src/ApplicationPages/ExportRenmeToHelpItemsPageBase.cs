@@ -7,8 +7,6 @@ using System.Web.UI.WebControls;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
-using ZentaRel.RenmeTo.Class;
-using ZentaRel.RenmeTo.Ribbon;
 using ZentaRel.RenmeTo.Utilities;
 using System.Globalization;
 

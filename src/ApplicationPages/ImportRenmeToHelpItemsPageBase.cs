@@ -11,8 +11,6 @@ using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.Workflow;
-using ZentaRel.RenmeTo.Class;
-using ZentaRel.RenmeTo.Ribbon;
 using ZentaRel.RenmeTo.Utilities;
 using System.IO;
 

@@ -129,7 +129,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             }
 
             // Matches the solution by its fixed Id or by its name, compared after lowercasing.
-            return SPFarm.Local.Solutions.FirstOrDefault(s => s.SolutionId == new Guid("bd8e7290-db6e-4f35-8c4f-bee623d18472") || s.Name.ToLowerInvariant() == "zentaRel.renmeto.wsp");
+            return SPFarm.Local.Solutions.FirstOrDefault(s => s.SolutionId == new Guid("bd8e7290-db6e-4f35-8c4f-bee623d18472") || s.Name.ToLowerInvariant() == "zentarel.renmeto.wsp");
         }
 
         protected void OnValidateUrl(object sender, ServerValidateEventArgs e)

@@ -255,7 +255,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             // one fails, the selector is set to null and its placeholder emptied, so the page
             // still renders without that picker, and DisableEditing checks for null before using
             // it.
-            if (mode != GeneralUtilities.SharePointSku.StandardServer2010)
+            if (mode != GeneralUtilities.SharePointSku.Standard)
             {
                 try
                 {
@@ -2012,7 +2012,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
             var mode = GeneralUtilities.GetSharePointSku();
 
-            if (mode != GeneralUtilities.SharePointSku.StandardServer2010)
+            if (mode != GeneralUtilities.SharePointSku.Standard)
             {
                 try
                 {

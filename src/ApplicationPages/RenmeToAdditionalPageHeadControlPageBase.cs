@@ -170,7 +170,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
             // Express and Deprecated licenses only get a ribbon on a help provider site. Anywhere
             // else an empty list is returned and the error is logged.
-            if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.Deprecated)
+            if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.ExpressTrial)
             {
                 SPList helpProviderList;
                 if (!SettingsUtilities.IsRenmeToHelpProviderSite(SPContext.Current.Site, out helpProviderList))

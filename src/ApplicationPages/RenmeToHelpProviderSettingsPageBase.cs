@@ -280,7 +280,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
                 // Express and Trial licenses get no inheritance, hub labels or copy options; the
                 // else branch hides those sections.
-                if (license.LicenseType != LicenseType.Express && license.LicenseType != LicenseType.Trial)
+                if (license.LicenseType != LicenseType.Express && license.LicenseType != LicenseType.ExpressTrial)
                 {
                     bool isInheritanceChecked = SettingsUtilities.GetHelpProviderListsInheritsHub(helpProvider);
                     this.inheritCheckBox.Checked = isInheritanceChecked;
@@ -488,7 +488,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
                     SettingsUtilities.SetHelpProviderListCacheSettings(helpProvider, cachingEnabled, cacheDurationInMinutes);
 
-                    if (license.LicenseType != LicenseType.Express && license.LicenseType != LicenseType.Trial)
+                    if (license.LicenseType != LicenseType.Express && license.LicenseType != LicenseType.ExpressTrial)
                     {
                         SettingsUtilities.SetHelpProviderListsInheritsHub(helpProvider, isInherited);
                     }
@@ -505,7 +505,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                     return;
                 }
 
-                if (license.LicenseType != LicenseType.Express && license.LicenseType != LicenseType.Trial)
+                if (license.LicenseType != LicenseType.Express && license.LicenseType != LicenseType.ExpressTrial)
                 {
                     if (!isInherited)
                     {

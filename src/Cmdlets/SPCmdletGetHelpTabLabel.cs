@@ -39,7 +39,7 @@ namespace ZentaRel.RenmeTo.Cmdlets
                 throw new SPCmdletException(GeneralUtilities.GetResourceString("License_GenericInvalid"));
             }
 
-            if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.Trial)
+            if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.ExpressTrial)
             {
                 throw new SPCmdletException("The Get-RenmeToHelpTabLabel cmdlet is not valid with the RenmeTo Express edition.");
             }

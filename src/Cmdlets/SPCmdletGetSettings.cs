@@ -36,7 +36,7 @@ namespace ZentaRel.RenmeTo.Cmdlets
             settings.DisablePreview = SettingsUtilities.GetIsPreviewDisabled();
             // The stored bool maps true to Shown and false to Hidden.
             settings.DefaultInlineHelpState = SettingsUtilities.GetDefaultInlineHelpState() ?
-                GeneralUtilities.InlineHelpDefaultState.Shown : GeneralUtilities.InlineHelpDefaultState.Hidden;
+                GeneralUtilities.InlineHelpDefaultState.On : GeneralUtilities.InlineHelpDefaultState.Off;
             // The license key is written in its encrypted form.
             settings.LicenseKey = LicenseManagement.GetEncryptedLicenseKey();
 

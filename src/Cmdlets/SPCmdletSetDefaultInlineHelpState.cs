@@ -19,7 +19,7 @@ namespace ZentaRel.RenmeTo.Cmdlets {
         /// so it matches the State parameter of Set-RenmeToDefaultInlineHelpState.
         /// </summary>
         protected override void InternalProcessRecord() {
-            License license = LicenseManagement.GetLicense();
+            Data.License license = LicenseManagement.GetLicense();
             if (!LicenseManagement.IsLicenseValid(license)) {
                 throw new SPCmdletException(GeneralUtilities.GetResourceString("License_GenericInvalid"));
             }
@@ -51,7 +51,7 @@ namespace ZentaRel.RenmeTo.Cmdlets {
         protected override void InternalBeginProcessing() {
             base.InternalBeginProcessing();
 
-            License license = LicenseManagement.GetLicense();
+            Data.License license = LicenseManagement.GetLicense();
             if (!LicenseManagement.IsLicenseValid(license)) {
                 throw new SPCmdletException(GeneralUtilities.GetResourceString("License_GenericInvalid"));
             }

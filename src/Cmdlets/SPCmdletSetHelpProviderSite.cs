@@ -5,7 +5,6 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.PowerShell;
 using ZentaRel.RenmeTo.Utilities;
 using ZentaRel.RenmeTo.Data;
-using ZentaRel.RenmeTo.Features.Ribbon;
 
 namespace ZentaRel.RenmeTo.Cmdlets {
     /// <summary>

@@ -38,7 +38,7 @@ namespace ZentaRel.RenmeTo.Cmdlets {
             if (!LicenseManagement.IsLicenseValid(license)) {
                 throw new SPCmdletException(GeneralUtilities.GetResourceString("License_GenericInvalid"));
             }
-            if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.AWS_Express) {
+            if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.ExpressTrial) {
                 throw new SPCmdletException("The Set-RenmeToHelpTabLabel cmdlet is not valid with the RenmeTo Express edition.");
             }
         }

@@ -20,8 +20,8 @@ namespace ZentaRel.RenmeTo.Cmdlets {
             base.InternalBeginProcessing();
 
             // The key is checked before any record is processed. An empty key is rejected even if
-            // the licence built from it with the trial fallback would pass.
-            License license = new License(LicenseKey, applyTrialIfNotLicensed: true);
+            // the licence built from it would pass.
+            License license = new License(LicenseKey, isEncrypted: true);
             if (string.IsNullOrEmpty(LicenseKey) || !LicenseManagement.IsLicenseValid(license)) {
                 throw new SPCmdletException(GeneralUtilities.GetResourceString("License_GenericInvalid"));
             }

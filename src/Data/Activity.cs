@@ -22,7 +22,7 @@ namespace ZentaRel.RenmeTo.Data {
         public List<ClicksBySelector> AllClicksBySelector { get; set; }
         public List<ClicksBySource> AllClicksBySource { get; set; }
         public List<ClicksByUser> AllClicksByUser { get; set; }
-        public List<RibbonItem> AllRibbonItems { get; set; }
+        public List<ActivityData.RibbonItem> AllRibbonItems { get; set; }
         public List<RibbonProvider> AllRibbonProviders { get; set; }
 
         public Activity() {
@@ -34,7 +34,7 @@ namespace ZentaRel.RenmeTo.Data {
             this.AllClicksBySelector = new List<ClicksBySelector>();
             this.AllClicksBySource = new List<ClicksBySource>();
             this.AllClicksByUser = new List<ClicksByUser>();
-            this.AllRibbonItems = new List<RibbonItem>();
+            this.AllRibbonItems = new List<ActivityData.RibbonItem>();
             this.AllRibbonProviders = new List<RibbonProvider>();
         }
 
@@ -156,7 +156,7 @@ namespace ZentaRel.RenmeTo.Data {
         /// <summary>
         /// One raw help click with its context and the provider item that was clicked.
         /// </summary>
-        public class ActivityData {
+        public partial class ActivityData {
             public Guid WebApplicationId { get; set; }
 
             public Guid SiteId { get; set; }

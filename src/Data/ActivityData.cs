@@ -1,6 +1,5 @@
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using ZentaRel.RenmeTo.Caching;
 using ZentaRel.RenmeTo.Utilities;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,7 @@ using System.Runtime.Serialization;
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace ZentaRel.RenmeTo.Data
+namespace ZentaRel.RenmeTo.Data.ActivityData
 {
     public partial class ActivityData
     {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using ZentaRel.RenmeTo.Exceptions;
 using ZentaRel.RenmeTo.Utilities;
 using System.Xml;
 using System.Globalization;
@@ -51,7 +50,7 @@ namespace ZentaRel.RenmeTo.Data {
         /// <returns>true if license type is NONE or STD-TRIAL or ENT-TRIAL. false otherwise.</returns>
         public bool IsTrial {
             get {
-                return (this.LicenseType == LicenseType.None || this.LicenseType == LicenseType.StandardTrial || this.LicenseType == LicenseType.EnterpriseTrial);
+                return (this.LicenseType == LicenseType.ExpressTrial || this.LicenseType == LicenseType.StandardTrial || this.LicenseType == LicenseType.EnterpriseTrial);
             }
         }
 

@@ -30,7 +30,7 @@ namespace ZentaRel.RenmeTo.FeatureReceivers
             {
                 // Express and None licenses need this site to be the help provider site; otherwise
                 // an error is only logged and activation continues.
-                if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.None)
+                if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.ExpressTrial)
                 {
                     // check that the current site is the help provider site
                     var site = (SPSite)properties.Feature.Parent;

@@ -12,6 +12,7 @@ using ZentaRel.RenmeTo.Data;
 using ZentaRel.RenmeTo.Data.ActivityData;
 using ZentaRel.RenmeTo.TimerJobs;
 using ZentaRel.RenmeTo.Utilities;
+using RibbonItem = ZentaRel.RenmeTo.Data.RibbonItem;
 
 namespace ZentaRel.RenmeTo.Services
 {

@@ -4,6 +4,7 @@ using System.ServiceModel;
 using System.ServiceModel.Web;
 using ZentaRel.RenmeTo.Data;
 using ZentaRel.RenmeTo.Utilities;
+using ActivityData = ZentaRel.RenmeTo.Data.ActivityData;
 
 namespace ZentaRel.RenmeTo.Services
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Microsoft.SharePoint.Utilities;
 
 using ZentaRel.RenmeTo.Data;
-using ZentaRel.RenmeTo.Loader;
 using ZentaRel.RenmeTo.Utilities;
 using System.ServiceModel.Activation;
 using Microsoft.SharePoint.Client.Services;

@@ -8,7 +8,7 @@ using System.Data.SqlClient;
 
 namespace ZentaRel.RenmeTo.Utilities
 {
-    public class AnalyticsManagement
+    public partial class AnalyticsManagement
     {
         /// <summary>
         /// Ribbon is 0 and Activity is 1. These are the [Type] values the report queries filter on.

@@ -11,6 +11,7 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Administration.Claims;
 using ZentaRel.RenmeTo.Data;
 using ZentaRel.RenmeTo.Data.ActivityData;
+using RibbonItem = ZentaRel.RenmeTo.Data.ActivityData.RibbonItem;
 using System.Data;
 using System.Collections;
 using System.Collections.Specialized;
@@ -18,7 +19,7 @@ using System.Collections.Specialized;
 
 namespace ZentaRel.RenmeTo.Utilities
 {
-    public class AnalyticsManagement
+    public partial class AnalyticsManagement
     {
         #region Constants
         
@@ -1077,7 +1078,7 @@ namespace ZentaRel.RenmeTo.Utilities
 
                 using (SqlCommand command = new SqlCommand()) {
                     command.CommandType = CommandType.StoredProcedure;
-                    if (rangeGroupType == RangeGroupType.All) {
+                    if (rangeGroupType == RangeGroupType.Day) {
                         command.CommandText = "GetClicks";
                     }
                     else if (rangeGroupType == RangeGroupType.Month) {
@@ -1148,7 +1149,7 @@ namespace ZentaRel.RenmeTo.Utilities
 
                 using (SqlCommand command = new SqlCommand()) {
                     command.CommandType = CommandType.StoredProcedure;
-                    if (rangeGroupType == RangeGroupType.All)
+                    if (rangeGroupType == RangeGroupType.Day)
                     {
                         command.CommandText = "GetClicksByBrowser";
                     }
@@ -1360,7 +1361,7 @@ namespace ZentaRel.RenmeTo.Utilities
 
                 using (SqlCommand command = new SqlCommand()) {
                     command.CommandType = CommandType.StoredProcedure;
-                    if (rangeGroupType == RangeGroupType.All)
+                    if (rangeGroupType == RangeGroupType.Day)
                     {
                         command.CommandText = "GetClicksByScope";
                     }
@@ -1435,7 +1436,7 @@ namespace ZentaRel.RenmeTo.Utilities
 
                 using (SqlCommand command = new SqlCommand()) {
                     command.CommandType = CommandType.StoredProcedure;
-                    if (rangeGroupType == RangeGroupType.All)
+                    if (rangeGroupType == RangeGroupType.Day)
                     {
                         command.CommandText = "GetClicksBySelector";
                     }
@@ -1510,7 +1511,7 @@ namespace ZentaRel.RenmeTo.Utilities
 
                 using (SqlCommand command = new SqlCommand()) {
                     command.CommandType = CommandType.StoredProcedure;
-                    if (rangeGroupType == RangeGroupType.All)
+                    if (rangeGroupType == RangeGroupType.Day)
                     {
                         command.CommandText = "GetClicksBySource";
                     }
@@ -1685,12 +1686,6 @@ namespace ZentaRel.RenmeTo.Utilities
         #endregion
         #region Children Types
 
-        public enum RangeGroupType
-        {
-            All,
-            Month,
-            Week
-        };
         #endregion
     }
 }

@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Xml;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using ZentaRel.RenmeTo.Communication;
 using ZentaRel.RenmeTo.Data;
 using System.Collections.Generic;
 using System.Linq;
@@ -205,7 +204,7 @@ namespace ZentaRel.RenmeTo.Utilities
             string tempVersion = "";
             tempVersion = "SharePoint 2016";
 
-            if (license.LicenseType == LicenseType.VETrial) text = "RenmeTo Express Trial {0} - " + text;
+            if (license.LicenseType == LicenseType.ExpressTrial) text = "RenmeTo Express Trial {0} - " + text;
             else if (license.LicenseType == LicenseType.StandardTrial) text = "RenmeTo Standard Trial {0} - " + text;
             else if (license.LicenseType == LicenseType.EnterpriseTrial) text = "RenmeTo Enterprise Trial {0} - " + text;
             else if (license.LicenseType == LicenseType.Express) text = "RenmeTo Express {0} - " + text;
@@ -312,7 +311,7 @@ namespace ZentaRel.RenmeTo.Utilities
             if (isValid == false) return false;
 
             // If there are no restrictions, return true
-            if ((license.LicenseType == LicenseType.VETrial) || (license.LicenseType == LicenseType.StandardTrial) || (license.LicenseType == LicenseType.EnterpriseTrial))
+            if ((license.LicenseType == LicenseType.ExpressTrial) || (license.LicenseType == LicenseType.StandardTrial) || (license.LicenseType == LicenseType.EnterpriseTrial))
             {
                 return true;
             }
@@ -340,14 +339,14 @@ namespace ZentaRel.RenmeTo.Utilities
         internal static bool IsSharePointVersionValid(License license)
         {
             if (license.
-                SharePointVersion == SharePointVersion.Any) return true;
+                SharePointVersion == SharePointVersion.All) return true;
 
             return (license.SharePointVersion == SharePointVersion.SharePoint2016);
         }
 
         internal static bool IsServersValid(License license)
         {
-            if (license.ServerRestrictionType == ServerRestrictionType.Unlimited)
+            if (license.ServerRestrictionType == ServerRestrictionType.Unrestricted)
             {
                 return true;
             }

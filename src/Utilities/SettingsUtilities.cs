@@ -203,7 +203,7 @@ namespace ZentaRel.RenmeTo.Utilities
             tabLabel = GeneralUtilities.GetResourceString("HelpTabLabel", lcid);
             tabDescription = GeneralUtilities.GetResourceString("HelpTabDescription", lcid);
 
-            if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.Trial)
+            if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.ExpressTrial)
             {
                 return;
             }

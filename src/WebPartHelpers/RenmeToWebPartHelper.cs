@@ -191,7 +191,7 @@ namespace ZentaRel.RenmeTo.WebPartHelpers
             }
             // Express and trial licenses only work on a help provider site; elsewhere the tab is
             // skipped and an error is logged.
-            if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.Trial)
+            if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.ExpressTrial)
             {
                 SPList ignore;
                 if (!SettingsUtilities.IsRenmeToHelpProviderSite(SPContext.Current.Site, out ignore))

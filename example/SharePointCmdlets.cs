@@ -1,0 +1,105 @@
+// Stand-ins for SharePoint's own Management Shell cmdlets that the start uses (New-SPSite, Enable-SPFeature,
+// Disable-SPFeature, Start-SPTimerJob), reduced to the parameters used here; not Microsoft's code.
+using System;
+using System.Linq;
+using System.Management.Automation;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Administration;
+using Microsoft.SharePoint.PowerShell;
+
+namespace RenmeTo.Example
+{
+    [Cmdlet("New", "SPSite"), SPCmdlet(RequireLocalFarmExist = true)]
+    public class NewSPSiteCmdlet : SPCmdlet
+    {
+        [Parameter(Mandatory = true, Position = 0)]
+        public string Url { get; set; }
+
+        protected override void InternalProcessRecord() => WriteObject(SPFarm.Local.CreateSite(Url).Url);
+    }
+
+    [Cmdlet("Enable", "SPFeature"), SPCmdlet(RequireLocalFarmExist = true)]
+    public class EnableSPFeatureCmdlet : SPCmdlet
+    {
+        [Parameter(Mandatory = true, Position = 0)]
+        public string Identity { get; set; }
+
+        [Parameter]
+        public string Url { get; set; }
+
+        [Parameter]
+        public SwitchParameter Force { get; set; }
+
+        protected override void InternalProcessRecord()
+        {
+            var definition = FindDefinition(Identity);
+            FeaturesAt(definition, Url).Add(definition.Id, Force);
+        }
+
+        // By id or by name (the feature's folder).
+        internal static SPFeatureDefinition FindDefinition(string identity)
+        {
+            var definitions = SPFarm.Local.FeatureDefinitions;
+            var definition = Guid.TryParse(identity, out Guid id) ? definitions[id] : definitions[identity];
+            return definition ?? throw new SPCmdletException("Failed to find the feature definition '" + identity + "' in " + SPFarm.Local.HiveRoot + "/TEMPLATE/FEATURES.");
+        }
+
+        // Farm features live on the administration web service; the others at the site collection named by url.
+        internal static SPFeatureCollection FeaturesAt(SPFeatureDefinition definition, string url)
+        {
+            if (definition.Scope == SPFeatureScope.Farm)
+            {
+                return SPWebService.AdministrationService.Features;
+            }
+            if (string.IsNullOrEmpty(url))
+            {
+                throw new SPCmdletException("The Feature is not a Farm Level Feature and is not found in a Site level defined by the Url " + url + ".");
+            }
+            var site = new SPSite(url);
+            switch (definition.Scope)
+            {
+                case SPFeatureScope.WebApplication: return site.WebApplication.Features;
+                case SPFeatureScope.Site: return site.Features;
+                default: throw new SPCmdletException("Features of scope " + definition.Scope + " are not activated by this shell.");
+            }
+        }
+    }
+
+    [Cmdlet("Disable", "SPFeature"), SPCmdlet(RequireLocalFarmExist = true)]
+    public class DisableSPFeatureCmdlet : SPCmdlet
+    {
+        [Parameter(Mandatory = true, Position = 0)]
+        public string Identity { get; set; }
+
+        [Parameter]
+        public string Url { get; set; }
+
+        [Parameter]
+        public SwitchParameter Force { get; set; }
+
+        protected override void InternalProcessRecord()
+        {
+            var definition = EnableSPFeatureCmdlet.FindDefinition(Identity);
+            EnableSPFeatureCmdlet.FeaturesAt(definition, Url).Remove(definition.Id, Force);
+        }
+    }
+
+    [Cmdlet("Start", "SPTimerJob"), SPCmdlet(RequireLocalFarmExist = true)]
+    public class StartSPTimerJobCmdlet : SPCmdlet
+    {
+        [Parameter(Mandatory = true, Position = 0)]
+        public string Identity { get; set; }
+
+        // Runs the job at once, in this process (the stand-in has no timer service process).
+        protected override void InternalProcessRecord()
+        {
+            var job = SPFarm.Local.TimerService.JobDefinitions.Cast<SPJobDefinition>()
+                .FirstOrDefault(j => string.Equals(j.Name, Identity, StringComparison.OrdinalIgnoreCase) || j.Id.ToString() == Identity);
+            if (job == null)
+            {
+                throw new SPCmdletException("Cannot find an SPTimerJob object with Id or Name: " + Identity + ".");
+            }
+            job.RunNow();
+        }
+    }
+}
