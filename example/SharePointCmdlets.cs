@@ -1,6 +1,8 @@
 // Stand-ins for SharePoint's own Management Shell cmdlets that the start uses (New-SPSite, Enable-SPFeature,
-// Disable-SPFeature, Start-SPTimerJob), reduced to the parameters used here; not Microsoft's code.
+// Disable-SPFeature, Start-SPTimerJob, and Get-SPFarm, Get-SPWeb, Get-SPFeature, Get-SPTimerJob to look at
+// the farm), reduced to the parameters used here; not Microsoft's code.
 using System;
+using System.Collections;
 using System.Linq;
 using System.Management.Automation;
 using Microsoft.SharePoint;
@@ -100,6 +102,53 @@ namespace RenmeTo.Example
                 throw new SPCmdletException("Cannot find an SPTimerJob object with Id or Name: " + Identity + ".");
             }
             job.RunNow();
+        }
+    }
+
+    [Cmdlet("Get", "SPTimerJob"), SPCmdlet(RequireLocalFarmExist = true)]
+    public class GetSPTimerJobCmdlet : SPCmdlet
+    {
+        protected override void InternalProcessRecord() =>
+            WriteObject(SPFarm.Local.TimerService.JobDefinitions.Select(j => new { j.Name, j.Title, Schedule = j.Schedule?.ToString() }));
+    }
+
+    [Cmdlet("Get", "SPFeature"), SPCmdlet(RequireLocalFarmExist = true)]
+    public class GetSPFeatureCmdlet : SPCmdlet
+    {
+        [Parameter]
+        public string Site { get; set; }
+
+        // The features active at the site collection, or at the farm when no site is named.
+        protected override void InternalProcessRecord()
+        {
+            var features = string.IsNullOrEmpty(Site) ? SPWebService.AdministrationService.Features : new SPSite(Site).Features;
+            WriteObject(features.Select(f => new { f.Definition.DisplayName, f.Definition.Id, f.Definition.Scope }));
+        }
+    }
+
+    [Cmdlet("Get", "SPFarm"), SPCmdlet(RequireLocalFarmExist = true)]
+    public class GetSPFarmCmdlet : SPCmdlet
+    {
+        // The farm's property bag, one "key = value" line each.
+        protected override void InternalProcessRecord() =>
+            WriteObject(SPFarm.Local.Properties.Cast<DictionaryEntry>().Select(p => p.Key + " = " + p.Value).OrderBy(p => p));
+    }
+
+    [Cmdlet("Get", "SPWeb"), SPCmdlet(RequireLocalFarmExist = true)]
+    public class GetSPWebCmdlet : SPCmdlet
+    {
+        [Parameter(Mandatory = true, Position = 0)]
+        public string Identity { get; set; }
+
+        // The root web's lists with their items (list item titles, or file urls in libraries).
+        protected override void InternalProcessRecord()
+        {
+            var web = new SPSite(Identity).RootWeb;
+            foreach (SPList list in web.Lists)
+            {
+                var items = list.Items.Cast<SPListItem>().Select(i => i.File != null ? i.File.Url : i.Title);
+                WriteObject(new { List = list.Title, Url = list.RootFolder.ServerRelativeUrl, Items = string.Join(", ", items) });
+            }
         }
     }
 }

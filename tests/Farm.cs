@@ -11,6 +11,9 @@ namespace ZentaRel.RenmeTo.Tests
     /// <summary>A new stand-in farm with the solution deployed, made and driven by the start's command shell.</summary>
     public sealed class Farm
     {
+        /// <summary>The folder playing the hive root (src/).</summary>
+        public static readonly string Hive = CommandShell.FindHiveRoot(AppDomain.CurrentDomain.BaseDirectory);
+
         public readonly StringWriter Out = new StringWriter(), Err = new StringWriter();
         private readonly CommandShell shell;
 
@@ -18,7 +21,7 @@ namespace ZentaRel.RenmeTo.Tests
         {
             SPContext.Current = null;
             shell = new CommandShell(Out, Err);
-            shell.CreateFarm(CommandShell.FindHiveRoot(AppDomain.CurrentDomain.BaseDirectory));
+            shell.CreateFarm(Hive);
         }
 
         /// <summary>Runs each line as the start does; true when none failed.</summary>

@@ -64,7 +64,7 @@ namespace Microsoft.SharePoint
 
         ItemState Item => list?.Find(path, SPFileSystemObjectType.File);
         ItemState Existing => Item ?? throw new FileNotFoundException("The file " + Url + " does not exist.");
-        string Url => list == null ? path : RootHooks.Join(list.Url, path);
+        public string Url => list == null ? path : RootHooks.Join(list.Url, path);
 
         public string Name => RootHooks.Leaf(path);
         public bool Exists => Item != null;

@@ -43,10 +43,13 @@ namespace Microsoft.SharePoint
         public static readonly Guid Editor = new Guid("d31655d1-1d5b-4511-95a1-7a09e9b75bf2");
     }
 
-    public class SPListCollection
+    public class SPListCollection : IEnumerable<SPList>
     {
         readonly SPWeb web;
         internal SPListCollection(SPWeb web) { this.web = web; }
+
+        public IEnumerator<SPList> GetEnumerator() => web.State.Lists.ToList().Select(l => SPList.Wrap(l, web)).GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
         public SPList this[string strListName] =>
             SPList.Wrap(web.State.Lists.FirstOrDefault(l => string.Equals(l.Title, strListName, StringComparison.OrdinalIgnoreCase))
