@@ -61,11 +61,13 @@ namespace RenmeTo.Example
             return null;
         }
 
-        // Creates the stand-in farm in this shell's application domain and deploys the solution to it: the
-        // package is added and its farm features that activate on deployment are activated.
-        public void CreateFarm(string hiveRoot)
+        // Creates the stand-in farm in this shell's application domain, with Central Administration's root site,
+        // and deploys the solution to it: the package is added and its farm features that activate on deployment
+        // are activated.
+        public void CreateFarm(string hiveRoot, string centralAdministrationUrl = "http://localhost:2016/")
         {
-            var farm = SPFarm.Create(hiveRoot);
+            var farm = SPFarm.Create(hiveRoot, centralAdministrationUrl);
+            SPAdministrationWebApplication.Local.Sites.Add("/", null, null);
             farm.Solutions.Add("zentarel.renmeto.wsp", new Guid("bd8e7290-db6e-4f35-8c4f-bee623d18472"));
             foreach (var definition in farm.FeatureDefinitions.Where(d => d.Scope == SPFeatureScope.Farm && d.ActivateOnDefault))
             {

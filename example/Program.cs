@@ -1,4 +1,4 @@
-// The start: RenmeTo.Example.exe [--port N] [--hive DIR] [script...]
+// The start: RenmeTo.Example.exe [--port N] [--admin-port N] [--hive DIR] [script...]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,13 +10,17 @@ namespace RenmeTo.Example
         public static int Main(string[] args)
         {
             string hive = null;
-            int port = 0; // for the HTTP part
+            int port = 0, adminPort = 2016; // HTTP is served when a port is given
             var scripts = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--port" && i + 1 < args.Length)
                 {
                     port = int.Parse(args[++i]);
+                }
+                else if (args[i] == "--admin-port" && i + 1 < args.Length)
+                {
+                    adminPort = int.Parse(args[++i]);
                 }
                 else if (args[i] == "--hive" && i + 1 < args.Length)
                 {
@@ -34,8 +38,17 @@ namespace RenmeTo.Example
                 return 2;
             }
 
-            var shell = new CommandShell(Console.Out, Console.Error);
-            shell.CreateFarm(Path.GetFullPath(hive));
+            // The farm and the command shell live in the web application's domain, so requests reach them.
+            var host = WebHost.Create<WebHost>(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web"));
+            var shell = host.NewShell(Console.Out, Console.Error);
+            string adminUrl = "http://localhost:" + adminPort + "/";
+            shell.CreateFarm(Path.GetFullPath(hive), adminUrl);
+            if (port > 0)
+            {
+                host.Listen(port);
+                host.Listen(adminPort);
+                Console.WriteLine("Serving http://localhost:" + port + "/ and Central Administration " + adminUrl + " until standard input ends.");
+            }
             bool ok = true;
             foreach (string script in scripts)
             {

@@ -140,14 +140,15 @@ namespace RenmeTo.Example
         [Parameter(Mandatory = true, Position = 0)]
         public string Identity { get; set; }
 
-        // The root web's lists with their items (list item titles, or file urls in libraries).
+        // The site and root web ids, and the web's lists with their items (list item titles, or file urls in libraries).
         protected override void InternalProcessRecord()
         {
             var web = new SPSite(Identity).RootWeb;
+            WriteObject(new { SiteId = web.Site.ID, WebId = web.ID });
             foreach (SPList list in web.Lists)
             {
                 var items = list.Items.Cast<SPListItem>().Select(i => i.File != null ? i.File.Url : i.Title);
-                WriteObject(new { List = list.Title, Url = list.RootFolder.ServerRelativeUrl, Items = string.Join(", ", items) });
+                WriteObject(new { List = list.Title, Id = list.ID, Url = list.RootFolder.ServerRelativeUrl, Items = string.Join(", ", items) });
             }
         }
     }

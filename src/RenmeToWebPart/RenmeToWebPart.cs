@@ -120,6 +120,8 @@ namespace ZentaRel.RenmeTo.RenmeToWebPart
             return RenmeToWebPartHelper.CustomEditorPart.CreateEditorParts(this);
         }
 
+        object IWebEditable.WebBrowsableObject => this;
+
         private void InitializeControl()
         {
             // Sets a page-level flag that client script can test to see that the part is present.

@@ -18,9 +18,15 @@ namespace Microsoft.SharePoint.WebControls
 
         protected virtual bool RequireSiteAdministrator => false;
 
+        // Set by the page directive. SharePoint resolves ~masterurl/default.master (and custom.master) to the web's
+        // master page; the stand-in's is the web root's default.master.
+        public string DynamicMasterPageFile { get; set; }
+
         // The rights check runs before any page code; a user who lacks the rights gets 403.
         protected override void OnPreInit(EventArgs e)
         {
+            if (DynamicMasterPageFile != null)
+                MasterPageFile = DynamicMasterPageFile.StartsWith("~masterurl/", StringComparison.OrdinalIgnoreCase) ? "~/default.master" : DynamicMasterPageFile;
             if (SPContext.Current?.Web == null)
                 throw new InvalidOperationException("This page needs a SharePoint context (SPContext.Current) for its site.");
             if (!HasRequiredRights())

@@ -1,0 +1,1 @@
+<%@ Control Language="C#" Inherits="ZentaRel.RenmeTo.ApplicationPages.RenmeToAdditionalPageHeadControlPageBase, ZentaRel.RenmeTo" %>

@@ -1,0 +1,133 @@
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+using ZentaRel.RenmeTo.Data;
+
+namespace ZentaRel.RenmeTo.Tests
+{
+    /// <summary>The web front end, through requests to the start's web application (jobs J7-J12, J33).</summary>
+    public class WebTests
+    {
+        private const string Team = "http://localhost:8080/sites/team", Page = Team + "/default.aspx";
+        private const string Service = Team + "/_vti_bin/ZentaRel.RenmeTo/InlineHelp.svc/GetHelpItems?source=";
+
+        // A site that provides help items (example/content/WebHelpItems.xml) and consumes them; licensed unless said.
+        private static Farm Team_(string items = null, bool licensed = true)
+        {
+            var farm = new Farm(true);
+            Assert.True(farm.Run($"New-SPSite -Url {Team}", $"Set-RenmeToHelpProviderSite -Identity {Team}",
+                $"Import-RenmeToHelpItems -HelpProviderSite {Team} -InputFile {items ?? Path.Combine(Farm.Hive, "../example/content/WebHelpItems.xml")}",
+                $"Enable-SPFeature -Identity ZentaRel.RenmeTo.HelpConsumer -Url {Team}"), farm.Err.ToString());
+            if (licensed)
+                farm.License(LicenseType.EnterpriseTrial);
+            return farm;
+        }
+
+        private static string Ribbon(string page) => Regex.Match(page, "<div id=\"RenmeToStandInRibbon\".*?</div>").Value;
+
+        [Fact]
+        public void FreshFarmShowsTheNotLicensedPath()
+        {
+            var farm = Team_(licensed: false);
+            var page = farm.Get(Page).Text;
+            Assert.Contains("<ul class=\"availabletabs\"></ul>", page);
+            Assert.Contains("RenmeTo does not have a valid license.", page);
+            Assert.Equal("[]", farm.Get(Service + Page).Text);
+        }
+
+        [Fact]
+        public void HelpTabHoldsTheItemsOfThePagesScope()
+        {
+            string ribbon = Ribbon(Team_().Get(Page).Text);
+            Assert.Contains("<li>Ribbon.RenmeTo.HelpTab</li>", ribbon);
+            Assert.Contains("LabelText=&quot;Welcome video&quot; TemplateAlias=&quot;Large&quot;", ribbon);
+            Assert.Contains("LabelText=&quot;Page layout&quot; TemplateAlias=&quot;Medium&quot;", ribbon);
+            Assert.DoesNotContain("Site settings", ribbon);
+        }
+
+        [Fact]
+        public void PageHeadAddsTrackingInlineHelpAndTheEditModeBanner()
+        {
+            var farm = Team_();
+            string page = farm.Get(Page).Text;
+            Assert.Contains("window._renmeToHelpItemIdsForTracking.concat([{", page);
+            Assert.Contains("\"Id\":10001,\"UniqueId\":\"8d7c0a52-5b1e-4f0e-9a51-2c3f4e5a6b01\"", page);
+            Assert.Contains("window._renmeToIsInlineHelpEnabled = true;", page);
+            Assert.Contains("/sites/team/_layouts/15/ZentaRel.RenmeTo/InlineHelp/inlineHelpSlidePanel.js?rev=11", page);
+            Assert.DoesNotContain("renmeto_editmode", page);
+            page = farm.Get(Page, "renmeToEditModeEnabled=true").Text;
+            Assert.Contains("window._renmeToHelpItemIdsForTracking.concat([])", page);
+            Assert.Contains("<div id=\"renmeto_editmode\"", page);
+        }
+
+        [Fact]
+        public void WebPartShowsItsItemsInThePage()
+        {
+            string part = Team_().Get(Page).Text.Split(new[] { "ms-webpartzone-cell" }, 0)[1];
+            Assert.Contains("<ul class=\"ms-cui-tabBody", part);
+            Assert.Contains("<span class=\"ms-cui-ctl-largelabel\">Welcome<br />video</span>", part);
+            Assert.Contains("<span class=\"ms-cui-ctl-mediumlabel\">Page layout</span>", part);
+            Assert.Contains("Web Part (ribbon view)", part);
+        }
+
+        [Fact]
+        public void WebPartOverridingTheTabReplacesIt()
+        {
+            string page = Team_().Get(Page + "?OverrideTab=true").Text;
+            Assert.Contains("<ul class=\"trimmedids\"><li>Ribbon.RenmeTo.HelpTab</li></ul>", Ribbon(page));
+            Assert.Contains("<li>Ribbon.RenmeTo.HelpTabWebPart</li>", Ribbon(page));
+            Assert.DoesNotContain("ms-cui-tabBody", page);
+        }
+
+        [Fact]
+        public void ToolPaneShowsTheWebPartsHelp()
+        {
+            string pane = Team_().Get(Page + "?ToolPaneView=2").Text.Split(new[] { "ms-ToolPaneOuter" }, 0)[1];
+            Assert.Contains("RenmeTo Web Part Help", pane);
+            Assert.Contains("Learn more about working with the RenmeTo Web Part:<ul><li>", pane);
+            Assert.Contains(">Welcome video</a></li></ul>", pane);
+            Assert.DoesNotContain("Page layout", pane);
+        }
+
+        [Fact]
+        public void HelpItemOpensInTheMediaPageAndTheClickIsSent()
+        {
+            var farm = Team_();
+            string page = farm.Get(Page).Text;
+            string video = Regex.Match(page, "RenmeToCallMediaPage\\(\"([^\"]+)\", \"Welcome video\"").Groups[1].Value;
+            string image = Regex.Match(page, "RenmeToOpenImage\\(\"([^\"]+)\", \"Page layout\"").Groups[1].Value;
+            string media = farm.Get("http://localhost:8080" + video).Text;
+            Assert.Contains("<video src=\"https://media.example/welcome.mp4\"", media);
+            Assert.Contains("&amp;PopOut=true\" target=\"_blank\">Open in a new window</a>", media);
+            media = farm.Get("http://localhost:8080" + image).Text;
+            Assert.Contains("<img src=\"https://media.example/layout.png\" alt=\"Page layout\"", media);
+            Assert.DoesNotContain("Open in a new window", media);
+            Assert.Contains("RenmeToLogActivity(\"http://localhost:8080/sites/team/default.aspx\"", page);
+            var sent = farm.Post(Team + "/_vti_bin/ZentaRel.RenmeTo/Analytics.svc/AddActivity",
+                "{\"UserAgent\":\"curl\",\"Url\":\"http://localhost:8080/sites/team/default.aspx?a=1\",\"UniqueId\":\"8d7c0a52-5b1e-4f0e-9a51-2c3f4e5a6b01\",\"Locale\":1033,\"Scope\":\"WebPage;\",\"Selector\":\"\",\"Source\":\"Ribbon\"}");
+            Assert.Equal(200, sent.Status);
+        }
+
+        [Fact]
+        public void InlineHelpServiceAnswersTheItemsWhoseSelectorsMatchThePage()
+        {
+            var farm = Team_();
+            string items = farm.Get(Service + System.Uri.EscapeDataString(Page)).Text;
+            Assert.Matches("^\\[\\{.*\"Id\":1,.*\"Selectors\":\\[\"input\\[type=search\\]\"\\],.*\"Title\":\"Search tips\".*\\}\\]$", items);
+            Assert.DoesNotContain("\"Title\":\"Lists\"", items);
+            Assert.Contains("\"Title\":\"Lists\"", farm.Get(Service + "http://localhost:8080/sites/other/").Text);
+        }
+
+        [Fact]
+        public void InlineHelpServiceFailureIsAJsonFault()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "<RenmeTo><RibbonItem Title='Broken' RenmeToSelector=';#div;#' RenmeToMetadataXml='&lt;Metadata&gt;'>"
+                + "<RenmeToXml><Items><Item Locale='' Title='Broken' Link='x' /></Items></RenmeToXml></RibbonItem></RenmeTo>");
+            var fault = Team_(file).Get(Service + Page);
+            Assert.Equal(500, fault.Status);
+            Assert.StartsWith("application/json", fault.Headers["Content-Type"]);
+            Assert.Matches("^\\{\"ErrorDetails\":\"Unexpected end of file.*\",\"ErrorMessage\":\"Unexpected end of file has occurred. The following elements are not closed: Metadata.*\"\\}$", fault.Text);
+        }
+    }
+}
