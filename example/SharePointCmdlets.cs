@@ -92,7 +92,8 @@ namespace RenmeTo.Example
         [Parameter(Mandatory = true, Position = 0)]
         public string Identity { get; set; }
 
-        // Runs the job at once, in this process (the stand-in has no timer service process).
+        // Runs the job at once, in this process (the stand-in has no timer service process). With -Verbose, the
+        // traces it writes to the diagnostics log (ULS) are shown.
         protected override void InternalProcessRecord()
         {
             var job = SPFarm.Local.TimerService.JobDefinitions.Cast<SPJobDefinition>()
@@ -101,7 +102,24 @@ namespace RenmeTo.Example
             {
                 throw new SPCmdletException("Cannot find an SPTimerJob object with Id or Name: " + Identity + ".");
             }
-            job.RunNow();
+            var log = new VerboseLog(this);
+            System.Diagnostics.Trace.Listeners.Add(log);
+            try
+            {
+                job.RunNow();
+            }
+            finally
+            {
+                System.Diagnostics.Trace.Listeners.Remove(log);
+            }
+        }
+
+        private sealed class VerboseLog : System.Diagnostics.TraceListener
+        {
+            private readonly Cmdlet cmdlet;
+            public VerboseLog(Cmdlet cmdlet) => this.cmdlet = cmdlet;
+            public override void Write(string message) => cmdlet.WriteVerbose(message);
+            public override void WriteLine(string message) => cmdlet.WriteVerbose(message);
         }
     }
 

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using Microsoft.SharePoint;
 using RenmeTo.Example;
@@ -48,19 +50,71 @@ namespace ZentaRel.RenmeTo.Tests
         /// <summary>Test only: a licence in the front end's cache, where LicenseManagement.GetCachedLicense finds it.</summary>
         public void License(LicenseType type) => host.Value.SetLicense(new License { LicenseType = type, CompanyName = "Example Ltd", ContactName = "Ann Example", ContactEmail = "ann@example.com" });
 
+        /// <summary>Serves HTTP on 127.0.0.1:port as the start's --port does (the listener stays for the next farms).</summary>
+        public void Serve(int port)
+        {
+            lock (served)
+                if (served.Add(port))
+                    host.Value.Listen(port);
+        }
+
+        private static readonly System.Collections.Generic.HashSet<int> served = new System.Collections.Generic.HashSet<int>();
+
         public WebHost.Answer Get(string url, string cookie = null) =>
             host.Value.Process("GET", url, cookie == null ? null : new NameValueCollection { ["Cookie"] = cookie });
 
         public WebHost.Answer Post(string url, string json) =>
-            host.Value.Process("POST", url, new NameValueCollection { ["Content-Type"] = "application/json; charset=utf-8" }, Encoding.UTF8.GetBytes(json));
+            Post(url, Encoding.UTF8.GetBytes(json), "application/json; charset=utf-8");
+
+        public WebHost.Answer Post(string url, byte[] body, string contentType) =>
+            host.Value.Process("POST", url, new NameValueCollection { ["Content-Type"] = contentType }, body);
+
+        /// <summary>Posts a page (a GET's answer from url) back as a browser does: its hidden and text inputs, checked boxes,
+        /// text areas and selected options (__VIEWSTATE, __EVENTVALIDATION...), with the fields "name=value" set, each name
+        /// the end of a control's name in the page (a button's name clicks it).</summary>
+        public WebHost.Answer PostBack(string url, string page, params string[] fields)
+        {
+            Func<string, string, string> attr = (tag, name) => HttpUtility.HtmlDecode(Regex.Match(tag, "\\b" + name + "=\"([^\"]*)\"").Groups[1].Value);
+            var form = new NameValueCollection();
+            foreach (Match m in Regex.Matches(page, "<input\\b(?:[^>\"]|\"[^\"]*\")*>"))
+                if (!Regex.IsMatch(attr(m.Value, "type"), "^(submit|button|image|checkbox|radio)$") || m.Value.Contains("checked=\"checked\""))
+                    form[attr(m.Value, "name")] = m.Value.Contains("checked=\"checked\"") && !m.Value.Contains(" value=\"") ? "on" : attr(m.Value, "value"); // a box's default value
+            foreach (Match m in Regex.Matches(page, "(<textarea\\b(?:[^>\"]|\"[^\"]*\")*>)\\r?\\n?(.*?)</textarea>", RegexOptions.Singleline))
+                form[attr(m.Groups[1].Value, "name")] = HttpUtility.HtmlDecode(m.Groups[2].Value);
+            foreach (Match m in Regex.Matches(page, "(<select\\b(?:[^>\"]|\"[^\"]*\")*>)(.*?)</select>", RegexOptions.Singleline))
+            {
+                var options = Regex.Matches(m.Groups[2].Value, "<option\\b[^>]*>").Cast<Match>().Select(o => o.Value).ToList();
+                if (options.Count > 0)
+                    form[attr(m.Groups[1].Value, "name")] = attr(options.FirstOrDefault(o => o.Contains("selected=\"selected\"")) ?? options[0], "value");
+            }
+            form.Remove("");
+            var names = Regex.Matches(page, "<(?:input|textarea|select)\\b[^>]*\\bname=\"([^\"]+)\"").Cast<Match>().Select(m => HttpUtility.HtmlDecode(m.Groups[1].Value)).ToList();
+            foreach (string field in fields)
+            {
+                string key = field.Substring(0, field.IndexOf('='));
+                form[names.Single(n => n == key || n.EndsWith("$" + key))] = field.Substring(key.Length + 1);
+            }
+            string body = string.Join("&", form.AllKeys.Select(k => HttpUtility.UrlEncode(k) + "=" + HttpUtility.UrlEncode(form[k])));
+            return Post(url, Encoding.UTF8.GetBytes(body), "application/x-www-form-urlencoded");
+        }
+
+        /// <summary>The diagnostics log (ULS traces) that the front end's domain wrote since the farm was made.</summary>
+        public string Log => host.Value.ReadLog();
 
         private sealed class Host : WebHost
         {
-            // A new farm means a new front end: its cache starts empty.
+            private readonly StringWriter log = new StringWriter();
+
+            public Host() => System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(log));
+
+            public string ReadLog() => log.ToString();
+
+            // A new farm means a new front end: its cache and its log start empty.
             public void Reset()
             {
                 foreach (System.Collections.DictionaryEntry entry in HttpRuntime.Cache)
                     HttpRuntime.Cache.Remove((string)entry.Key);
+                log.GetStringBuilder().Clear();
             }
 
             public void SetLicense(License license) => HttpRuntime.Cache.Insert("RenmeTo::LicenseKey", license);

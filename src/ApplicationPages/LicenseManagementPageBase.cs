@@ -100,11 +100,9 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                     if (!valid)
                     {
                         error = GeneralUtilities.GetResourceString("ManageRenmeToLicense_EnterLicenseKeyTextBox_InvalidLicenseInfo") + " ";
-                        // The SharePoint-version and product-version checks use the same message,
-                        // so it can appear twice.
                         if (!LicenseManagement.IsSharePointVersionValid(license))
                         {
-                            error += GeneralUtilities.GetResourceString("ManageRenmeToLicense_EnterLicenseKeyTextBox_InvalidVersion") + " ";
+                            error += GeneralUtilities.GetResourceString("ManageRenmeToLicense_EnterLicenseKeyTextBox_InvalidSharePointVersion") + " ";
                         }
                         if (!LicenseManagement.IsVersionValid(license))
                         {

@@ -34,6 +34,8 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 		protected MenuItemTemplate ribbonItemsMenuCopyItem;
         protected System.Web.UI.UpdatePanel updatePanel1;
         protected System.Web.UI.WebControls.Literal invalidLicenseLiteral;
+        protected SPGridView ribbonItemsGridView;
+        protected SPGridViewPager ribbonItemsGridViewPager;
 
         private ViewType _currentView;
         private readonly string[] _columnNames = new[]
@@ -210,6 +212,8 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
         protected override void OnInit(EventArgs e)
         {
+            GridViewItemList = ribbonItemsGridView;
+            GridViewPager = ribbonItemsGridViewPager;
             base.OnInit(e);
 
             // A ScriptManager is added at index 0 of the form when none exists, because the async

@@ -516,6 +516,10 @@ namespace ZentaRel.RenmeTo.Services
                         {
                             clicks = clicks.OrderByDescending(c => c.RibbonItem.RibbonItemGroup).ToList();
                         }
+                        else if (sortField == "locale")
+                        {
+                            clicks = clicks.OrderByDescending(c => c.RibbonItem.RibbonItemLocale).ToList();
+                        }
                         else
                         {
                             clicks = clicks.OrderByDescending(c => c.ClickCount).ToList();

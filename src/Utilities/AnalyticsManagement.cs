@@ -1,6 +1,5 @@
 using System;
 using HttpBrowserCapabilities = System.Web.HttpBrowserCapabilities;
-using BrowserCapabilitiesFactory = System.Web.Configuration.BrowserCapabilitiesFactory;
 using System.Xml;
 using System.Collections.Generic;
 using System.Linq;
@@ -1677,14 +1676,26 @@ namespace ZentaRel.RenmeTo.Utilities
         }
 
         private static HttpBrowserCapabilities GetBrowserCapabilities(string userAgent) {
-            HttpBrowserCapabilities browserCapabilities = new HttpBrowserCapabilities();
-            browserCapabilities.Capabilities = new Hashtable {{string.Empty, userAgent}};
-            var factory = new BrowserCapabilitiesFactory();
-            factory.ConfigureBrowserCapabilities(new NameValueCollection(), browserCapabilities);
-            return browserCapabilities;
+            return new HttpContext(new UserAgentRequest(userAgent)).Request.Browser;
         }
         #endregion
         #region Children Types
+
+        /// <summary>
+        /// A request that carries only a User-Agent header, for the browser definitions to read
+        /// (the timer job has no request of its own).
+        /// </summary>
+        private sealed class UserAgentRequest : System.Web.Hosting.SimpleWorkerRequest {
+            private readonly string _userAgent;
+
+            public UserAgentRequest(string userAgent) : base("/", "", "", "", null) {
+                _userAgent = userAgent;
+            }
+
+            public override string GetKnownRequestHeader(int index) {
+                return index == HeaderUserAgent ? _userAgent : null;
+            }
+        }
 
         #endregion
     }

@@ -21,8 +21,19 @@ namespace Microsoft.SharePoint.Utilities
     {
         static readonly ConcurrentDictionary<string, Dictionary<string, string>> resourceFiles = new ConcurrentDictionary<string, Dictionary<string, string>>();
 
-        static string HivePath(string sub) =>
-            Path.Combine(SPFarm.Local.HiveRoot, (sub ?? "").Replace('\\', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar));
+        // The hive is on a Windows file system: a path names its folders and files whatever their case
+        // (TEMPLATE\Images is the hive's TEMPLATE/IMAGES).
+        static string HivePath(string sub)
+        {
+            string path = SPFarm.Local.HiveRoot;
+            foreach (string part in (sub ?? "").Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string next = Path.Combine(path, part);
+                path = File.Exists(next) || Directory.Exists(next) || !Directory.Exists(path) ? next
+                    : Directory.EnumerateFileSystemEntries(path).FirstOrDefault(e => Path.GetFileName(e).Equals(part, StringComparison.OrdinalIgnoreCase)) ?? next;
+            }
+            return (sub ?? "").EndsWith("\\") || (sub ?? "").EndsWith("/") ? path + Path.DirectorySeparatorChar : path;
+        }
 
         public static string GetVersionedGenericSetupPath(string sub, int version) => HivePath(sub);
         public static string GetCurrentGenericSetupPath(string sub) => HivePath(sub);
@@ -46,8 +57,11 @@ namespace Microsoft.SharePoint.Utilities
                     : XDocument.Load(path).Root.Elements("data").ToDictionary(d => (string)d.Attribute("name"), d => (string)d.Element("value")));
                 if (strings.TryGetValue(key, out string value)) return value;
             }
-            return source;
+            return sharePointStrings.TryGetValue(file + "," + key, out string own) ? own : source;
         }
+
+        // SharePoint's own resource files are not in this hive: the texts the product asks of them.
+        static readonly Dictionary<string, string> sharePointStrings = new Dictionary<string, string> { ["SP.Res,Close"] = "Close" };
 
         public static string FormatDate(SPWeb web, DateTime date, SPDateFormat format)
         {

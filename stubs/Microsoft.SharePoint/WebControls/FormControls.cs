@@ -16,6 +16,19 @@ namespace Microsoft.SharePoint.WebControls
 {
     public class InputFormTextBox : TextBox
     {
+        // A multi-line text follows a line break, as .NET writes it (Mono's TextBox also writes the writer's
+        // indentation, which a browser would post back as part of the text).
+        protected override void Render(HtmlTextWriter writer)
+        {
+            if (TextMode != TextBoxMode.MultiLine)
+            {
+                base.Render(writer);
+                return;
+            }
+            RenderBeginTag(writer);
+            writer.Write(HttpUtility.HtmlEncode(Environment.NewLine + Text));
+            RenderEndTag(writer);
+        }
     }
 
     public class InputFormRequiredFieldValidator : RequiredFieldValidator

@@ -82,7 +82,11 @@ namespace Microsoft.SharePoint.WebControls
             response.Clear();
             response.ContentType = "text/html";
             response.Write("<html><body><script type=\"text/javascript\">" + script + "</script></body></html>");
-            response.End();
+            // The response ends here without aborting the thread (as Response.End would): under Mono a thread abort that
+            // a caller's catch block saw can strike the thread again in a later request.
+            response.Flush();
+            response.SuppressContent = true;
+            HttpContext.Current.ApplicationInstance.CompleteRequest();
         }
 
         public void Dispose()

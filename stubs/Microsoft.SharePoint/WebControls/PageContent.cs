@@ -110,7 +110,7 @@ namespace Microsoft.SharePoint.WebControls
             }
         }
 
-        private static IEnumerable<SPFeature> ActiveFeatures()
+        internal static IEnumerable<SPFeature> ActiveFeatures()
         {
             SPSite site = SPContext.Current?.Site;
             foreach (SPFeatureCollection features in new[] { SPWebService.AdministrationService?.Features, site?.WebApplication?.Features, site?.Features })

@@ -2,8 +2,10 @@
 // (called members only); not Microsoft's code. The ribbon is not drawn as SharePoint draws it: the stand-in writes
 // what was registered with it into a hidden element so a reader can see it.
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.UI;
 using System.Xml;
@@ -63,11 +65,21 @@ namespace Microsoft.SharePoint.WebControls
                 HttpUtility.HtmlAttributeEncode(InitialTabId ?? ""), Minimized ? "true" : "false", CommandUIVisible ? "true" : "false");
             WriteList(writer, "availabletabs", _tabs);
             WriteList(writer, "trimmedids", _trimmed);
-            foreach (var extension in _extensions)
+            foreach (var extension in FeatureExtensions().Concat(_extensions))
                 writer.Write("<pre class=\"dataextension\" data-location=\"{0}\">{1}</pre>",
                     HttpUtility.HtmlAttributeEncode(extension.Key), HttpUtility.HtmlEncode(extension.Value));
             writer.Write("</div>");
         }
+
+        // The ribbon extensions of active features: CustomAction elements at CommandUI.Ribbon, each CommandUIDefinition's
+        // XML at its Location, with its $Resources:File,Key; texts in the request's language.
+        private static IEnumerable<KeyValuePair<string, string>> FeatureExtensions() =>
+            from feature in DelegateControl.ActiveFeatures()
+            from element in feature.Definition.GetElementDefinitions(CultureInfo.InvariantCulture)
+            where element.ElementType == "CustomAction" && ((XmlElement)element.XmlDefinition).GetAttribute("Location") == "CommandUI.Ribbon"
+            from definition in ((XmlElement)element.XmlDefinition).GetElementsByTagName("CommandUIDefinition").Cast<XmlElement>()
+            select new KeyValuePair<string, string>(definition.GetAttribute("Location"), Regex.Replace(definition.InnerXml.Trim(), @"\$Resources:[^;""]+;",
+                m => HttpUtility.HtmlAttributeEncode(SPResourceExpressionBuilder.GetString(m.Value.Substring(11, m.Value.Length - 12)))));
 
         private static void WriteList(HtmlTextWriter writer, string cssClass, List<string> items)
         {

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="ZentaRel.RenmeTo.ApplicationPages.DownloadRenmeToHelpItemsPageBase, ZentaRel.RenmeTo" %>
