@@ -120,28 +120,28 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Contains("value=\"/icons/help.png\"", Field(page, "inlineHelpIconDefaultTextBox"));
             Assert.Contains("Enter the cache duration.", Submit(farm, url, page, "okayButton", "cacheDurationTextBox=").Text);
         }
-    
+
         [Fact]
         public void ProviderSettingsCopyTheFarmHubsItemsAndDeleteThemOnReinheriting()
         {
             var farm = Help_();
-            const string Site = "http://localhost:8080/sites/local", Url = Site + "/_layouts/15/ZentaRel.RenmeTo/ManageRenmeToHelpProviderSettings.aspx";
-            Assert.True(farm.Run($"New-SPSite -Url {Site}", $"Set-RenmeToHelpProviderSite -Identity {Site}"), farm.Err.ToString());
+            const string site = "http://localhost:8080/sites/local", url = site + "/_layouts/15/ZentaRel.RenmeTo/ManageRenmeToHelpProviderSettings.aspx";
+            Assert.True(farm.Run($"New-SPSite -Url {site}", $"Set-RenmeToHelpProviderSite -Identity {site}"), farm.Err.ToString());
             string hubs = "http://localhost:2016/_admin/ZentaRel.RenmeTo/ManageHubSites.aspx"; // the farm hub, set in Central Administration
             Assert.Equal(302, farm.PostBack(hubs, farm.Get(hubs).Text, $"farmHubUrlTextBox={Help}", "OkButton=OK").Status);
-            string page = Submit(farm, Url, null, "inheritCheckBox", "-inheritCheckBox").Text;
+            string page = Submit(farm, url, null, "inheritCheckBox", "-inheritCheckBox").Text;
             Assert.Contains("Farm hub site: " + Help, page);
-            page = Submit(farm, Url, page, "okayButton", "-inheritCheckBox", "copyFarmHubCheckBox").Text;
+            page = Submit(farm, url, page, "okayButton", "-inheritCheckBox", "copyFarmHubCheckBox").Text;
             Assert.Contains("alert('The copy operation completed successfullly (5 items added, 0 items changed).');", page);
-            farm.Run($"Get-SPWeb {Site}");
+            farm.Run($"Get-SPWeb {site}");
             Assert.Contains("Items : Welcome video, Page layout, Site settings, Search tips, Lists", farm.Out.ToString());
-            page = Submit(farm, Url, null, "inheritCheckBox", "inheritCheckBox").Text;
-            page = Submit(farm, Url, page, "okayButton", "inheritCheckBox", "deleteFarmItemsCheckBox").Text;
+            page = Submit(farm, url, null, "inheritCheckBox", "inheritCheckBox").Text;
+            page = Submit(farm, url, page, "okayButton", "inheritCheckBox", "deleteFarmItemsCheckBox").Text;
             Assert.Contains("alert('The delete operation completed successfullly (5 items deleted).');", page);
-            farm.Run($"Get-SPWeb {Site}");
+            farm.Run($"Get-SPWeb {site}");
             Assert.EndsWith("RenmeToHelpItems\nItems :", farm.Out.ToString().Replace("\r", "").TrimEnd());
         }
-    
+
         private static string Rows(string page) => string.Join(", ", Regex.Matches(page, "class=\"renmeto-select\" value=\"([^\"]+)\" /></td><td>.*?</td><td>([^<]*)</td>").Cast<Match>().Select(m => m.Groups[1].Value + " " + m.Groups[2].Value));
 
         // The page's client callback for a ribbon command, as ExecuteCallbackFunction's WebForm_DoCallback sends it; its answer
@@ -176,7 +176,7 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Equal("4_Default Search tips, 3_Default Site settings, 1_Default Welcome video", rows);
             Assert.Contains("False|Items not deleted|One or more of the selected items could not be deleted: The specified list item was not found.", Command(farm, "deleteAll", "2_Default;#").Answer);
         }
-    
+
         [Fact]
         public void ManageItemsDeletesLocaleVersions()
         {
@@ -243,7 +243,7 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Contains("The link must be a web address", Submit(farm, url, null, "okayButton1", "linkTextBox=layout.png", "iconUrlTextBox=/i.png").Text);
             Assert.Contains("<td>https://media.example/layout.png</td>", farm.Get(Pages + "ManageRenmeToHelpItems.aspx").Text); // unchanged
         }
-    
+
         [Fact]
         public void ExportDialogOpensTheDownloadOfTheChosenLocalesAndFormat()
         {

@@ -82,10 +82,9 @@ namespace Microsoft.SharePoint.WebControls
             response.Clear();
             response.ContentType = "text/html";
             response.Write("<html><body><script type=\"text/javascript\">" + script + "</script></body></html>");
-            // The response ends here without aborting the thread (as Response.End would): under Mono a thread abort that
-            // a caller's catch block saw can strike the thread again in a later request.
-            response.Flush();
-            response.SuppressContent = true;
+            // The response holds only this: the page renders nothing more. SharePoint ends the response here; under Mono
+            // that thread abort, once it passed a caller's catch block, struck the thread again in a later request.
+            _page.Controls.Clear();
             HttpContext.Current.ApplicationInstance.CompleteRequest();
         }
 
