@@ -280,64 +280,74 @@ namespace Microsoft.SharePoint.WebControls
         }
     }
 
-    // Chooses a web application of the content service. Choosing one reloads the page with ?WebApplicationId=<id>
-    // (dropping RemoveQueryStringParameters); a load that carries that parameter raises ContextChange.
-    public class WebApplicationSelector : Control
+    // A selector of the content service: choosing an entry reloads the page with ?<Parameter>=<id> (dropping
+    // RemoveQueryStringParameters); a load that carries that parameter raises ContextChange.
+    public abstract class SelectorBase : Control
     {
-        private const string Parameter = "WebApplicationId";
+        private readonly string _parameter;
+
+        protected SelectorBase(string parameter) { _parameter = parameter; }
 
         public event EventHandler ContextChange;
 
         public string CurrentId
         {
-            get => (string)ViewState["CurrentId"] ?? HttpContext.Current?.Request.QueryString[Parameter];
+            get => (string)ViewState["CurrentId"] ?? HttpContext.Current?.Request.QueryString[_parameter];
             set => ViewState["CurrentId"] = value;
         }
 
         public string[] RemoveQueryStringParameters { get; set; }
 
-        public SPWebApplication CurrentItem
-        {
-            get
-            {
-                Guid id;
-                return Guid.TryParse(CurrentId, out id) ? SPWebService.ContentService.WebApplications.FirstOrDefault(w => w.Id == id) : null;
-            }
-        }
+        protected Guid? CurrentGuid => Guid.TryParse(CurrentId, out Guid id) ? id : (Guid?)null;
+
+        protected abstract IEnumerable<KeyValuePair<Guid, string>> Choices { get; }
 
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            if (!string.IsNullOrEmpty(Page.Request.QueryString[Parameter]))
+            if (!string.IsNullOrEmpty(Page.Request.QueryString[_parameter]))
                 ContextChange?.Invoke(this, EventArgs.Empty);
         }
 
-        protected override void Render(HtmlTextWriter writer) =>
-            Selectors.Render(writer, ClientID, Parameter, CurrentId, RemoveQueryStringParameters,
-                SPWebService.ContentService.WebApplications.Select(w => new KeyValuePair<Guid, string>(w.Id, w.GetResponseUri(SPUrlZone.Default).ToString())));
+        protected override void Render(HtmlTextWriter writer)
+        {
+            HttpRequest request = HttpContext.Current.Request;
+            NameValueCollection query = HttpUtility.ParseQueryString(request.Url.Query);
+            query.Remove(_parameter);
+            foreach (string name in RemoveQueryStringParameters ?? new string[0])
+                query.Remove(name);
+            string url = request.Path + "?" + (query.Count > 0 ? query + "&" : "") + _parameter + "=";
+            writer.Write("<select id=\"{0}\" onchange=\"window.location.href = '{1}' + encodeURIComponent(this.value);\"><option value=\"\"></option>",
+                ClientID, HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(url)));
+            foreach (var choice in Choices)
+                writer.Write("<option value=\"{0}\"{1}>{2}</option>", choice.Key,
+                    string.Equals(choice.Key.ToString(), CurrentId, StringComparison.OrdinalIgnoreCase) ? " selected=\"selected\"" : "",
+                    HttpUtility.HtmlEncode(choice.Value));
+            writer.Write("</select>");
+        }
     }
 
-    // Chooses a site collection of the content service's web applications, like WebApplicationSelector (parameter SiteId).
-    public class SiteAdministrationSelector : Control
+    // Chooses a web application of the content service (parameter WebApplicationId).
+    public class WebApplicationSelector : SelectorBase
     {
-        private const string Parameter = "SiteId";
+        public WebApplicationSelector() : base("WebApplicationId") { }
 
-        public event EventHandler ContextChange;
+        public SPWebApplication CurrentItem => CurrentGuid is Guid id ? SPWebService.ContentService.WebApplications.FirstOrDefault(w => w.Id == id) : null;
 
-        public string CurrentId
-        {
-            get => (string)ViewState["CurrentId"] ?? HttpContext.Current?.Request.QueryString[Parameter];
-            set => ViewState["CurrentId"] = value;
-        }
+        protected override IEnumerable<KeyValuePair<Guid, string>> Choices =>
+            SPWebService.ContentService.WebApplications.Select(w => new KeyValuePair<Guid, string>(w.Id, w.GetResponseUri(SPUrlZone.Default).ToString()));
+    }
 
-        public string[] RemoveQueryStringParameters { get; set; }
+    // Chooses a site collection of the content service's web applications (parameter SiteId).
+    public class SiteAdministrationSelector : SelectorBase
+    {
+        public SiteAdministrationSelector() : base("SiteId") { }
 
         public SPSite CurrentItem
         {
             get
             {
-                Guid id;
-                if (!Guid.TryParse(CurrentId, out id))
+                if (!(CurrentGuid is Guid id))
                     return null;
                 try
                 {
@@ -350,37 +360,8 @@ namespace Microsoft.SharePoint.WebControls
             }
         }
 
-        protected override void OnLoad(EventArgs e)
-        {
-            base.OnLoad(e);
-            if (!string.IsNullOrEmpty(Page.Request.QueryString[Parameter]))
-                ContextChange?.Invoke(this, EventArgs.Empty);
-        }
-
-        protected override void Render(HtmlTextWriter writer) =>
-            Selectors.Render(writer, ClientID, Parameter, CurrentId, RemoveQueryStringParameters,
-                SPWebService.ContentService.WebApplications.SelectMany(w => w.Sites).Select(s => new KeyValuePair<Guid, string>(s.ID, s.Url)));
-    }
-
-    internal static class Selectors
-    {
-        internal static void Render(HtmlTextWriter writer, string clientId, string parameter, string currentId, string[] remove,
-            IEnumerable<KeyValuePair<Guid, string>> choices)
-        {
-            HttpRequest request = HttpContext.Current.Request;
-            NameValueCollection query = HttpUtility.ParseQueryString(request.Url.Query);
-            query.Remove(parameter);
-            foreach (string name in remove ?? new string[0])
-                query.Remove(name);
-            string url = request.Path + "?" + (query.Count > 0 ? query + "&" : "") + parameter + "=";
-            writer.Write("<select id=\"{0}\" onchange=\"window.location.href = '{1}' + encodeURIComponent(this.value);\"><option value=\"\"></option>",
-                clientId, HttpUtility.HtmlAttributeEncode(HttpUtility.JavaScriptStringEncode(url)));
-            foreach (var choice in choices)
-                writer.Write("<option value=\"{0}\"{1}>{2}</option>", choice.Key,
-                    string.Equals(choice.Key.ToString(), currentId, StringComparison.OrdinalIgnoreCase) ? " selected=\"selected\"" : "",
-                    HttpUtility.HtmlEncode(choice.Value));
-            writer.Write("</select>");
-        }
+        protected override IEnumerable<KeyValuePair<Guid, string>> Choices =>
+            SPWebService.ContentService.WebApplications.SelectMany(w => w.Sites).Select(s => new KeyValuePair<Guid, string>(s.ID, s.Url));
     }
 
     // A menu entry: a link running ClientOnClickScript or opening ClientOnClickNavigateUrl.
