@@ -20,8 +20,8 @@ namespace RenmeTo.Example
         protected override void InternalProcessRecord() => WriteObject(SPFarm.Local.CreateSite(Url).Url);
     }
 
-    [Cmdlet("Enable", "SPFeature"), SPCmdlet(RequireLocalFarmExist = true)]
-    public class EnableSPFeatureCmdlet : SPCmdlet
+    // Enable-SPFeature and Disable-SPFeature: the feature by id or name (its folder), at the farm or the site named by -Url.
+    public abstract class FeatureCmdlet : SPCmdlet
     {
         [Parameter(Mandatory = true, Position = 0)]
         public string Identity { get; set; }
@@ -32,32 +32,28 @@ namespace RenmeTo.Example
         [Parameter]
         public SwitchParameter Force { get; set; }
 
+        protected abstract void Apply(SPFeatureCollection features, Guid featureId);
+
         protected override void InternalProcessRecord()
         {
-            var definition = FindDefinition(Identity);
-            FeaturesAt(definition, Url).Add(definition.Id, Force);
-        }
-
-        // By id or by name (the feature's folder).
-        internal static SPFeatureDefinition FindDefinition(string identity)
-        {
             var definitions = SPFarm.Local.FeatureDefinitions;
-            var definition = Guid.TryParse(identity, out Guid id) ? definitions[id] : definitions[identity];
-            return definition ?? throw new SPCmdletException("Failed to find the feature definition '" + identity + "' in " + SPFarm.Local.HiveRoot + "/TEMPLATE/FEATURES.");
+            var definition = (Guid.TryParse(Identity, out Guid id) ? definitions[id] : definitions[Identity])
+                ?? throw new SPCmdletException("Failed to find the feature definition '" + Identity + "' in " + SPFarm.Local.HiveRoot + "/TEMPLATE/FEATURES.");
+            Apply(FeaturesAt(definition), definition.Id);
         }
 
-        // Farm features live on the administration web service; the others at the site collection named by url.
-        internal static SPFeatureCollection FeaturesAt(SPFeatureDefinition definition, string url)
+        // Farm features live on the administration web service; the others at the site collection named by Url.
+        private SPFeatureCollection FeaturesAt(SPFeatureDefinition definition)
         {
             if (definition.Scope == SPFeatureScope.Farm)
             {
                 return SPWebService.AdministrationService.Features;
             }
-            if (string.IsNullOrEmpty(url))
+            if (string.IsNullOrEmpty(Url))
             {
-                throw new SPCmdletException("The Feature is not a Farm Level Feature and is not found in a Site level defined by the Url " + url + ".");
+                throw new SPCmdletException("The Feature is not a Farm Level Feature and is not found in a Site level defined by the Url " + Url + ".");
             }
-            var site = new SPSite(url);
+            var site = new SPSite(Url);
             switch (definition.Scope)
             {
                 case SPFeatureScope.WebApplication: return site.WebApplication.Features;
@@ -67,23 +63,16 @@ namespace RenmeTo.Example
         }
     }
 
-    [Cmdlet("Disable", "SPFeature"), SPCmdlet(RequireLocalFarmExist = true)]
-    public class DisableSPFeatureCmdlet : SPCmdlet
+    [Cmdlet("Enable", "SPFeature"), SPCmdlet(RequireLocalFarmExist = true)]
+    public class EnableSPFeatureCmdlet : FeatureCmdlet
     {
-        [Parameter(Mandatory = true, Position = 0)]
-        public string Identity { get; set; }
+        protected override void Apply(SPFeatureCollection features, Guid featureId) => features.Add(featureId, Force);
+    }
 
-        [Parameter]
-        public string Url { get; set; }
-
-        [Parameter]
-        public SwitchParameter Force { get; set; }
-
-        protected override void InternalProcessRecord()
-        {
-            var definition = EnableSPFeatureCmdlet.FindDefinition(Identity);
-            EnableSPFeatureCmdlet.FeaturesAt(definition, Url).Remove(definition.Id, Force);
-        }
+    [Cmdlet("Disable", "SPFeature"), SPCmdlet(RequireLocalFarmExist = true)]
+    public class DisableSPFeatureCmdlet : FeatureCmdlet
+    {
+        protected override void Apply(SPFeatureCollection features, Guid featureId) => features.Remove(featureId, Force);
     }
 
     [Cmdlet("Start", "SPTimerJob"), SPCmdlet(RequireLocalFarmExist = true)]
