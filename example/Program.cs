@@ -1,4 +1,4 @@
-// The start: RenmeTo.Example.exe [--port N] [--admin-port N] [--hive DIR] [script...]
+// The start: RenmeTo.Example.exe [--port N] [--admin-port N] [--sql-port N] [--hive DIR] [script...]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -7,10 +7,13 @@ namespace RenmeTo.Example
 {
     public static class Program
     {
+        /// <summary>The SQL Server stand-in's administrator login.</summary>
+        public const string SqlLogin = "sa", SqlPassword = "RenmeTo-sa1";
+
         public static int Main(string[] args)
         {
             string hive = null;
-            int port = 0, adminPort = 2016; // HTTP is served when a port is given
+            int port = 0, adminPort = 2016, sqlPort = 0; // HTTP is served when a port is given, SQL Server's stand-in with --sql-port
             var scripts = new List<string>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -21,6 +24,10 @@ namespace RenmeTo.Example
                 else if (args[i] == "--admin-port" && i + 1 < args.Length)
                 {
                     adminPort = int.Parse(args[++i]);
+                }
+                else if (args[i] == "--sql-port" && i + 1 < args.Length)
+                {
+                    sqlPort = int.Parse(args[++i]);
                 }
                 else if (args[i] == "--hive" && i + 1 < args.Length)
                 {
@@ -36,6 +43,12 @@ namespace RenmeTo.Example
             {
                 Console.Error.WriteLine("No folder holding RenmeTo.sln above the program; give --hive DIR.");
                 return 2;
+            }
+
+            if (sqlPort > 0)
+            {
+                new SqlServer.TdsListener(sqlPort, SqlLogin, SqlPassword);
+                Console.WriteLine($"SQL Server stand-in on 127.0.0.1,{sqlPort} (SQL authentication: {SqlLogin} / {SqlPassword}).");
             }
 
             // The farm and the command shell live in the web application's domain, so requests reach them.
