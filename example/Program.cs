@@ -40,6 +40,7 @@ namespace RenmeTo.Example
 
             // The farm and the command shell live in the web application's domain, so requests reach them.
             var host = WebHost.Create<WebHost>(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "web"));
+            host.Log(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RenmeTo.log"));
             var shell = host.NewShell(Console.Out, Console.Error);
             string adminUrl = "http://localhost:" + adminPort + "/";
             shell.CreateFarm(Path.GetFullPath(hive), adminUrl);

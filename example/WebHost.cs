@@ -27,6 +27,10 @@ namespace RenmeTo.Example
         // The command shell of this domain: commands and requests share its farm.
         public CommandShell NewShell(TextWriter output, TextWriter error) => new CommandShell(output, error);
 
+        // SharePoint's log (ULS): this domain's diagnostics lines, the web front end's and the command shell's, go to
+        // the file as they are written.
+        public void Log(string file) => System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(new StreamWriter(file) { AutoFlush = true }));
+
         public void Listen(int port)
         {
             var listener = new HttpListener();

@@ -50,6 +50,9 @@ namespace ZentaRel.RenmeTo.Tests
         /// <summary>Test only: a licence in the front end's cache, where LicenseManagement.GetCachedLicense finds it.</summary>
         public void License(LicenseType type) => host.Value.SetLicense(new License { LicenseType = type, CompanyName = "Example Ltd", ContactName = "Ann Example", ContactEmail = "ann@example.com" });
 
+        /// <summary>Test only: runs a line inside a request's context, where the licence check reads the licence that License cached.</summary>
+        public bool RunInRequest(string line) => host.Value.RunInRequest(shell, line);
+
         /// <summary>Serves HTTP on 127.0.0.1:port as the start's --port does (the listener stays for the next farms).</summary>
         public void Serve(int port)
         {
@@ -118,6 +121,19 @@ namespace ZentaRel.RenmeTo.Tests
             }
 
             public void SetLicense(License license) => HttpRuntime.Cache.Insert("RenmeTo::LicenseKey", license);
+
+            public bool RunInRequest(CommandShell shell, string line)
+            {
+                HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(TextWriter.Null));
+                try
+                {
+                    return shell.Run(line);
+                }
+                finally
+                {
+                    HttpContext.Current = null;
+                }
+            }
         }
     }
 }

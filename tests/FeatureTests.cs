@@ -63,6 +63,16 @@ namespace ZentaRel.RenmeTo.Tests
         }
 
         [Fact]
+        public void ConsumerFeatureLogsThatExpressNeedsTheProviderOnItsSite()
+        {
+            var farm = new Farm(true);
+            Assert.True(farm.Run($"New-SPSite -Url {Team}"));
+            farm.License(LicenseType.Express);
+            Assert.True(farm.RunInRequest($"Enable-SPFeature -Identity ZentaRel.RenmeTo.HelpConsumer -Url {Team}"), farm.Err.ToString());
+            Assert.Contains("RenmeTo Express needs the help provider feature activated on this site collection.", farm.Log);
+        }
+
+        [Fact]
         public void ResetProviderSiteWarnsWhereTheFeatureIsNotActive()
         {
             var farm = new Farm();

@@ -94,6 +94,16 @@ namespace ZentaRel.RenmeTo.Tests
         }
 
         [Fact]
+        public void HelpItemPageSaysWhatIsWrongWithTheId()
+        {
+            var farm = Help_();
+            var answer = farm.Get(Pages + "ManageRenmeToHelpItem.aspx?mode=edit&id=abc");
+            Assert.Equal(500, answer.Status);
+            Assert.Contains("<p>The provided list item ID is invalid.</p>", answer.Text);
+            Assert.Contains("<p>The list item was not found in the help items list.</p>", farm.Get(Pages + "ManageRenmeToHelpItem.aspx?mode=edit&id=99").Text);
+        }
+
+        [Fact]
         public void ConsumerSettingsTurnInlineHelpOff()
         {
             var farm = Help_();

@@ -38,11 +38,13 @@ namespace ZentaRel.RenmeTo.Tests
         [Fact]
         public void HelpTabHoldsTheItemsOfThePagesScope()
         {
-            string ribbon = Ribbon(Team_().Get(Page).Text);
+            var farm = Team_();
+            string ribbon = Ribbon(farm.Get(Page).Text);
             Assert.Contains("<li>Ribbon.RenmeTo.HelpTab</li>", ribbon);
             Assert.Contains("LabelText=&quot;Welcome video&quot; TemplateAlias=&quot;Large&quot;", ribbon);
             Assert.Contains("LabelText=&quot;Page layout&quot; TemplateAlias=&quot;Medium&quot;", ribbon);
             Assert.DoesNotContain("Site settings", ribbon);
+            Assert.Contains("LabelText=&quot;Site settings&quot;", Ribbon(farm.Get(Team + "/_layouts/15/settings.aspx").Text));
         }
 
         [Fact]

@@ -22,7 +22,8 @@ namespace Microsoft.SharePoint.ApplicationRuntime
 {
     // Sets SPContext for the site collection and root web that the URL names (and the list a List query-string id
     // names), and serves the shared files (_layouts/15, _vti_bin, _controltemplates/15, default.aspx) of every site
-    // collection from the web root, as SharePoint's virtual path provider does.
+    // collection from the web root, as SharePoint's virtual path provider does. A page's unhandled exception gets
+    // SharePoint's error page.
     public sealed class SPRequestModule : IHttpModule
     {
         private static readonly string[] Shared = { "/_layouts/15/", "/_vti_bin/", "/_controltemplates/15/", "/_admin/" };
@@ -31,6 +32,7 @@ namespace Microsoft.SharePoint.ApplicationRuntime
         {
             application.BeginRequest += (sender, e) => BeginRequest(((HttpApplication)sender).Context);
             application.PreRequestHandlerExecute += (sender, e) => PostBackToRequestedUrl(((HttpApplication)sender).Context);
+            application.Error += (sender, e) => ShowError(((HttpApplication)sender).Context);
         }
 
         public void Dispose()
@@ -62,6 +64,19 @@ namespace Microsoft.SharePoint.ApplicationRuntime
                 context.Items[typeof(SPRequestModule)] = request.FilePath + request.PathInfo + request.Url.Query;
                 context.RewritePath(path, null, null); // path info and query string stay
             }
+        }
+
+        // 500 with the message of the exception that the page threw (ASP.NET's HttpUnhandledException taken off), no stack.
+        private static void ShowError(HttpContext context)
+        {
+            if (!(context.Server.GetLastError() is HttpUnhandledException error))
+                return;
+            context.ClearError();
+            context.Response.Clear();
+            context.Response.StatusCode = 500;
+            context.Response.ContentType = "text/html";
+            context.Response.Write("<!DOCTYPE html><html><head><title>Error</title></head><body><h1>Sorry, something went wrong</h1><p>"
+                + HttpUtility.HtmlEncode((error.InnerException ?? error).Message) + "</p></body></html>");
         }
 
         // URLs name files whatever their case (as IIS does); the web root's files keep theirs.
