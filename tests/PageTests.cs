@@ -271,6 +271,17 @@ namespace ZentaRel.RenmeTo.Tests
         }
 
         [Fact]
+        public void DownloadOfChosenLocalesImportsOnAnotherProviderSite()
+        {
+            var farm = Help_();
+            Submit(farm, Pages + "CopyRenmeToHelpItemsLocale.aspx?ids=2&locale=0&IsDlg=1", null, "copyButton", "localesCheckBoxList$1");
+            string xml = farm.Get(Pages + "DownloadRenmeToHelpItems.aspx?Locales=Default%2c1031&itemIds=2&Format=XML").Text, other = "http://localhost:8080/sites/other/_layouts/15/ZentaRel.RenmeTo/";
+            Assert.True(farm.Run("New-SPSite -Url http://localhost:8080/sites/other", "Set-RenmeToHelpProviderSite -Identity http://localhost:8080/sites/other"));
+            Assert.Contains("1 help items added", Submit(farm, other + "ImportRenmeToHelpItems.aspx?IsDlg=1", null, "importButton", "InputFile=items.xml:" + xml).Text);
+            Assert.Equal("1_1031 Page layout", Rows(Submit(farm, other + "ManageRenmeToHelpItems.aspx", null, "localeDropDownList", "localeDropDownList=1031").Text));
+        }
+
+        [Fact]
         public void ImportUploadAddsTheItemsOfAnXmlFile()
         {
             var farm = Help_();

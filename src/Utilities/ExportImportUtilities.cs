@@ -450,8 +450,7 @@ namespace ZentaRel.RenmeTo.Utilities
                     // We need to check the locale before exporting.
                     XmlDocument xDoc = new XmlDocument();
                     xDoc.LoadXml(xml);
-                    // Matching Item elements are concatenated without a root, so a filtered export
-                    // holds sibling Items directly under RenmeToXml.
+                    // Matching Item elements are gathered under an Items root, as the stored XML has them.
                     String localeXml = null;
                     
                     foreach (XmlElement localeItemElement in xDoc.SelectNodes("//Item"))
@@ -493,7 +492,7 @@ namespace ZentaRel.RenmeTo.Utilities
 
                     if (!String.IsNullOrEmpty(localeXml))
                     {
-                        renmeToXmlNodeElement.InnerXml = localeXml;
+                        renmeToXmlNodeElement.InnerXml = "<Items>" + localeXml + "</Items>";
                         hasLocales = true;
                     }
                 }
