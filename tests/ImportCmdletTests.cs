@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.PowerShell;
@@ -43,16 +44,23 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Contains("The input string is not a valid XML file.", farm.Err.ToString());
         }
 
-        [Fact]
-        public void ContentZipLandsInSiteAssetsWithItsLinksFixed()
+        // A zip of example/content, as README makes it.
+        private static string Zip()
         {
-            var farm = ProviderFarm();
             string zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
             using (var archive = new Ionic.Zip.ZipFile())
             {
                 archive.AddDirectory(Content);
                 archive.Save(zip);
             }
+            return zip;
+        }
+
+        [Fact]
+        public void ContentZipLandsInSiteAssetsWithItsLinksFixed()
+        {
+            var farm = ProviderFarm();
+            string zip = Zip();
             Assert.True(farm.Run($"Import-RenmeToContent -ContentSite {Help} -InputFile {zip} -HelpProviderSite {Help} -Locale 1033 -Default"));
             var web = new SPSite(Help).RootWeb;
             Assert.Equal("Start here.\n", System.Text.Encoding.UTF8.GetString(web.GetFile("SiteAssets/1033/Documents/start.txt").OpenBinary()));
@@ -61,6 +69,19 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Contains("Link=\"/sites/help/siteassets/1033/documents/start.txt\"", xml);
             Assert.False(farm.Run($"Import-RenmeToContent -ContentSite {Help} -InputFile {Path.Combine(Content, "RenmeToHelpItems.xml")}"));
             Assert.Contains("is not a valid zip file", farm.Err.ToString());
+            File.Delete(zip);
+        }
+
+        [Fact]
+        public void ContentImportedAsDefaultTakesTheDefaultFromTheLastOne()
+        {
+            var farm = ProviderFarm();
+            string zip = Zip(), team = "http://localhost:8080/sites/team";
+            Assert.True(farm.Run($"New-SPSite -Url {team}", $"Import-RenmeToContent -ContentSite {Help} -InputFile {zip} -Locale 1031 -Default",
+                $"Import-RenmeToContent -ContentSite {team} -InputFile {zip} -Locale 1033 -Default"), farm.Err.ToString());
+            string hubs = SPFarm.Local.Properties["RenmeTo::ContentProviderHubSite"].ToString();
+            Assert.Single(Regex.Matches(hubs, "IsDefault=\"true\"", RegexOptions.IgnoreCase));
+            Assert.Matches(new Regex("Locale=\"1033\"[^>]*IsDefault=\"true\"", RegexOptions.IgnoreCase), hubs);
             File.Delete(zip);
         }
 

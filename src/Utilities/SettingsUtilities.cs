@@ -950,7 +950,7 @@ namespace ZentaRel.RenmeTo.Utilities
 
                 if (settings == null)
                 {
-                    settings = (XmlElement)hubSitesSettingsXml.SelectSingleNode("//RibbonProviderHubSite[@IsDefault='true']");
+                    settings = (XmlElement)hubSitesSettingsXml.SelectSingleNode("//RibbonProviderHubSite[@IsDefault='True']");
                 }
 
                 if (settings == null && hubSitesSettingsXml.DocumentElement != null)
@@ -1006,7 +1006,7 @@ namespace ZentaRel.RenmeTo.Utilities
                 if (isDefault)
                 {
                     //Reset last default
-                    XmlNodeList lastDefaultSites = hubSitesSettingsXml.SelectNodes("//RibbonProviderHubSite[@IsDefault='true']");
+                    XmlNodeList lastDefaultSites = hubSitesSettingsXml.SelectNodes("//RibbonProviderHubSite[@IsDefault='True']");
                     if (lastDefaultSites != null)
                     {
                         foreach (XmlElement lastDefaultSite in lastDefaultSites)
