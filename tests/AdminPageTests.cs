@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 using ZentaRel.RenmeTo.Data;
 
@@ -14,12 +15,13 @@ namespace ZentaRel.RenmeTo.Tests
             var farm = new Farm(true);
             string url = Admin + "ManageRenmeToLicense.aspx", page = farm.Get(url).Text;
             Assert.Contains("RenmeTo Standard Trial for SharePoint 2016 - 1.2.0.0<ul><li>Licensed Versions: 1.2.0.0 - 1.2.99.99</li>", page);
-            page = farm.PostBack(url, page, "licenseKeyTextBox= not a key ", "btnOk=OK").Text;
-            Assert.Contains("The license cannot be used: </span>", page);
             Assert.True(farm.Run("Get-SPFarm"));
-            Assert.Matches("RenmeTo::LicenseKey = [A-Za-z0-9+/]{40,}", farm.Out.ToString());
-            Assert.DoesNotContain("not a key", farm.Out.ToString());
-            Assert.Contains("RenmeTo Standard Trial for SharePoint 2016", farm.Get(url).Text);
+            string key = Regex.Match(farm.Out.ToString(), "RenmeTo::LicenseKey = \\S+").Value;
+            page = farm.PostBack(url, page, "licenseKeyTextBox= not-a-key ", "btnOk=OK").Text;
+            Assert.Contains("The license key is not valid.</span>", page);
+            Assert.True(farm.Run("Get-SPFarm"));
+            Assert.Matches("RenmeTo::LicenseKey = [A-Za-z0-9+/]{40,}", key);
+            Assert.Equal(2, Regex.Matches(farm.Out.ToString(), Regex.Escape(key)).Count);
         }
 
         [Fact]

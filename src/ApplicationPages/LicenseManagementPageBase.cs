@@ -86,9 +86,10 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             }
             else
             {
-                // A null result means the key could not be turned into a license, which is
-                // reported separately from a license that fails the checks.
-                Data.License license = LicenseManagement.GetLicense(trimmedKey);
+                // The key is loaded without storing anything; a key that does not load leaves
+                // license null, which is reported separately from a license that fails the checks.
+                Data.License license = null;
+                try { license = new Data.License(trimmedKey, true); } catch (SPException) { }
                 if(license == null)
                 {
                     valid = false;
