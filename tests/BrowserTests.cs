@@ -15,7 +15,7 @@ using ZentaRel.RenmeTo.Data;
 
 namespace ZentaRel.RenmeTo.Tests
 {
-    /// <summary>The pages' client scripts in headless Chromium, against the start's web front end (jobs J7-J10, J12, J13).</summary>
+    /// <summary>The pages' client scripts in headless Chromium, against the start's web front end (jobs J7-J10, J12, J13, J18, J20, J27).</summary>
     public class BrowserTests
     {
         // A port free when the tests begin, so that runs beside one another do not meet.
@@ -138,6 +138,25 @@ namespace ZentaRel.RenmeTo.Tests
                 Assert.Equal("on|Stop Editing,Add Site Item,Welcome video,Page layout|" + Team + "/_layouts/15/ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=edit&id=1&IsDlg=1", shown);
                 chromium.Eval(toggle, load: true);
                 Assert.Equal("off|Edit Help,Welcome video,Page layout", chromium.Eval("return " + state + ";"));
+            }
+        }
+
+        [Fact]
+        public void ManageItemsTabDeletesAndCopiesTheSelectedRows()
+        {
+            Served();
+            const string run = "const rows = () => [...document.querySelectorAll('input.renmeto-select')].map(b => b.closest('tr').cells[2].textContent).join(), before = rows();\n"
+                + "document.querySelectorAll('input.renmeto-select').forEach((b, i) => i < 2 && b.click());\n";
+            const string copy = run + "document.getElementById('Ribbon.RenmeTo.ManageItemsTab.Copy').click();\n" + Button + ".click();\n";
+            using (var chromium = new Chromium(Team + "/_layouts/15/ZentaRel.RenmeTo/ManageRenmeToHelpItems.aspx"))
+            {
+                Assert.Equal("Search tips,Site settings,Welcome video", chromium.Eval(run + string.Format(Button, "#RenmeToStandInRibbonTabs", "Delete Items")
+                    + ".click();\nreturn await until(() => rows() != before && rows());"));
+                Assert.Equal("Search tips,Search tips (Copy),Site settings,Site settings (Copy),Welcome video",
+                    chromium.Eval(string.Format(copy, "[role=menu]", "Copy Item") + "return await until(() => rows() != before && rows());"));
+                Assert.Equal("Copy Locale\u00d7|/sites/team/_layouts/15/ZentaRel.RenmeTo/CopyRenmeToHelpItemsLocale.aspx?locale=0&ids=4,6&IsDlg=1", chromium.Eval(string.Format(copy, "[role=menu]", "Copy Locale")
+                    + "const src = (await until(() => document.querySelector('.ms-dlgFrame'))).getAttribute('src');\n"
+                    + "return document.querySelector('.ms-dlgTitle').textContent + '|' + src.replace(/Source=[^&]*&/, '');"));
             }
         }
 

@@ -504,15 +504,15 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 			callbackFunction.Append("if (commandId == 'deleteAll') {");
 			callbackFunction.Append(scriptManager.GetCallbackEventReference(this,
 				"'deleteAll|'+selectedItems",
-				"RenmeTo.ManageItemsRibbon.PageComponent.instance.deleteAllCallbackComplete", ""));
+				"RenmeTo.ManageItemsRibbon.PageComponent.instance.deleteAllCallbackComplete", null));
 			callbackFunction.Append(";} else if (commandId == 'deleteLocale') {");
 			callbackFunction.Append(scriptManager.GetCallbackEventReference(this,
 				"'deleteLocale|'+selectedItems",
-				"RenmeTo.ManageItemsRibbon.PageComponent.instance.deleteLocaleCallbackComplete", ""));
+				"RenmeTo.ManageItemsRibbon.PageComponent.instance.deleteLocaleCallbackComplete", null));
 			callbackFunction.Append(";} else if (commandId == 'copyItem') {");
 			callbackFunction.Append(scriptManager.GetCallbackEventReference(this,
 				"'copyItem|'+selectedItems",
-				"RenmeTo.ManageItemsRibbon.PageComponent.instance.copyItemCallbackComplete", ""));
+				"RenmeTo.ManageItemsRibbon.PageComponent.instance.copyItemCallbackComplete", null));
 			callbackFunction.Append(";}");
 			callbackFunction.Append(";}");
 			scriptManager.RegisterClientScriptBlock(GetType(), "ExecuteCallbackFunction", callbackFunction.ToString(), true);

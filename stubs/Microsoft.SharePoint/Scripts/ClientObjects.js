@@ -5,7 +5,8 @@
 // file as /_layouts/15/CUI.js, SP.Ribbon.js and SP.js, where the pages' script links point; each copy tells script on
 // demand that its own name has loaded. The ribbon is drawn plainly: each tab that the stand-in server ribbon lists as
 // available and not trimmed (div#RenmeToStandInRibbon) becomes a row of buttons running their commands through the page
-// manager, which hands a command to the page component that lists it among its global commands and can handle it.
+// manager, which hands a command to the page component that lists it among its global commands and can handle it; a
+// flyout anchor is a button opening the menu that its populate query command gives (properties.PopulationXML).
 (function () {
     var key = function (name) { return name.toLowerCase(); };
     if (!window.SP || !SP.SOD) {
@@ -98,6 +99,14 @@
             };
             var available = ids('availabletabs'), trimmed = ids('trimmedids'), ribbon = document.createElement('div');
             ribbon.id = 'RenmeToStandInRibbonTabs';
+            var draw = function (parent, control, onclick) {
+                var button = parent.appendChild(document.createElement('button'));
+                button.type = 'button';
+                button.id = control.getAttribute('Id');
+                button.title = control.getAttribute('ToolTipDescription') || '';
+                button.textContent = control.getAttribute('LabelText');
+                button.onclick = onclick || function () { manager.executeRootCommand(control.getAttribute('Command'), {}); };
+            };
             [].forEach.call(holder.querySelectorAll('pre.dataextension[data-location="Ribbon.Tabs._children"]'), function (pre) {
                 var tab = new DOMParser().parseFromString(pre.textContent, 'text/xml').documentElement, id = tab.getAttribute('Id');
                 if (available.indexOf(id) < 0 || trimmed.indexOf(id) >= 0) return;
@@ -105,13 +114,23 @@
                 row.id = id;
                 row.title = tab.getAttribute('Description');
                 row.appendChild(document.createElement('strong')).textContent = tab.getAttribute('Title') + ': ';
-                [].forEach.call(tab.getElementsByTagName('Button'), function (control) {
-                    var button = row.appendChild(document.createElement('button'));
-                    button.type = 'button';
-                    button.id = control.getAttribute('Id');
-                    button.title = control.getAttribute('ToolTipDescription');
-                    button.textContent = control.getAttribute('LabelText');
-                    button.onclick = function () { manager.executeRootCommand(control.getAttribute('Command'), {}); };
+                [].forEach.call(tab.querySelectorAll('Button, FlyoutAnchor'), function (control) {
+                    if (control.tagName === 'Button') return draw(row, control);
+                    // A flyout anchor opens (or closes) its menu, whose XML the page component puts in PopulationXML when its
+                    // populate query command is handled; each of the menu's buttons runs its command and closes the menu.
+                    var menu = document.createElement('span');
+                    menu.setAttribute('role', 'menu');
+                    menu.style.cssText = 'border:1px solid #888';
+                    draw(row, control, function () {
+                        var properties = {};
+                        if (menu.parentNode) return row.removeChild(menu);
+                        if (!manager.executeRootCommand(control.getAttribute('PopulateQueryCommand'), properties)) return;
+                        menu.textContent = '';
+                        [].forEach.call(new DOMParser().parseFromString(properties.PopulationXML, 'text/xml').getElementsByTagName('Button'), function (item) {
+                            draw(menu, item, function () { row.removeChild(menu); manager.executeRootCommand(item.getAttribute('Command'), {}); });
+                        });
+                        row.insertBefore(menu, this.nextSibling);
+                    });
                 });
             });
             holder.parentNode.insertBefore(ribbon, holder);
