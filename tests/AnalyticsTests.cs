@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Collections.Specialized;
+using System.Data;
+using System.Data.SqlClient;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Microsoft.SharePoint;
+using RenmeTo.Example;
+using SqlServer;
 using Xunit;
 using ZentaRel.RenmeTo.Data;
 using ZentaRel.RenmeTo.Data.ActivityData;
@@ -13,10 +18,10 @@ using RibbonItem = ZentaRel.RenmeTo.Data.ActivityData.RibbonItem;
 
 namespace ZentaRel.RenmeTo.Tests
 {
-    /// <summary>Analytics without SQL Server (jobs J29, J32, J34-J38): the pages, the service and the timer job's own C#.</summary>
+    /// <summary>Analytics (jobs J29, J32, J34-J38): the pages, the service and the timer job, over the SQL Server stand-in.</summary>
     public class AnalyticsTests
     {
-        private const string Team = "http://localhost:8080/sites/team", Service = Team + "/_vti_bin/ZentaRel.RenmeTo/Analytics.svc/";
+        private const string Team = "http://localhost:8080/sites/team", Service = Team + "/_vti_bin/ZentaRel.RenmeTo/Analytics.svc/", Help = "http://localhost:8080/sites/help";
         private const string Admin = "http://localhost:2016/_admin/ZentaRel.RenmeTo/ManageAnalyticsDatabase.aspx";
         private const string Click = "{\"UserAgent\":\"curl\",\"Url\":\"http://localhost:8080/sites/team/default.aspx?a=1\",\"UniqueId\":\"8d7c0a52-5b1e-4f0e-9a51-2c3f4e5a6b01\",\"Locale\":1033,\"Selector\":\"\",\"Source\":\"Ribbon\"";
 
@@ -28,6 +33,75 @@ namespace ZentaRel.RenmeTo.Tests
         }
 
         private static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
+
+        /// <summary>Behind the licence, the databases page provisions both databases on the server given (SQL authentication).</summary>
+        private static WebHost.Answer Provision(Farm farm, string server)
+        {
+            farm.License(LicenseType.EnterpriseTrial);
+            string page = Regex.Replace(farm.Get(Admin).Text, "(UseWindowsAuthentication\"[^>]*) checked=\"checked\"", "$1");
+            var fields = new[] { "Staging", "Warehouse" }.SelectMany(d => new[] { $"dbSection_{d}$DatabaseServer={server}",
+                $"dbSection_{d}$DatabaseUserName={Program.SqlLogin}", $"dbSection_{d}$DatabasePassword={Program.SqlPassword}" });
+            return farm.PostBack(Admin, page, fields.Concat(new[] { "OkButton=OK" }).ToArray());
+        }
+
+        /// <summary>The team site and a provider site with the example's items, both databases provisioned on a new SQL Server
+        /// stand-in, and clicks posted as the help tab's script posts them: Welcome video twice, Page layout once.</summary>
+        private static (Farm, TdsListener) Clicked()
+        {
+            var farm = Team_();
+            var sql = new TdsListener(0, Program.SqlLogin, Program.SqlPassword);
+            Assert.True(farm.Run($"New-SPSite -Url {Help}", $"Set-RenmeToHelpProviderSite -Identity {Help}",
+                $"Import-RenmeToHelpItems -HelpProviderSite {Help} -InputFile {System.IO.Path.Combine(Farm.Hive, "../example/content/WebHelpItems.xml")}", $"Get-SPWeb {Help}"), farm.Err.ToString());
+            Assert.Equal("/generalapplicationsettings.aspx", Provision(farm, "127.0.0.1," + sql.Port).Headers["Location"]);
+            Func<string, string> id = name => Regex.Match(farm.Out.ToString(), name + "\\s*:\\s*([0-9a-f-]{36})").Groups[1].Value;
+            string provider = $",\"Scope\":\";WebPage;\",\"RibbonProviderSiteId\":\"{id("SiteId")}\",\"RibbonProviderWebId\":\"{id("WebId")}\",\"RibbonProviderListId\":\"{id("RenmeTo Help Items\\s*Id")}\",\"RibbonProviderItemId\":";
+            foreach (int item in new[] { 1, 1, 2 })
+                Assert.Equal(200, farm.Post(Service + "AddActivity", Click.Replace("6b01", "6b0" + item) + provider + item + "}").Status);
+            return (farm, sql);
+        }
+
+        /// <summary>A procedure of a database on the stand-in, called as the product calls it (parameters: name, value...): its rows.</summary>
+        private static List<Dictionary<string, object>> Call(TdsListener sql, string database, string procedure, params object[] parameters)
+        {
+            using (var connection = new SqlConnection($"Data Source=127.0.0.1,{sql.Port};Initial Catalog={database};User ID={Program.SqlLogin};Password={Program.SqlPassword}"))
+            using (var command = new SqlCommand(procedure, connection) { CommandType = CommandType.StoredProcedure })
+            {
+                for (int i = 0; i < parameters.Length; i += 2)
+                    command.Parameters.AddWithValue((string)parameters[i], parameters[i + 1]);
+                connection.Open();
+                var rows = new List<Dictionary<string, object>>();
+                using (var reader = command.ExecuteReader())
+                    while (reader.Read())
+                        rows.Add(Enumerable.Range(0, reader.FieldCount).ToDictionary(reader.GetName, reader.GetValue));
+                return rows;
+            }
+        }
+
+        [Fact]
+        public void DatabasesPageProvisionsBothDatabasesOnTheServer()
+        {
+            var farm = Team_();
+            var answer = Provision(farm, "");
+            Assert.Equal(500, answer.Status);
+            Assert.Contains("A database server name is required.", answer.Text);
+            var sql = new TdsListener(0, Program.SqlLogin, Program.SqlPassword);
+            Assert.Equal("/generalapplicationsettings.aspx", Provision(farm, "127.0.0.1," + sql.Port).Headers["Location"]);
+            Assert.Equal("1.1.0.0", Call(sql, "SharePoint_RenmeTo_Staging", "GetVersionInfo").Single()["Version"]);
+            Assert.Equal("1.2.0.0", Call(sql, "SharePoint_RenmeTo_Warehouse", "GetVersionInfo").Single()["Version"]);
+            // Saved again, the existing databases are ensured, as they were.
+            Assert.Equal("/generalapplicationsettings.aspx", Provision(farm, "127.0.0.1," + sql.Port).Headers["Location"]);
+            Assert.Equal("1.2.0.0", Call(sql, "SharePoint_RenmeTo_Warehouse", "GetVersionInfo").Single()["Version"]);
+        }
+
+        [Fact]
+        public void ClicksLandInStagingAndTheJobMovesThemIntoTheWarehouse()
+        {
+            var (farm, sql) = Clicked();
+            Assert.Equal(3, Call(sql, "SharePoint_RenmeTo_Staging", "GetActivities", "@count", 10).Count);
+            Assert.True(farm.RunInRequest("Start-SPTimerJob -Identity job-renmeto-analytics"), farm.Err.ToString()); // the job behind the licence
+            Assert.Empty(Call(sql, "SharePoint_RenmeTo_Staging", "GetActivities", "@count", 10));
+            Assert.Equal(new[] { "Welcome video", "Page layout" }, Call(sql, "SharePoint_RenmeTo_Warehouse", "GetRibbonItems").Select(r => r["RibbonItemTitle"]));
+        }
 
         [Fact]
         public void DashboardSaysWhyItShowsNoReports()
@@ -80,6 +154,29 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Equal(200, farm.Post(Service + "AddActivity", Click + ",\"Scope\":\";WebPage;\"}").Status);
             Assert.Equal(1, Count(farm.Log, "Unable to log analytics activity."));
             Assert.DoesNotContain("Unable to write RenmeTo activity!", farm.Log);
+        }
+
+        [Fact]
+        public void ReportsAndDashboardShowTheClicksByDayAndItem()
+        {
+            var (farm, sql) = Clicked();
+            // A click of the day before, as the help tab's script posted it then.
+            var click = Call(sql, "SharePoint_RenmeTo_Staging", "GetActivities", "@count", 1).Single();
+            var today = DateTime.UtcNow.Date;
+            click["DateTime"] = today.AddHours(-12);
+            Call(sql, "SharePoint_RenmeTo_Staging", "InsertActivity", click.SelectMany(c => new[] { "@" + c.Key, c.Value }).ToArray());
+            Assert.True(farm.RunInRequest("Start-SPTimerJob -Identity job-renmeto-analytics"), farm.Err.ToString());
+
+            string range = $"?startDate={today.AddDays(-1):yyyy-MM-dd}T00:00:00.000Z&endDate={today:yyyy-MM-dd}T00:00:00.000Z&webApplicationId={Guid.Empty}&siteId={Guid.Empty}&locale=0";
+            string series = farm.Get(Service + "GetAllClicks" + range + "&rangeGroupType=Day").Text;
+            Func<DateTime, long> ms = day => (long)(day - new DateTime(1970, 1, 1)).TotalMilliseconds;
+            Assert.Equal(new[] { $"1 {ms(today.AddDays(-1))}", $"3 {ms(today)}" }, Regex.Matches(series, "\"ClickCount\":(\\d+),\"Date\":\"\\\\/Date\\((\\d+)\\)[^}]*sites\\\\/team\"").Cast<Match>().Select(m => m.Groups[1] + " " + m.Groups[2]));
+            string ranking = farm.Get(Service + "GetClicksByItem" + range + "&pageSize=10&pageNumber=1&sortField=title&ascending=true").Text;
+            Assert.Equal(new[] { "1 Page layout 25", "3 Welcome video 75" }, Regex.Matches(ranking, "\"ClickCount\":(\\d+).*?\"RibbonItemTitle\":\"([^\"]+)\".*?\"Percentage\":(\\d+)").Cast<Match>().Select(m => $"{m.Groups[1]} {m.Groups[2]} {m.Groups[3]}"));
+            Assert.Contains("\"TotalClicks\":4,\"TotalItems\":2", ranking);
+            string dashboard = farm.Get(Team + "/_layouts/15/ZentaRel.RenmeTo/Analytics.aspx", new NameValueCollection { ["Accept-Language"] = "en-US" }).Text;
+            Assert.Contains("Analytics.js", dashboard);
+            Assert.DoesNotContain("The RenmeTo analytics warehouse database is not set up", dashboard);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -64,7 +65,9 @@ namespace ZentaRel.RenmeTo.Tests
         private static readonly System.Collections.Generic.HashSet<int> served = new System.Collections.Generic.HashSet<int>();
 
         public WebHost.Answer Get(string url, string cookie = null) =>
-            host.Value.Process("GET", url, cookie == null ? null : new NameValueCollection { ["Cookie"] = cookie });
+            Get(url, cookie == null ? null : new NameValueCollection { ["Cookie"] = cookie });
+
+        public WebHost.Answer Get(string url, NameValueCollection headers) => host.Value.Process("GET", url, headers);
 
         public WebHost.Answer Post(string url, string json) =>
             Post(url, Encoding.UTF8.GetBytes(json), "application/json; charset=utf-8");
@@ -112,11 +115,16 @@ namespace ZentaRel.RenmeTo.Tests
 
             public string ReadLog() => log.ToString();
 
-            // A new farm means a new front end: its cache and its log start empty.
+            // A new farm means a new front end: its cache, its analytics databases and its log start empty.
             public void Reset()
             {
                 foreach (System.Collections.DictionaryEntry entry in HttpRuntime.Cache)
                     HttpRuntime.Cache.Remove((string)entry.Key);
+                foreach (var type in new[] { typeof(StagingDatabase), typeof(WarehouseDatabase) })
+                {
+                    type.GetField("_current", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                    type.GetField("_expires", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
+                }
                 log.GetStringBuilder().Clear();
             }
 

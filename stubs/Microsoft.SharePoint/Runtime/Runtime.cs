@@ -41,6 +41,9 @@ namespace Microsoft.SharePoint.ApplicationRuntime
 
         private static void BeginRequest(HttpContext context)
         {
+            // Mono's WCF leaves its operation's ambient transaction on the thread; a request starts without one, as
+            // under IIS (else SqlClient enlists the request's connections in it).
+            System.Transactions.Transaction.Current = null;
             var request = context.Request;
             string path = request.FilePath;
             if (SPFarm.Local != null && SPWebApplication.Lookup(request.Url) != null && SPSite.Exists(request.Url))
@@ -162,6 +165,7 @@ namespace Microsoft.SharePoint.Client.Services
                 object requestContext = OperationContext.Current?.RequestContext;
                 object info = requestContext?.GetType().GetProperty("Context", Flags)?.GetValue(requestContext);
                 HttpContext.Current = info?.GetType().GetProperty("Source", Flags)?.GetValue(info) as HttpContext;
+                System.Transactions.Transaction.Current = null;
                 if (SPContext.Current?.Web != null)
                     SPRequestModule.UseCultureOf(SPContext.Current.Web);
                 return null;
