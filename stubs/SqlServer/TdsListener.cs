@@ -195,7 +195,7 @@ namespace SqlServer
                 EnvChange(answer, (byte)(request == 7 ? 9 : 10), w => w.Byte(0).Byte(8).Bytes(new byte[8]));
             }
             else
-                throw new SqlError(8522, $"The transaction manager request {request} is not supported. " + BitConverter.ToString(m));
+                throw new SqlError(8522, $"The transaction manager request {request} is not supported.");
             Done(answer, 0xFD, 0, 0);
         }
 

@@ -165,7 +165,6 @@ namespace Microsoft.SharePoint.Client.Services
                 object requestContext = OperationContext.Current?.RequestContext;
                 object info = requestContext?.GetType().GetProperty("Context", Flags)?.GetValue(requestContext);
                 HttpContext.Current = info?.GetType().GetProperty("Source", Flags)?.GetValue(info) as HttpContext;
-                System.Transactions.Transaction.Current = null;
                 if (SPContext.Current?.Web != null)
                     SPRequestModule.UseCultureOf(SPContext.Current.Web);
                 return null;
