@@ -44,20 +44,37 @@ namespace ZentaRel.RenmeTo.Tests
             return farm.PostBack(Admin, page, fields.Concat(new[] { "OkButton=OK" }).ToArray());
         }
 
-        /// <summary>The team site and a provider site with the example's items, both databases provisioned on a new SQL Server
-        /// stand-in, and clicks posted as the help tab's script posts them: Welcome video twice, Page layout once.</summary>
+        /// <summary>Both databases provisioned through the databases page on a new SQL Server stand-in (as the start's --sql-port serves it).</summary>
+        internal static TdsListener Provisioned(Farm farm)
+        {
+            var sql = new TdsListener(0, Program.SqlLogin, Program.SqlPassword);
+            Assert.Equal("/generalapplicationsettings.aspx", Provision(farm, "127.0.0.1," + sql.Port).Headers["Location"]);
+            return sql;
+        }
+
+        /// <summary>The team site and a provider site with the example's items, provisioned databases, and clicks posted as the help
+        /// tab's script posts them: Welcome video twice, Page layout once.</summary>
         private static (Farm, TdsListener) Clicked()
         {
             var farm = Team_();
-            var sql = new TdsListener(0, Program.SqlLogin, Program.SqlPassword);
             Assert.True(farm.Run($"New-SPSite -Url {Help}", $"Set-RenmeToHelpProviderSite -Identity {Help}",
                 $"Import-RenmeToHelpItems -HelpProviderSite {Help} -InputFile {System.IO.Path.Combine(Farm.Hive, "../example/content/WebHelpItems.xml")}", $"Get-SPWeb {Help}"), farm.Err.ToString());
-            Assert.Equal("/generalapplicationsettings.aspx", Provision(farm, "127.0.0.1," + sql.Port).Headers["Location"]);
+            var sql = Provisioned(farm);
             Func<string, string> id = name => Regex.Match(farm.Out.ToString(), name + "\\s*:\\s*([0-9a-f-]{36})").Groups[1].Value;
             string provider = $",\"Scope\":\";WebPage;\",\"RibbonProviderSiteId\":\"{id("SiteId")}\",\"RibbonProviderWebId\":\"{id("WebId")}\",\"RibbonProviderListId\":\"{id("RenmeTo Help Items\\s*Id")}\",\"RibbonProviderItemId\":";
             foreach (int item in new[] { 1, 1, 2 })
                 Assert.Equal(200, farm.Post(Service + "AddActivity", Click.Replace("6b01", "6b0" + item) + provider + item + "}").Status);
             return (farm, sql);
+        }
+
+        /// <summary>Adds a click of the day before (the oldest staged one again, as the help tab's script posted it then) and runs
+        /// the analytics job behind the licence.</summary>
+        internal static void RunTheJobWithAClickOfTheDayBefore(Farm farm, TdsListener sql)
+        {
+            var click = Call(sql, "SharePoint_RenmeTo_Staging", "GetActivities", "@count", 1).Single();
+            click["DateTime"] = DateTime.UtcNow.Date.AddHours(-12);
+            Call(sql, "SharePoint_RenmeTo_Staging", "InsertActivity", click.SelectMany(c => new[] { "@" + c.Key, c.Value }).ToArray());
+            Assert.True(farm.RunInRequest("Start-SPTimerJob -Identity job-renmeto-analytics"), farm.Err.ToString());
         }
 
         /// <summary>A procedure of a database on the stand-in, called as the product calls it (parameters: name, value...): its rows.</summary>
@@ -84,8 +101,7 @@ namespace ZentaRel.RenmeTo.Tests
             var answer = Provision(farm, "");
             Assert.Equal(500, answer.Status);
             Assert.Contains("A database server name is required.", answer.Text);
-            var sql = new TdsListener(0, Program.SqlLogin, Program.SqlPassword);
-            Assert.Equal("/generalapplicationsettings.aspx", Provision(farm, "127.0.0.1," + sql.Port).Headers["Location"]);
+            var sql = Provisioned(farm);
             Assert.Equal("1.1.0.0", Call(sql, "SharePoint_RenmeTo_Staging", "GetVersionInfo").Single()["Version"]);
             Assert.Equal("1.2.0.0", Call(sql, "SharePoint_RenmeTo_Warehouse", "GetVersionInfo").Single()["Version"]);
             // Saved again, the existing databases are ensured, as they were.
@@ -160,13 +176,8 @@ namespace ZentaRel.RenmeTo.Tests
         public void ReportsAndDashboardShowTheClicksByDayAndItem()
         {
             var (farm, sql) = Clicked();
-            // A click of the day before, as the help tab's script posted it then.
-            var click = Call(sql, "SharePoint_RenmeTo_Staging", "GetActivities", "@count", 1).Single();
+            RunTheJobWithAClickOfTheDayBefore(farm, sql);
             var today = DateTime.UtcNow.Date;
-            click["DateTime"] = today.AddHours(-12);
-            Call(sql, "SharePoint_RenmeTo_Staging", "InsertActivity", click.SelectMany(c => new[] { "@" + c.Key, c.Value }).ToArray());
-            Assert.True(farm.RunInRequest("Start-SPTimerJob -Identity job-renmeto-analytics"), farm.Err.ToString());
-
             string range = $"?startDate={today.AddDays(-1):yyyy-MM-dd}T00:00:00.000Z&endDate={today:yyyy-MM-dd}T00:00:00.000Z&webApplicationId={Guid.Empty}&siteId={Guid.Empty}&locale=0";
             string series = farm.Get(Service + "GetAllClicks" + range + "&rangeGroupType=Day").Text;
             Func<DateTime, long> ms = day => (long)(day - new DateTime(1970, 1, 1)).TotalMilliseconds;

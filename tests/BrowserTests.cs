@@ -15,7 +15,7 @@ using ZentaRel.RenmeTo.Data;
 
 namespace ZentaRel.RenmeTo.Tests
 {
-    /// <summary>The pages' client scripts in headless Chromium, against the start's web front end (jobs J7-J10, J12, J13, J18, J20, J27).</summary>
+    /// <summary>The pages' client scripts in headless Chromium, against the start's web front end (jobs J7-J10, J12, J13, J18, J20, J27, J29, J34).</summary>
     public class BrowserTests
     {
         // A port free when the tests begin, so that runs beside one another do not meet.
@@ -121,6 +121,30 @@ namespace ZentaRel.RenmeTo.Tests
                     await until(() => performance.getEntriesByType('resource').some(e => e.name.endsWith('Analytics.svc/AddActivity')));
                     return opened.location.search.replace(/[0-9a-f]{8}-[0-9a-f-]{27}/g, 'x') + '|' + image.src;");
                 Assert.Equal("?ItemId=2&ListId=x&WebId=x&SiteId=x&Locale=1033&IsDlg=0&PopOut=true|https://media.example/layout.png", shown);
+            }
+        }
+
+        [Fact]
+        public void DashboardShowsTheLoggedClicksByDayAndItem()
+        {
+            var farm = Served();
+            var sql = AnalyticsTests.Provisioned(farm);
+            using (var chromium = new Chromium(Page))
+                chromium.Eval(@"for (const title of ['Page layout', 'Welcome video', 'Page layout']) {
+                        const logged = performance.getEntriesByType('resource').filter(e => e.name.endsWith('Analytics.svc/AddActivity')).length;
+                        " + string.Format(Button, "#RenmeToStandInRibbonTabs", "' + title + '") + @".click();
+                        await until(() => performance.getEntriesByType('resource').filter(e => e.name.endsWith('Analytics.svc/AddActivity')).length > logged);
+                    }
+                    return '';");
+            AnalyticsTests.RunTheJobWithAClickOfTheDayBefore(farm, sql);
+            using (var chromium = new Chromium(Team + "/_layouts/15/ZentaRel.RenmeTo/Analytics.aspx"))
+            {
+                string shown = chromium.Eval(@"const tables = await until(() => document.querySelectorAll('.renmeto-analytics-reports table').length == 8
+                        && document.querySelectorAll('.renmeto-analytics-reports table'));
+                    const cells = t => [...t.querySelectorAll('tr')].slice(1).map(r => [...r.children].map(c => c.textContent).join(' '));
+                    return cells(tables[0])[0].split(' ').slice(-2).join(' ') + '|' + cells(tables[5]).join();");
+                // Yesterday's click (the first one again) and today's three; the ranking sorted by clicks.
+                Assert.Equal("1 3|Open Page layout Start 1033 3 75,Open Welcome video Start 1033 1 25", shown);
             }
         }
 
