@@ -81,7 +81,7 @@ namespace SqlServer
     /// <summary>One connection's state: its database and, inside a transaction, the databases as they were at its start.</summary>
     public class Session
     {
-        public string Login, Database, LoginDatabase;
+        public string Database, LoginDatabase;
         public Dictionary<string, Db> Saved;
     }
 
@@ -110,7 +110,7 @@ namespace SqlServer
                 database = string.IsNullOrEmpty(database) ? "master" : database;
                 if (!databases.ContainsKey(database))
                     throw new SqlError(4060, $"Cannot open database \"{database}\" requested by the login. The login failed.", 11);
-                return new Session { Login = login, Database = database, LoginDatabase = database };
+                return new Session { Database = database, LoginDatabase = database };
             }
         }
 
@@ -269,8 +269,8 @@ namespace SqlServer
             S(@"INSERT\s+(?:INTO\s+)?dbo\.(?<n>\w+)\s*\((?<c>[^)]*)\)\s*VALUES\s*\((?<v>(?:" + Text + @"|[^')])*)\)", (e, s, m, p) =>
             {
                 var table = e.Current(s).Table(m.Groups["n"].Value);
-                var values = Regex.Matches(m.Groups["v"].Value, Text + @"|-?\d+").Cast<Match>().Select(v => (object)Unquote(v.Value)).ToList();
-                e.Insert(table, m.Groups["c"].Value.Split(',').Select(c => Unquote(c.Trim())).Zip(values, Tuple.Create));
+                var values = Regex.Matches(m.Groups["v"].Value, Text + @"|-?\d+").Cast<Match>().Select(v => (object)Unquote(v.Value));
+                Procedures.Insert(table, m.Groups["c"].Value.Split(',').Select(c => Unquote(c.Trim())).Zip(values, Tuple.Create).ToDictionary(v => v.Item1, v => v.Item2));
                 return new Result { Count = 1 };
             }),
             S(@"UPDATE\s+dbo\.(?<n>\w+)\s+SET\s+(?<c>\w+)\s*=\s*(?<v>" + Text + @")\s+WHERE\s+(?<w>\w+)\s*(?:=\s*(?<x>" + Text + @")|IN\s*\((?:\s*(?<x>" + Text + @")\s*,?)+\))", (e, s, m, p) =>
@@ -341,18 +341,7 @@ namespace SqlServer
             return value;
         }
 
-        private void Insert(Table table, IEnumerable<Tuple<string, object>> values)
-        {
-            var row = new object[table.Columns.Count];
-            foreach (var value in values)
-                row[table.Index(value.Item1)] = Convert(value.Item2, table.Columns[table.Index(value.Item1)].Type);
-            int identity = table.Columns.FindIndex(c => c.Identity);
-            if (identity >= 0)
-                row[identity] = Convert(table.NextIdentity++, table.Columns[identity].Type);
-            table.Rows.Add(row);
-        }
-
-        /// <summary>A value in the SQL type (null for NULL): int, bigint, smallint, bit, uniqueidentifier, datetime, date or a string type.</summary>
+        /// <summary>A value in the SQL type (null for NULL): int, bigint, smallint, bit, uniqueidentifier, datetime or a string type.</summary>
         public static object Convert(object value, string type)
         {
             if (value == null || value is DBNull)
@@ -365,7 +354,6 @@ namespace SqlServer
                 case "bit": return value is string text ? text != "0" : System.Convert.ToBoolean(value, CultureInfo.InvariantCulture);
                 case "uniqueidentifier": return value is Guid ? value : Guid.Parse(value.ToString());
                 case "datetime": return System.Convert.ToDateTime(value, CultureInfo.InvariantCulture);
-                case "date": return System.Convert.ToDateTime(value, CultureInfo.InvariantCulture).Date;
                 default: return System.Convert.ToString(value, CultureInfo.InvariantCulture);
             }
         }

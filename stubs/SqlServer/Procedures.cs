@@ -102,7 +102,7 @@ namespace SqlServer
             table.Rows.FirstOrDefault(r => keys.All(k => Equals(r[table.Index(k)], Engine.Convert(p[k], table.Columns[table.Index(k)].Type))));
 
         // A new row from the parameters of the same names (the named ones ISNULL'd to ''); the identity is the next one.
-        private static object[] Insert(Table table, Dictionary<string, object> p, params string[] orEmpty)
+        internal static object[] Insert(Table table, Dictionary<string, object> p, params string[] orEmpty)
         {
             var row = new object[table.Columns.Count];
             Set(table, row, p);

@@ -223,7 +223,7 @@ namespace SqlServer
             byte type = r.ReadByte();
             switch (type)
             {
-                case 0x26: case 0x68: case 0x24: case 0x6F: case 0x6D: // INTN, BITN, GUIDN, DATETIMN, FLTN
+                case 0x26: case 0x68: case 0x24: case 0x6F: // INTN, BITN, GUIDN, DATETIMN
                     r.ReadByte();
                     var bytes = r.ReadBytes(r.ReadByte());
                     if (bytes.Length == 0)
@@ -233,24 +233,22 @@ namespace SqlServer
                         case 0x26: return bytes.Length == 1 ? bytes[0] : bytes.Length == 2 ? BitConverter.ToInt16(bytes, 0) : bytes.Length == 4 ? BitConverter.ToInt32(bytes, 0) : (object)BitConverter.ToInt64(bytes, 0);
                         case 0x68: return bytes[0] != 0;
                         case 0x24: return new Guid(bytes);
-                        case 0x6D: return bytes.Length == 4 ? BitConverter.ToSingle(bytes, 0) : BitConverter.ToDouble(bytes, 0);
                         default: return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(bytes, 0)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(bytes, 4) * 10 / 3.0));
                     }
-                case 0xE7: case 0xA7: // NVARCHAR, VARCHAR
+                case 0xE7: // NVARCHAR
                     int max = r.ReadUInt16();
-                    r.ReadBytes(5);
-                    var encoding = type == 0xE7 ? Encoding.Unicode : Encoding.GetEncoding(1252);
+                    r.ReadBytes(5); // collation
                     if (max != 0xFFFF)
                     {
                         int size = r.ReadUInt16();
-                        return size == 0xFFFF ? null : encoding.GetString(r.ReadBytes(size));
+                        return size == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(size));
                     }
                     if (r.ReadUInt64() == ulong.MaxValue)
                         return null;
                     var data = new MemoryStream();
                     for (uint chunk; (chunk = r.ReadUInt32()) != 0;)
                         data.Write(r.ReadBytes((int)chunk), 0, (int)chunk);
-                    return encoding.GetString(data.ToArray());
+                    return Encoding.Unicode.GetString(data.ToArray());
                 default:
                     throw new SqlError(8016, $"The incoming tabular data stream (TDS) remote procedure call (RPC) protocol stream is incorrect. Parameter type 0x{type:X2} is not supported.");
             }
@@ -274,7 +272,7 @@ namespace SqlServer
                             case "smallint": answer.Byte(0x26).Byte(2); break;
                             case "bit": answer.Byte(0x68).Byte(1); break;
                             case "uniqueidentifier": answer.Byte(0x24).Byte(16); break;
-                            case "datetime": case "date": answer.Byte(0x6F).Byte(8); break;
+                            case "datetime": answer.Byte(0x6F).Byte(8); break;
                             default: answer.Byte(0xE7).Short(0xFFFF).Bytes(collation); break;
                         }
                         answer.Text(column.Name);
@@ -294,7 +292,7 @@ namespace SqlServer
 
         private static void Cell(Writer answer, string type, object value)
         {
-            if (type == "int" || type == "bigint" || type == "smallint" || type == "bit" || type == "uniqueidentifier" || type == "datetime" || type == "date")
+            if (type != "nvarchar")
             {
                 if (value == null)
                 {
