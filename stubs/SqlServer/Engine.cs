@@ -327,8 +327,6 @@ namespace SqlServer
                 var db = e.Current(s);
                 if (db.Users.ContainsKey(name))
                     throw new SqlError(15023, $"User, group, or role '{name}' already exists in the current database.");
-                if (db.Users.ContainsValue(name))
-                    throw new SqlError(15063, $"The login already has an account under a different user name.");
                 db.Users[name] = name;
                 return null;
             }),
