@@ -141,33 +141,41 @@ namespace ZentaRel.RenmeTo.Utilities
             Dictionary<Guid, SPList> ribbonProviders = new Dictionary<Guid, SPList>();
             Dictionary<String, SPListItem> ribbonItems = new Dictionary<String, SPListItem>();
 
-            while (true) {
-                List<ActivityData> activities = GetActivityBatch();
+            try {
+                while (true) {
+                    List<ActivityData> activities = GetActivityBatch();
 
-                LoggingService.LogMessage(LoggingCategories.AnalyticsJob, String.Format("Retrieved {0} activities from the staging database.", activities.Count));
+                    LoggingService.LogMessage(LoggingCategories.AnalyticsJob, String.Format("Retrieved {0} activities from the staging database.", activities.Count));
 
-                if (activities.Count == 0) {
-                    return;
+                    if (activities.Count == 0) {
+                        return;
+                    }
+
+                    SPSecurity.RunWithElevatedPrivileges(delegate() {
+                        ParseActivityData(activity, farmHubId, webAppHubIds, ribbonProviders, ribbonItems, activities);
+                    });
+
+                    SetRibbonProviders(activity);
+                    SetRibbonItems(activity);
+                    SetClicks(activity);
+                    SetClicksByBrowser(activity);
+                    SetClicksByContent(activity);
+                    SetClicksByItem(activity);
+                    SetClicksByScope(activity);
+                    SetClicksBySelector(activity);
+                    SetClicksBySource(activity);
+                    SetClicksByUser(activity);
+                    DeleteActivityBatch(activities.Count);
+
+                    if (activities.Count < BatchSize) {
+                        break;
+                    }
                 }
-
-                SPSecurity.RunWithElevatedPrivileges(delegate() {
-                    ParseActivityData(activity, farmHubId, webAppHubIds, ribbonProviders, ribbonItems, activities);
-                });
-
-                SetRibbonProviders(activity);
-                SetRibbonItems(activity);
-                SetClicks(activity);
-                SetClicksByBrowser(activity);
-                SetClicksByContent(activity);
-                SetClicksByItem(activity);
-                SetClicksByScope(activity);
-                SetClicksBySelector(activity);
-                SetClicksBySource(activity);
-                SetClicksByUser(activity);
-                DeleteActivityBatch(activities.Count);
-
-                if (activities.Count < BatchSize) {
-                    break;
+            }
+            finally {
+                foreach (SPList ribbonProviderList in ribbonProviders.Values) {
+                    ribbonProviderList.ParentWeb.Dispose();
+                    ribbonProviderList.ParentWeb.Site.Dispose();
                 }
             }
         }
@@ -204,24 +212,32 @@ namespace ZentaRel.RenmeTo.Utilities
                 }
 
                 if (!ribbonProviders.ContainsKey(ribbonProvider.ListId)) {
+                    // The site and web of a cached list stay open while the job uses it; ProcessActivities disposes them at its end.
+                    SPSite site = null;
+                    SPWeb web = null;
                     try {
-                        using (SPSite site = new SPSite(ribbonProvider.SiteId)) {
-                            using (SPWeb web = site.OpenWeb(ribbonProvider.WebId)) {
-                                try {
-                                    SPList ribbonProviderList = web.Lists[ribbonProvider.ListId];
+                        site = new SPSite(ribbonProvider.SiteId);
+                        web = site.OpenWeb(ribbonProvider.WebId);
+                        try {
+                            SPList ribbonProviderList = web.Lists[ribbonProvider.ListId];
 
-                                    if (ribbonProviderList != null) {
-                                        ribbonProviders.Add(ribbonProviderList.ID, ribbonProviderList);
-                                    }
-                                }
-                                catch {
-
-                                }
+                            if (ribbonProviderList != null) {
+                                ribbonProviders.Add(ribbonProviderList.ID, ribbonProviderList);
                             }
+                        }
+                        catch (Exception e) {
+                            LoggingService.LogError(LoggingCategories.AnalyticsJob, e);
                         }
                     }
                     catch (Exception e) {
                         LoggingService.LogError(LoggingCategories.AnalyticsJob, e);
+                    }
+
+                    if (site != null && !ribbonProviders.ContainsKey(ribbonProvider.ListId)) {
+                        if (web != null) {
+                            web.Dispose();
+                        }
+                        site.Dispose();
                     }
                 }
 
@@ -234,8 +250,8 @@ namespace ZentaRel.RenmeTo.Utilities
                             ribbonItemListItem = ribbonItemList.GetItemById(data.RibbonProviderItemId);
                             ribbonItems.Add(ribbonItemList.ID + "_" + data.RibbonProviderItemId, ribbonItemListItem);
                         }
-                        catch {
-
+                        catch (Exception e) {
+                            LoggingService.LogError(LoggingCategories.AnalyticsJob, e);
                         }
                     }
                     else {
