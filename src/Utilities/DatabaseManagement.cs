@@ -28,7 +28,8 @@ namespace ZentaRel.RenmeTo.Utilities
 
             try
             {
-                conn.ConnectionString = WebAppManager.GetDatabaseConnectionString(databaseName, serverName);
+                // The database may not exist yet, so the connection goes to master.
+                conn.ConnectionString = WebAppManager.GetDatabaseConnectionString("master", serverName);
                 conn.Open();
 
                 // Doubling "]" keeps the name inside the bracketed identifier, so a]b becomes
@@ -37,9 +38,13 @@ namespace ZentaRel.RenmeTo.Utilities
 
                 // Finding any one of the three tables counts as existing. A partial install
                 // therefore returns 2 and is not completed.
+                // The tables are looked for only in a database that exists: a three-part name of a
+                // missing database fails.
+                SqlCommand databaseExistsCommand = new SqlCommand("select count(*) from sys.databases where name = @name", conn);
+                databaseExistsCommand.Parameters.AddWithValue("@name", databaseName ?? string.Empty);
                 SqlCommand checkExistingDatabaseCommand = new SqlCommand(string.Format("select count(*) from [{0}].[sys].[tables] where name in ('Content','Configuration','Activity')", safeDatabaseName), conn);
 
-                if (0 < int.Parse(checkExistingDatabaseCommand.ExecuteScalar().ToString()))
+                if (0 < int.Parse(databaseExistsCommand.ExecuteScalar().ToString()) && 0 < int.Parse(checkExistingDatabaseCommand.ExecuteScalar().ToString()))
                 {
                     returnValue = 2; //Database already Created.
                 }
@@ -109,13 +114,15 @@ namespace ZentaRel.RenmeTo.Utilities
             try
             {
                 string connectionString = WebAppManager.GetDatabaseConnectionString(databaseName, serverName);
-                SqlConnection conn = new SqlConnection(connectionString);
-                conn.Open();
-                new SqlCommand("drop procedure dbo.UpdateContent", conn).ExecuteNonQuery();
-                new SqlCommand("drop function dbo.GetValue", conn).ExecuteNonQuery();
-                new SqlCommand("drop table dbo.Content", conn).ExecuteNonQuery();
-                new SqlCommand("drop table dbo.Configuration", conn).ExecuteNonQuery();
-                new SqlCommand("drop table dbo.Activity", conn).ExecuteNonQuery();
+                using (SqlConnection conn = new SqlConnection(connectionString))
+                {
+                    conn.Open();
+                    new SqlCommand("drop procedure dbo.UpdateContent", conn).ExecuteNonQuery();
+                    new SqlCommand("drop function dbo.GetValue", conn).ExecuteNonQuery();
+                    new SqlCommand("drop table dbo.Content", conn).ExecuteNonQuery();
+                    new SqlCommand("drop table dbo.Configuration", conn).ExecuteNonQuery();
+                    new SqlCommand("drop table dbo.Activity", conn).ExecuteNonQuery();
+                }
             }
             catch (Exception ex)
             {
