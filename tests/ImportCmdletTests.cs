@@ -66,7 +66,7 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Equal("Start here.\n", System.Text.Encoding.UTF8.GetString(web.GetFile("SiteAssets/1033/Documents/start.txt").OpenBinary()));
             Assert.True(web.GetFile("SiteAssets/1033/Icons/start.png").Exists);
             string xml = Items().Single(i => i.Title == "Getting started")[web.Lists["RenmeTo Help Items"].Fields.GetFieldByInternalName("RenmeToXml").Id].ToString();
-            Assert.Contains("Link=\"/sites/help/siteassets/1033/documents/start.txt\"", xml);
+            Assert.Contains("Link=\"/sites/help/SiteAssets/1033/Documents/start.txt\"", xml);
             Assert.False(farm.Run($"Import-RenmeToContent -ContentSite {Help} -InputFile {Path.Combine(Content, "RenmeToHelpItems.xml")}"));
             Assert.Contains("is not a valid zip file", farm.Err.ToString());
             File.Delete(zip);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.SharePoint;
 using System.Xml;
 
@@ -779,11 +780,11 @@ namespace ZentaRel.RenmeTo.Utilities
             {
                 // TrimEnd stops a root site collection ("/") from producing a double slash: "/"
                 // trims to "" and the result starts with "/".
-                link = contentHubSite.MakeFullUrl(link.ToLower().Replace("//~sitecollection/", contentHubSite.ServerRelativeUrl.TrimEnd(new char[] { '/' }) + "/"));
+                link = contentHubSite.MakeFullUrl(Regex.Replace(link, "//~sitecollection/", m => contentHubSite.ServerRelativeUrl.TrimEnd(new char[] { '/' }) + "/", RegexOptions.IgnoreCase));
             }
             else if (link.ToLower().Contains("~sitecollection/"))
             {
-                link = link.ToLower().Replace("~sitecollection/", contentHubSite.ServerRelativeUrl.TrimEnd(new char[] { '/' }) + "/");
+                link = Regex.Replace(link, "~sitecollection/", m => contentHubSite.ServerRelativeUrl.TrimEnd(new char[] { '/' }) + "/", RegexOptions.IgnoreCase);
             }
 
             return link;
