@@ -98,7 +98,7 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
                 // NOLOCK reads without shared locks, so totals may include uncommitted rows.
                 // BETWEEN includes both ends, so an endDate at midnight keeps only that single
                 // instant of the last day.
-                SqlCommand comm = new SqlCommand("SELECT " + groupBy + " AS Value, SUM([Source]) AS Count " +
+                SqlCommand comm = new SqlCommand("SELECT " + groupBy + " AS Value, COUNT(*) AS Count " +
                                                     "FROM [Activity] WITH (NOLOCK) WHERE [Type] = 0 AND [Selector] IS NOT NULL AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale " +
                                                     "GROUP BY " + groupBy + " " +
                                                     "ORDER BY " + groupBy, conn);
@@ -116,7 +116,7 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
                     while (reader.Read())
                     {
                         Clicks click = new Clicks();
-                        // Column 0 is the bucket key and column 1 is the sum; both are read as
+                        // Column 0 is the bucket key and column 1 is the count; both are read as
                         // int.
                         click.Day = reader.GetInt32(0);
                         click.Count = reader.GetInt32(1);
@@ -141,9 +141,9 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
 
             using (SqlConnection conn = new SqlConnection(WebAppManager.GetRenmeToDatabaseConnectionString()))
             {
-                // The total used for paging comes from this query, not from the grouped rows read
-                // below.
-                SqlCommand comm = new SqlCommand("SELECT COUNT(*) AS Count FROM [Activity] WITH (NOLOCK) WHERE [Type] = 0 AND [Selector] IS NOT NULL AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale", conn);
+                // The total used for paging comes from this query: it counts the Selector and
+                // LinkText groups that the query below pages.
+                SqlCommand comm = new SqlCommand("SELECT COUNT(*) AS Count FROM (SELECT Selector, LinkText FROM [Activity] WITH (NOLOCK) WHERE [Type] = 0 AND [Selector] IS NOT NULL AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale GROUP BY Selector, LinkText) a", conn);
                 comm.Parameters.Add(new SqlParameter("@webApplicationId", webApplicationId));
                 comm.Parameters.Add(new SqlParameter("@siteId", siteId));
                 comm.Parameters.Add(new SqlParameter("@locale", locale));
@@ -239,8 +239,10 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
 
             using (SqlConnection conn = new SqlConnection(WebAppManager.GetRenmeToDatabaseConnectionString()))
             {
-                SqlCommand comm = new SqlCommand("SELECT COUNT(*) AS Count FROM [Activity] WITH (NOLOCK) " +
-                                                                "WHERE [Type] = 0 AND [Selector] IS NOT NULL AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale AND [ParentId] IS NOT NULL", conn);
+                // Counts the parent item groups that the query below pages.
+                SqlCommand comm = new SqlCommand("SELECT COUNT(*) AS Count FROM (SELECT [ParentId] FROM [Activity] WITH (NOLOCK) " +
+                                                                "WHERE [Type] = 0 AND [Selector] IS NOT NULL AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale AND [ParentId] IS NOT NULL " +
+                                                                "GROUP BY [ParentId], [ParentList], [ParentItemTitle]) a", conn);
 
                 comm.Parameters.Add(new SqlParameter("@webApplicationId", webApplicationId));
                 comm.Parameters.Add(new SqlParameter("@siteId", siteId));
@@ -476,7 +478,8 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
         }
 
         /// <summary>
-        /// Sums Selector per bucket and labels each row through the resource strings below.
+        /// Counts rows per bucket and selector ('0', '2', '3' or '4') and labels each row through the
+        /// resource strings below.
         /// </summary>
         public static List<ClicksBySelector> GetClicksBySelector(DateTime startDate, DateTime endDate, Guid webApplicationId, Guid siteId, int locale, Utilities.AnalyticsManagement.RangeGroupType rangeGroupType)
         {
@@ -496,8 +499,9 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
 
             using (SqlConnection conn = new SqlConnection(WebAppManager.GetRenmeToDatabaseConnectionString()))
             {
-                SqlCommand comm = new SqlCommand("SELECT " + groupBy + " AS Value, 1 AS GroupValue, SUM([Selector]) AS Count FROM [Activity] WITH (NOLOCK) WHERE [Type] = 0 AND [Selector] IS NOT NULL AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale " +
-                                                  "GROUP BY " + groupBy + " ORDER BY " + groupBy, conn);
+                // GroupValue is the selector's index in the scopes list below.
+                SqlCommand comm = new SqlCommand("SELECT " + groupBy + " AS Value, CASE [Selector] WHEN '0' THEN 0 WHEN '2' THEN 1 WHEN '3' THEN 2 WHEN '4' THEN 3 END AS GroupValue, COUNT(*) AS Count FROM [Activity] WITH (NOLOCK) WHERE [Type] = 0 AND [Selector] IN ('0', '2', '3', '4') AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale " +
+                                                  "GROUP BY " + groupBy + ", [Selector] ORDER BY " + groupBy, conn);
 
                 comm.Parameters.Add(new SqlParameter("@webApplicationId", webApplicationId));
                 comm.Parameters.Add(new SqlParameter("@siteId", siteId));
@@ -564,7 +568,7 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
 
             using (SqlConnection conn = new SqlConnection(WebAppManager.GetRenmeToDatabaseConnectionString()))
             {
-                SqlCommand comm = new SqlCommand("SELECT " + groupBy + " AS Value, 1 AS GroupValue, SUM([Selector]) AS Count, [ClientBrowser] FROM [Activity] WITH (NOLOCK) WHERE [Type] = 0 AND [Selector] IS NOT NULL AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale " +
+                SqlCommand comm = new SqlCommand("SELECT " + groupBy + " AS Value, 1 AS GroupValue, COUNT(*) AS Count, [ClientBrowser] FROM [Activity] WITH (NOLOCK) WHERE [Type] = 0 AND [Selector] IS NOT NULL AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale " +
                                                   "GROUP BY " + groupBy + ", [ClientBrowser] ORDER BY [ClientBrowser], " + groupBy, conn);
 
                 comm.Parameters.Add(new SqlParameter("@webApplicationId", webApplicationId));
@@ -615,8 +619,9 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
 
             using (SqlConnection conn = new SqlConnection(WebAppManager.GetRenmeToDatabaseConnectionString()))
             {
-                SqlCommand comm = new SqlCommand("SELECT " + groupBy + " AS Value, 1 AS GroupValue, SUM([Source]) AS Count FROM [Activity] WITH (NOLOCK) WHERE [Type] = 0 AND (Source = '1' OR Source = '2' OR Source = '4') AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale " +
-                                                  "GROUP BY " + groupBy + " ORDER BY " + groupBy, conn);
+                // GroupValue is the source's index in the scopes list below.
+                SqlCommand comm = new SqlCommand("SELECT " + groupBy + " AS Value, CASE [Source] WHEN '1' THEN 0 WHEN '2' THEN 1 WHEN '4' THEN 2 END AS GroupValue, COUNT(*) AS Count FROM [Activity] WITH (NOLOCK) WHERE [Type] = 0 AND (Source = '1' OR Source = '2' OR Source = '4') AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale " +
+                                                  "GROUP BY " + groupBy + ", [Source] ORDER BY " + groupBy, conn);
 
                 comm.Parameters.Add(new SqlParameter("@webApplicationId", webApplicationId));
                 comm.Parameters.Add(new SqlParameter("@siteId", siteId));
