@@ -31,7 +31,7 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
                 comm.Parameters.Add(new SqlParameter("@Locale", data.Locale));
                 comm.Parameters.Add(new SqlParameter("@DateTime", data.Date));
                 // Enums are stored as their integer values. The report queries filter on those
-                // numbers, such as Type 0, or Source 1, 2 or 4.
+                // numbers, such as Type 0, or Source 1, 2 or 3.
                 comm.Parameters.Add(new SqlParameter("@Source", (int)data.Source));
                 comm.Parameters.Add(new SqlParameter("@Version", data.Version));
                 comm.Parameters.Add(new SqlParameter("@Type", (int)data.MenuType));
@@ -599,7 +599,7 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
         }
 
         /// <summary>
-        /// Only rows with Source 1, 2 or 4 are counted.
+        /// Only rows with Source 1, 2 or 3 (web, Windows, mobile) are counted.
         /// </summary>
         public static List<ClicksBySource> GetClicksBySource(DateTime startDate, DateTime endDate, Guid webApplicationId, Guid siteId, int locale, Utilities.AnalyticsManagement.RangeGroupType rangeGroupType)
         {
@@ -620,7 +620,7 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
             using (SqlConnection conn = new SqlConnection(WebAppManager.GetRenmeToDatabaseConnectionString()))
             {
                 // GroupValue is the source's index in the scopes list below.
-                SqlCommand comm = new SqlCommand("SELECT " + groupBy + " AS Value, CASE [Source] WHEN '1' THEN 0 WHEN '2' THEN 1 WHEN '4' THEN 2 END AS GroupValue, COUNT(*) AS Count FROM [Activity] WITH (NOLOCK) WHERE [Type] = 0 AND (Source = '1' OR Source = '2' OR Source = '4') AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale " +
+                SqlCommand comm = new SqlCommand("SELECT " + groupBy + " AS Value, CASE [Source] WHEN '1' THEN 0 WHEN '2' THEN 1 WHEN '3' THEN 2 END AS GroupValue, COUNT(*) AS Count FROM [Activity] WITH (NOLOCK) WHERE [Type] = 0 AND (Source = '1' OR Source = '2' OR Source = '3') AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale " +
                                                   "GROUP BY " + groupBy + ", [Source] ORDER BY " + groupBy, conn);
 
                 comm.Parameters.Add(new SqlParameter("@webApplicationId", webApplicationId));
@@ -633,7 +633,7 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
                 StringDictionary args = new StringDictionary();
                 args.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksBySource_Web"), "1");
                 args.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksBySource_Windows"), "2");
-                args.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksBySource_Mobile"), "4");
+                args.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksBySource_Mobile"), "3");
 
                 List<String> scopes = new List<String>
                 {
