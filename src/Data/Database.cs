@@ -76,7 +76,10 @@ namespace ZentaRel.RenmeTo.Data
             {
                 try
                 {
-                    new SqlConnection { ConnectionString = fixedConnectionString.ConnectionString }.Open();
+                    using (var connection = new SqlConnection { ConnectionString = fixedConnectionString.ConnectionString })
+                    {
+                        connection.Open();
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -139,19 +142,26 @@ namespace ZentaRel.RenmeTo.Data
                         if (retryCount > 2) throw;
 
                         // The transaction was bound to the old connection, which is closed and
-                        // replaced here; the retried command still carries that transaction.
-                        if (transaction != null)
+                        // replaced here; the retry runs in a new transaction on the new connection.
+                        // A transaction the server already ended has no connection left to roll back.
+                        if (transaction != null && transaction.Connection != null)
                             transaction.Rollback();
 
                         retry = true;
                         connection.Close();
                         connection = OpenConnection();
+
+                        if (transaction != null)
+                        {
+                            transaction = connection.BeginTransaction();
+                            command.Transaction = transaction;
+                        }
                     }
                 }
             }
             catch (Exception ex)
             {
-                if (transaction != null)
+                if (transaction != null && transaction.Connection != null)
                     transaction.Rollback();
 
                 var sqlException = ex as SqlException;
@@ -217,18 +227,24 @@ namespace ZentaRel.RenmeTo.Data
                     {
                         if (retryCount > 2) throw;
 
-                        if (transaction != null)
+                        if (transaction != null && transaction.Connection != null)
                             transaction.Rollback();
 
                         retry = true;
                         connection.Close();
                         connection = OpenConnection();
+
+                        if (transaction != null)
+                        {
+                            transaction = connection.BeginTransaction();
+                            command.Transaction = transaction;
+                        }
                     }
                 }
             }
             catch (Exception ex)
             {
-                if (transaction != null)
+                if (transaction != null && transaction.Connection != null)
                     transaction.Rollback();
 
                 var sqlException = ex as SqlException;
@@ -269,7 +285,7 @@ namespace ZentaRel.RenmeTo.Data
 
         /// <summary>
         /// The connection is not closed here; it stays open until the caller disposes the returned
-        /// reader.
+        /// reader. When no reader is returned, the connection is closed before the error is rethrown.
         /// </summary>
         public SqlDataReader ExecuteReader(SqlCommand command, CommandBehavior behavior)
         {
@@ -308,6 +324,9 @@ namespace ZentaRel.RenmeTo.Data
             }
             catch (Exception ex)
             {
+                // No reader exists to close the connection opened here, so it is closed now.
+                if (connection != null) connection.Close();
+
                 var sqlException = ex as SqlException;
                 if (sqlException != null)
                 {
@@ -503,7 +522,7 @@ namespace ZentaRel.RenmeTo.Data
 
                         if (line.Trim().ToLower() == "go")
                         {
-                            if (useDatabase)
+                            if (useDatabase && !string.IsNullOrEmpty(databaseName))
                             {
                                 stringBuilder.Insert(0, "USE [" + quotedDatabaseName + "]\r\n");
                             }
@@ -527,7 +546,7 @@ namespace ZentaRel.RenmeTo.Data
                     // Text after the last GO still forms a final batch, with the same USE rule.
                     if (stringBuilder.Length > 0)
                     {
-                        if (useDatabase)
+                        if (useDatabase && !string.IsNullOrEmpty(databaseName))
                         {
                             // Make sure it executes in the context of the database we just created.
                             stringBuilder.Insert(0, "USE [" + quotedDatabaseName + "]\r\n");
@@ -866,7 +885,8 @@ namespace ZentaRel.RenmeTo.Data
                     }
                     else if (sqlEx.Number == 15023)
                     {
-                        // OK, user already exists
+                        // OK, user already exists; grant the user access to the database
+                        AddUserToRole(sqlcmd, loginName, "WSS_Content_Application_Pools");
                     }
                     else
                     {
