@@ -585,71 +585,81 @@ namespace ZentaRel.RenmeTo.Data
 
         #region Standard Lists
         /// <summary>
-        /// Each dictionary is filled once per locale on first request, then the same cached
-        /// instance is returned. Changes made by callers persist for later calls. Keys must stay
-        /// unique, because Dictionary.Add throws on a duplicate.
+        /// Each dictionary is filled once per locale on first request, under a lock on its cache
+        /// (requests run at the same time), then the same cached instance is returned. Changes
+        /// made by callers persist for later calls. Keys must stay unique, because Dictionary.Add
+        /// throws on a duplicate.
         /// </summary>
         public static Dictionary<string, string> GetStandardListPermissions(int locale)
         {
-            // The cache entry is created empty and then filled when its count is zero. A locale
-            // whose fill threw part way is filled again on the next call, and the keys already
-            // added then make Add throw.
-            if (!_standardListPermissions.ContainsKey(locale)) { _standardListPermissions.Add(locale, new Dictionary<string, string>()); }
-            if (_standardListPermissions[locale].Count == 0)
+            lock (_standardListPermissions)
             {
-                _standardListPermissions[locale].Add("AddListItems", GeneralUtilities.GetResourceString("PermissionLabel_AddListItems", (uint)locale));
-                _standardListPermissions[locale].Add("ApproveItems", GeneralUtilities.GetResourceString("PermissionLabel_ApproveItems", (uint)locale));
-                _standardListPermissions[locale].Add("CancelCheckout", GeneralUtilities.GetResourceString("PermissionLabel_CancelCheckout", (uint)locale));
-                _standardListPermissions[locale].Add("CreateAlerts", GeneralUtilities.GetResourceString("PermissionLabel_CreateAlerts", (uint)locale));
-                _standardListPermissions[locale].Add("EditListItems", GeneralUtilities.GetResourceString("PermissionLabel_EditListItems", (uint)locale));
-                _standardListPermissions[locale].Add("DeleteListItems", GeneralUtilities.GetResourceString("PermissionLabel_DeleteListItems", (uint)locale));
-                _standardListPermissions[locale].Add("DeleteVersions", GeneralUtilities.GetResourceString("PermissionLabel_DeleteVersions", (uint)locale));
-                _standardListPermissions[locale].Add("ManageLists", GeneralUtilities.GetResourceString("PermissionLabel_ManageLists", (uint)locale));
-                _standardListPermissions[locale].Add("OpenItems", GeneralUtilities.GetResourceString("PermissionLabel_OpenItems", (uint)locale));
-                _standardListPermissions[locale].Add("ViewFormPages", GeneralUtilities.GetResourceString("PermissionLabel_ViewFormPages", (uint)locale));
-                _standardListPermissions[locale].Add("ViewListItems", GeneralUtilities.GetResourceString("PermissionLabel_ViewListItems", (uint)locale));
-                _standardListPermissions[locale].Add("ViewVersions", GeneralUtilities.GetResourceString("PermissionLabel_ViewVersions", (uint)locale));
+                // The cache entry is created empty and then filled when its count is zero. A locale
+                // whose fill threw part way is filled again on the next call, and the keys already
+                // added then make Add throw.
+                if (!_standardListPermissions.ContainsKey(locale)) { _standardListPermissions.Add(locale, new Dictionary<string, string>()); }
+                if (_standardListPermissions[locale].Count == 0)
+                {
+                    _standardListPermissions[locale].Add("AddListItems", GeneralUtilities.GetResourceString("PermissionLabel_AddListItems", (uint)locale));
+                    _standardListPermissions[locale].Add("ApproveItems", GeneralUtilities.GetResourceString("PermissionLabel_ApproveItems", (uint)locale));
+                    _standardListPermissions[locale].Add("CancelCheckout", GeneralUtilities.GetResourceString("PermissionLabel_CancelCheckout", (uint)locale));
+                    _standardListPermissions[locale].Add("CreateAlerts", GeneralUtilities.GetResourceString("PermissionLabel_CreateAlerts", (uint)locale));
+                    _standardListPermissions[locale].Add("EditListItems", GeneralUtilities.GetResourceString("PermissionLabel_EditListItems", (uint)locale));
+                    _standardListPermissions[locale].Add("DeleteListItems", GeneralUtilities.GetResourceString("PermissionLabel_DeleteListItems", (uint)locale));
+                    _standardListPermissions[locale].Add("DeleteVersions", GeneralUtilities.GetResourceString("PermissionLabel_DeleteVersions", (uint)locale));
+                    _standardListPermissions[locale].Add("ManageLists", GeneralUtilities.GetResourceString("PermissionLabel_ManageLists", (uint)locale));
+                    _standardListPermissions[locale].Add("OpenItems", GeneralUtilities.GetResourceString("PermissionLabel_OpenItems", (uint)locale));
+                    _standardListPermissions[locale].Add("ViewFormPages", GeneralUtilities.GetResourceString("PermissionLabel_ViewFormPages", (uint)locale));
+                    _standardListPermissions[locale].Add("ViewListItems", GeneralUtilities.GetResourceString("PermissionLabel_ViewListItems", (uint)locale));
+                    _standardListPermissions[locale].Add("ViewVersions", GeneralUtilities.GetResourceString("PermissionLabel_ViewVersions", (uint)locale));
+                }
+                return _standardListPermissions[locale];
             }
-            return _standardListPermissions[locale];
         }
 
         public static Dictionary<string, string> GetStandardPersonalPermissions(int locale)
         {
-            if (!_standardPersonalPermissions.ContainsKey(locale)) { _standardPersonalPermissions.Add(locale, new Dictionary<string, string>()); }
-            if (_standardPersonalPermissions[locale].Count == 0)
+            lock (_standardPersonalPermissions)
             {
-                _standardPersonalPermissions[locale].Add("ManagePersonalViews", GeneralUtilities.GetResourceString("PermissionLabel_ManagePersonalViews", (uint)locale));
-                _standardPersonalPermissions[locale].Add("AddDelPrivateWebParts", GeneralUtilities.GetResourceString("PermissionLabel_AddDelPrivateWebParts", (uint)locale));
-                _standardPersonalPermissions[locale].Add("UpdatePersonalWebParts", GeneralUtilities.GetResourceString("PermissionLabel_UpdatePersonalWebParts", (uint)locale));
+                if (!_standardPersonalPermissions.ContainsKey(locale)) { _standardPersonalPermissions.Add(locale, new Dictionary<string, string>()); }
+                if (_standardPersonalPermissions[locale].Count == 0)
+                {
+                    _standardPersonalPermissions[locale].Add("ManagePersonalViews", GeneralUtilities.GetResourceString("PermissionLabel_ManagePersonalViews", (uint)locale));
+                    _standardPersonalPermissions[locale].Add("AddDelPrivateWebParts", GeneralUtilities.GetResourceString("PermissionLabel_AddDelPrivateWebParts", (uint)locale));
+                    _standardPersonalPermissions[locale].Add("UpdatePersonalWebParts", GeneralUtilities.GetResourceString("PermissionLabel_UpdatePersonalWebParts", (uint)locale));
+                }
+                return _standardPersonalPermissions[locale];
             }
-            return _standardPersonalPermissions[locale];
         }
 
         public static Dictionary<string, string> GetStandardSiteSettingsPermissions(int locale)
         {
-            if (!_standardSiteSettingsPermissions.ContainsKey(locale)) { _standardSiteSettingsPermissions.Add(locale, new Dictionary<string, string>()); }
-            if (_standardSiteSettingsPermissions[locale].Count == 0)
+            lock (_standardSiteSettingsPermissions)
             {
-                _standardSiteSettingsPermissions[locale].Add("AddAndCustomizePages", GeneralUtilities.GetResourceString("PermissionLabel_AddAndCustomizePages", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("ApplyStyleSheets", GeneralUtilities.GetResourceString("PermissionLabel_ApplyStyleSheets", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("ApplyThemeAndBorder", GeneralUtilities.GetResourceString("PermissionLabel_ApplyThemeAndBorder", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("BrowseDirectories", GeneralUtilities.GetResourceString("PermissionLabel_BrowseDirectories", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("BrowseUserInfo", GeneralUtilities.GetResourceString("PermissionLabel_BrowseUserInfo", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("CreateGroups", GeneralUtilities.GetResourceString("PermissionLabel_CreateGroups", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("CreateSSCSite", GeneralUtilities.GetResourceString("PermissionLabel_CreateSSCSite", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("EditMyUserInfo", GeneralUtilities.GetResourceString("PermissionLabel_EditMyUserInfo", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("EnumeratePermissions", GeneralUtilities.GetResourceString("PermissionLabel_EnumeratePermissions", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("ManageAlerts", GeneralUtilities.GetResourceString("PermissionLabel_ManageAlerts", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("ManagePermissions", GeneralUtilities.GetResourceString("PermissionLabel_ManagePermissions", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("ManageSubwebs", GeneralUtilities.GetResourceString("PermissionLabel_ManageSubwebs", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("ManageWeb", GeneralUtilities.GetResourceString("PermissionLabel_ManageWeb", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("Open", GeneralUtilities.GetResourceString("PermissionLabel_Open", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("UseClientIntegration", GeneralUtilities.GetResourceString("PermissionLabel_UseClientIntegration", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("UseRemoteAPIs", GeneralUtilities.GetResourceString("PermissionLabel_UseRemoteAPIs", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("ViewPages", GeneralUtilities.GetResourceString("PermissionLabel_ViewPages", (uint)locale));
-                _standardSiteSettingsPermissions[locale].Add("ViewUsageData", GeneralUtilities.GetResourceString("PermissionLabel_ViewUsageData", (uint)locale));
+                if (!_standardSiteSettingsPermissions.ContainsKey(locale)) { _standardSiteSettingsPermissions.Add(locale, new Dictionary<string, string>()); }
+                if (_standardSiteSettingsPermissions[locale].Count == 0)
+                {
+                    _standardSiteSettingsPermissions[locale].Add("AddAndCustomizePages", GeneralUtilities.GetResourceString("PermissionLabel_AddAndCustomizePages", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("ApplyStyleSheets", GeneralUtilities.GetResourceString("PermissionLabel_ApplyStyleSheets", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("ApplyThemeAndBorder", GeneralUtilities.GetResourceString("PermissionLabel_ApplyThemeAndBorder", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("BrowseDirectories", GeneralUtilities.GetResourceString("PermissionLabel_BrowseDirectories", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("BrowseUserInfo", GeneralUtilities.GetResourceString("PermissionLabel_BrowseUserInfo", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("CreateGroups", GeneralUtilities.GetResourceString("PermissionLabel_CreateGroups", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("CreateSSCSite", GeneralUtilities.GetResourceString("PermissionLabel_CreateSSCSite", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("EditMyUserInfo", GeneralUtilities.GetResourceString("PermissionLabel_EditMyUserInfo", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("EnumeratePermissions", GeneralUtilities.GetResourceString("PermissionLabel_EnumeratePermissions", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("ManageAlerts", GeneralUtilities.GetResourceString("PermissionLabel_ManageAlerts", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("ManagePermissions", GeneralUtilities.GetResourceString("PermissionLabel_ManagePermissions", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("ManageSubwebs", GeneralUtilities.GetResourceString("PermissionLabel_ManageSubwebs", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("ManageWeb", GeneralUtilities.GetResourceString("PermissionLabel_ManageWeb", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("Open", GeneralUtilities.GetResourceString("PermissionLabel_Open", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("UseClientIntegration", GeneralUtilities.GetResourceString("PermissionLabel_UseClientIntegration", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("UseRemoteAPIs", GeneralUtilities.GetResourceString("PermissionLabel_UseRemoteAPIs", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("ViewPages", GeneralUtilities.GetResourceString("PermissionLabel_ViewPages", (uint)locale));
+                    _standardSiteSettingsPermissions[locale].Add("ViewUsageData", GeneralUtilities.GetResourceString("PermissionLabel_ViewUsageData", (uint)locale));
+                }
+                return _standardSiteSettingsPermissions[locale];
             }
-            return _standardSiteSettingsPermissions[locale];
         }
 
         /// <summary>
@@ -658,44 +668,47 @@ namespace ZentaRel.RenmeTo.Data
         /// </summary>
         public static Dictionary<string, string> GetStandardPermissionDescriptions(int locale)
         {
-            if (!_standardPermissionDescriptions.ContainsKey(locale)) { _standardPermissionDescriptions.Add(locale, new Dictionary<string, string>()); }
-            if (_standardPermissionDescriptions[locale].Count == 0)
+            lock (_standardPermissionDescriptions)
             {
-                _standardPermissionDescriptions[locale].Add("AddListItems", GeneralUtilities.GetResourceString("PermissionDesc_AddListItems", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ApproveItems", GeneralUtilities.GetResourceString("PermissionDesc_ApproveItems", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("CancelCheckout", GeneralUtilities.GetResourceString("PermissionDesc_CancelCheckout", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("CreateAlerts", GeneralUtilities.GetResourceString("PermissionDesc_CreateAlerts", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("EditListItems", GeneralUtilities.GetResourceString("PermissionDesc_EditListItems", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("DeleteListItems", GeneralUtilities.GetResourceString("PermissionDesc_DeleteListItems", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("DeleteVersions", GeneralUtilities.GetResourceString("PermissionDesc_DeleteVersions", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ManageLists", GeneralUtilities.GetResourceString("PermissionDesc_ManageLists", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("OpenItems", GeneralUtilities.GetResourceString("PermissionDesc_OpenItems", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ViewFormPages", GeneralUtilities.GetResourceString("PermissionDesc_ViewFormPages", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ViewListItems", GeneralUtilities.GetResourceString("PermissionDesc_ViewListItems", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ViewVersions", GeneralUtilities.GetResourceString("PermissionDesc_ViewVersions", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("AddAndCustomizePages", GeneralUtilities.GetResourceString("PermissionDesc_AddAndCustomizePages", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ApplyStyleSheets", GeneralUtilities.GetResourceString("PermissionDesc_ApplyStyleSheets", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ApplyThemeAndBorder", GeneralUtilities.GetResourceString("PermissionDesc_ApplyThemeAndBorder", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("BrowseDirectories", GeneralUtilities.GetResourceString("PermissionDesc_BrowseDirectories", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("BrowseUserInfo", GeneralUtilities.GetResourceString("PermissionDesc_BrowseUserInfo", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("CreateGroups", GeneralUtilities.GetResourceString("PermissionDesc_CreateGroups", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("CreateSSCSite", GeneralUtilities.GetResourceString("PermissionDesc_CreateSSCSite", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("EditMyUserInfo", GeneralUtilities.GetResourceString("PermissionDesc_EditMyUserInfo", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("EnumeratePermissions", GeneralUtilities.GetResourceString("PermissionDesc_EnumeratePermissions", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ManageAlerts", GeneralUtilities.GetResourceString("PermissionDesc_ManageAlerts", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ManagePermissions", GeneralUtilities.GetResourceString("PermissionDesc_ManagePermissions", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ManageSubwebs", GeneralUtilities.GetResourceString("PermissionDesc_ManageSubwebs", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ManageWeb", GeneralUtilities.GetResourceString("PermissionDesc_ManageWeb", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("Open", GeneralUtilities.GetResourceString("PermissionDesc_Open", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("UseClientIntegration", GeneralUtilities.GetResourceString("PermissionDesc_UseClientIntegration", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("UseRemoteAPIs", GeneralUtilities.GetResourceString("PermissionDesc_UseRemoteAPIs", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ViewPages", GeneralUtilities.GetResourceString("PermissionDesc_ViewPages", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ViewUsageData", GeneralUtilities.GetResourceString("PermissionDesc_ViewUsageData", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("ManagePersonalViews", GeneralUtilities.GetResourceString("PermissionDesc_ManagePersonalViews", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("AddDelPrivateWebParts", GeneralUtilities.GetResourceString("PermissionDesc_AddDelPrivateWebParts", (uint)locale));
-                _standardPermissionDescriptions[locale].Add("UpdatePersonalWebParts", GeneralUtilities.GetResourceString("PermissionDesc_UpdatePersonalWebParts", (uint)locale));
+                if (!_standardPermissionDescriptions.ContainsKey(locale)) { _standardPermissionDescriptions.Add(locale, new Dictionary<string, string>()); }
+                if (_standardPermissionDescriptions[locale].Count == 0)
+                {
+                    _standardPermissionDescriptions[locale].Add("AddListItems", GeneralUtilities.GetResourceString("PermissionDesc_AddListItems", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ApproveItems", GeneralUtilities.GetResourceString("PermissionDesc_ApproveItems", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("CancelCheckout", GeneralUtilities.GetResourceString("PermissionDesc_CancelCheckout", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("CreateAlerts", GeneralUtilities.GetResourceString("PermissionDesc_CreateAlerts", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("EditListItems", GeneralUtilities.GetResourceString("PermissionDesc_EditListItems", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("DeleteListItems", GeneralUtilities.GetResourceString("PermissionDesc_DeleteListItems", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("DeleteVersions", GeneralUtilities.GetResourceString("PermissionDesc_DeleteVersions", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ManageLists", GeneralUtilities.GetResourceString("PermissionDesc_ManageLists", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("OpenItems", GeneralUtilities.GetResourceString("PermissionDesc_OpenItems", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ViewFormPages", GeneralUtilities.GetResourceString("PermissionDesc_ViewFormPages", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ViewListItems", GeneralUtilities.GetResourceString("PermissionDesc_ViewListItems", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ViewVersions", GeneralUtilities.GetResourceString("PermissionDesc_ViewVersions", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("AddAndCustomizePages", GeneralUtilities.GetResourceString("PermissionDesc_AddAndCustomizePages", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ApplyStyleSheets", GeneralUtilities.GetResourceString("PermissionDesc_ApplyStyleSheets", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ApplyThemeAndBorder", GeneralUtilities.GetResourceString("PermissionDesc_ApplyThemeAndBorder", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("BrowseDirectories", GeneralUtilities.GetResourceString("PermissionDesc_BrowseDirectories", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("BrowseUserInfo", GeneralUtilities.GetResourceString("PermissionDesc_BrowseUserInfo", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("CreateGroups", GeneralUtilities.GetResourceString("PermissionDesc_CreateGroups", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("CreateSSCSite", GeneralUtilities.GetResourceString("PermissionDesc_CreateSSCSite", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("EditMyUserInfo", GeneralUtilities.GetResourceString("PermissionDesc_EditMyUserInfo", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("EnumeratePermissions", GeneralUtilities.GetResourceString("PermissionDesc_EnumeratePermissions", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ManageAlerts", GeneralUtilities.GetResourceString("PermissionDesc_ManageAlerts", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ManagePermissions", GeneralUtilities.GetResourceString("PermissionDesc_ManagePermissions", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ManageSubwebs", GeneralUtilities.GetResourceString("PermissionDesc_ManageSubwebs", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ManageWeb", GeneralUtilities.GetResourceString("PermissionDesc_ManageWeb", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("Open", GeneralUtilities.GetResourceString("PermissionDesc_Open", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("UseClientIntegration", GeneralUtilities.GetResourceString("PermissionDesc_UseClientIntegration", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("UseRemoteAPIs", GeneralUtilities.GetResourceString("PermissionDesc_UseRemoteAPIs", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ViewPages", GeneralUtilities.GetResourceString("PermissionDesc_ViewPages", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ViewUsageData", GeneralUtilities.GetResourceString("PermissionDesc_ViewUsageData", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("ManagePersonalViews", GeneralUtilities.GetResourceString("PermissionDesc_ManagePersonalViews", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("AddDelPrivateWebParts", GeneralUtilities.GetResourceString("PermissionDesc_AddDelPrivateWebParts", (uint)locale));
+                    _standardPermissionDescriptions[locale].Add("UpdatePersonalWebParts", GeneralUtilities.GetResourceString("PermissionDesc_UpdatePersonalWebParts", (uint)locale));
+                }
+                return _standardPermissionDescriptions[locale];
             }
-            return _standardPermissionDescriptions[locale];
         }
 
         /// <summary>
@@ -704,52 +717,55 @@ namespace ZentaRel.RenmeTo.Data
         /// </summary>
         public static List<ScopeInfo> GetStandardScopes(int locale)
         {
-            if (!_standardScopes.ContainsKey(locale)) { _standardScopes.Add(locale, new List<ScopeInfo>()); }
-            if (_standardScopes[locale].Count == 0)
+            lock (_standardScopes)
             {
-                // Keys are the stored scope values, matched against the RenmeToScope field.
-                // "XMLForm" and "Posts" are labeled through differently named resources.
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "Tasks", GeneralUtilities.GetResourceString("ScopeLabel_Tasks", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "AnnouncementList", GeneralUtilities.GetResourceString("ScopeLabel_AnnouncementList", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Libraries", "DocumentLibrary", GeneralUtilities.GetResourceString("ScopeLabel_DocumentLibrary", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Libraries", "PublishingPagesLibrary", GeneralUtilities.GetResourceString("ScopeLabel_PublishingPagesLibrary", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Pages", "PublishingPage", GeneralUtilities.GetResourceString("ScopeLabel_PublishingPage", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Libraries", "WebPageLibrary", GeneralUtilities.GetResourceString("ScopeLabel_WebPageLibrary", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Pages", "WebPage", GeneralUtilities.GetResourceString("ScopeLabel_WebPage", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "DiscussionBoard", GeneralUtilities.GetResourceString("ScopeLabel_DiscussionBoard", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "Events", GeneralUtilities.GetResourceString("ScopeLabel_Events", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "IssueTracking", GeneralUtilities.GetResourceString("ScopeLabel_IssueTracking", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "Survey", GeneralUtilities.GetResourceString("ScopeLabel_Survey", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "Contacts", GeneralUtilities.GetResourceString("ScopeLabel_Contacts", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "Links", GeneralUtilities.GetResourceString("ScopeLabel_Links", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "GenericList", GeneralUtilities.GetResourceString("ScopeLabel_GenericList", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Libraries", "XMLForm", GeneralUtilities.GetResourceString("ScopeLabel_FormsLibrary", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "Posts", GeneralUtilities.GetResourceString("ScopeLabel_BlogList", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "Categories", GeneralUtilities.GetResourceString("ScopeLabel_BlogCategoriesList", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "Comments", GeneralUtilities.GetResourceString("ScopeLabel_BlogCommentsList", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "ExternalList", GeneralUtilities.GetResourceString("ScopeLabel_ExternalList", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Settings", "SiteSettingsPage", GeneralUtilities.GetResourceString("ScopeLabel_SiteSettingsPage", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Settings", "LibrarySettingsPage", GeneralUtilities.GetResourceString("ScopeLabel_LibrarySettingsPage", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Settings", "ListSettingsPage", GeneralUtilities.GetResourceString("ScopeLabel_ListSettingsPage", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "SiteContentsPage", GeneralUtilities.GetResourceString("ScopeLabel_SiteContentsPage", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Settings", "ListPermissionsPage", GeneralUtilities.GetResourceString("ScopeLabel_ListPermissionsPage", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Settings", "SitePermissionsPage", GeneralUtilities.GetResourceString("ScopeLabel_SitePermissionsPage", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Settings", "PeopleAndGroupsPage", GeneralUtilities.GetResourceString("ScopeLabel_PeopleAndGroupsPage", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "MySitesAboutMePage", GeneralUtilities.GetResourceString("ScopeLabel_MySitesAboutMePage", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "MySitesNewsfeedPage", GeneralUtilities.GetResourceString("ScopeLabel_MySitesNewsfeedPage", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Libraries", "MySiteDocumentLibrary", GeneralUtilities.GetResourceString("ScopeLabel_OneDrive", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "PromotedLinks", GeneralUtilities.GetResourceString("ScopeLabel_PromotedLinks", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "CommunityBadges", GeneralUtilities.GetResourceString("ScopeLabel_CommunityBadges", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "CommunityCategories", GeneralUtilities.GetResourceString("ScopeLabel_CommunityCategories", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "CommunityMembers", GeneralUtilities.GetResourceString("ScopeLabel_CommunityMembers", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "CommunityDiscussionBoard", GeneralUtilities.GetResourceString("ScopeLabel_CommunityDiscussionBoard", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "CommunityReportsList", GeneralUtilities.GetResourceString("ScopeLabel_CommunityReportsList", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "ProjectSitesPages", GeneralUtilities.GetResourceString("ScopeLabel_ProjectSitesPages", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "NintexPage", GeneralUtilities.GetResourceString("ScopeLabel_Nintex", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "RenmeTo", GeneralUtilities.GetResourceString("ScopeLabel_RenmeTo", (uint)locale)));
-                _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "RenmeToWebPart", GeneralUtilities.GetResourceString("ScopeLabel_RenmeToWebPart", (uint)locale)));
+                if (!_standardScopes.ContainsKey(locale)) { _standardScopes.Add(locale, new List<ScopeInfo>()); }
+                if (_standardScopes[locale].Count == 0)
+                {
+                    // Keys are the stored scope values, matched against the RenmeToScope field.
+                    // "XMLForm" and "Posts" are labeled through differently named resources.
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "Tasks", GeneralUtilities.GetResourceString("ScopeLabel_Tasks", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "AnnouncementList", GeneralUtilities.GetResourceString("ScopeLabel_AnnouncementList", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Libraries", "DocumentLibrary", GeneralUtilities.GetResourceString("ScopeLabel_DocumentLibrary", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Libraries", "PublishingPagesLibrary", GeneralUtilities.GetResourceString("ScopeLabel_PublishingPagesLibrary", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Pages", "PublishingPage", GeneralUtilities.GetResourceString("ScopeLabel_PublishingPage", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Libraries", "WebPageLibrary", GeneralUtilities.GetResourceString("ScopeLabel_WebPageLibrary", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Pages", "WebPage", GeneralUtilities.GetResourceString("ScopeLabel_WebPage", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "DiscussionBoard", GeneralUtilities.GetResourceString("ScopeLabel_DiscussionBoard", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "Events", GeneralUtilities.GetResourceString("ScopeLabel_Events", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "IssueTracking", GeneralUtilities.GetResourceString("ScopeLabel_IssueTracking", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "Survey", GeneralUtilities.GetResourceString("ScopeLabel_Survey", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "Contacts", GeneralUtilities.GetResourceString("ScopeLabel_Contacts", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "Links", GeneralUtilities.GetResourceString("ScopeLabel_Links", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "GenericList", GeneralUtilities.GetResourceString("ScopeLabel_GenericList", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Libraries", "XMLForm", GeneralUtilities.GetResourceString("ScopeLabel_FormsLibrary", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "Posts", GeneralUtilities.GetResourceString("ScopeLabel_BlogList", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "Categories", GeneralUtilities.GetResourceString("ScopeLabel_BlogCategoriesList", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "Comments", GeneralUtilities.GetResourceString("ScopeLabel_BlogCommentsList", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "ExternalList", GeneralUtilities.GetResourceString("ScopeLabel_ExternalList", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Settings", "SiteSettingsPage", GeneralUtilities.GetResourceString("ScopeLabel_SiteSettingsPage", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Settings", "LibrarySettingsPage", GeneralUtilities.GetResourceString("ScopeLabel_LibrarySettingsPage", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Settings", "ListSettingsPage", GeneralUtilities.GetResourceString("ScopeLabel_ListSettingsPage", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "SiteContentsPage", GeneralUtilities.GetResourceString("ScopeLabel_SiteContentsPage", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Settings", "ListPermissionsPage", GeneralUtilities.GetResourceString("ScopeLabel_ListPermissionsPage", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Settings", "SitePermissionsPage", GeneralUtilities.GetResourceString("ScopeLabel_SitePermissionsPage", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Settings", "PeopleAndGroupsPage", GeneralUtilities.GetResourceString("ScopeLabel_PeopleAndGroupsPage", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "MySitesAboutMePage", GeneralUtilities.GetResourceString("ScopeLabel_MySitesAboutMePage", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "MySitesNewsfeedPage", GeneralUtilities.GetResourceString("ScopeLabel_MySitesNewsfeedPage", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Libraries", "MySiteDocumentLibrary", GeneralUtilities.GetResourceString("ScopeLabel_OneDrive", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Lists", "PromotedLinks", GeneralUtilities.GetResourceString("ScopeLabel_PromotedLinks", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "CommunityBadges", GeneralUtilities.GetResourceString("ScopeLabel_CommunityBadges", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "CommunityCategories", GeneralUtilities.GetResourceString("ScopeLabel_CommunityCategories", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "CommunityMembers", GeneralUtilities.GetResourceString("ScopeLabel_CommunityMembers", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "CommunityDiscussionBoard", GeneralUtilities.GetResourceString("ScopeLabel_CommunityDiscussionBoard", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "CommunityReportsList", GeneralUtilities.GetResourceString("ScopeLabel_CommunityReportsList", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "ProjectSitesPages", GeneralUtilities.GetResourceString("ScopeLabel_ProjectSitesPages", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "NintexPage", GeneralUtilities.GetResourceString("ScopeLabel_Nintex", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "RenmeTo", GeneralUtilities.GetResourceString("ScopeLabel_RenmeTo", (uint)locale)));
+                    _standardScopes[locale].Add(new ScopeInfo(locale, "Other", "RenmeToWebPart", GeneralUtilities.GetResourceString("ScopeLabel_RenmeToWebPart", (uint)locale)));
+                }
+                return _standardScopes[locale].OrderBy(s => s.Group).ThenBy(s => s.Label).ToList();
             }
-            return _standardScopes[locale].OrderBy(s => s.Group).ThenBy(s => s.Label).ToList();
         }
 
         /// <summary>
@@ -758,94 +774,97 @@ namespace ZentaRel.RenmeTo.Data
         /// </summary>
         public static List<SelectorInfo> GetStandardSelectors(int locale)
         {
-            if (!_standardSelectors.ContainsKey(locale)) { _standardSelectors.Add(locale, new List<SelectorInfo>()); }
-            if (_standardSelectors[locale].Count == 0)
+            lock (_standardSelectors)
             {
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", ".ms-acal-display", GeneralUtilities.GetResourceString("SelectorLabel_CalendarHeaderRange", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", ".ms-acal-apanel", GeneralUtilities.GetResourceString("SelectorLabel_CalendarsInView", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", @"#Ribbon\.Calendar\.Calendar-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabCalendar", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", @"#Ribbon\.Calendar\.Events-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabEvents", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", @"#Ribbon\.Tasks-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabTasks", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", @"#Ribbon\.TasksList-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabTasksList", (uint)locale)));
-                // Text inside :contains is matched literally against the page text.
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", "td.ms-list-addnew:contains('this list')", GeneralUtilities.GetResourceString("SelectorLabel_DocumentManagement", (uint)locale)));
+                if (!_standardSelectors.ContainsKey(locale)) { _standardSelectors.Add(locale, new List<SelectorInfo>()); }
+                if (_standardSelectors[locale].Count == 0)
+                {
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", ".ms-acal-display", GeneralUtilities.GetResourceString("SelectorLabel_CalendarHeaderRange", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", ".ms-acal-apanel", GeneralUtilities.GetResourceString("SelectorLabel_CalendarsInView", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", @"#Ribbon\.Calendar\.Calendar-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabCalendar", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", @"#Ribbon\.Calendar\.Events-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabEvents", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", @"#Ribbon\.Tasks-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabTasks", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", @"#Ribbon\.TasksList-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabTasksList", (uint)locale)));
+                    // Text inside :contains is matched literally against the page text.
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", "td.ms-list-addnew:contains('this list')", GeneralUtilities.GetResourceString("SelectorLabel_DocumentManagement", (uint)locale)));
 
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Libraries", @"#Ribbon\.Documents\.EditCheckout\.CheckIn-Medium", GeneralUtilities.GetResourceString("SelectorLabel_CheckInDocLibraryButton", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Libraries", @"#Ribbon\.Documents\.EditCheckout\.CheckOut-Medium", GeneralUtilities.GetResourceString("SelectorLabel_CheckOutDocLibraryButton", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Libraries", "td.ms-list-addnew:contains('Upload')", GeneralUtilities.GetResourceString("SelectorLabel_DocumentManagement", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Libraries", @"#Ribbon\.Library-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabLibrary", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Libraries", @"#Ribbon\.Document-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabFiles", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Libraries", @"#Ribbon\.Documents\.EditCheckout\.CheckIn-Medium", GeneralUtilities.GetResourceString("SelectorLabel_CheckInDocLibraryButton", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Libraries", @"#Ribbon\.Documents\.EditCheckout\.CheckOut-Medium", GeneralUtilities.GetResourceString("SelectorLabel_CheckOutDocLibraryButton", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Libraries", "td.ms-list-addnew:contains('Upload')", GeneralUtilities.GetResourceString("SelectorLabel_DocumentManagement", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Libraries", @"#Ribbon\.Library-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabLibrary", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Libraries", @"#Ribbon\.Document-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabFiles", (uint)locale)));
 
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#searchInputBox", GeneralUtilities.GetResourceString("SelectorLabel_SearchBox", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#DeltaPlaceHolderLeftNavBar .ms-core-listMenu-verticalBox:nth-child(1)", GeneralUtilities.GetResourceString("SelectorLabel_SidebarLinks", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"a#createnewsite", GeneralUtilities.GetResourceString("SelectorLabel_SiteContentsSubsitesNewSubsite", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#ms-microbloginputbox", GeneralUtilities.GetResourceString("SelectorLabel_SiteNewsfeed", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#WPQ2-GettingStarted > div > span:first", GeneralUtilities.GetResourceString("SelectorLabel_GetStartedWithYourSite", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#RibbonContainer-TabRowRight", GeneralUtilities.GetResourceString("SelectorLabel_RibbonBarLinks", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#Ribbon\.RenmeTo\.HelpTab-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTab_RenmeTo", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#ctl00_site_share_button .ms-promotedActionButton-text", GeneralUtilities.GetResourceString("SelectorLabel_SiteShareButton", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @".ms-core-listMenu-horizontalBox .ms-core-listMenu-root > li:first-child", GeneralUtilities.GetResourceString("SelectorLabel_TopMenuLinks", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#searchInputBox", GeneralUtilities.GetResourceString("SelectorLabel_SearchBox", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#DeltaPlaceHolderLeftNavBar .ms-core-listMenu-verticalBox:nth-child(1)", GeneralUtilities.GetResourceString("SelectorLabel_SidebarLinks", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"a#createnewsite", GeneralUtilities.GetResourceString("SelectorLabel_SiteContentsSubsitesNewSubsite", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#ms-microbloginputbox", GeneralUtilities.GetResourceString("SelectorLabel_SiteNewsfeed", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#WPQ2-GettingStarted > div > span:first", GeneralUtilities.GetResourceString("SelectorLabel_GetStartedWithYourSite", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#RibbonContainer-TabRowRight", GeneralUtilities.GetResourceString("SelectorLabel_RibbonBarLinks", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#Ribbon\.RenmeTo\.HelpTab-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTab_RenmeTo", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @"#ctl00_site_share_button .ms-promotedActionButton-text", GeneralUtilities.GetResourceString("SelectorLabel_SiteShareButton", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", @".ms-core-listMenu-horizontalBox .ms-core-listMenu-root > li:first-child", GeneralUtilities.GetResourceString("SelectorLabel_TopMenuLinks", (uint)locale)));
 
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @"#Ribbon\.WikiPageTab\.EditAndCheckout\.Checkout-Large", GeneralUtilities.GetResourceString("SelectorLabel_CheckOutPageButton", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @"#Ribbon\.EditingTools\.CPEditTab-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabFormatText", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @"#Ribbon\.EditingTools\.CPInsert-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabInsert", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @"#Ribbon\.WikiPageTab-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabPageWiki", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @".ms-webpartzone-cell .ms-webpart-chrome", GeneralUtilities.GetResourceString("SelectorLabel_WebPartContainer", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @".js-webpart-menuCell", GeneralUtilities.GetResourceString("SelectorLabel_WebPartMenu", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @".ms-viewheadertr.ms-vhltr th:nth-child(3)", GeneralUtilities.GetResourceString("SelectorLabel_WebPartSortFilterHeader", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @"#Ribbon\.WikiPageTab\.EditAndCheckout\.Checkout-Large", GeneralUtilities.GetResourceString("SelectorLabel_CheckOutPageButton", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @"#Ribbon\.EditingTools\.CPEditTab-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabFormatText", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @"#Ribbon\.EditingTools\.CPInsert-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabInsert", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @"#Ribbon\.WikiPageTab-title", GeneralUtilities.GetResourceString("SelectorLabel_RibbonTabPageWiki", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @".ms-webpartzone-cell .ms-webpart-chrome", GeneralUtilities.GetResourceString("SelectorLabel_WebPartContainer", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @".js-webpart-menuCell", GeneralUtilities.GetResourceString("SelectorLabel_WebPartMenu", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Pages", @".ms-viewheadertr.ms-vhltr th:nth-child(3)", GeneralUtilities.GetResourceString("SelectorLabel_WebPartSortFilterHeader", (uint)locale)));
 
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", ".ms-listedit > tbody > tr:nth-child(3)", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsColumnSettings", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", ".ms-listeditnav > table > tbody > tr > td:nth-child(5)", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsCommunications", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", ".ms-listeditnav > table > tbody > tr > td:nth-child(1)", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsGeneralSettings", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", ".ms-listeditnav > table > tbody > tr > td:nth-child(3)", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPermissionManagement", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", ".ms-listedit > tbody > tr:nth-child(5)", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsViewsSettings", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", "a[href^='fldNew.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPageCreateColumn", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", "a[href^='ViewType.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPageCreateView", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", "td.ms-descriptiontext.ms-linksectionitemdescription >  a:contains('Delete this list')", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPageDeleteThisList", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", "a[href^='ListGeneralSettings.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPageListNameDescNav", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", "a[href^='/_layouts/RatingsSettings.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPageRatingSettings", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", "a[href^='LstSetng.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPageVersioningSettings", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", ".ms-listedit > tbody > tr:nth-child(3)", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsColumnSettings", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", ".ms-listeditnav > table > tbody > tr > td:nth-child(5)", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsCommunications", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", ".ms-listeditnav > table > tbody > tr > td:nth-child(1)", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsGeneralSettings", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", ".ms-listeditnav > table > tbody > tr > td:nth-child(3)", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPermissionManagement", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", ".ms-listedit > tbody > tr:nth-child(5)", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsViewsSettings", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", "a[href^='fldNew.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPageCreateColumn", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", "a[href^='ViewType.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPageCreateView", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", "td.ms-descriptiontext.ms-linksectionitemdescription >  a:contains('Delete this list')", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPageDeleteThisList", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", "a[href^='ListGeneralSettings.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPageListNameDescNav", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", "a[href^='/_layouts/RatingsSettings.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPageRatingSettings", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "ListSettings", "a[href^='LstSetng.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_ListSettingsPageVersioningSettings", (uint)locale)));
 
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "LibrarySettings", "td.ms-descriptiontext.ms-linksectionitemdescription > a:contains('Delete this document library')", GeneralUtilities.GetResourceString("SelectorLabel_LibrarySettingsPageDeleteThisDocumentLibrary", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "LibrarySettings", "td.ms-descriptiontext.ms-linksectionitemdescription > a:contains('Delete this document library')", GeneralUtilities.GetResourceString("SelectorLabel_LibrarySettingsPageDeleteThisDocumentLibrary", (uint)locale)));
 
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", "h1#pageTitle > span > span > span:contains('Site Settings')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsPageTitle", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Search')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSearch", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Site Administration')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSiteAdministration", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Site Collection Administration')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSiteCollectionAdministration", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Look and Feel')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSiteLookAndFeel", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Users and Permissions')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSiteUsersAndPermissions", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Galleries')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSiteWebDesignGalleries", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Site Actions')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSiteActions", (uint)locale)));
-                // GetLayoutsVersion is read once, when this locale's list is first filled, and the
-                // result stays cached with it.
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", $"a[href$='/_layouts/{GeneralUtilities.GetLayoutsVersion()}/deleteweb.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsLinkDeleteThisSite", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", $"a[href$='/_layouts/{GeneralUtilities.GetLayoutsVersion()}/people.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsLinkPeopleAndGroups", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", $"a[href$='/_layouts/{GeneralUtilities.GetLayoutsVersion()}/savetmpl.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsLinkSaveSiteAsTemplate", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", $"a[href$='/_layouts/{GeneralUtilities.GetLayoutsVersion()}/user.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsLinkSitePermissions", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", $"a[href$='/_layouts/{GeneralUtilities.GetLayoutsVersion()}/navoptions.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsLinkTreeView", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", @"#Ribbon\.Permission\.Add\.NewGroup-Large", GeneralUtilities.GetResourceString("SelectorLabel_CreateGroupButton", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", @"#Ribbon\.Permission\.Modify\.RemovePerms-Large", GeneralUtilities.GetResourceString("SelectorLabel_RemoveUserPermissionsButton", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", "h1#pageTitle > span > span > span:contains('Site Settings')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsPageTitle", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Search')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSearch", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Site Administration')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSiteAdministration", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Site Collection Administration')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSiteCollectionAdministration", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Look and Feel')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSiteLookAndFeel", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Users and Permissions')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSiteUsersAndPermissions", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Galleries')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSiteWebDesignGalleries", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", ".ms-linksection-level1 td h3:contains('Site Actions')", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsSiteActions", (uint)locale)));
+                    // GetLayoutsVersion is read once, when this locale's list is first filled, and the
+                    // result stays cached with it.
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", $"a[href$='/_layouts/{GeneralUtilities.GetLayoutsVersion()}/deleteweb.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsLinkDeleteThisSite", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", $"a[href$='/_layouts/{GeneralUtilities.GetLayoutsVersion()}/people.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsLinkPeopleAndGroups", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", $"a[href$='/_layouts/{GeneralUtilities.GetLayoutsVersion()}/savetmpl.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsLinkSaveSiteAsTemplate", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", $"a[href$='/_layouts/{GeneralUtilities.GetLayoutsVersion()}/user.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsLinkSitePermissions", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", $"a[href$='/_layouts/{GeneralUtilities.GetLayoutsVersion()}/navoptions.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsLinkTreeView", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", @"#Ribbon\.Permission\.Add\.NewGroup-Large", GeneralUtilities.GetResourceString("SelectorLabel_CreateGroupButton", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", @"#Ribbon\.Permission\.Modify\.RemovePerms-Large", GeneralUtilities.GetResourceString("SelectorLabel_RemoveUserPermissionsButton", (uint)locale)));
 
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", ".ms-vl-apptile:not(#apptile-appadd)", GeneralUtilities.GetResourceString("SelectorLabel_SiteContentsApps", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", "#appsTable .ms-vl-sectionHeaderRow:nth-child(1) > .ms-alignRight", GeneralUtilities.GetResourceString("SelectorLabel_SiteContentsHeaderLinks", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", "#appsTable .ms-vl-sectionHeader h2:contains('Subsites')", GeneralUtilities.GetResourceString("SelectorLabel_SiteContentsSubsites", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", "#apptile-appadd", GeneralUtilities.GetResourceString("SelectorLabel_SiteContentsAddAnApp", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", ".ms-vl-apptile:not(#apptile-appadd)", GeneralUtilities.GetResourceString("SelectorLabel_SiteContentsApps", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", "#appsTable .ms-vl-sectionHeaderRow:nth-child(1) > .ms-alignRight", GeneralUtilities.GetResourceString("SelectorLabel_SiteContentsHeaderLinks", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", "#appsTable .ms-vl-sectionHeader h2:contains('Subsites')", GeneralUtilities.GetResourceString("SelectorLabel_SiteContentsSubsites", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", "#apptile-appadd", GeneralUtilities.GetResourceString("SelectorLabel_SiteContentsAddAnApp", (uint)locale)));
 
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", "a.ms-lstItmLinkAnchor.ms-ellipsis-a[onclick^='ShowECBMenuForTr']:first", GeneralUtilities.GetResourceString("SelectorLabel_ListItemEllipsis", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Libraries", "a.ms-lstItmLinkAnchor.ms-ellipsis-a[onclick^='OpenCalloutAndSelectItem']:first", GeneralUtilities.GetResourceString("SelectorLabel_LibraryItemDocumentEllipsis", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Lists", "a.ms-lstItmLinkAnchor.ms-ellipsis-a[onclick^='ShowECBMenuForTr']:first", GeneralUtilities.GetResourceString("SelectorLabel_ListItemEllipsis", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Libraries", "a.ms-lstItmLinkAnchor.ms-ellipsis-a[onclick^='OpenCalloutAndSelectItem']:first", GeneralUtilities.GetResourceString("SelectorLabel_LibraryItemDocumentEllipsis", (uint)locale)));
 
-                // This link uses a fixed layouts segment, 15, rather than GetLayoutsVersion.
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", "a[href$='/_layouts/15/designgallery.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsLinkChangeTheLook", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", ".ms-navedit-editSpan", GeneralUtilities.GetResourceString("SelectorLabel_NavigationBarsEditLinks", (uint)locale)));
+                    // This link uses a fixed layouts segment, 15, rather than GetLayoutsVersion.
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "SiteSettings", "a[href$='/_layouts/15/designgallery.aspx']", GeneralUtilities.GetResourceString("SelectorLabel_SiteSettingsLinkChangeTheLook", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", ".ms-navedit-editSpan", GeneralUtilities.GetResourceString("SelectorLabel_NavigationBarsEditLinks", (uint)locale)));
 
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", ".ms-csrlistview-controldiv > .ms-pivotControl-container", GeneralUtilities.GetResourceString("SelectorLabel_ViewsSelector", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", ".ms-csrlistview-controldiv > .ms-pivotControl-container", GeneralUtilities.GetResourceString("SelectorLabel_ViewsSelector", (uint)locale)));
 
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", "#O365_MainLink_NavMenu", GeneralUtilities.GetResourceString("SelectorLabel_SuiteBar_NavMenu", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", ".o365cs-nav-navMenu > div", GeneralUtilities.GetResourceString("SelectorLabel_SuiteBar_NavMenu_Tiles", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", "#O365_MainLink_Settings", GeneralUtilities.GetResourceString("SelectorLabel_SuiteBar_Settings", (uint)locale)));
-                _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", "#O365_MainLink_Me", GeneralUtilities.GetResourceString("SelectorLabel_SuiteBar_Me", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", "#O365_MainLink_NavMenu", GeneralUtilities.GetResourceString("SelectorLabel_SuiteBar_NavMenu", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", ".o365cs-nav-navMenu > div", GeneralUtilities.GetResourceString("SelectorLabel_SuiteBar_NavMenu_Tiles", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", "#O365_MainLink_Settings", GeneralUtilities.GetResourceString("SelectorLabel_SuiteBar_Settings", (uint)locale)));
+                    _standardSelectors[locale].Add(new SelectorInfo(locale, "Other", "#O365_MainLink_Me", GeneralUtilities.GetResourceString("SelectorLabel_SuiteBar_Me", (uint)locale)));
+                }
+                return _standardSelectors[locale].OrderBy(s => s.Group).ThenBy(s => s.Label).ToList();
             }
-            return _standardSelectors[locale].OrderBy(s => s.Group).ThenBy(s => s.Label).ToList();
         }
         #endregion
     }
