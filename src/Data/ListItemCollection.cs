@@ -27,11 +27,12 @@ namespace ZentaRel.RenmeTo.Data
 
         /// <summary>
         /// Loads the next page into ItemCollection on the first call, or once startIndex passes the
-        /// rows already held. It reuses and changes the StartPosition of the shared query.
+        /// rows already held. It reuses and changes the StartPosition of the shared query. The last
+        /// page, which has no position of a next page, is kept.
         /// </summary>
         public void Fill(int startIndex)
         {
-            if (this.Query.StartPosition == null || startIndex >= ItemCollection.Count)
+            if (ItemCollection.ListItemCollectionPosition != null && (this.Query.StartPosition == null || startIndex >= ItemCollection.Count))
             {
                 this.Query.StartPosition = ItemCollection.ListItemCollectionPosition;
                 ItemCollection = ItemCollection.List.GetItems(this.Query);
