@@ -39,17 +39,16 @@ namespace ZentaRel.RenmeTo.Data {
         }
 
         /// <summary>
-        /// Process-wide caches that map IDs to display strings, each guarded by its own lock. Both
-        /// share one expiry time, and every hit or refresh pushes that time 15 minutes ahead.
+        /// Process-wide caches that map IDs to display strings, guarded by one lock, since both
+        /// share one expiry time; every hit or refresh pushes that time 15 minutes ahead.
         /// </summary>
         private static Dictionary<Guid, string> _webApplicationNames = null;
         private static Dictionary<Guid, string> _siteUrls = null;
-        private static object _lock1 = null, _lock2 = null;
+        private static object _lock1 = null;
         private static DateTime _expires = DateTime.MinValue;
 
         static Activity() {
             _lock1 = new object();
-            _lock2 = new object();
             _expires = DateTime.MinValue;
             _siteUrls = new Dictionary<Guid, string>();
             _webApplicationNames = new Dictionary<Guid, string>();
@@ -96,6 +95,7 @@ namespace ZentaRel.RenmeTo.Data {
                         }
                         catch { }
                     }
+                    catch { }
                 });
 
                 // The entry is overwritten rather than added, because an expired entry for the
@@ -121,7 +121,7 @@ namespace ZentaRel.RenmeTo.Data {
                 return null;
             }
 
-            lock (_lock2) {
+            lock (_lock1) {
                 // if the dictionary already contains 'webApplicationId' use it and don't query the OM
                 if (_webApplicationNames.ContainsKey(webApplicationId) && _expires >= DateTime.UtcNow) {
                     _expires = DateTime.UtcNow.AddMinutes(15);
