@@ -182,6 +182,7 @@ namespace ZentaRel.RenmeTo.Tests
             string series = farm.Get(Service + "GetAllClicks" + range + "&rangeGroupType=Day").Text;
             Func<DateTime, long> ms = day => (long)(day - new DateTime(1970, 1, 1)).TotalMilliseconds;
             Assert.Equal(new[] { $"1 {ms(today.AddDays(-1))}", $"3 {ms(today)}" }, Regex.Matches(series, "\"ClickCount\":(\\d+),\"Date\":\"\\\\/Date\\((\\d+)\\)[^}]*sites\\\\/team\"").Cast<Match>().Select(m => m.Groups[1] + " " + m.Groups[2]));
+            Assert.Equal(2, Count(series, "\"ClickCount\"")); // the end day's bucket once
             string ranking = farm.Get(Service + "GetClicksByItem" + range + "&pageSize=10&pageNumber=1&sortField=title&ascending=true").Text;
             Assert.Equal(new[] { "1 Page layout 25", "3 Welcome video 75" }, Regex.Matches(ranking, "\"ClickCount\":(\\d+).*?\"RibbonItemTitle\":\"([^\"]+)\".*?\"Percentage\":(\\d+)").Cast<Match>().Select(m => $"{m.Groups[1]} {m.Groups[2]} {m.Groups[3]}"));
             Assert.Contains("\"TotalClicks\":4,\"TotalItems\":2", ranking);
@@ -200,6 +201,20 @@ namespace ZentaRel.RenmeTo.Tests
                 farm.Get(Service + "GetJobSchedulerUrl").Text);
             Assert.True(farm.Run("Get-SPTimerJob"));
             Assert.Contains("job-renmeto-analytics\nTitle    : RenmeTo Analytics Data Job\nSchedule : daily at 03:00:00", farm.Out.ToString().Replace("\r", ""));
+        }
+
+        [Fact]
+        public void ClicksByItemSortByLocaleDescending()
+        {
+            var (farm, sql) = Clicked();
+            var click = Call(sql, "SharePoint_RenmeTo_Staging", "GetActivities", "@count", 1).Single();
+            click["RibbonItemLocale"] = 1031;
+            for (int i = 0; i < 3; i++) // the Welcome video in German, clicked most
+                Call(sql, "SharePoint_RenmeTo_Staging", "InsertActivity", click.SelectMany(c => new[] { "@" + c.Key, c.Value }).ToArray());
+            Assert.True(farm.RunInRequest("Start-SPTimerJob -Identity job-renmeto-analytics"), farm.Err.ToString());
+            var today = DateTime.UtcNow.Date;
+            string ranking = farm.Get(Service + $"GetClicksByItem?startDate={today.AddDays(-1):yyyy-MM-dd}T00:00:00.000Z&endDate={today:yyyy-MM-dd}T00:00:00.000Z&webApplicationId={Guid.Empty}&siteId={Guid.Empty}&locale=0&pageSize=10&pageNumber=1&sortField=locale&ascending=false").Text;
+            Assert.Equal(new[] { "1033", "1033", "1031" }, Regex.Matches(ranking, "\"RibbonItemLocale\":(\\d+),\"RibbonItemTitle\"").Cast<Match>().Select(m => m.Groups[1].Value));
         }
 
         [Fact]

@@ -130,6 +130,7 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Equal(500, fault.Status);
             Assert.StartsWith("application/json", fault.Headers["Content-Type"]);
             Assert.Matches("^\\{\"ErrorDetails\":\"Unexpected end of file.*\",\"ErrorMessage\":\"Unexpected end of file has occurred. The following elements are not closed: Metadata.*\"\\}$", fault.Text);
+            Assert.DoesNotContain("ZentaRel.RenmeTo", fault.Text); // the message only, no stack trace
         }
     }
 }

@@ -19,7 +19,7 @@ namespace ZentaRel.RenmeTo.Services
     /// <summary>
     /// This class provides application analytics related service operations.
     /// </summary>
-    [System.ServiceModel.ServiceBehavior(IncludeExceptionDetailInFaults = true)]
+    [System.ServiceModel.ServiceBehavior(IncludeExceptionDetailInFaults = false)]
     [BasicHttpBindingServiceMetadataExchangeEndpointAttribute]
     [AspNetCompatibilityRequirementsAttribute(RequirementsMode = AspNetCompatibilityRequirementsMode.Required)]
     [RenmeToServiceBehavior]
@@ -112,6 +112,7 @@ namespace ZentaRel.RenmeTo.Services
                             catch (Exception e)
                             {
                                 LoggingService.LogError(LoggingCategories.AnalyticsJob, "Unable to retrieve analytics timer job URL.", e);
+                                throw;
                             }
                             finally
                             {
@@ -801,14 +802,6 @@ namespace ZentaRel.RenmeTo.Services
                                 {
                                     Date = endDate,
                                     ClickCount = 0
-                                });
-                            }
-                            else
-                            {
-                                clicks.Add(new T
-                                {
-                                    Date = click.Date,
-                                    ClickCount = click.ClickCount
                                 });
                             }
                         }

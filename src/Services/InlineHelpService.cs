@@ -15,7 +15,7 @@ namespace ZentaRel.RenmeTo.Services
     /// Unhandled exceptions are turned into JSON faults by the error handler that
     /// RenmeToServiceBehavior installs, so callers get an HTTP 500 with a message body.
     /// </summary>
-    [ServiceBehavior(IncludeExceptionDetailInFaults = true)]
+    [ServiceBehavior(IncludeExceptionDetailInFaults = false)]
     [BasicHttpBindingServiceMetadataExchangeEndpoint]
     [RenmeToServiceBehavior]
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Required)]

@@ -129,7 +129,7 @@ namespace ZentaRel.RenmeTo.Services
                 var errorInfo = new RenmeToServiceErrorInfo()
                 {
                     ErrorMessage = error.Message,
-                    ErrorDetails = LoggingService.FormatException(error)
+                    ErrorDetails = error.Message
                 };
 
                 // An empty action is used because the fault is a plain JSON body, not a SOAP
