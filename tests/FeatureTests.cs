@@ -3,6 +3,7 @@ using System.Linq;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Xunit;
+using ZentaRel.RenmeTo.Cmdlets;
 using ZentaRel.RenmeTo.Data;
 using ZentaRel.RenmeTo.TimerJobs;
 
@@ -49,6 +50,8 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Equal("1.2.0.0", web.AllProperties["ZentaRel.RenmeTo.HelpProvider_FeatureVersion"]);
             Assert.Contains("HelpProvider feature is already enabled", farm.Err.ToString());
             Assert.Contains($"Url         : {Help}\nIsWebAppHub : False\nIsFarmHub   : False", farm.Out.ToString().Replace("\r", ""));
+            object site = Assert.Single(new SPCmdletGetHelpProviderSite().Invoke().Cast<object>()); // one pipeline object per site
+            Assert.Equal(Help, site.GetType().GetProperty("Url").GetValue(site));
         }
 
         [Fact]

@@ -75,7 +75,7 @@ namespace ZentaRel.RenmeTo.Cmdlets
             
             // The sites are emitted as anonymous objects with three properties, which keeps the
             // private Details type out of the pipeline output.
-            this.WriteObject(collection.Select(detail => new {detail.Url, detail.IsWebAppHub, detail.IsFarmHub }));
+            this.WriteObject(collection.Select(detail => new {detail.Url, detail.IsWebAppHub, detail.IsFarmHub }), true);
         }
 
         class Details

@@ -72,7 +72,7 @@ namespace ZentaRel.RenmeTo.Cmdlets
                                 Description = element.Attribute("Description") == null ? "" : element.Attribute("Description").Value,
                             });
 
-                        this.WriteObject(tabOverrides);
+                        this.WriteObject(tabOverrides, true);
                     }
                 }
             }

@@ -49,6 +49,20 @@ namespace System.Management.Automation
             CommandRuntime?.WriteObject(sendToPipeline);
         }
 
+        // With enumerateCollection, a collection goes to the pipeline one element at a time, as PowerShell does.
+        public void WriteObject(object sendToPipeline, bool enumerateCollection)
+        {
+            if (enumerateCollection && sendToPipeline is IEnumerable items && !(sendToPipeline is string))
+            {
+                foreach (object item in items)
+                {
+                    WriteObject(item);
+                }
+                return;
+            }
+            WriteObject(sendToPipeline);
+        }
+
         public void WriteError(ErrorRecord errorRecord)
         {
             if (CommandRuntime == null)
