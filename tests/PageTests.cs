@@ -178,6 +178,20 @@ namespace ZentaRel.RenmeTo.Tests
         }
 
         [Fact]
+        public void ManageItemsGridShowsItemsWithoutLocaleEntriesAndThoseTaggedDefault()
+        {
+            var farm = Help_();
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "<RenmeTo><RibbonItem Title='No entries' RenmeToScope=';#WebPage;#' />"
+                + "<RibbonItem Title='Tagged' RenmeToScope=';#WebPage;#'><RenmeToXml><Items><Item Locale='Default' Title='Tagged default' Link='https://help.example/tagged' />"
+                + "</Items></RenmeToXml></RibbonItem></RenmeTo>");
+            Assert.True(farm.Run($"Import-RenmeToHelpItems -HelpProviderSite {Help} -InputFile {file}"), farm.Err.ToString());
+            string rows = Rows(farm.Get(Pages + "ManageRenmeToHelpItems.aspx").Text);
+            Assert.Contains("6_ No entries", rows); // core fields only
+            Assert.Contains("7_Default Tagged default", rows);
+        }
+
+        [Fact]
         public void ManageItemsDeletesItems()
         {
             var farm = Help_();

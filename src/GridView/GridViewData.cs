@@ -75,8 +75,11 @@ namespace ZentaRel.RenmeTo.GridView {
                 // The full rows were needed only to collect values; they are replaced by one row
                 // per distinct value of the requested column, with every other column left unset.
                 data.Rows.Clear();
-                // Rows are added in first-seen order, so the dropdown shows values in the order
-                // they occur in the view.
+                // The values are sorted before their rows are added, so the dropdown lists them in
+                // order.
+                scopes.Sort();
+                selectors.Sort();
+                permissions.Sort();
                 if (filterField == "RenmeToPermissions") {
                     foreach (string s in permissions) {
                         DataRow row = data.Rows.Add(new object[] { });
@@ -95,12 +98,6 @@ namespace ZentaRel.RenmeTo.GridView {
                         row["RenmeToSelector"] = s;
                     }
                 }
-
-                // These sorts run after the rows are already added, so they do not change the
-                // order of the dropdown entries.
-                scopes.Sort();
-                selectors.Sort();
-                permissions.Sort();
             }
             
         }
@@ -162,7 +159,7 @@ namespace ZentaRel.RenmeTo.GridView {
                     // selector.
                     var xmlDoc = new XmlDocument();
                     XmlNodeList xmlNodes = null;
-                    string value = item[list.Fields.GetFieldByInternalName("RenmeToXml").Id].ToString();
+                    string value = item[list.Fields.GetFieldByInternalName("RenmeToXml").Id]?.ToString();
                     if (!string.IsNullOrEmpty(value)) {
                         xmlDoc.LoadXml(value);
                         xmlNodes = xmlDoc.SelectNodes("//Item");
@@ -175,9 +172,9 @@ namespace ZentaRel.RenmeTo.GridView {
                             PopulateCoreFields(locale, row, item, source);
                             if (scopes.Count > 0) {
                                 // Indexing by i is valid only when this list is the one driving
-                                // the loop; with both flags set, scopes[i] can run past the end of
-                                // the scope list.
-                                if (expandScopes) {
+                                // the loop; with both flags set the selectors drive it and the
+                                // scopes are joined.
+                                if (expandScopes && !expandSelectors) {
                                     row["RenmeToScope"] = scopes[i];
                                 }
                                 else {
@@ -204,13 +201,13 @@ namespace ZentaRel.RenmeTo.GridView {
                     else {
                         foreach (XmlElement node in xmlNodes) {
                             // When a specific locale is requested, default entries are skipped.
-                            // When no locale is requested, the second test still requires an exact
-                            // empty match, so an entry tagged "Default" is skipped too.
+                            // When no locale is requested, entries with an empty locale or one
+                            // tagged "Default" are kept.
                             if ((node.GetAttribute("Locale") == "Default" || node.GetAttribute("Locale") == "") && locale != "") {
                                 continue;
                             }
                             else {
-                                if (node.GetAttribute("Locale") != locale) {
+                                if (node.GetAttribute("Locale") != locale && node.GetAttribute("Locale") != "Default") {
                                     continue;
                                 }
                             }
@@ -220,7 +217,7 @@ namespace ZentaRel.RenmeTo.GridView {
                             DataRow row = dt.Rows.Add(new object[] { });
                             PopulateCoreFields(locale, row, item, source);
                             if (scopes.Count > 0) {
-                                if (expandScopes) {
+                                if (expandScopes && !expandSelectors) {
                                     row["RenmeToScope"] = scopes[i];
                                 }
                                 else {
