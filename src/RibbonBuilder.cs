@@ -517,10 +517,17 @@ namespace ZentaRel.RenmeTo
                 if (!string.IsNullOrEmpty(pattern))
                 {
                     string currentUrl = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
-                    Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
-                    if (regex.IsMatch(currentUrl))
+                    try
                     {
-                        filterValue = filterValue + ";RegularExpression;";
+                        Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
+                        if (regex.IsMatch(currentUrl))
+                        {
+                            filterValue = filterValue + ";RegularExpression;";
+                        }
+                    }
+                    catch (Exception exception)
+                    {
+                        LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process the regular expression. Pattern: " + pattern + "; Source: " + currentUrl, exception);
                     }
                 }
             }
@@ -754,8 +761,16 @@ namespace ZentaRel.RenmeTo
                             if (!string.IsNullOrEmpty(input))
                             {
                                 string text = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
-                                Regex regex = new Regex(input, RegexOptions.IgnoreCase);
-                                bool flag6 = regex.IsMatch(text);
+                                bool flag6 = false;
+                                try
+                                {
+                                    Regex regex = new Regex(input, RegexOptions.IgnoreCase);
+                                    flag6 = regex.IsMatch(text);
+                                }
+                                catch (Exception exception)
+                                {
+                                    LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process the regular expression. Pattern: " + input + "; Source: " + text, exception);
+                                }
                                 if (flag6)
                                 {
                                     str9 = str9 + ";RegularExpression;";
@@ -851,9 +866,11 @@ namespace ZentaRel.RenmeTo
                     try
                     {
                         WebRequest request = WebRequest.Create(string.Format("https://helpitems.example/HelpApp.svc/GetLiteHelpItems?locale={0}&version={1}", defaultLocale, version));
-                        WebResponse response = request.GetResponse();
-                        StreamReader reader = new StreamReader(response.GetResponseStream());
-                        str = reader.ReadToEnd();
+                        using (WebResponse response = request.GetResponse())
+                        using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                        {
+                            str = reader.ReadToEnd();
+                        }
                     }
                     finally
                     {
@@ -1166,7 +1183,7 @@ namespace ZentaRel.RenmeTo
             StringBuilder builder = new StringBuilder();
             if (ignoreContextualFilter)
             {
-                filterValues = customFilterValues;
+                filterValues = new List<string>(customFilterValues);
             }
             filterValues.Add("");
             builder.Append("<Where>");
@@ -1331,8 +1348,16 @@ namespace ZentaRel.RenmeTo
                         else
                         {
                             string text = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
-                            Regex regex = new Regex(input, RegexOptions.IgnoreCase);
-                            flag3 = regex.IsMatch(text);
+                            flag3 = false;
+                            try
+                            {
+                                Regex regex = new Regex(input, RegexOptions.IgnoreCase);
+                                flag3 = regex.IsMatch(text);
+                            }
+                            catch (Exception exception)
+                            {
+                                LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process the regular expression. Pattern: " + input + "; Source: " + text, exception);
+                            }
                         }
                         if (ignoreContextualFilter && (customFilterValues.Count == 0))
                         {

@@ -48,6 +48,22 @@ namespace ZentaRel.RenmeTo.Tests
         }
 
         [Fact]
+        public void HelpTabSkipsAnItemWhosePatternDoesNotParse()
+        {
+            string file = Path.GetTempFileName(), item = "<RibbonItem Title='{0}' RenmeToUniqueId='8d7c0a52-5b1e-4f0e-9a51-2c3f4e5a6b1{1}' RenmeToSize='Medium' RenmeToScope=';#RegularExpression;#' "
+                + "RenmeToMetadataXml='&lt;Metadata&gt;&lt;RegularExpression&gt;{2}&lt;/RegularExpression&gt;&lt;/Metadata&gt;'><RenmeToXml><Items><Item Locale='' Title='{0}' Link='https://help.example/x' Group='Start' /></Items></RenmeToXml></RibbonItem>";
+            File.WriteAllText(file, "<RenmeTo>" + string.Format(item, "Broken pattern", 1, "/sites/(team") + string.Format(item, "Team pages", 2, "/sites/team/") + "</RenmeTo>");
+            var farm = Team_(file);
+            string ribbon = Ribbon(farm.Get(Page).Text);
+            Assert.Contains("LabelText=&quot;Team pages&quot;", ribbon);
+            Assert.DoesNotContain("Broken pattern", ribbon);
+            // The web part's own scope, contextual filter ignored, takes every item of it.
+            string part = farm.Get(Page + "?ScopeKey=RegularExpression&GroupFilter=Start&IgnoreContextualFilter=true").Text.Split(new[] { "ms-webpartzone-cell" }, 0)[1];
+            Assert.Contains("<span class=\"ms-cui-ctl-mediumlabel\">Team pages</span>", part);
+            Assert.Contains("<li>Ribbon.RenmeTo.HelpTabWebPart</li>", Ribbon(farm.Get(Page + "?ScopeKey=RegularExpression&GroupFilter=Start&IgnoreContextualFilter=true&OverrideTab=true").Text));
+        }
+
+        [Fact]
         public void PageHeadAddsTrackingInlineHelpAndTheEditModeBanner()
         {
             var farm = Team_();
