@@ -1950,7 +1950,10 @@ namespace ZentaRel.RenmeTo.ApplicationPages
         /// </param>
         protected void DeleteButtonClick(object sender, EventArgs args)
         {
-            SPUtility.ValidateFormDigest();
+            if (!(SPUtility.ValidateFormDigest() && this.Page.IsPostBack))
+            {
+                throw new SecurityException("The security validation for the page has failed.");
+            }
 
             var list = SettingsUtilities.GetRenmeToHelpProviderList(this.Site);
 
