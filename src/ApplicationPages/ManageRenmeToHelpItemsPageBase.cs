@@ -230,7 +230,10 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             {
                 // Every postback is checked against the SharePoint form digest before any handler
                 // runs.
-                SPUtility.ValidateFormDigest();
+                if (!SPUtility.ValidateFormDigest())
+                {
+                    throw new System.Security.SecurityException("The security validation for the page has failed.");
+                }
             }
         }
 
