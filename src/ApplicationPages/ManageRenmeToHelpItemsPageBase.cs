@@ -805,7 +805,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             xmldoc.XmlResolver = null;
             // The RenmeToXml field holds one Item element per locale version; an item whose XML
             // is empty is deleted outright because there is no per-locale version left to remove.
-            string xml = listItem[list.Fields.GetFieldByInternalName("RenmeToXml").Id].ToString();
+            string xml = listItem[list.Fields.GetFieldByInternalName("RenmeToXml").Id]?.ToString();
             if (string.IsNullOrEmpty(xml))
             {
                 listItem.Delete();
