@@ -33,7 +33,7 @@ namespace ZentaRel.RenmeTo.Tests
         // and gives "__CALLBACKID=..." and "__CALLBACKPARAM=...".
         private static WebHost.Answer Submit(Farm farm, string url, string page, string button, params string[] fields)
         {
-            var inputs = Regex.Matches(page ?? farm.Get(url).Text, "<(?<t>select|textarea)\\b(?<a>[^>]*)>(?<b>.*?)</\\k<t>>|<(?<t>input)\\b(?<a>[^>]*)>", RegexOptions.Singleline)
+            var inputs = Regex.Matches(page ?? farm.Get(url).Text, "<(?<t>select|textarea)\\b(?<a>[^>]*)>(?<b>.*?)</\\k<t>>|<(?<t>input)\\b(?<a>(?:[^>\"]|\"[^\"]*\")*)>", RegexOptions.Singleline)
                 .Cast<Match>().Select(m => new { Tag = m.Groups["t"].Value, Body = m.Groups["b"].Value, A = Regex.Matches(m.Groups["a"].Value, "([\\w-]+)=\"([^\"]*)\"")
                     .Cast<Match>().ToDictionary(a => a.Groups[1].Value, a => WebUtility.HtmlDecode(a.Groups[2].Value)) })
                 .Where(i => i.A.ContainsKey("name") && !i.A.ContainsKey("disabled")).ToList();
@@ -327,6 +327,20 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Equal("/sites/help/_layouts/15/ZentaRel.RenmeTo/ManageRenmeToHelpItems.aspx", answer.Headers["Location"]);
             Assert.Matches("(?s)Original0\">Administration<.*Original1\">Getting started<", farm.Get(url).Text);
             Assert.Contains("<td>Getting started</td>", farm.Get(Pages + "ManageRenmeToHelpItems.aspx").Text);
+        }
+
+        [Fact]
+        public void RenameGroupsShowsAGroupNameWithMarkupAsTextAndRenamesIt()
+        {
+            var farm = Help_();
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "<RenmeTo><RibbonItem Title='Hints' RenmeToSize='Small' RenmeToScope=';#WebPage;#'><RenmeToXml><Items>"
+                + "<Item Locale='' Title='Hints' Link='https://help.example/hints' Group='&lt;i&gt;Tips&lt;/i&gt;' /></Items></RenmeToXml></RibbonItem></RenmeTo>");
+            Assert.True(farm.Run($"Import-RenmeToHelpItems -HelpProviderSite {Help} -InputFile {file}"), farm.Err.ToString());
+            string url = Pages + "RenameRenmeToHelpItemGroups.aspx?locale=0", page = farm.Get(url).Text;
+            Assert.Contains("Original2\">&lt;i&gt;Tips&lt;/i&gt;</span>", page);
+            Assert.Equal(302, Submit(farm, url, page, "renameButton", "New2=Tips").Status);
+            Assert.Contains("Original2\">Tips</span>", farm.Get(url).Text);
         }
     }
 }

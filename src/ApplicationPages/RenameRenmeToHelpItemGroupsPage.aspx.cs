@@ -135,7 +135,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 					// This placeholder is the lookup key for items with no group, and it must
 					// match the literal compared in RenameOkButtonClick.
 					if (String.IsNullOrEmpty(originalGroup))
-						originalGroup = "&lt;empty&gt;";
+						originalGroup = "<empty>";
 					
 					var groupSequence = 0;
 					// A missing or unparsable GroupSequence leaves 0, meaning no order set.
@@ -293,7 +293,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
 				// The group is found by the label text, not by row position, so an edit lands on
 				// the right group even if the order has changed.
-				var gr = replacements[_previousLcid].First(gp => gp.Original == originalLabel.Text);
+				var gr = replacements[_previousLcid].First(gp => SPHttpUtility.HtmlEncode(gp.Original) == originalLabel.Text);
 				gr.New = newTextBox.Text.Trim();
 
 				var ss = 0;
@@ -351,7 +351,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 					if (originalLabel == null || newTextBox == null || sequenceTextBox == null)
 						continue;
 
-					originalLabel.Text = r[i].Original;
+					originalLabel.Text = SPHttpUtility.HtmlEncode(r[i].Original);
 					newTextBox.Text = r[i].New;
 					if (r[i].Sequence > 0)
 						sequenceTextBox.Text = r[i].Sequence.ToString();
@@ -417,7 +417,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
 							GroupReplacement replaceWith = null;
 							// The placeholder entry matches items whose Group is missing or empty.
-							foreach (var gr in adapter.Where(gr => gr.Original == group || (gr.Original == "&lt;empty&gt;" && String.IsNullOrEmpty(group))))
+							foreach (var gr in adapter.Where(gr => gr.Original == group || (gr.Original == "<empty>" && String.IsNullOrEmpty(group))))
 							{
 								replaceWith = gr;
 								break;
