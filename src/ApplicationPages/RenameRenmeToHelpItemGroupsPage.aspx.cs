@@ -66,7 +66,8 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
 				var localeInPageRequest = 0;
 				if (!String.IsNullOrEmpty(Request["locale"])
-				    && Int32.TryParse(Request["locale"], out localeInPageRequest))
+				    && Int32.TryParse(Request["locale"], out localeInPageRequest)
+				    && localeDropDownList.Items.FindByValue(localeInPageRequest.ToString()) != null)
 				{
 					localeDropDownList.SelectedValue = localeInPageRequest.ToString();
 				}
