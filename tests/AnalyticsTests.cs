@@ -188,6 +188,9 @@ namespace ZentaRel.RenmeTo.Tests
             string dashboard = farm.Get(Team + "/_layouts/15/ZentaRel.RenmeTo/Analytics.aspx", new NameValueCollection { ["Accept-Language"] = "en-US" }).Text;
             Assert.Contains("Analytics.js", dashboard);
             Assert.DoesNotContain("The RenmeTo analytics warehouse database is not set up", dashboard);
+            // Without a language, or with one that is no culture, the dates follow the web's locale.
+            Assert.Contains("var _renmeToUserLCID = 1033;", farm.Get(Team + "/_layouts/15/ZentaRel.RenmeTo/Analytics.aspx").Text);
+            Assert.Contains("var _renmeToUserLCID = 1033;", farm.Get(Team + "/_layouts/15/ZentaRel.RenmeTo/Analytics.aspx", new NameValueCollection { ["Accept-Language"] = "tlh" }).Text);
         }
 
         [Fact]

@@ -52,8 +52,16 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             get 
             {
                 // Uses only the browser's first preferred language; CreateSpecificCulture maps a
-                // neutral tag to a specific culture, so "de" becomes "de-DE".
-                System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CreateSpecificCulture(HttpContext.Current.Request.UserLanguages[0]);
+                // neutral tag to a specific culture, so "de" becomes "de-DE". Without a language,
+                // or with one that is no known culture, the web's locale is used.
+                System.Globalization.CultureInfo culture = SPContext.Current.Web.Locale;
+                try
+                {
+                    culture = System.Globalization.CultureInfo.CreateSpecificCulture(HttpContext.Current.Request.UserLanguages?.FirstOrDefault() ?? culture.Name);
+                }
+                catch (System.Globalization.CultureNotFoundException)
+                {
+                }
                 string cultureCode = culture.Name;
                 string dateLocale = culture.Name;
                 int localeId = culture.LCID;
