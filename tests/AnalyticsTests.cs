@@ -99,7 +99,7 @@ namespace ZentaRel.RenmeTo.Tests
         {
             var farm = Team_();
             var answer = Provision(farm, "");
-            Assert.Equal(500, answer.Status);
+            Assert.Equal(200, answer.Status); // refused on the page
             Assert.Contains("A database server name is required.", answer.Text);
             var sql = Provisioned(farm);
             Assert.Equal("1.1.0.0", Call(sql, "SharePoint_RenmeTo_Staging", "GetVersionInfo").Single()["Version"]);
@@ -143,8 +143,8 @@ namespace ZentaRel.RenmeTo.Tests
             string page = farm.Get(Admin).Text;
             Assert.Contains("<h3>Staging database</h3>", page);
             Assert.Contains("value=\"SharePoint_RenmeTo_Warehouse\"", page);
-            var answer = farm.PostBack(Admin, page, "dbSection_Staging$DatabaseServer=127.0.0.1,1", "OkButton=OK");
-            Assert.Equal(500, answer.Status);
+            var answer = farm.PostBack(Admin, page, "dbSection_Staging$DatabaseServer=127.0.0.1,1", "dbSection_Warehouse$DatabaseServer=127.0.0.1,1", "OkButton=OK");
+            Assert.Equal(200, answer.Status); // refused on the page
             Assert.Contains("Cannot connect to database server &quot;127.0.0.1,1&quot;", answer.Text);
             // Unticking the box hides the databases: they are not validated, and the switch alone is saved.
             answer = farm.PostBack(Admin, page.Replace(" checked=\"checked\"", ""), "dbSection_Staging$DatabaseServer=127.0.0.1,1", "OkButton=OK");

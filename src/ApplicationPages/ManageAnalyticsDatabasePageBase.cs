@@ -147,7 +147,15 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             // credentials), because SetDatabases will create it.
             if (!database.Exists)
             {
-                _stagingDatabaseParameters.Validate(SPDatabaseValidation.All);
+                try
+                {
+                    _stagingDatabaseParameters.Validate(SPDatabaseValidation.All);
+                }
+                catch (SPException ex)
+                {
+                    e.IsValid = false;
+                    ((CustomValidator)sender).ErrorMessage = SPHttpUtility.HtmlEncode(ex.Message);
+                }
                 return;
             }
 
@@ -155,7 +163,15 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             // differ from the stored ones or nothing is stored yet.
             if (DatabaseCredentialsChanged(_stagingDatabaseParameters, GetExistingStagingDatabase()))
             {
-                _stagingDatabaseParameters.Validate(SPDatabaseValidation.Server);
+                try
+                {
+                    _stagingDatabaseParameters.Validate(SPDatabaseValidation.Server);
+                }
+                catch (SPException ex)
+                {
+                    e.IsValid = false;
+                    ((CustomValidator)sender).ErrorMessage = SPHttpUtility.HtmlEncode(ex.Message);
+                }
                 return;
             }
 
@@ -184,13 +200,29 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
             if (!database.Exists)
             {
-                _warehouseDatabaseParameters.Validate(SPDatabaseValidation.All);
+                try
+                {
+                    _warehouseDatabaseParameters.Validate(SPDatabaseValidation.All);
+                }
+                catch (SPException ex)
+                {
+                    e.IsValid = false;
+                    ((CustomValidator)sender).ErrorMessage = SPHttpUtility.HtmlEncode(ex.Message);
+                }
                 return;
             }
 
             if (DatabaseCredentialsChanged(_warehouseDatabaseParameters, GetExistingWarehouseDatabase()))
             {
-                _warehouseDatabaseParameters.Validate(SPDatabaseValidation.Server);
+                try
+                {
+                    _warehouseDatabaseParameters.Validate(SPDatabaseValidation.Server);
+                }
+                catch (SPException ex)
+                {
+                    e.IsValid = false;
+                    ((CustomValidator)sender).ErrorMessage = SPHttpUtility.HtmlEncode(ex.Message);
+                }
                 return;
             }
 
