@@ -306,6 +306,14 @@ namespace ZentaRel.RenmeTo.Tests
         }
 
         [Fact]
+        public void ImportThatFailsAfterTheProgressPageSaysSoAndOpensTheFormAgain()
+        {
+            string url = Pages + "ImportRenmeToHelpItems.aspx?IsDlg=1", xml = "<RenmeTo><RibbonItem RenmeToUniqueId='8d7c0a52-5b1e-4f0e-9a51-2c3f4e5a6b02'><RenmeToXml>not xml</RenmeToXml></RibbonItem></RenmeTo>";
+            Assert.Contains("alert('Data at the root level is invalid. Line 1, position 1.');window.location.href='/sites/help/_layouts/15/ZentaRel.RenmeTo/ImportRenmeToHelpItems.aspx?IsDlg=1';",
+                Submit(Help_(), url, null, "importButton", "InputFile=items.xml:" + xml).Text);
+        }
+
+        [Fact]
         public void CopyLocaleVersionsToAnotherLocale()
         {
             var farm = Help_();

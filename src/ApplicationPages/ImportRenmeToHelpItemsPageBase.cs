@@ -150,7 +150,17 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                 {
                     operation.LeadingHTML = "Importing help items...";
                     operation.Begin();
-                    ExportImportUtilities.Import(renmeToHelpProviderList, helpItemsDoc, isOverwrite, SPContext.Current.Site, out addedCount, out updatedCount);
+                    try
+                    {
+                        ExportImportUtilities.Import(renmeToHelpProviderList, helpItemsDoc, isOverwrite, SPContext.Current.Site, out addedCount, out updatedCount);
+                    }
+                    catch (Exception ex)
+                    {
+                        // The progress page has been sent, so the page error literal would never
+                        // reach the browser: the message is shown and the form opened again.
+                        operation.EndScript(String.Format("alert('{0}');window.location.href='{1}';", SPHttpUtility.EcmaScriptStringLiteralEncode(ex.Message), SPHttpUtility.EcmaScriptStringLiteralEncode(Request.RawUrl)));
+                        return;
+                    }
                     StringBuilder sb = new StringBuilder();
                     sb.Append("alert('");
                     // The resource string receives the added count as {0} and the updated count as
@@ -172,8 +182,8 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             }
             catch (Exception ex)
             {
-                // Any failure, a missing list or a bad XML file included, ends up in the page
-                // error literal instead of an error page.
+                // A failure before the import begins, a missing list or a bad XML file included,
+                // ends up in the page error literal instead of an error page.
                 this.pageError.Text = SPHttpUtility.NoEncode(ex.Message);
             }
 
