@@ -305,6 +305,12 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                         SettingsUtilities.SetRenmeToHelpProviderFarmHubSiteUrl(null);
                     }
                 }
+                else
+                {
+                    // A stored hub whose site collection was deleted has no URL; its setting is
+                    // cleared all the same.
+                    SettingsUtilities.SetRenmeToHelpProviderFarmHubSiteUrl(null);
+                }
             }
 
             if (webAppsFormSection.Visible)
@@ -337,6 +343,10 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
                                     SettingsUtilities.SetRenmeToHelpProviderWebApplicationHubSiteUrl(webAp, null);
                                 }
+                            }
+                            else
+                            {
+                                SettingsUtilities.SetRenmeToHelpProviderWebApplicationHubSiteUrl(webAp, null);
                             }
                         }
                         else
