@@ -33,7 +33,7 @@ namespace ZentaRel.RenmeTo.Tests
         // and gives "__CALLBACKID=..." and "__CALLBACKPARAM=...".
         private static WebHost.Answer Submit(Farm farm, string url, string page, string button, params string[] fields)
         {
-            var inputs = Regex.Matches(page ?? farm.Get(url).Text, "<(?<t>select|textarea)\\b(?<a>[^>]*)>(?<b>.*?)</\\k<t>>|<(?<t>input)\\b(?<a>[^>]*)>", RegexOptions.Singleline)
+            var inputs = Regex.Matches(page ?? farm.Get(url).Text, "<(?<t>select|textarea)\\b(?<a>[^>]*)>(?<b>.*?)</\\k<t>>|<(?<t>input)\\b(?<a>(?:[^>\"]|\"[^\"]*\")*)>", RegexOptions.Singleline)
                 .Cast<Match>().Select(m => new { Tag = m.Groups["t"].Value, Body = m.Groups["b"].Value, A = Regex.Matches(m.Groups["a"].Value, "([\\w-]+)=\"([^\"]*)\"")
                     .Cast<Match>().ToDictionary(a => a.Groups[1].Value, a => WebUtility.HtmlDecode(a.Groups[2].Value)) })
                 .Where(i => i.A.ContainsKey("name") && !i.A.ContainsKey("disabled")).ToList();
@@ -320,6 +320,14 @@ namespace ZentaRel.RenmeTo.Tests
         }
 
         [Fact]
+        public void ImportThatFailsAfterTheProgressPageSaysSoAndOpensTheFormAgain()
+        {
+            string url = Pages + "ImportRenmeToHelpItems.aspx?IsDlg=1", xml = "<RenmeTo><RibbonItem RenmeToUniqueId='8d7c0a52-5b1e-4f0e-9a51-2c3f4e5a6b02'><RenmeToXml>not xml</RenmeToXml></RibbonItem></RenmeTo>";
+            Assert.Contains("alert('Data at the root level is invalid. Line 1, position 1.');window.location.href='/sites/help/_layouts/15/ZentaRel.RenmeTo/ImportRenmeToHelpItems.aspx?IsDlg=1';",
+                Submit(Help_(), url, null, "importButton", "InputFile=items.xml:" + xml).Text);
+        }
+
+        [Fact]
         public void CopyLocaleVersionsToAnotherLocale()
         {
             var farm = Help_();
@@ -341,6 +349,20 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Equal("/sites/help/_layouts/15/ZentaRel.RenmeTo/ManageRenmeToHelpItems.aspx", answer.Headers["Location"]);
             Assert.Matches("(?s)Original0\">Administration<.*Original1\">Getting started<", farm.Get(url).Text);
             Assert.Contains("<td>Getting started</td>", farm.Get(Pages + "ManageRenmeToHelpItems.aspx").Text);
+        }
+
+        [Fact]
+        public void RenameGroupsShowsAGroupNameWithMarkupAsTextAndRenamesIt()
+        {
+            var farm = Help_();
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "<RenmeTo><RibbonItem Title='Hints' RenmeToSize='Small' RenmeToScope=';#WebPage;#'><RenmeToXml><Items>"
+                + "<Item Locale='' Title='Hints' Link='https://help.example/hints' Group='&lt;i&gt;Tips&lt;/i&gt;' /></Items></RenmeToXml></RibbonItem></RenmeTo>");
+            Assert.True(farm.Run($"Import-RenmeToHelpItems -HelpProviderSite {Help} -InputFile {file}"), farm.Err.ToString());
+            string url = Pages + "RenameRenmeToHelpItemGroups.aspx?locale=0", page = farm.Get(url).Text;
+            Assert.Contains("Original2\">&lt;i&gt;Tips&lt;/i&gt;</span>", page);
+            Assert.Equal(302, Submit(farm, url, page, "renameButton", "New2=Tips").Status);
+            Assert.Contains("Original2\">Tips</span>", farm.Get(url).Text);
         }
     }
 }
