@@ -29,17 +29,11 @@ namespace ZentaRel.RenmeTo.Utilities
             SPSecurity.RunWithElevatedPrivileges(delegate ()
             {
                 // A new SPSite is opened inside the elevated block so the list is read with the
-                // elevated identity; the context site keeps the caller's rights.
-                using (SPSite site = new SPSite(SPContext.Current.Site.ID, SPContext.Current.Site.Zone))
-                {
-                    using (SPWeb rootWeb = site.RootWeb)
-                    {
-                        ribbonList = FetchOrCreateHelpProviderList(rootWeb, false);
-                    }
-                }
+                // elevated identity; the context site keeps the caller's rights. It stays open, since
+                // the returned list belongs to its root web.
+                SPSite site = new SPSite(SPContext.Current.Site.ID, SPContext.Current.Site.Zone);
+                ribbonList = FetchOrCreateHelpProviderList(site.RootWeb, false);
             });
-            // The returned list belongs to a web disposed above, so only already-loaded properties
-            // should be read from it.
             return ribbonList;
         }
 
@@ -49,13 +43,9 @@ namespace ZentaRel.RenmeTo.Utilities
             SPList ribbonList = null;
             SPSecurity.RunWithElevatedPrivileges(delegate ()
             {
-                using (SPSite tmpSite = new SPSite(site.ID, site.Zone))
-                {
-                    using (SPWeb rootWeb = tmpSite.RootWeb)
-                    {
-                        ribbonList = FetchOrCreateHelpProviderList(rootWeb, false);
-                    }
-                }
+                // The site stays open, since the returned list belongs to its root web.
+                SPSite tmpSite = new SPSite(site.ID, site.Zone);
+                ribbonList = FetchOrCreateHelpProviderList(tmpSite.RootWeb, false);
             });
             return ribbonList;
         }
@@ -63,8 +53,6 @@ namespace ZentaRel.RenmeTo.Utilities
         private static SPList FetchOrCreateHelpProviderList(SPWeb web, bool create)
         {
             SPList ribbonList = null;
-            // Needed because this may create the list and fields from a GET request.
-            web.AllowUnsafeUpdates = true;
             try
             {
                 // The URL lookup comes first since the title can be renamed; the title is a
@@ -88,6 +76,10 @@ namespace ZentaRel.RenmeTo.Utilities
             // Fetch-only callers get null rather than a new list.
             if (create == false) return null;
 
+            // Needed because this may create the list and fields from a GET request; the web's
+            // earlier value is put back once the list is made.
+            bool allowUnsafeUpdates = web.AllowUnsafeUpdates;
+            web.AllowUnsafeUpdates = true;
             try
             {
                 Guid listGuid = web.Lists.Add("RenmeTo Help Items", "", "Lists/RenmeToHelpItems", null, (int)SPListTemplateType.GenericList, null, SPListTemplate.QuickLaunchOptions.Off);
@@ -112,6 +104,10 @@ namespace ZentaRel.RenmeTo.Utilities
             {
                 LoggingService.LogError(LoggingCategories.ListProvisioning, "Error creating RenmeTo Help Items list.", x);
                 return null;
+            }
+            finally
+            {
+                web.AllowUnsafeUpdates = allowUnsafeUpdates;
             }
         }
 
