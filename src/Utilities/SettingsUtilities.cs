@@ -285,11 +285,10 @@ namespace ZentaRel.RenmeTo.Utilities
         public static SPList SetSiteAssetsList(SPSite site)
         {
             SPList list;
-            using (SPSite altSite = new SPSite(site.ID))
-            {
-                list = altSite.RootWeb.Lists.EnsureSiteAssetsLibrary();
-                GeneralUtilities.SetSitePropertyValue(altSite, "RenmeTo::SiteAssetsList", list.ID.ToString(), true);
-            }
+            // The site stays open, since the returned list belongs to its root web.
+            SPSite altSite = new SPSite(site.ID);
+            list = altSite.RootWeb.Lists.EnsureSiteAssetsLibrary();
+            GeneralUtilities.SetSitePropertyValue(altSite, "RenmeTo::SiteAssetsList", list.ID.ToString(), true);
             return list;
         }
 
