@@ -605,7 +605,7 @@ namespace ZentaRel.RenmeTo.Utilities
             isEnabled = bool.Parse(GeneralUtilities.GetSitePropertyValue(site, "RenmeTo::IsInlineHelpEnabledKey", "true"));
             if (isEnabled)
             {
-                SPList hubList = SettingsUtilities.GetRenmeToHelpProviderWebApplicationHubList(SPContext.Current.Site);
+                SPList hubList = SettingsUtilities.GetRenmeToHelpProviderWebApplicationHubList(site);
                 if (hubList != null)
                 {
                     isEnabled = SettingsUtilities.GetHelpProviderListInlineHelpEnabledSetting(hubList);
