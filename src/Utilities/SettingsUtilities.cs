@@ -1075,10 +1075,7 @@ namespace ZentaRel.RenmeTo.Utilities
                     site = new SPSite(url);
                     SPControl.SetContextSite(HttpContext.Current, site);
                     SPWeb web = site.OpenWeb();
-                    web.AllowUnsafeUpdates = true;
                     SPControl.SetContextWeb(HttpContext.Current, web);
-                    HttpContext.Current.Items["FormDigestValidated"] = true;
-                    HttpContext.Current.User = System.Threading.Thread.CurrentPrincipal;
                     HttpContext.Current.Items["Microsoft.SharePoint.SPServiceContext"] = SPServiceContext.GetContext(site);
                 });
             }
