@@ -120,6 +120,30 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Contains("\"Title\":\"Lists\"", farm.Get(Service + "http://localhost:8080/sites/other/").Text);
         }
 
+        // An items file with one inline help item on the team site's pages whose link is the given one.
+        private static string Linked(string link)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "<RenmeTo><RibbonItem Title='Tour' RenmeToSelector=';#div;#' RenmeToMetadataXml='&lt;Metadata&gt;&lt;RegularExpressionInlineHelp&gt;/sites/team/&lt;/RegularExpressionInlineHelp&gt;&lt;/Metadata&gt;'>"
+                + "<RenmeToXml><Items><Item Locale='' Title='Tour' Link='" + System.Security.SecurityElement.Escape(link) + "' Viewer='WebPage' /></Items></RenmeToXml></RibbonItem></RenmeTo>");
+            return file;
+        }
+
+        [Fact]
+        public void InlineHelpServiceLeavesOutALinkThatRunsScript()
+        {
+            Assert.Contains("\"Media\":\"https:\\/\\/help.example\\/tour\"", Team_(Linked("https://help.example/tour")).Get(Service + Page).Text);
+            Assert.DoesNotContain("javascript:", Team_(Linked("javascript:history.back()")).Get(Service + Page).Text);
+        }
+
+        [Fact]
+        public void InlineHelpServiceKeepsInlineDataOutOfAnEmbeddedFrame()
+        {
+            string items = Team_(Linked("<iframe src=\"data:text/html,Welcome\"></iframe>")).Get(Service + Page).Text;
+            Assert.Contains("iframe", items);
+            Assert.DoesNotContain("data:", items);
+        }
+
         [Fact]
         public void InlineHelpServiceFailureIsAJsonFault()
         {

@@ -461,7 +461,9 @@ namespace ZentaRel.RenmeTo.Utilities
 
 			if (Uri.IsWellFormedUriString(html, UriKind.RelativeOrAbsolute))
 			{
-				return html;
+				// An address whose scheme could run script (javascript:, vbscript:, data:...) is dropped.
+				Uri uri;
+				return !Uri.TryCreate(html, UriKind.Absolute, out uri) || uri.IsFile || uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeMailto ? html : string.Empty;
 			}
 
 			if (SettingsUtilities.GetIsSanitizeDisabled())
@@ -497,6 +499,15 @@ namespace ZentaRel.RenmeTo.Utilities
 			sanitizer.AllowedSchemes.Add("mailto");
 			sanitizer.AllowedSchemes.Add("data");
 			sanitizer.AllowedSchemes.Add("blob");
+			// Active content (object, embed, iframe) may not load inline data; its data attribute is an address too.
+			sanitizer.UriAttributes.Add("data");
+			sanitizer.FilterUrl += (sender, e) =>
+			{
+				if (e.SanitizedUrl != null && e.SanitizedUrl.StartsWith("data:", StringComparison.OrdinalIgnoreCase) && new[] { "OBJECT", "EMBED", "IFRAME" }.Contains(e.Tag.TagName))
+				{
+					e.SanitizedUrl = null;
+				}
+			};
 
 			return sanitizer.Sanitize(html);
 		}
