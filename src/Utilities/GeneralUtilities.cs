@@ -379,7 +379,7 @@ namespace ZentaRel.RenmeTo.Utilities
 				key = "RenmeTo::" + key;
 			}
 
-			if (exactMatch && HttpContext.Current.Cache[key] != null)
+			if (exactMatch)
 			{
 				HttpContext.Current.Cache.Remove(key);
 			}
