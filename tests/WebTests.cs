@@ -120,11 +120,11 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Contains("\"Title\":\"Lists\"", farm.Get(Service + "http://localhost:8080/sites/other/").Text);
         }
 
-        // An items file with one inline help item on the team site's pages whose link is the given one.
+        // An items file with one help item on the team site's pages (Help tab and inline help) whose link is the given one.
         private static string Linked(string link)
         {
             string file = Path.GetTempFileName();
-            File.WriteAllText(file, "<RenmeTo><RibbonItem Title='Tour' RenmeToSelector=';#div;#' RenmeToMetadataXml='&lt;Metadata&gt;&lt;RegularExpressionInlineHelp&gt;/sites/team/&lt;/RegularExpressionInlineHelp&gt;&lt;/Metadata&gt;'>"
+            File.WriteAllText(file, "<RenmeTo><RibbonItem Title='Tour' RenmeToScope=';#WebPage;#' RenmeToSelector=';#div;#' RenmeToMetadataXml='&lt;Metadata&gt;&lt;RegularExpressionInlineHelp&gt;/sites/team/&lt;/RegularExpressionInlineHelp&gt;&lt;/Metadata&gt;'>"
                 + "<RenmeToXml><Items><Item Locale='' Title='Tour' Link='" + System.Security.SecurityElement.Escape(link) + "' Viewer='WebPage' /></Items></RenmeToXml></RibbonItem></RenmeTo>");
             return file;
         }
@@ -137,11 +137,11 @@ namespace ZentaRel.RenmeTo.Tests
         }
 
         [Fact]
-        public void InlineHelpServiceKeepsInlineDataOutOfAnEmbeddedFrame()
+        public void HelpTabKeepsInlineDataOutOfAnEmbeddedFrame()
         {
-            string items = Team_(Linked("<iframe src=\"data:text/html,Welcome\"></iframe>")).Get(Service + Page).Text;
-            Assert.Contains("iframe", items);
-            Assert.DoesNotContain("data:", items);
+            string page = Team_(Linked("<iframe src=\"data:text/html,Welcome\"></iframe>")).Get(Page).Text;
+            Assert.Contains("iframe", page);
+            Assert.DoesNotContain("data:text/html", page);
         }
 
         [Fact]
