@@ -136,6 +136,30 @@ namespace ZentaRel.RenmeTo.Tests
             Assert.Contains("\"Title\":\"Lists\"", farm.Get(Service + "http://localhost:8080/sites/other/").Text);
         }
 
+        // An items file with one help item on the team site's pages (Help tab and inline help) whose link is the given one.
+        private static string Linked(string link)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "<RenmeTo><RibbonItem Title='Tour' RenmeToScope=';#WebPage;#' RenmeToSelector=';#div;#' RenmeToMetadataXml='&lt;Metadata&gt;&lt;RegularExpressionInlineHelp&gt;/sites/team/&lt;/RegularExpressionInlineHelp&gt;&lt;/Metadata&gt;'>"
+                + "<RenmeToXml><Items><Item Locale='' Title='Tour' Link='" + System.Security.SecurityElement.Escape(link) + "' Viewer='WebPage' /></Items></RenmeToXml></RibbonItem></RenmeTo>");
+            return file;
+        }
+
+        [Fact]
+        public void InlineHelpServiceLeavesOutALinkThatRunsScript()
+        {
+            Assert.Contains("\"Media\":\"https:\\/\\/help.example\\/tour\"", Team_(Linked("https://help.example/tour")).Get(Service + Page).Text);
+            Assert.DoesNotContain("javascript:", Team_(Linked("javascript:history.back()")).Get(Service + Page).Text);
+        }
+
+        [Fact]
+        public void HelpTabKeepsInlineDataOutOfAnEmbeddedFrame()
+        {
+            string page = Team_(Linked("<iframe src=\"data:text/html,Welcome\"></iframe>")).Get(Page).Text;
+            Assert.Contains("iframe", page);
+            Assert.DoesNotContain("data:text/html", page);
+        }
+
         [Fact]
         public void InlineHelpServiceFailureIsAJsonFault()
         {

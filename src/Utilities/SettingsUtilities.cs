@@ -285,11 +285,10 @@ namespace ZentaRel.RenmeTo.Utilities
         public static SPList SetSiteAssetsList(SPSite site)
         {
             SPList list;
-            using (SPSite altSite = new SPSite(site.ID))
-            {
-                list = altSite.RootWeb.Lists.EnsureSiteAssetsLibrary();
-                GeneralUtilities.SetSitePropertyValue(altSite, "RenmeTo::SiteAssetsList", list.ID.ToString(), true);
-            }
+            // The site stays open, since the returned list belongs to its root web.
+            SPSite altSite = new SPSite(site.ID);
+            list = altSite.RootWeb.Lists.EnsureSiteAssetsLibrary();
+            GeneralUtilities.SetSitePropertyValue(altSite, "RenmeTo::SiteAssetsList", list.ID.ToString(), true);
             return list;
         }
 
@@ -606,7 +605,7 @@ namespace ZentaRel.RenmeTo.Utilities
             isEnabled = bool.Parse(GeneralUtilities.GetSitePropertyValue(site, "RenmeTo::IsInlineHelpEnabledKey", "true"));
             if (isEnabled)
             {
-                SPList hubList = SettingsUtilities.GetRenmeToHelpProviderWebApplicationHubList(SPContext.Current.Site);
+                SPList hubList = SettingsUtilities.GetRenmeToHelpProviderWebApplicationHubList(site);
                 if (hubList != null)
                 {
                     isEnabled = SettingsUtilities.GetHelpProviderListInlineHelpEnabledSetting(hubList);
@@ -1076,10 +1075,7 @@ namespace ZentaRel.RenmeTo.Utilities
                     site = new SPSite(url);
                     SPControl.SetContextSite(HttpContext.Current, site);
                     SPWeb web = site.OpenWeb();
-                    web.AllowUnsafeUpdates = true;
                     SPControl.SetContextWeb(HttpContext.Current, web);
-                    HttpContext.Current.Items["FormDigestValidated"] = true;
-                    HttpContext.Current.User = System.Threading.Thread.CurrentPrincipal;
                     HttpContext.Current.Items["Microsoft.SharePoint.SPServiceContext"] = SPServiceContext.GetContext(site);
                 });
             }
