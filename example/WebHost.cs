@@ -20,7 +20,20 @@ namespace RenmeTo.Example
             (T)ApplicationHost.CreateApplicationHost(typeof(T), "/", Path.GetFullPath(webRoot));
 
         // Mono's WCF prints exceptions to its domain's console: they go to standard error, not among command output.
-        public WebHost() => Console.SetOut(Console.Error);
+        public WebHost()
+        {
+            Console.SetOut(Console.Error);
+            Encoding.RegisterProvider(new SystemCodePage());
+        }
+
+        // Windows tells the system's code page (0) itself. Mono has no kernel32 to ask, so the code pages provider that
+        // HtmlSanitizer's parser registers fails on it, and an HttpListener started after that answers nothing: the host
+        // answers it first.
+        private sealed class SystemCodePage : EncodingProvider
+        {
+            public override Encoding GetEncoding(int codepage) => codepage == 0 ? Encoding.UTF8 : null;
+            public override Encoding GetEncoding(string name) => null;
+        }
 
         public override object InitializeLifetimeService() => null;
 
