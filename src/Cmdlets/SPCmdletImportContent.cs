@@ -8,7 +8,7 @@ using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.PowerShell;
 using Microsoft.SharePoint.Utilities;
 using Microsoft.SharePoint.WebControls;
-using ZentaRel.RenmeTo.DotNetZip.Zip;
+using Ionic.Zip;
 using ZentaRel.RenmeTo.Utilities;
 
 namespace ZentaRel.RenmeTo.Cmdlets {
