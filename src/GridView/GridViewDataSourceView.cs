@@ -24,7 +24,7 @@ namespace ZentaRel.RenmeTo.GridView {
         /// Produces DataView sort syntax, for example "Title desc".
         /// </summary>
         private static string BuildSortExpression(string sortColumn, SortDirection direction) {
-            if ((int)direction == (int)SortDirection.Ascending) {
+            if (direction == SortDirection.Ascending) {
                 return sortColumn;
             }
             else {
@@ -106,23 +106,23 @@ namespace ZentaRel.RenmeTo.GridView {
                 // request.
                 Select(new DataSourceSelectArguments());
             }
-            int destinationIndex;
+            int startIndex;
             int endIndex;
             SPGridView spGridView = _owner.GridViewPage.GridViewItemList;
             if (spGridView.AllowPaging && !_owner.GridViewPage.IsCallback) {
                 // For example, page 2 with size 10 covers rows 20 to 29, with the end clipped to
                 // the row count.
-                destinationIndex = spGridView.PageIndex * spGridView.PageSize;
-                endIndex = destinationIndex + spGridView.PageSize;
+                startIndex = spGridView.PageIndex * spGridView.PageSize;
+                endIndex = startIndex + spGridView.PageSize;
                 if (endIndex > _dv.Count) {
                     endIndex = _dv.Count;
                 }
             }
             else {
-                destinationIndex = 0;
+                startIndex = 0;
                 endIndex = _dv.Count;
             }
-            return new GridViewDataEnumerator(_dv, destinationIndex, endIndex);
+            return new GridViewDataEnumerator(_dv, startIndex, endIndex);
         }
 
         internal int GetRowCount() {
