@@ -14,7 +14,7 @@ namespace ZentaRel.RenmeTo.GridView {
     /// </summary>
     public class GridViewData {
 
-        //This method clears all entries of the supplied DataTable, queries the RenmeToSource to fill
+        //This method clears all entries of the supplied DataTable, queries the list to fill
         //a DataTable with all rows, and then inspects those rows for the unique values of the filterField
         //parameter. Those unique values are then added to the DataTable until all unique values are 
         //accounted for. This is intended to be used with the SPGridView's allowFiltering setting - where
@@ -102,8 +102,8 @@ namespace ZentaRel.RenmeTo.GridView {
             
         }
 
-        //This method clears all values from the supplied DataTable and then queries a list and adds one row
-        //to the DataTable for each entry in the list - where the locale, scope, and selector match that requested.
+        //This method queries a list and adds rows to the supplied DataTable for each entry in the list - one for
+        //each locale version matching the requested locale, repeated per scope or selector when those are expanded.
         public static void FillDataTable(SPList list, string locale, bool expandScopes, bool expandSelectors, string source, DataTable dt) {
             // "0" is treated like no locale, meaning the default locale and only XML entries with
             // an empty locale or "Default".

@@ -24,7 +24,7 @@ namespace ZentaRel.RenmeTo.GridView
         private SortDirection _sortDirection;
 
         /// <summary>
-        /// member function which inheriting classes must implement in order to copulate GridView data table from
+        /// member function which inheriting classes must implement in order to populate GridView data table from
         /// the data-source.
         /// </summary>
         public abstract void FillDataTable(DataTable table);
@@ -35,7 +35,7 @@ namespace ZentaRel.RenmeTo.GridView
         public abstract string[] GetColumnNames();
 
         /// <summary>
-        /// This method should be overridden for copulating a GridView data table, which have columns that are not
+        /// This method should be overridden for populating a GridView data table, which have columns that are not
         /// part of the data source
         /// </summary>
         public virtual void AddCustomFilterDataToDataTable(DataTable table, string filterField)
@@ -46,7 +46,7 @@ namespace ZentaRel.RenmeTo.GridView
 
         protected override void OnInit(EventArgs e)
         {
-            // create gridView items list data souce
+            // create gridView items list data source
 
             GridViewDataSourceControl dsControl = new GridViewDataSourceControl(this)
             {
@@ -159,7 +159,7 @@ namespace ZentaRel.RenmeTo.GridView
             }
             else
             {
-                // sort in the new column, set sort order to ascending.
+                // sort in the new column, in the direction the event gives.
                 _sortColumn = e.SortExpression;
                 _sortDirection = e.SortDirection;
 
@@ -255,7 +255,7 @@ namespace ZentaRel.RenmeTo.GridView
             // Only the header row gets the filter icon; data rows return here.
             if (sender == null || e.Row.RowType != DataControlRowType.Header) return;
 
-            // find a colmun
+            // find a column
             var grid = sender as SPGridView;
             // The cast yields null if the sender is not an SPGridView, and this line would then
             // throw.
@@ -282,7 +282,7 @@ namespace ZentaRel.RenmeTo.GridView
                     header.Controls.Add(headerText);
                     header.Controls.Add(img);
 
-                    // ceater new header item
+                    // create new header item
                     e.Row.Cells[i].Controls[0].Controls.Add(header);
                     break;
                 }
