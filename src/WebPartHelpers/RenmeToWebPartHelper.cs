@@ -23,8 +23,8 @@ namespace ZentaRel.RenmeTo.WebPartHelpers
         /// </summary>
         /// <param name="page">The current page containing the ribbon.</param>
         /// <param name="ribbonHtmlPlaceHolder">The container where the ribbon html will be placed.</param>
-        /// <param name="scopeKey">Semicolon-delmited string of scopes to filter the topics showing in the ribbon. Can be empty string.</param>
-        /// <param name="groupFilter">Semicolon-delmited string of ribbon groups to filter the ribbon items showing in the ribbon (for custom ribbon group definitions). Can be empty string.</param>
+        /// <param name="scopeKey">Semicolon-delimited string of scopes to filter the topics showing in the ribbon. Can be empty string.</param>
+        /// <param name="groupFilter">Semicolon-delimited string of ribbon groups to filter the ribbon items showing in the ribbon (for custom ribbon group definitions). Can be empty string.</param>
         /// <param name="overrideTab">Should the web part merge scopes with the classic help/admin tabs?</param>
         /// <param name="ignorePermissionCheck">Ignore a check of item-level permissions.</param>
         /// <param name="ignoreContextualFilter">Ignore any contextual filtering.</param>
@@ -57,9 +57,9 @@ namespace ZentaRel.RenmeTo.WebPartHelpers
                 else
                 {
 					List<string> scopeFilter = RenmeToWebPartHelper.GetCustomFilter(scopeKey);
-					List<string> groupfilterlist  = RenmeToWebPartHelper.GetGroupFilter(groupFilter);
+					List<string> groupFilterList = RenmeToWebPartHelper.GetGroupFilter(groupFilter);
                     HtmlGenericControl ribbonHtml = RibbonBuilder.GetRibbonHtml(license,
-                        scopeFilter, groupfilterlist, ignorePermissionCheck, ignoreContextualFilter, noGrouping, out items);
+                        scopeFilter, groupFilterList, ignorePermissionCheck, ignoreContextualFilter, noGrouping, out items);
                     // The media script is registered only when html was produced; the same key
                     // keeps it to one block per page.
                     if (ribbonHtml != null)
@@ -102,7 +102,7 @@ namespace ZentaRel.RenmeTo.WebPartHelpers
         /// </summary>
         private static List<string> GetCustomFilter(string scopeKey)
         {
-            List<string> _requestedFilter = new List<string>();
+            List<string> filter = new List<string>();
 
             if (!String.IsNullOrEmpty(scopeKey))
             {
@@ -116,22 +116,22 @@ namespace ZentaRel.RenmeTo.WebPartHelpers
                 foreach (string f in requestedFilters)
                 {
                     // Trim happens before the duplicate check, so " a" and "a" count as one entry.
-                    if (!_requestedFilter.Contains(f.Trim()))
+                    if (!filter.Contains(f.Trim()))
                     {
-                        _requestedFilter.Add(f.Trim());
+                        filter.Add(f.Trim());
                     }
                 }
 
-                _requestedFilter.Sort();
+                filter.Sort();
             }
             else
             {
                 // Null rather than an empty list is returned here; callers pass it on as "no scope
                 // filter".
-                _requestedFilter = null;
+                filter = null;
             }
 
-            return _requestedFilter;            
+            return filter;            
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace ZentaRel.RenmeTo.WebPartHelpers
         /// </summary>
         private static List<string> GetGroupFilter(string groupKey)
         {
-            List<string> _requestedGroupFilter = new List<string>();
+            List<string> filter = new List<string>();
 
             if (!String.IsNullOrEmpty(groupKey))
             {
@@ -148,20 +148,20 @@ namespace ZentaRel.RenmeTo.WebPartHelpers
 
                 foreach (string f in groupFilters)
                 {
-                    if (!_requestedGroupFilter.Contains(f.Trim()))
+                    if (!filter.Contains(f.Trim()))
                     {
-                        _requestedGroupFilter.Add(f.Trim());
+                        filter.Add(f.Trim());
                     }
                 }
 
-                _requestedGroupFilter.Sort();
+                filter.Sort();
             }
             else
             {
-                _requestedGroupFilter = null;
+                filter = null;
             }
 
-            return _requestedGroupFilter;
+            return filter;
         }
 
         /// <summary>
@@ -205,11 +205,11 @@ namespace ZentaRel.RenmeTo.WebPartHelpers
             try
             {
 				List<string> scopeFilter = RenmeToWebPartHelper.GetCustomFilter(scopeKey);
-				List<string> groupfilterlist = RenmeToWebPartHelper.GetGroupFilter(groupKey);
+				List<string> groupFilterList = RenmeToWebPartHelper.GetGroupFilter(groupKey);
                 List<IRibbonCommand> commands; 
                 XmlDocument tabXml, templatesXml;
                 items = RibbonBuilder.GetRibbonTab(license, out tabXml, out templatesXml, out commands,
-                    scopeFilter, groupfilterlist, ignorePermissionCheck, ignoreContextualFilter, "WebPart");
+                    scopeFilter, groupFilterList, ignorePermissionCheck, ignoreContextualFilter, "WebPart");
                 // A tab without XML or commands cannot be used, but the items already fetched are
                 // still returned for tracking.
                 if (tabXml == null || tabXml.DocumentElement == null ||
@@ -354,12 +354,12 @@ namespace ZentaRel.RenmeTo.WebPartHelpers
                             // keeps its view link.
                             if (userHasPermission && !String.IsNullOrEmpty(item.RibbonProviderWebUrl))
                             {
-                                string webUrl = SPUrlUtility.CombineUrl(item.RibbonProviderWebUrl, GeneralUtilities.GetLayoutsFolder()
+                                string editUrl = SPUrlUtility.CombineUrl(item.RibbonProviderWebUrl, GeneralUtilities.GetLayoutsFolder()
                                     + @"ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=edit&id=" + item.RibbonProviderItemId);
 
                                 // Returning false stops the normal link so the page component
                                 // opens the edit page.
-                                link.Attributes["onclick"] = String.Format("RenmeTo.Ribbon.PageComponent.instance.editHelpTabItem('{0}'); return false;", webUrl);
+                                link.Attributes["onclick"] = String.Format("RenmeTo.Ribbon.PageComponent.instance.editHelpTabItem('{0}'); return false;", editUrl);
                             }
                         }
 
