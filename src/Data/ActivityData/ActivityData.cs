@@ -478,8 +478,8 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
         }
 
         /// <summary>
-        /// Counts rows per bucket and selector ('0', '2', '3' or '4') and labels each row through the
-        /// resource strings below.
+        /// Counts rows per bucket and selector ('0', '2', '3' or '4'); each row's Selector is that
+        /// value, found again through the resource strings below.
         /// </summary>
         public static List<ClicksBySelector> GetClicksBySelector(DateTime startDate, DateTime endDate, Guid webApplicationId, Guid siteId, int locale, Utilities.AnalyticsManagement.RangeGroupType rangeGroupType)
         {
@@ -499,7 +499,7 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
 
             using (SqlConnection conn = new SqlConnection(WebAppManager.GetRenmeToDatabaseConnectionString()))
             {
-                // GroupValue is the selector's index in the scopes list below.
+                // GroupValue is the selector's index in the labels list below.
                 SqlCommand comm = new SqlCommand("SELECT " + groupBy + " AS Value, CASE [Selector] WHEN '0' THEN 0 WHEN '2' THEN 1 WHEN '3' THEN 2 WHEN '4' THEN 3 END AS GroupValue, COUNT(*) AS Count FROM [Activity] WITH (NOLOCK) WHERE [Type] = 0 AND [Selector] IN ('0', '2', '3', '4') AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale " +
                                                   "GROUP BY " + groupBy + ", [Selector] ORDER BY " + groupBy, conn);
 
@@ -511,14 +511,14 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
 
                 // StringDictionary keys are case-insensitive, and Add throws on a duplicate. The
                 // four resource strings must therefore differ even when case is ignored.
-                StringDictionary args = new StringDictionary();
-                args.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksByScope_Visit"), "0");
-                args.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksByScope_Search"), "2");
-                args.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksByScope_SuggestedSearch"), "3");
-                args.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksByScope_Clicks"), "4");
+                StringDictionary selectorsByLabel = new StringDictionary();
+                selectorsByLabel.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksByScope_Visit"), "0");
+                selectorsByLabel.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksByScope_Search"), "2");
+                selectorsByLabel.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksByScope_SuggestedSearch"), "3");
+                selectorsByLabel.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksByScope_Clicks"), "4");
                 
                 // Indexed by the GroupValue column read from each row.
-                List<String> scopes = new List<String>
+                List<String> labels = new List<String>
                 {
                     WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksByScope_Visit"),
                     WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksByScope_Search"),
@@ -535,8 +535,7 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
                         ClicksBySelector click = new ClicksBySelector();
                         click.Day = reader.GetInt32(0);
                         click.Count = reader.GetInt32(2);
-                        string selector = args[scopes[reader.GetInt32(1)]];
-                        click.Selector = selector;
+                        click.Selector = selectorsByLabel[labels[reader.GetInt32(1)]];
 
                         clicks.Add(click);
                     }
@@ -586,8 +585,7 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
                         ClicksByBrowser click = new ClicksByBrowser();
                         click.Day = reader.GetInt32(0);
                         click.Count = reader.GetInt32(2);
-                        string selector = reader.GetString(3);
-                        click.Browser = selector;
+                        click.Browser = reader.GetString(3);
 
                         clicks.Add(click);
                     }
@@ -619,7 +617,7 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
 
             using (SqlConnection conn = new SqlConnection(WebAppManager.GetRenmeToDatabaseConnectionString()))
             {
-                // GroupValue is the source's index in the scopes list below.
+                // GroupValue is the source's index in the labels list below.
                 SqlCommand comm = new SqlCommand("SELECT " + groupBy + " AS Value, CASE [Source] WHEN '1' THEN 0 WHEN '2' THEN 1 WHEN '3' THEN 2 END AS GroupValue, COUNT(*) AS Count FROM [Activity] WITH (NOLOCK) WHERE [Type] = 0 AND (Source = '1' OR Source = '2' OR Source = '3') AND [DateTime] BETWEEN @startDate AND @endDate AND [WebApplicationId] = @webApplicationId AND [SiteId] = @siteId AND [Locale] = @locale " +
                                                   "GROUP BY " + groupBy + ", [Source] ORDER BY " + groupBy, conn);
 
@@ -630,12 +628,12 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
                 comm.Parameters.Add(new SqlParameter("@endDate", endDate));
 
                 // As above, the three resource strings must differ even when case is ignored.
-                StringDictionary args = new StringDictionary();
-                args.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksBySource_Web"), "1");
-                args.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksBySource_Windows"), "2");
-                args.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksBySource_Mobile"), "3");
+                StringDictionary sourcesByLabel = new StringDictionary();
+                sourcesByLabel.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksBySource_Web"), "1");
+                sourcesByLabel.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksBySource_Windows"), "2");
+                sourcesByLabel.Add(WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksBySource_Mobile"), "3");
 
-                List<String> scopes = new List<String>
+                List<String> labels = new List<String>
                 {
                     WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksBySource_Web"),
                     WebAppManager.GetResourceString(Utilities.RessourceFileName.Application, "ClicksBySource_Windows"),
@@ -651,8 +649,7 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
                         ClicksBySource click = new ClicksBySource();
                         click.Day = reader.GetInt32(0);
                         click.Count = reader.GetInt32(2);
-                        string selector = args[scopes[reader.GetInt32(1)]];
-                        click.Source = selector;
+                        click.Source = sourcesByLabel[labels[reader.GetInt32(1)]];
 
                         clicks.Add(click);
                     }
@@ -834,8 +831,8 @@ namespace ZentaRel.RenmeTo.Data.ActivityData
                 // Rounds up: 25 results with pageSize 10 give 2 full pages plus 1 for the
                 // remainder, so 3 pages.
                 this.TotalPages = totalResults / pageSize;
-                int num = totalResults % pageSize;
-                if (num > 0)
+                int remainder = totalResults % pageSize;
+                if (remainder > 0)
                 {
                     this.TotalPages += 1;
                 }
