@@ -44,11 +44,11 @@ namespace ZentaRel.RenmeTo.Data {
         /// </summary>
         private static Dictionary<Guid, string> _webApplicationNames = null;
         private static Dictionary<Guid, string> _siteUrls = null;
-        private static object _lock1 = null;
+        private static object _lock = null;
         private static DateTime _expires = DateTime.MinValue;
 
         static Activity() {
-            _lock1 = new object();
+            _lock = new object();
             _expires = DateTime.MinValue;
             _siteUrls = new Dictionary<Guid, string>();
             _webApplicationNames = new Dictionary<Guid, string>();
@@ -63,7 +63,7 @@ namespace ZentaRel.RenmeTo.Data {
                 return null;
             }
 
-            lock (_lock1) {
+            lock (_lock) {
                 // if the dictionary already contains 'siteId' use it and don't query the OM
                 if (_siteUrls.ContainsKey(siteId) && _expires >= DateTime.UtcNow) {
                     _expires = DateTime.UtcNow.AddMinutes(15);
@@ -89,8 +89,8 @@ namespace ZentaRel.RenmeTo.Data {
                         // If opening with the zone throws ArgumentNullException, the site is
                         // opened again without a zone. Any failure there keeps the ID text.
                         try {
-                            using (SPSite site2 = new SPSite(siteId)) {
-                                siteUrl = site2.Url.ToLower();
+                            using (SPSite site = new SPSite(siteId)) {
+                                siteUrl = site.Url.ToLower();
                             }
                         }
                         catch { }
@@ -121,7 +121,7 @@ namespace ZentaRel.RenmeTo.Data {
                 return null;
             }
 
-            lock (_lock1) {
+            lock (_lock) {
                 // if the dictionary already contains 'webApplicationId' use it and don't query the OM
                 if (_webApplicationNames.ContainsKey(webApplicationId) && _expires >= DateTime.UtcNow) {
                     _expires = DateTime.UtcNow.AddMinutes(15);
