@@ -33,7 +33,7 @@ namespace ZentaRel.RenmeTo.Data
         protected static SqlConnection OpenConnectionInternal(string connectionString)
         {
             var conn = new SqlConnection(connectionString);
-            var path = conn.DataSource;
+            var dataSource = conn.DataSource;
 
             try
             {
@@ -44,12 +44,12 @@ namespace ZentaRel.RenmeTo.Data
                 conn.Open(); // retry
             }
 
-            if (!string.Equals(path, conn.DataSource, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(dataSource, conn.DataSource, StringComparison.OrdinalIgnoreCase))
             {
                 LoggingService.LogMessage(LoggingCategories.Database,
                     string.Format(
                         "A SQL Server failover connection was detected. SQL Server \"{0}\" has failed over to SQL server \"{1}\".",
-                        path, conn.DataSource));
+                        dataSource, conn.DataSource));
             }
 
             return conn;
@@ -867,17 +867,17 @@ namespace ZentaRel.RenmeTo.Data
                                 // Grant the user access to the database
                                 AddUserToRole(sqlcmd, existingName, "WSS_Content_Application_Pools");
                             }
-                            catch (SqlException sqlEx2)
+                            catch (SqlException roleEx)
                             {
                                 // Error 15405 is logged and swallowed; any other error is
                                 // rethrown.
-                                if (sqlEx2.Number != 15405)
+                                if (roleEx.Number != 15405)
                                 {
                                     // An exception has occurred which we cannot handle here, re-throw
                                     throw;
                                 }
 
-                                LoggingService.LogError(LoggingCategories.Database, "Error assigning account to WSS_Content_Application_Pools group.", sqlEx2);
+                                LoggingService.LogError(LoggingCategories.Database, "Error assigning account to WSS_Content_Application_Pools group.", roleEx);
                             }
                         }
 
