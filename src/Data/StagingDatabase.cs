@@ -24,10 +24,6 @@ namespace ZentaRel.RenmeTo.Data
         /// </summary>
         static StagingDatabase()
         {
-            _lock = null;
-            _expires = DateTime.MinValue;
-            _dbVersion = new Version(0, 0, 0, 0);
-            _dbVersionNumber = -1;
             _current = null;
             ExpectedVersion = new Version(1, 1, 0, 0);
             _lock = new object();
@@ -159,7 +155,7 @@ namespace ZentaRel.RenmeTo.Data
                     // is queried again on every call instead of being held for five minutes.
                     if (_dbVersion == null || _dbVersion.Major == 0 || _expires < DateTime.UtcNow)
                     {
-                        StagingDatabase db = (StagingDatabase)StagingDatabase.GetDatabase();
+                        Database db = GetDatabase();
                         _dbVersion = new Version(0, 0, 0, 0);
                         try { _dbVersion = GetDatabaseVersion(db); } catch { _dbVersionNumber = 0; }
                         try { _dbVersionNumber = Int32.Parse(_dbVersion.ToString().Replace(".", string.Empty)); } catch { }
@@ -183,7 +179,7 @@ namespace ZentaRel.RenmeTo.Data
                     {
                         // Read only to refresh the cached number. Monitor locks are reentrant, so
                         // taking _lock again inside DatabaseVersion does not deadlock.
-                        Version v = DatabaseVersion;
+                        _ = DatabaseVersion;
                     }
                     return _dbVersionNumber;
 

@@ -24,10 +24,6 @@ namespace ZentaRel.RenmeTo.Data
         /// </summary>
         static WarehouseDatabase()
         {
-            _lock = null;
-            _expires = DateTime.MinValue;
-            _dbVersion = new Version(0, 0, 0, 0);
-            _dbVersionNumber = -1;
             _current = null;
             ExpectedVersion = new Version(1, 2, 0, 0);
             _lock = new object();
@@ -159,7 +155,7 @@ namespace ZentaRel.RenmeTo.Data
                     // on every call rather than cached for five minutes.
                     if (_dbVersion == null || _dbVersion.Major == 0 || _expires < DateTime.UtcNow)
                     {
-                        WarehouseDatabase db = (WarehouseDatabase)WarehouseDatabase.GetDatabase();
+                        Database db = GetDatabase();
                         _dbVersion = new Version(0, 0, 0, 0);
                         try { _dbVersion = GetDatabaseVersion(db); } catch { _dbVersionNumber = 0; }
                         try { _dbVersionNumber = Int32.Parse(_dbVersion.ToString().Replace(".", string.Empty)); } catch { }
@@ -183,7 +179,7 @@ namespace ZentaRel.RenmeTo.Data
                     {
                         // Evaluated only to refresh the cached number. The nested lock on _lock
                         // inside DatabaseVersion is reentrant, so it does not deadlock.
-                        Version v = DatabaseVersion;
+                        _ = DatabaseVersion;
                     }
                     return _dbVersionNumber;
 
