@@ -24,7 +24,7 @@ namespace ZentaRel.RenmeTo.Data
             this.Scope = SPListTemplateType.GenericList.ToString();
 
             // LCID is read from the web's locale, not the user's UI culture.
-            if (SPContext.Current != null) { this.Locale = (int)SPContext.Current.Web.Locale.LCID; }
+            if (SPContext.Current != null) { this.Locale = SPContext.Current.Web.Locale.LCID; }
             else { this.Locale = 1033; }
             
             this.Permissions = new List<string>();
