@@ -48,8 +48,8 @@ namespace ZentaRel.RenmeTo.Data {
                     return false;
                 }
 
-                // The result is cached per user and list for 60, stored as the text "True" or
-                // "False".
+                // The result is cached per user and list for 60 minutes, stored as the text "True"
+                // or "False".
                 string cacheKey = "CanEdit::" + SPContext.Current.Web.CurrentUser.LoginName + "_" + list.ID.ToString();
                 string cachedProperty = GeneralUtilities.GetCachedProperty(cacheKey);
                 bool canEdit = false;
