@@ -548,7 +548,7 @@ namespace ZentaRel.RenmeTo.Utilities
                     SPListItem ribbonsItem = null;
 
                     string uniqueId = ribbonItem.GetAttribute("RenmeToUniqueId");
-                    bool isNew = false;
+                    bool isExisting = false;
                     if (!String.IsNullOrEmpty(uniqueId))
                     {
                         SPQuery query = new SPQuery();
@@ -561,10 +561,10 @@ namespace ZentaRel.RenmeTo.Utilities
                         if (items != null && items.Count > 0)
                         {
                             ribbonsItem = items[0];
-                            // isNew is set true here when an existing list item matched the unique
+                            // isExisting is set true here when an existing list item matched the unique
                             // id, and later that case is what increments changeCount rather than
                             // addCount.
-                            isNew = true;
+                            isExisting = true;
                         }
                     }
                     if (ribbonsItem == null)
@@ -590,7 +590,7 @@ namespace ZentaRel.RenmeTo.Utilities
 
                     // Attributes are written for new items always and for matched items only when
                     // overwriting; empty attributes never clear existing values.
-                    if ((isNew == false || overwriteExisting == true))
+                    if ((isExisting == false || overwriteExisting == true))
                     {
                         if (!String.IsNullOrEmpty(ribbonItem.GetAttribute("Title")))
                         {
@@ -647,14 +647,14 @@ namespace ZentaRel.RenmeTo.Utilities
                     else if (overwriteExisting == false)
                     {
                         // Merge & Append XML
-                        XmlDocument doc1 = new XmlDocument();
-                        doc1.LoadXml(originalXml);
+                        XmlDocument storedXmlDoc = new XmlDocument();
+                        storedXmlDoc.LoadXml(originalXml);
 
-                        XmlDocument doc2 = new XmlDocument();
-                        doc2.LoadXml(innerXml);
+                        XmlDocument importedXmlDoc = new XmlDocument();
+                        importedXmlDoc.LoadXml(innerXml);
 
                         // Find any missing locales and add them in.
-                        XmlNodeList locNodes = doc2.SelectNodes("//Item");
+                        XmlNodeList locNodes = importedXmlDoc.SelectNodes("//Item");
                         if (locNodes != null)
                         {
                             foreach (XmlElement locNode in locNodes)
@@ -663,31 +663,31 @@ namespace ZentaRel.RenmeTo.Utilities
                                 if (!String.IsNullOrEmpty(locNode.GetAttribute("Link")) && !String.IsNullOrEmpty(locNode.GetAttribute("Title")))
                                 {
                                     string locale = locNode.GetAttribute("Locale");
-                                    XmlElement xNode = null;
-                                    foreach (XmlElement existingNode in doc1.SelectNodes("//Item"))
+                                    XmlElement matchingNode = null;
+                                    foreach (XmlElement existingNode in storedXmlDoc.SelectNodes("//Item"))
                                     {
                                         // Existing Items with no Locale attribute never match, so
                                         // an imported Item with an empty locale is still appended
                                         // beside them.
                                         if (existingNode.HasAttribute("Locale") && existingNode.GetAttribute("Locale") == locale)
                                         {
-                                            xNode = existingNode;
+                                            matchingNode = existingNode;
                                             break;
                                         }
                                     }
 
-                                    if (xNode == null)
+                                    if (matchingNode == null)
                                     {
-                                        var currentNode = doc1.CreateElement("Item");
+                                        var currentNode = storedXmlDoc.CreateElement("Item");
                                         foreach (XmlAttribute attr in locNode.Attributes)
                                         {
                                             currentNode.SetAttribute(attr.Name, attr.Value);
                                         }
 
                                         currentNode.SetAttribute("Link", FixLinkForContentHub(contentHubSite, currentNode.GetAttribute("Link")));
-                                        if (doc1.DocumentElement != null)
+                                        if (storedXmlDoc.DocumentElement != null)
                                         {
-                                            doc1.DocumentElement.AppendChild(currentNode);
+                                            storedXmlDoc.DocumentElement.AppendChild(currentNode);
                                         }
                                         
                                         updateItem = true;
@@ -699,7 +699,7 @@ namespace ZentaRel.RenmeTo.Utilities
 
                         // Written back even when nothing was appended, which re-serialises the
                         // stored XML.
-                        ribbonsItem[xmlField] = doc1.OuterXml;
+                        ribbonsItem[xmlField] = storedXmlDoc.OuterXml;
                     }
 
                     // Runs on every path so links in the stored XML are rewritten too, not just
@@ -720,7 +720,7 @@ namespace ZentaRel.RenmeTo.Utilities
                     {
                         ribbonsItem.Update();
 
-                        if (isNew == true)
+                        if (isExisting == true)
                         {
                             changeCount++;
                         }
