@@ -44,8 +44,8 @@ namespace ZentaRel.RenmeTo.Utilities
             SPSecurity.RunWithElevatedPrivileges(delegate ()
             {
                 // The site stays open, since the returned list belongs to its root web.
-                SPSite tmpSite = new SPSite(site.ID, site.Zone);
-                ribbonList = FetchOrCreateHelpProviderList(tmpSite.RootWeb, false);
+                SPSite elevatedSite = new SPSite(site.ID, site.Zone);
+                ribbonList = FetchOrCreateHelpProviderList(elevatedSite.RootWeb, false);
             });
             return ribbonList;
         }
@@ -59,17 +59,17 @@ namespace ZentaRel.RenmeTo.Utilities
                 // fallback for lists found elsewhere.
                 ribbonList = web.GetList(SPUrlUtility.CombineUrl(web.ServerRelativeUrl, "Lists/RenmeToHelpItems"));
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                LoggingService.LogError(LoggingCategories.General, "FetchOrCreateHelpProviderList(): Unable to locate list using URL, attempting to use title.", x);
+                LoggingService.LogError(LoggingCategories.General, "FetchOrCreateHelpProviderList(): Unable to locate list using URL, attempting to use title.", ex);
                 try
                 {
                     ribbonList = web.Lists["RenmeTo Help Items"];
                     if (ribbonList != null) LoggingService.LogMessage(LoggingCategories.General, "FetchOrCreateHelpProviderList(): Located ribbon list using title.");
                 }
-                catch (Exception x2)
+                catch (Exception titleEx)
                 {
-                    LoggingService.LogError(LoggingCategories.General, "FetchOrCreateHelpProviderList(): Unable to locate ribbon list using title.", x2);
+                    LoggingService.LogError(LoggingCategories.General, "FetchOrCreateHelpProviderList(): Unable to locate ribbon list using title.", titleEx);
                 }
             }
             if (ribbonList != null) return ribbonList;
@@ -100,9 +100,9 @@ namespace ZentaRel.RenmeTo.Utilities
                 newribbonList.Update();
                 return newribbonList;
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                LoggingService.LogError(LoggingCategories.ListProvisioning, "Error creating RenmeTo Help Items list.", x);
+                LoggingService.LogError(LoggingCategories.ListProvisioning, "Error creating RenmeTo Help Items list.", ex);
                 return null;
             }
             finally
@@ -147,11 +147,11 @@ namespace ZentaRel.RenmeTo.Utilities
                         // we create a new folder.  To do that we use the SPList.Items.Add method
                         // with a normal document since SPFolder actually uses SPListItem.  We could also
                         // have uploaded the document into folderUrl.
-                        SPListItem templateDocument = targetList.Items.Add(string.Empty, SPFileSystemObjectType.Folder, currenSubFolderUrl.Trim('/'));
-                        templateDocument.Update();
+                        SPListItem folderItem = targetList.Items.Add(string.Empty, SPFileSystemObjectType.Folder, currenSubFolderUrl.Trim('/'));
+                        folderItem.Update();
 
                         // Get the new folder object.
-                        folder = templateDocument.Folder;
+                        folder = folderItem.Folder;
                     }
                 }
             }
