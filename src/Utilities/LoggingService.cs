@@ -25,12 +25,12 @@ namespace ZentaRel.RenmeTo.Utilities
             {
                 // Keeps the web's earlier AllowUnsafeUpdates value so the finally block can put it
                 // back, whether the lookup succeeds or throws.
-                bool flag = false;
+                bool allowUnsafeUpdates = false;
                 try
                 {
                     if (SPContext.Current != null)
                     {
-                        flag = SPContext.Current.Web.AllowUnsafeUpdates;
+                        allowUnsafeUpdates = SPContext.Current.Web.AllowUnsafeUpdates;
                         // Unsafe updates are switched on only for the duration of the GetLocal
                         // lookup, and only when there is a current web.
                         SPContext.Current.Web.AllowUnsafeUpdates = true;
@@ -62,7 +62,7 @@ namespace ZentaRel.RenmeTo.Utilities
                 {
                     if (SPContext.Current != null)
                     {
-                        SPContext.Current.Web.AllowUnsafeUpdates = flag;
+                        SPContext.Current.Web.AllowUnsafeUpdates = allowUnsafeUpdates;
                     }
                 }
             }
