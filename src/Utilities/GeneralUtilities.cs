@@ -72,8 +72,7 @@ namespace ZentaRel.RenmeTo.Utilities
 
 		public static string GetISAPIFolder(int compatibilityLevel)
 		{
-			string result = "_vti_bin/";
-			return result;
+			return "_vti_bin/";
 		}
 
 
@@ -388,10 +387,10 @@ namespace ZentaRel.RenmeTo.Utilities
 				List<string> keys = new List<string>();
 				foreach (var entry in HttpContext.Current.Cache)
 				{
-					var route = (System.Collections.DictionaryEntry)entry;
-					if (route.Key.ToString().StartsWith(key))
+					var cacheEntry = (System.Collections.DictionaryEntry)entry;
+					if (cacheEntry.Key.ToString().StartsWith(key))
 					{
-						keys.Add(((System.Collections.DictionaryEntry)entry).Key.ToString());
+						keys.Add(cacheEntry.Key.ToString());
 					}
 				}
 
