@@ -563,11 +563,11 @@ namespace ZentaRel.RenmeTo.Utilities
         /// Gets the help provider list's caching settings.
         /// </summary>
         /// <param name="list">The SPList of the provider.</param>
-        /// <param name="duration">The duration, in seconds, of the cache.</param>
+        /// <param name="duration">The duration, in minutes, of the cache.</param>
         /// <returns>True if caching is enabled, otherwise false.</returns>
         public static bool GetHelpProviderListCacheSettings(SPList list, out int duration)
         {
-            duration = 5;
+            duration = Constants.HelpProviderListDefaultCacheDuration;
             if (list == null)
             {
                 return false;
@@ -651,7 +651,7 @@ namespace ZentaRel.RenmeTo.Utilities
         /// </summary>
         /// <param name="list">The SPList of the provider.</param>
         /// <param name="enabled">Whether caching is enabled.</param>
-        /// <param name="duration">The duration, in seconds, of the cache.</param>
+        /// <param name="duration">The duration, in minutes, of the cache.</param>
         public static void SetHelpProviderListCacheSettings(SPList list, bool enabled, int duration)
         {
             if (list == null)
