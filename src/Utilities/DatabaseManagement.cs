@@ -61,13 +61,13 @@ namespace ZentaRel.RenmeTo.Utilities
 
                     // SIZE and FILEGROWTH without a unit are in megabytes: 100 MB initially,
                     // growing in 1 MB steps. The 90-second timeout replaces the 30-second default.
-                    SqlCommand config = new SqlCommand($"CREATE DATABASE [{safeDatabaseName}] ON (NAME = [RenmeTo_Data], FILENAME = '{dataFileName.Replace("'", "''")}', SIZE = 100, MAXSIZE = UNLIMITED, FILEGROWTH = 1) LOG ON (NAME = [RenmeTo_Log], FILENAME = '{logFileName.Replace("'", "''")}', SIZE = 100, MAXSIZE = UNLIMITED, FILEGROWTH = 1)", conn)
+                    SqlCommand createDatabaseCommand = new SqlCommand($"CREATE DATABASE [{safeDatabaseName}] ON (NAME = [RenmeTo_Data], FILENAME = '{dataFileName.Replace("'", "''")}', SIZE = 100, MAXSIZE = UNLIMITED, FILEGROWTH = 1) LOG ON (NAME = [RenmeTo_Log], FILENAME = '{logFileName.Replace("'", "''")}', SIZE = 100, MAXSIZE = UNLIMITED, FILEGROWTH = 1)", conn)
                     {
                         CommandTimeout = 90
                     };
 
                     Tracer.Verbose(LoggingCategories.Database, $"CreateDatabase: Creating new database with data file: {dataFileName} and log file: {logFileName}");
-                    config.ExecuteNonQuery();
+                    createDatabaseCommand.ExecuteNonQuery();
                     returnValue = 1;
                 }
 
