@@ -13,9 +13,9 @@ namespace ZentaRel.RenmeTo.Utilities
         internal static void RegisterInitializeFunction(Control control, string functionName, 
                     string scriptPath, string scriptName, bool localizable, string initializeStatement)
         {
-            string JQUERY_SCRIPT_PATH = "ZentaRel.RenmeTo/Scripts/jquery-1.10.2.min.js?rev=2";
-            JQUERY_SCRIPT_PATH = SPUrlUtility.CombineUrl(GeneralUtilities.GetLayoutsFolder(SPContext.Current.Site), JQUERY_SCRIPT_PATH);
-            JQUERY_SCRIPT_PATH = SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, JQUERY_SCRIPT_PATH);
+            string jqueryScriptUrl = "ZentaRel.RenmeTo/Scripts/jquery-1.10.2.min.js?rev=2";
+            jqueryScriptUrl = SPUrlUtility.CombineUrl(GeneralUtilities.GetLayoutsFolder(SPContext.Current.Site), jqueryScriptUrl);
+            jqueryScriptUrl = SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, jqueryScriptUrl);
 
             ScriptLink.RegisterScriptAfterUI(control.Page, "CUI.js", false, true);
             ScriptLink.RegisterOnDemand(control.Page, "SP.Ribbon.js", false);
@@ -25,7 +25,7 @@ namespace ZentaRel.RenmeTo.Utilities
                 if (typeof(window.renmeTojQuery) == 'undefined') {
                     var script = document.createElement('script');
                     script.type = 'text/javascript';
-                    script.src = '" + JQUERY_SCRIPT_PATH + @"';
+                    script.src = '" + jqueryScriptUrl + @"';
                     document.getElementsByTagName('head')[0].appendChild(script);
                 }
             ");
