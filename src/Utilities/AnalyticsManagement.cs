@@ -1634,7 +1634,7 @@ namespace ZentaRel.RenmeTo.Utilities
                         command.Parameters.AddWithValue("@UserLogin", userLogin);
                     }
 
-                    SPClaimProviderManager cpm = SPClaimProviderManager.Local;
+                    SPClaimProviderManager claimProviderManager = SPClaimProviderManager.Local;
 
                     try {
                         using (SqlDataReader reader = db.ExecuteReader(command)) {
@@ -1648,10 +1648,10 @@ namespace ZentaRel.RenmeTo.Utilities
                                         case "UserLogin": {
                                             data.UserLogin = reader.GetString(i);
 
-                                            if (cpm != null && data.UserLogin != "Anonymous") {
+                                            if (claimProviderManager != null && data.UserLogin != "Anonymous") {
                                                 try {
                                                     if (SPClaimProviderManager.IsEncodedClaim(data.UserLogin)) {
-                                                        data.DecodedUserLogin = cpm.DecodeClaim(data.UserLogin).Value;
+                                                        data.DecodedUserLogin = claimProviderManager.DecodeClaim(data.UserLogin).Value;
                                                     }
                                                 }
                                                 catch {
