@@ -31,9 +31,9 @@ namespace ZentaRel.RenmeTo.Cmdlets
             {
                 // This feature ID marks a site as a help provider site; only site-scoped
                 // activations are listed.
-                var guid = new Guid("e4af74b6-7610-4499-adfe-e3eab45b6450");
+                var helpProviderFeatureId = new Guid("e4af74b6-7610-4499-adfe-e3eab45b6450");
 
-                foreach(var feature in SPWebService.QueryFeaturesInAllWebServices(guid, false))
+                foreach(var feature in SPWebService.QueryFeaturesInAllWebServices(helpProviderFeatureId, false))
                 {
                     var site = feature.Parent as SPSite;
 
@@ -47,7 +47,7 @@ namespace ZentaRel.RenmeTo.Cmdlets
                             {
                                 // The check is made again on the opened site, so a result for a
                                 // feature that is no longer active is skipped.
-                                if (site.Features[guid] != null)
+                                if (site.Features[helpProviderFeatureId] != null)
                                 {
                                     bool isRenmeToHelpFarmHubSite = SettingsUtilities.IsRenmeToHelpProviderFarmHubSite(site);
                                     bool isRenmeToHelpWebAppHubSite = SettingsUtilities.IsRenmeToHelpProviderWebAppHubSite(site);

@@ -34,7 +34,7 @@ namespace ZentaRel.RenmeTo.Cmdlets
             SettingsData settings = new SettingsData();
             settings.DisableSanitization = SettingsUtilities.GetIsSanitizeDisabled();
             settings.DisablePreview = SettingsUtilities.GetIsPreviewDisabled();
-            // The stored bool maps true to Shown and false to Hidden.
+            // The stored bool maps true to On and false to Off.
             settings.DefaultInlineHelpState = SettingsUtilities.GetDefaultInlineHelpState() ?
                 GeneralUtilities.InlineHelpDefaultState.On : GeneralUtilities.InlineHelpDefaultState.Off;
             // The license key is written in its encrypted form.

@@ -28,7 +28,7 @@ namespace ZentaRel.RenmeTo.Cmdlets {
         #endregion
 
         /// <summary>
-        /// Runs once before any record. A missing or invalid licence, or an Express or AWS Express
+        /// Runs once before any record. A missing or invalid licence, or an Express or Express trial
         /// edition, stops the cmdlet before anything is written.
         /// </summary>
         protected override void InternalBeginProcessing() {
