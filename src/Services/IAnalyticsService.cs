@@ -32,8 +32,8 @@ namespace ZentaRel.RenmeTo.Services
         List<ActivityData.Clicks> GetAllClicks(DateTime startDate, DateTime endDate, Guid webApplicationId, Guid siteId, int locale, AnalyticsManagement.RangeGroupType rangeGroupType);
 
         /// <summary>
-        /// pageNumber is reset to 1 when all results fit on one page. sortField is checked against
-        /// a pattern and replaced by a default when it does not match.
+        /// sortField is compared without case with title, group and locale; an empty or other value
+        /// sorts by click count. A pageSize of 0 or less returns every item.
         /// </summary>
         [OperationContract]
         [WebGet(UriTemplate = "/GetClicksByItem?startDate={startDate}&endDate={endDate}&webApplicationId={webApplicationId}&siteId={siteId}&locale={locale}&pageSize={pageSize}&pageNumber={pageNumber}&sortField={sortField}&ascending={ascending}", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
@@ -48,7 +48,7 @@ namespace ZentaRel.RenmeTo.Services
         ActivityData.PagedData<ActivityData.ClicksByUser> GetClicksByUser(DateTime startDate, DateTime endDate, Guid webApplicationId, Guid siteId, int locale, int pageSize, int pageNumber, string sortField, bool ascending);
 
         /// <summary>
-        /// Returns Visits, Searches, SuggestedSearches and Clicks for each bucket.
+        /// Returns a click count for each scope and bucket.
         /// </summary>
         [OperationContract]
         [WebGet(UriTemplate = "/GetClicksByScope?startDate={startDate}&endDate={endDate}&webApplicationId={webApplicationId}&siteId={siteId}&locale={locale}&rangeGroupType={rangeGroupType}", BodyStyle = WebMessageBodyStyle.Bare, ResponseFormat = WebMessageFormat.Json)]
