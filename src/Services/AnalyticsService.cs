@@ -197,8 +197,7 @@ namespace ZentaRel.RenmeTo.Services
                         }
                         if (key == "RegularExpression" || key == "RegularExpressionInlineHelp")
                         {
-                            var label = Utilities.GeneralUtilities.GetResourceString("ScopeLabel_RegularExpression", (uint)locale);
-                            key = label;
+                            key = Utilities.GeneralUtilities.GetResourceString("ScopeLabel_RegularExpression", (uint)locale);
                             click.ScopeKey = key;
                         }
                         if (rows.ContainsKey(key))
@@ -276,8 +275,7 @@ namespace ZentaRel.RenmeTo.Services
                         }
                         if (key == "RegularExpression" || key == "RegularExpressionInlineHelp")
                         {
-                            var label = Utilities.GeneralUtilities.GetResourceString("ScopeLabel_RegularExpression", (uint)locale);
-                            key = label;
+                            key = Utilities.GeneralUtilities.GetResourceString("ScopeLabel_RegularExpression", (uint)locale);
                             click.SelectorKey = key;
                         }
                         if (rows.ContainsKey(key))
