@@ -27,7 +27,6 @@ namespace ZentaRel.RenmeTo.FeatureReceivers
 
                 if (DeployedVersion < new Version(1, 0, 0, 0))
                 {
-                    var definitionPath = properties.Feature.Definition.RootDirectory;
                     var timerService = SPFarm.Local.TimerService;
                     if (null == timerService)
                     {
@@ -36,7 +35,7 @@ namespace ZentaRel.RenmeTo.FeatureReceivers
 
                     // An existing job is resubmitted with false instead of being created again, so
                     // activating twice leaves one job.
-                    var timerJob = timerService.JobDefinitions.GetValue<AnalyticsTimerJob>("job-renmeto-analytics");
+                    var timerJob = timerService.JobDefinitions.GetValue<AnalyticsTimerJob>(AnalyticsTimerJob.JOB_NAME);
                     if (null == timerJob)
                     {
                         timerJob = new AnalyticsTimerJob(timerService);
