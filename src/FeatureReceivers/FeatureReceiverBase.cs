@@ -62,7 +62,7 @@ namespace ZentaRel.RenmeTo.FeatureReceivers
             {
                 // Farm properties are read elevated; the delegate assigns DeployedVersion directly
                 // on this instance.
-                SPSecurity.CodeToRunElevated code = new SPSecurity.CodeToRunElevated(delegate ()
+                SPSecurity.RunWithElevatedPrivileges(delegate ()
                 {
 
                     SPFarm farm = SPFarm.Local;
@@ -72,7 +72,6 @@ namespace ZentaRel.RenmeTo.FeatureReceivers
                         DeployedVersion = new Version(farm.Properties[versionKey].ToString());
                     }
                 });
-                SPSecurity.RunWithElevatedPrivileges(code);
             }
         }
 
@@ -108,13 +107,12 @@ namespace ZentaRel.RenmeTo.FeatureReceivers
             if (parent is SPWebService)
             {
                 // Updating farm properties needs elevated rights.
-                SPSecurity.CodeToRunElevated code = new SPSecurity.CodeToRunElevated(delegate ()
+                SPSecurity.RunWithElevatedPrivileges(delegate ()
                 {
                     SPFarm farm = SPFarm.Local;
                     farm.Properties[versionKey] = CurrentVersion.ToString();
                     farm.Update();
                 });
-                SPSecurity.RunWithElevatedPrivileges(code);
                 return;
             }
         }
