@@ -28,7 +28,7 @@ namespace ZentaRel.RenmeTo.FeatureReceivers
 
             if (DeployedVersion < new Version(1, 0, 0, 0))
             {
-                // Express and None licenses need this site to be the help provider site; otherwise
+                // Express and ExpressTrial licenses need this site to be the help provider site; otherwise
                 // an error is only logged and activation continues.
                 if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.ExpressTrial)
                 {
