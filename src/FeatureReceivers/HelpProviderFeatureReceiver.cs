@@ -53,12 +53,12 @@ namespace ZentaRel.RenmeTo.FeatureReceivers
             // ensure the column is added to the help provider list
             var helpProviderList = ListUtilities.FetchOrCreateHelpProviderList(site);
             
-            if (!helpProviderList.Fields.ContainsFieldWithStaticName("RenmeToSelector"))
+            if (!helpProviderList.Fields.ContainsFieldWithStaticName(Constants.RenmeToHelpProviderField_Selector))
             {
                 // The field ID is fixed, so the column has the same identity on every site; the
                 // true flag adds it to the default view.
-                helpProviderList.Fields.AddFieldAsXml("<Field Name=\"" + "RenmeToSelector" + "\" StaticName=\"" + "RenmeToSelector" + "\" Type=\"Note\" DisplayName=\"" +
-                                    "RenmeToSelector" + "\" Required=\"FALSE\" FromBaseType=\"FALSE\" EnforceUniqueValues=\"FALSE\" Indexed=\"FALSE\" NumLines=\"6\" RichText=\"FALSE\" ID=\"{9E0E1E70-C4ED-4157-BCFC-A7342FB5953E}\"></Field>",
+                helpProviderList.Fields.AddFieldAsXml("<Field Name=\"" + Constants.RenmeToHelpProviderField_Selector + "\" StaticName=\"" + Constants.RenmeToHelpProviderField_Selector + "\" Type=\"Note\" DisplayName=\"" +
+                                    Constants.RenmeToHelpProviderField_Selector + "\" Required=\"FALSE\" FromBaseType=\"FALSE\" EnforceUniqueValues=\"FALSE\" Indexed=\"FALSE\" NumLines=\"6\" RichText=\"FALSE\" ID=\"{9E0E1E70-C4ED-4157-BCFC-A7342FB5953E}\"></Field>",
                                     true,
                                     SPAddFieldOptions.AddToAllContentTypes | SPAddFieldOptions.AddFieldInternalNameHint | SPAddFieldOptions.AddFieldToDefaultView);
 
