@@ -18,9 +18,9 @@ namespace ZentaRel.RenmeTo.Attributes
         /// <summary>
         /// Initializes a new instance of the attribute.
         /// </summary>
-        /// <param name="displayName">Key for the description to be looked up.</param>
-        public LocalizedWebDescriptionAttribute(string displayName)
-            : base(displayName)
+        /// <param name="description">Key for the description to be looked up.</param>
+        public LocalizedWebDescriptionAttribute(string description)
+            : base(description)
         { }
 
         /// <summary>
