@@ -29,27 +29,27 @@ namespace ZentaRel.RenmeTo
 
         private static string FixLargeText(string text)
         {
-            string str;
-            string str2 = "<br />";
+            string html;
+            string lineBreak = "<br />";
             int index = text.LastIndexOf("\x200b\x200b");
-            int num2 = text.LastIndexOf(' ');
+            int spaceIndex = text.LastIndexOf(' ');
             if (index != -1)
             {
-                str = HttpUtility.HtmlEncode(text.Substring(0, index)) + str2;
+                html = HttpUtility.HtmlEncode(text.Substring(0, index)) + lineBreak;
                 if (index < text.Length)
                 {
-                    str = str + HttpUtility.HtmlEncode(text.Substring(index + 2));
+                    html = html + HttpUtility.HtmlEncode(text.Substring(index + 2));
                 }
-                return str;
+                return html;
             }
-            if (num2 != -1)
+            if (spaceIndex != -1)
             {
-                str = HttpUtility.HtmlEncode(text.Substring(0, num2)) + str2;
-                if (num2 < text.Length)
+                html = HttpUtility.HtmlEncode(text.Substring(0, spaceIndex)) + lineBreak;
+                if (spaceIndex < text.Length)
                 {
-                    str = str + HttpUtility.HtmlEncode(text.Substring(num2 + 1));
+                    html = html + HttpUtility.HtmlEncode(text.Substring(spaceIndex + 1));
                 }
-                return str;
+                return html;
             }
             return HttpUtility.HtmlEncode(text);
         }
@@ -80,34 +80,34 @@ namespace ZentaRel.RenmeTo
             {
                 return null;
             }
-            List<RibbonItem.GroupInfo> list3 = GetPrioritizedGroups(positions);
-            List<RibbonItem> list4 = new List<RibbonItem>();
-            foreach (List<RibbonItem> list5 in positions.Values)
+            List<RibbonItem.GroupInfo> groups = GetPrioritizedGroups(positions);
+            List<RibbonItem> allItems = new List<RibbonItem>();
+            foreach (List<RibbonItem> groupItems in positions.Values)
             {
-                list4.AddRange(list5);
+                allItems.AddRange(groupItems);
             }
             positions.Clear();
-            positions.Add("", list4);
-            list3.Clear();
-            RibbonItem.GroupInfo item = new RibbonItem.GroupInfo {
+            positions.Add("", allItems);
+            groups.Clear();
+            RibbonItem.GroupInfo singleGroup = new RibbonItem.GroupInfo {
                 Name = "",
                 Sequence = 1
             };
-            list3.Add(item);
-            List<InlineHelpItem> list6 = new List<InlineHelpItem>();
-            int num2 = 0;
+            groups.Add(singleGroup);
+            List<InlineHelpItem> inlineHelpItems = new List<InlineHelpItem>();
+            int itemId = 0;
             bool isInEditMode = SettingsUtilities.IsInEditMode();
-            foreach (RibbonItem item2 in from ri in positions[""]
+            foreach (RibbonItem ribbonItem in from ri in positions[""]
                 orderby ri.Size, (ri.Sequence == 0) ? 0x270f : ri.Sequence, ri.Title
                 select ri)
             {
-                if (HasPermissions(null, item2, defaultLocale))
+                if (HasPermissions(null, ribbonItem, defaultLocale))
                 {
-                    bool flag2;
-                    string input = item2.RegularExpressionInlineHelpFilterValue;
-                    if (string.IsNullOrEmpty(input))
+                    bool isMatch;
+                    string pattern = ribbonItem.RegularExpressionInlineHelpFilterValue;
+                    if (string.IsNullOrEmpty(pattern))
                     {
-                        flag2 = true;
+                        isMatch = true;
                     }
                     else
                     {
@@ -115,52 +115,52 @@ namespace ZentaRel.RenmeTo
                         {
                             source = HttpContext.Current.Request.UrlReferrer.ToString();
                         }
-                        flag2 = false;
+                        isMatch = false;
                         if (!string.IsNullOrEmpty(source))
                         {
                             try
                             {
-                                Regex regex = new Regex(input, RegexOptions.IgnoreCase);
-                                flag2 = regex.IsMatch(source);
+                                Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
+                                isMatch = regex.IsMatch(source);
                             }
                             catch (Exception exception)
                             {
-                                LoggingService.LogError(LoggingCategories.Analytics, "Unable to process the regular expression. Pattern: " + input + "; Source: " + source, exception);
+                                LoggingService.LogError(LoggingCategories.Analytics, "Unable to process the regular expression. Pattern: " + pattern + "; Source: " + source, exception);
                             }
                         }
                     }
-                    if (flag2)
+                    if (isMatch)
                     {
-                        num2++;
-                        InlineHelpItem item3 = new InlineHelpItem(item2) {
-                            Id = num2
+                        itemId++;
+                        InlineHelpItem inlineHelpItem = new InlineHelpItem(ribbonItem) {
+                            Id = itemId
                         };
-                        bool flag3 = false;
+                        bool canEdit = false;
                         if (isInEditMode)
                         {
                             EditInfo editInfo = SettingsUtilities.GetEditInfo();
-                            if (((editInfo.LocalProviderList != null) && (item2.RibbonProviderListId == editInfo.LocalProviderList.ID)) && editInfo.CanEditLocalProviderList())
+                            if (((editInfo.LocalProviderList != null) && (ribbonItem.RibbonProviderListId == editInfo.LocalProviderList.ID)) && editInfo.CanEditLocalProviderList())
                             {
-                                flag3 = true;
+                                canEdit = true;
                             }
-                            else if (((editInfo.WebAppProviderList != null) && (item2.RibbonProviderListId == editInfo.WebAppProviderList.ID)) && editInfo.CanEditWebAppProviderList())
+                            else if (((editInfo.WebAppProviderList != null) && (ribbonItem.RibbonProviderListId == editInfo.WebAppProviderList.ID)) && editInfo.CanEditWebAppProviderList())
                             {
-                                flag3 = true;
+                                canEdit = true;
                             }
-                            else if (((editInfo.FarmProviderList != null) && (item2.RibbonProviderListId == editInfo.FarmProviderList.ID)) && editInfo.CanEditFarmProviderList())
+                            else if (((editInfo.FarmProviderList != null) && (ribbonItem.RibbonProviderListId == editInfo.FarmProviderList.ID)) && editInfo.CanEditFarmProviderList())
                             {
-                                flag3 = true;
+                                canEdit = true;
                             }
                         }
-                        if (flag3 && !string.IsNullOrEmpty(item3.EditUrl))
+                        if (canEdit && !string.IsNullOrEmpty(inlineHelpItem.EditUrl))
                         {
-                            item3.Editable = true;
+                            inlineHelpItem.Editable = true;
                         }
-                        list6.Add(item3);
+                        inlineHelpItems.Add(inlineHelpItem);
                     }
                 }
             }
-            return list6;
+            return inlineHelpItems;
         }
 
         public static HtmlGenericControl GetRibbonHtml(License license, List<string> customFilterValues, List<string> groupsFilter, bool ignorePermissionCheck, bool ignoreContextualFilter, bool noGrouping, out List<RibbonItem> loadedRibbonItems)
@@ -184,32 +184,32 @@ namespace ZentaRel.RenmeTo
             {
                 return null;
             }
-            SortedDictionary<string, List<RibbonItem>> sorteds = dictionary[defaultLocale];
+            SortedDictionary<string, List<RibbonItem>> itemsByGroup = dictionary[defaultLocale];
             if ((groupsFilter != null) && (groupsFilter.Count > 0))
             {
-                foreach (string str in sorteds.Keys.ToList<string>())
+                foreach (string groupKey in itemsByGroup.Keys.ToList<string>())
                 {
-                    if (!groupsFilter.Contains<string>(str, StringComparer.InvariantCultureIgnoreCase))
+                    if (!groupsFilter.Contains<string>(groupKey, StringComparer.InvariantCultureIgnoreCase))
                     {
-                        string groupName = (from k in sorteds.Keys
-                            where k.ToLowerInvariant() == str.ToLowerInvariant()
+                        string groupName = (from k in itemsByGroup.Keys
+                            where k.ToLowerInvariant() == groupKey.ToLowerInvariant()
                             select k).FirstOrDefault<string>();
-                        sorteds.Remove(groupName);
+                        itemsByGroup.Remove(groupName);
                     }
                 }
             }
-            if (sorteds.Count == 0)
+            if (itemsByGroup.Count == 0)
             {
                 return null;
             }
             EditInfo editInfo = SettingsUtilities.GetEditInfo();
             bool isInEditMode = SettingsUtilities.IsInEditMode();
             bool addEditGroup = ((editInfo.CanEditLocalProviderList() || editInfo.CanEditWebAppProviderList()) || editInfo.CanEditFarmProviderList());
-            AddEditButtons(defaultLocale, sorteds, editInfo, isInEditMode, addEditGroup);
-            List<RibbonItem.GroupInfo> list3 = GetPrioritizedGroups(sorteds);
-            HtmlGenericControl child = new HtmlGenericControl("ul");
-            child.Attributes.Add("class", "ms-cui-tabBody ms-cui-tabBody-or");
-            child.Attributes.Add("style", "height:auto");
+            AddEditButtons(defaultLocale, itemsByGroup, editInfo, isInEditMode, addEditGroup);
+            List<RibbonItem.GroupInfo> groups = GetPrioritizedGroups(itemsByGroup);
+            HtmlGenericControl tabBody = new HtmlGenericControl("ul");
+            tabBody.Attributes.Add("class", "ms-cui-tabBody ms-cui-tabBody-or");
+            tabBody.Attributes.Add("style", "height:auto");
             SPList contextList = null;
             if (SPContext.Current.List != null)
             {
@@ -221,132 +221,132 @@ namespace ZentaRel.RenmeTo
                     }
                 }
             }
-            int num2 = 0;
+            int groupNumber = 0;
             if (noGrouping)
             {
-                List<RibbonItem> collection = new List<RibbonItem>();
-                foreach (List<RibbonItem> list2 in sorteds.Values)
+                List<RibbonItem> allItems = new List<RibbonItem>();
+                foreach (List<RibbonItem> groupItems in itemsByGroup.Values)
                 {
-                    collection.AddRange(list2);
+                    allItems.AddRange(groupItems);
                 }
-                sorteds.Clear();
-                sorteds.Add("", collection);
-                list3.Clear();
-                RibbonItem.GroupInfo item = new RibbonItem.GroupInfo {
+                itemsByGroup.Clear();
+                itemsByGroup.Add("", allItems);
+                groups.Clear();
+                RibbonItem.GroupInfo singleGroup = new RibbonItem.GroupInfo {
                     Name = "",
                     Sequence = 1
                 };
-                list3.Add(item);
+                groups.Add(singleGroup);
             }
-            foreach (RibbonItem.GroupInfo info2 in list3)
+            foreach (RibbonItem.GroupInfo groupInfo in groups)
             {
-                num2++;
-                string str3 = "Ribbon_RenmeTo_HelpWebPart_Groups_HelpGroup" + num2;
-                HtmlGenericControl control2 = new HtmlGenericControl("li");
-                child.Controls.Add(control2);
-                control2.Attributes.Add("id", str3);
-                control2.Attributes.Add("class", "ms-cui-group");
-                control2.Attributes.Add("style", "height:auto; text-align: left;padding:10px;");
-                HtmlGenericControl control3 = new HtmlGenericControl("span");
-                control2.Controls.Add(control3);
-                control3.Attributes.Add("class", "ms-cui-groupContainer");
-                HtmlGenericControl control4 = new HtmlGenericControl("span");
-                control3.Controls.Add(control4);
-                control4.Attributes.Add("class", "ms-cui-groupBody");
-                control4.Attributes.Add("style", "height:auto; text-align:left");
+                groupNumber++;
+                string groupId = "Ribbon_RenmeTo_HelpWebPart_Groups_HelpGroup" + groupNumber;
+                HtmlGenericControl groupControl = new HtmlGenericControl("li");
+                tabBody.Controls.Add(groupControl);
+                groupControl.Attributes.Add("id", groupId);
+                groupControl.Attributes.Add("class", "ms-cui-group");
+                groupControl.Attributes.Add("style", "height:auto; text-align: left;padding:10px;");
+                HtmlGenericControl groupContainer = new HtmlGenericControl("span");
+                groupControl.Controls.Add(groupContainer);
+                groupContainer.Attributes.Add("class", "ms-cui-groupContainer");
+                HtmlGenericControl groupBody = new HtmlGenericControl("span");
+                groupContainer.Controls.Add(groupBody);
+                groupBody.Attributes.Add("class", "ms-cui-groupBody");
+                groupBody.Attributes.Add("style", "height:auto; text-align:left");
                 if (!noGrouping)
                 {
-                    HtmlGenericControl control5 = new HtmlGenericControl("span");
-                    control3.Controls.Add(control5);
-                    control5.Attributes.Add("title", info2.Name);
-                    control5.Attributes.Add("class", "ms-cui-groupTitle");
-                    control5.Attributes.Add("style", "border-top:solid 1px gray;");
-                    control5.InnerText = info2.Name;
+                    HtmlGenericControl groupTitle = new HtmlGenericControl("span");
+                    groupContainer.Controls.Add(groupTitle);
+                    groupTitle.Attributes.Add("title", groupInfo.Name);
+                    groupTitle.Attributes.Add("class", "ms-cui-groupTitle");
+                    groupTitle.Attributes.Add("style", "border-top:solid 1px gray;");
+                    groupTitle.InnerText = groupInfo.Name;
                 }
-                HtmlGenericControl control6 = new HtmlGenericControl("span");
-                control4.Controls.Add(control6);
-                control6.Attributes.Add("class", "ms-cui-layout");
-                List<HtmlGenericControl> list4 = new List<HtmlGenericControl>();
-                List<HtmlGenericControl> list5 = new List<HtmlGenericControl>();
-                List<HtmlGenericControl> list6 = new List<HtmlGenericControl>();
-                int num3 = 0;
+                HtmlGenericControl layout = new HtmlGenericControl("span");
+                groupBody.Controls.Add(layout);
+                layout.Attributes.Add("class", "ms-cui-layout");
+                List<HtmlGenericControl> largeButtons = new List<HtmlGenericControl>();
+                List<HtmlGenericControl> mediumButtons = new List<HtmlGenericControl>();
+                List<HtmlGenericControl> smallButtons = new List<HtmlGenericControl>();
+                int buttonNumber = 0;
                 List<RibbonItem> ribbonItems = null;
                 if (noGrouping)
                 {
-                    ribbonItems = sorteds[""];
+                    ribbonItems = itemsByGroup[""];
                 }
                 else
                 {
-                    ribbonItems = sorteds[info2.Name];
+                    ribbonItems = itemsByGroup[groupInfo.Name];
                 }
                 IOrderedEnumerable<RibbonItem> enumerable = from ri in ribbonItems
                     orderby ri.Size, (ri.Sequence == 0) ? 0x270f : ri.Sequence, ri.Title
                     select ri;
-                bool flag2 = (addEditGroup && (from r in enumerable
+                bool isEditGroup = (addEditGroup && (from r in enumerable
                     where r.Viewer == "[EDIT MODE]"
                     select r).Any<RibbonItem>()) ? true : false;
-                foreach (RibbonItem item3 in enumerable)
+                foreach (RibbonItem ribbonItem in enumerable)
                 {
-                    if (!(flag2 || ignorePermissionCheck) && !HasPermissions(contextList, item3, defaultLocale))
+                    if (!(isEditGroup || ignorePermissionCheck) && !HasPermissions(contextList, ribbonItem, defaultLocale))
                     {
                         continue;
                     }
-                    loadedRibbonItems.Add(item3);
-                    bool flag3 = false;
+                    loadedRibbonItems.Add(ribbonItem);
+                    bool canEdit = false;
                     if (isInEditMode)
                     {
-                        if (((editInfo.LocalProviderList != null) && (item3.RibbonProviderListId == editInfo.LocalProviderList.ID)) && editInfo.CanEditLocalProviderList())
+                        if (((editInfo.LocalProviderList != null) && (ribbonItem.RibbonProviderListId == editInfo.LocalProviderList.ID)) && editInfo.CanEditLocalProviderList())
                         {
-                            flag3 = true;
+                            canEdit = true;
                         }
-                        else if (((editInfo.WebAppProviderList != null) && (item3.RibbonProviderListId == editInfo.WebAppProviderList.ID)) && editInfo.CanEditWebAppProviderList())
+                        else if (((editInfo.WebAppProviderList != null) && (ribbonItem.RibbonProviderListId == editInfo.WebAppProviderList.ID)) && editInfo.CanEditWebAppProviderList())
                         {
-                            flag3 = true;
+                            canEdit = true;
                         }
-                        else if (((editInfo.FarmProviderList != null) && (item3.RibbonProviderListId == editInfo.FarmProviderList.ID)) && editInfo.CanEditFarmProviderList())
+                        else if (((editInfo.FarmProviderList != null) && (ribbonItem.RibbonProviderListId == editInfo.FarmProviderList.ID)) && editInfo.CanEditFarmProviderList())
                         {
-                            flag3 = true;
+                            canEdit = true;
                         }
                     }
-                    num3++;
+                    buttonNumber++;
                     HtmlGenericControl buttonControl = new HtmlGenericControl("a");
-                    HtmlGenericControl control8 = new HtmlGenericControl("span");
-                    HtmlGenericControl control9 = new HtmlGenericControl("span");
-                    HtmlGenericControl control10 = new HtmlGenericControl("span");
-                    HtmlGenericControl control11 = new HtmlGenericControl("img");
-                    buttonControl.Controls.Add(control8);
-                    control8.Controls.Add(control10);
-                    control10.Controls.Add(control11);
-                    string str7 = str3 + "_Controls_RenmeToButton" + num3;
-                    buttonControl.Attributes.Add("id", str7);
-                    control9.InnerText = item3.Title;
-                    control11.Attributes.Add("src", item3.Icon);
-                    control11.Attributes.Add("border", "0");
-                    if (item3.Size == "Large")
+                    HtmlGenericControl iconContainer = new HtmlGenericControl("span");
+                    HtmlGenericControl label = new HtmlGenericControl("span");
+                    HtmlGenericControl imageContainer = new HtmlGenericControl("span");
+                    HtmlGenericControl image = new HtmlGenericControl("img");
+                    buttonControl.Controls.Add(iconContainer);
+                    iconContainer.Controls.Add(imageContainer);
+                    imageContainer.Controls.Add(image);
+                    string buttonId = groupId + "_Controls_RenmeToButton" + buttonNumber;
+                    buttonControl.Attributes.Add("id", buttonId);
+                    label.InnerText = ribbonItem.Title;
+                    image.Attributes.Add("src", ribbonItem.Icon);
+                    image.Attributes.Add("border", "0");
+                    if (ribbonItem.Size == "Large")
                     {
                         buttonControl.Attributes.Add("class", "ms-cui-ctl-large");
-                        control8.Attributes.Add("class", "ms-cui-ctl-largeIconContainer");
-                        control9.Attributes.Add("class", "ms-cui-ctl-largelabel");
-                        control9.InnerHtml = FixLargeText(item3.Title);
-                        control10.Attributes.Add("class", "ms-cui-img-32by32 ms-cui-img-cont-float");
-                        buttonControl.Controls.Add(control9);
-                        list4.Add(buttonControl);
+                        iconContainer.Attributes.Add("class", "ms-cui-ctl-largeIconContainer");
+                        label.Attributes.Add("class", "ms-cui-ctl-largelabel");
+                        label.InnerHtml = FixLargeText(ribbonItem.Title);
+                        imageContainer.Attributes.Add("class", "ms-cui-img-32by32 ms-cui-img-cont-float");
+                        buttonControl.Controls.Add(label);
+                        largeButtons.Add(buttonControl);
                     }
-                    else if (item3.Size == "Medium")
+                    else if (ribbonItem.Size == "Medium")
                     {
                         buttonControl.Attributes.Add("class", "ms-cui-ctl-medium");
-                        control8.Attributes.Add("class", "ms-cui-ctl-iconContainer");
-                        control9.Attributes.Add("class", "ms-cui-ctl-mediumlabel");
-                        control10.Attributes.Add("class", "ms-cui-img-16by16 ms-cui-img-cont-float");
-                        buttonControl.Controls.Add(control9);
-                        list5.Add(buttonControl);
+                        iconContainer.Attributes.Add("class", "ms-cui-ctl-iconContainer");
+                        label.Attributes.Add("class", "ms-cui-ctl-mediumlabel");
+                        imageContainer.Attributes.Add("class", "ms-cui-img-16by16 ms-cui-img-cont-float");
+                        buttonControl.Controls.Add(label);
+                        mediumButtons.Add(buttonControl);
                     }
                     else
                     {
                         buttonControl.Attributes.Add("class", "ms-cui-ctl");
-                        control8.Attributes.Add("class", "ms-cui-ctl-iconContainer");
-                        control10.Attributes.Add("class", "ms-cui-img-16by16 ms-cui-img-cont-float");
-                        list6.Add(buttonControl);
+                        iconContainer.Attributes.Add("class", "ms-cui-ctl-iconContainer");
+                        imageContainer.Attributes.Add("class", "ms-cui-img-16by16 ms-cui-img-cont-float");
+                        smallButtons.Add(buttonControl);
                     }
                     if (!LicenseManagement.IsNotExpired(license))
                     {
@@ -361,106 +361,106 @@ namespace ZentaRel.RenmeTo
                     }
                     else
                     {
-                        SetHyperlinkButtonAttributes(license, item3, buttonControl);
-                        if (item3.Viewer == "[EDIT MODE]")
+                        SetHyperlinkButtonAttributes(license, ribbonItem, buttonControl);
+                        if (ribbonItem.Viewer == "[EDIT MODE]")
                         {
                             buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.toggleHelpTabEditMode(); return false;", new object[0]);
                         }
-                        else if ((item3.Viewer == "[ADD LOCAL]") && (editInfo.LocalProviderList != null))
+                        else if ((ribbonItem.Viewer == "[ADD LOCAL]") && (editInfo.LocalProviderList != null))
                         {
-                            string str8 = SPUrlUtility.CombineUrl(editInfo.LocalProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
-                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", str8);
+                            string addUrl = SPUrlUtility.CombineUrl(editInfo.LocalProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", addUrl);
                         }
-                        else if ((item3.Viewer == "[ADD WEBAPP]") && (editInfo.WebAppProviderList != null))
+                        else if ((ribbonItem.Viewer == "[ADD WEBAPP]") && (editInfo.WebAppProviderList != null))
                         {
-                            string str9 = SPUrlUtility.CombineUrl(editInfo.WebAppProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
-                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", str9);
+                            string addUrl = SPUrlUtility.CombineUrl(editInfo.WebAppProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", addUrl);
                         }
-                        else if ((item3.Viewer == "[ADD FARM]") && (editInfo.FarmProviderList != null))
+                        else if ((ribbonItem.Viewer == "[ADD FARM]") && (editInfo.FarmProviderList != null))
                         {
-                            string str10 = SPUrlUtility.CombineUrl(editInfo.FarmProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
-                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", str10);
+                            string addUrl = SPUrlUtility.CombineUrl(editInfo.FarmProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", addUrl);
                         }
-                        else if (isInEditMode && flag3)
+                        else if (isInEditMode && canEdit)
                         {
-                            if (!string.IsNullOrEmpty(item3.RibbonProviderWebUrl))
+                            if (!string.IsNullOrEmpty(ribbonItem.RibbonProviderWebUrl))
                             {
-                                string str11 = SPUrlUtility.CombineUrl(item3.RibbonProviderWebUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=edit&id=" + item3.RibbonProviderItemId);
-                                buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.editHelpTabItem('{0}'); return false;", str11);
+                                string editUrl = SPUrlUtility.CombineUrl(ribbonItem.RibbonProviderWebUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=edit&id=" + ribbonItem.RibbonProviderItemId);
+                                buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.editHelpTabItem('{0}'); return false;", editUrl);
                             }
                         }
                     }
                 }
-                if (list4.Count > 0)
+                if (largeButtons.Count > 0)
                 {
-                    HtmlGenericControl control12 = new HtmlGenericControl("span");
-                    control6.Controls.Add(control12);
-                    control12.Attributes.Add("class", "ms-cui-section");
-                    HtmlGenericControl control13 = new HtmlGenericControl("span");
-                    control12.Controls.Add(control13);
-                    control13.Attributes.Add("class", "ms-cui-row-onerow");
-                    foreach (HtmlGenericControl control14 in list4)
+                    HtmlGenericControl largeSection = new HtmlGenericControl("span");
+                    layout.Controls.Add(largeSection);
+                    largeSection.Attributes.Add("class", "ms-cui-section");
+                    HtmlGenericControl largeRow = new HtmlGenericControl("span");
+                    largeSection.Controls.Add(largeRow);
+                    largeRow.Attributes.Add("class", "ms-cui-row-onerow");
+                    foreach (HtmlGenericControl largeButton in largeButtons)
                     {
-                        control13.Controls.Add(control14);
+                        largeRow.Controls.Add(largeButton);
                     }
                 }
-                if (list5.Count > 0)
+                if (mediumButtons.Count > 0)
                 {
-                    HtmlGenericControl control15 = null;
-                    foreach (HtmlGenericControl control16 in list5)
+                    HtmlGenericControl mediumSection = null;
+                    foreach (HtmlGenericControl mediumButton in mediumButtons)
                     {
-                        if ((control15 == null) || (control15.Controls.Count >= 3))
+                        if ((mediumSection == null) || (mediumSection.Controls.Count >= 3))
                         {
-                            control15 = new HtmlGenericControl("span");
-                            control6.Controls.Add(control15);
-                            control15.Attributes.Add("class", "ms-cui-section");
+                            mediumSection = new HtmlGenericControl("span");
+                            layout.Controls.Add(mediumSection);
+                            mediumSection.Attributes.Add("class", "ms-cui-section");
                         }
-                        HtmlGenericControl control17 = new HtmlGenericControl("span");
-                        control15.Controls.Add(control17);
-                        control17.Attributes.Add("class", "ms-cui-row");
-                        control17.Controls.Add(control16);
+                        HtmlGenericControl mediumRow = new HtmlGenericControl("span");
+                        mediumSection.Controls.Add(mediumRow);
+                        mediumRow.Attributes.Add("class", "ms-cui-row");
+                        mediumRow.Controls.Add(mediumButton);
                     }
-                    if (control15 != null)
+                    if (mediumSection != null)
                     {
-                        while (control15.Controls.Count < 3)
+                        while (mediumSection.Controls.Count < 3)
                         {
-                            HtmlGenericControl control18 = new HtmlGenericControl("span");
-                            control15.Controls.Add(control18);
-                            control18.Attributes.Add("class", "ms-cui-row");
+                            HtmlGenericControl emptyRow = new HtmlGenericControl("span");
+                            mediumSection.Controls.Add(emptyRow);
+                            emptyRow.Attributes.Add("class", "ms-cui-row");
                         }
                     }
                 }
-                if (list6.Count > 0)
+                if (smallButtons.Count > 0)
                 {
-                    HtmlGenericControl control19 = null;
-                    foreach (HtmlGenericControl control20 in list6)
+                    HtmlGenericControl smallSection = null;
+                    foreach (HtmlGenericControl smallButton in smallButtons)
                     {
-                        if ((control19 == null) || (control19.Controls.Count >= 3))
+                        if ((smallSection == null) || (smallSection.Controls.Count >= 3))
                         {
-                            control19 = new HtmlGenericControl("span");
-                            control6.Controls.Add(control19);
-                            control19.Attributes.Add("class", "ms-cui-section");
+                            smallSection = new HtmlGenericControl("span");
+                            layout.Controls.Add(smallSection);
+                            smallSection.Attributes.Add("class", "ms-cui-section");
                         }
-                        HtmlGenericControl control21 = new HtmlGenericControl("span");
-                        control19.Controls.Add(control21);
-                        control21.Attributes.Add("class", "ms-cui-row");
-                        control21.Controls.Add(control20);
+                        HtmlGenericControl smallRow = new HtmlGenericControl("span");
+                        smallSection.Controls.Add(smallRow);
+                        smallRow.Attributes.Add("class", "ms-cui-row");
+                        smallRow.Controls.Add(smallButton);
                     }
-                    if (control19 != null)
+                    if (smallSection != null)
                     {
-                        while (control19.Controls.Count < 3)
+                        while (smallSection.Controls.Count < 3)
                         {
-                            HtmlGenericControl control22 = new HtmlGenericControl("span");
-                            control19.Controls.Add(control22);
-                            control22.Attributes.Add("class", "ms-cui-row");
+                            HtmlGenericControl emptyRow = new HtmlGenericControl("span");
+                            smallSection.Controls.Add(emptyRow);
+                            emptyRow.Attributes.Add("class", "ms-cui-row");
                         }
                     }
                 }
             }
-            return child;
+            return tabBody;
         }
 
-        private static void AddEditButtons(int locale, SortedDictionary<string, List<RibbonItem>> ribbonItemsByLocale, EditInfo editInfo, bool isInEditMode, bool addEditGroup)
+        private static void AddEditButtons(int locale, SortedDictionary<string, List<RibbonItem>> itemsByGroup, EditInfo editInfo, bool isInEditMode, bool addEditGroup)
         {
             if (!addEditGroup)
             {
@@ -486,7 +486,7 @@ namespace ZentaRel.RenmeTo
             {
                 editItems.Add(CreateEditButton(groupLabel, locale, "Edit_RibbonTab_AddLocalButtonTitle", "Edit_RibbonTab_AddLocalButtonDescription", "[ADD LOCAL]", "Medium", smallIcon, "1"));
             }
-            ribbonItemsByLocale.Add(groupLabel, editItems);
+            itemsByGroup.Add(groupLabel, editItems);
         }
 
         private static RibbonItem CreateEditButton(string groupLabel, int locale, string titleKey, string descriptionKey, string viewer, string size, string icon, string sequence)
