@@ -614,52 +614,52 @@ namespace ZentaRel.RenmeTo
             {
                 return list;
             }
-            SortedDictionary<string, List<RibbonItem>> sorteds = dictionary[defaultLocale];
+            SortedDictionary<string, List<RibbonItem>> itemsByGroup = dictionary[defaultLocale];
             if ((groupsFilter != null) && (groupsFilter.Count > 0))
             {
-                foreach (string str in sorteds.Keys.ToList<string>())
+                foreach (string groupKey in itemsByGroup.Keys.ToList<string>())
                 {
-                    if (!groupsFilter.Contains<string>(str, StringComparer.InvariantCultureIgnoreCase))
+                    if (!groupsFilter.Contains<string>(groupKey, StringComparer.InvariantCultureIgnoreCase))
                     {
-                        string groupName = (from k in sorteds.Keys
-                            where k.ToLowerInvariant() == str.ToLowerInvariant()
+                        string groupName = (from k in itemsByGroup.Keys
+                            where k.ToLowerInvariant() == groupKey.ToLowerInvariant()
                             select k).FirstOrDefault<string>();
-                        sorteds.Remove(groupName);
+                        itemsByGroup.Remove(groupName);
                     }
                 }
             }
-            if (sorteds.Count == 0)
+            if (itemsByGroup.Count == 0)
             {
                 return list;
             }
             EditInfo editInfo = SettingsUtilities.GetEditInfo();
             bool isInEditMode = SettingsUtilities.IsInEditMode();
             bool addEditGroup = ((editInfo.CanEditLocalProviderList() || editInfo.CanEditWebAppProviderList()) || editInfo.CanEditFarmProviderList());
-            AddEditButtons(defaultLocale, sorteds, editInfo, isInEditMode, addEditGroup);
-            List<RibbonItem.GroupInfo> list6 = GetPrioritizedGroups(sorteds);
+            AddEditButtons(defaultLocale, itemsByGroup, editInfo, isInEditMode, addEditGroup);
+            List<RibbonItem.GroupInfo> groups = GetPrioritizedGroups(itemsByGroup);
             tabXml = new XmlDocument();
-            string str3 = "Ribbon.RenmeTo.HelpTab" + context;
+            string tabId = "Ribbon.RenmeTo.HelpTab" + context;
             string innerText = null;
-            string str6 = null;
-            SettingsUtilities.GetTabLabelDesc(license, (uint)defaultLocale, out innerText, out str6);
-            tabXml.LoadXml("<Tab Id=\"" + str3 + "\" Sequence=\"5005\"></Tab>");
+            string tabDescription = null;
+            SettingsUtilities.GetTabLabelDesc(license, (uint)defaultLocale, out innerText, out tabDescription);
+            tabXml.LoadXml("<Tab Id=\"" + tabId + "\" Sequence=\"5005\"></Tab>");
             tabXml.DocumentElement.SetAttribute("Title", innerText);
-            tabXml.DocumentElement.SetAttribute("Description", string.Format("{0} (Version: {1})", str6, LicenseManagement.GetLicenseInfo(license, false)));
+            tabXml.DocumentElement.SetAttribute("Description", string.Format("{0} (Version: {1})", tabDescription, LicenseManagement.GetLicenseInfo(license, false)));
             groupTemplateXml = new XmlDocument();
-            groupTemplateXml.LoadXml("\r\n      <GroupTemplate Id=\"" + str3 + ".Groups.HelpGroupTemplate\">\r\n        <Layout Title=\"LargeMediumSmall\">\r\n          <OverflowSection Type=\"OneRow\" TemplateAlias=\"Large\" DisplayMode=\"Large\"/>\r\n          <OverflowSection Type=\"ThreeRow\" TemplateAlias=\"Medium\" DisplayMode=\"Medium\"/>\r\n          <OverflowSection Type=\"ThreeRow\" TemplateAlias=\"Small\" DisplayMode=\"Small\"/>\r\n        </Layout>\r\n        <Layout Title=\"Popup\" LayoutTitle=\"LargeMediumSmall\" />\r\n      </GroupTemplate>\r\n");
-            XmlElement newChild = tabXml.CreateElement("Scaling");
+            groupTemplateXml.LoadXml("\r\n      <GroupTemplate Id=\"" + tabId + ".Groups.HelpGroupTemplate\">\r\n        <Layout Title=\"LargeMediumSmall\">\r\n          <OverflowSection Type=\"OneRow\" TemplateAlias=\"Large\" DisplayMode=\"Large\"/>\r\n          <OverflowSection Type=\"ThreeRow\" TemplateAlias=\"Medium\" DisplayMode=\"Medium\"/>\r\n          <OverflowSection Type=\"ThreeRow\" TemplateAlias=\"Small\" DisplayMode=\"Small\"/>\r\n        </Layout>\r\n        <Layout Title=\"Popup\" LayoutTitle=\"LargeMediumSmall\" />\r\n      </GroupTemplate>\r\n");
+            XmlElement scaling = tabXml.CreateElement("Scaling");
             if (tabXml.DocumentElement != null)
             {
-                tabXml.DocumentElement.AppendChild(newChild);
+                tabXml.DocumentElement.AppendChild(scaling);
             }
-            newChild.SetAttribute("Id", str3 + ".Scaling");
-            XmlElement element3 = tabXml.CreateElement("Groups");
+            scaling.SetAttribute("Id", tabId + ".Scaling");
+            XmlElement groupsElement = tabXml.CreateElement("Groups");
             if (tabXml.DocumentElement != null)
             {
-                tabXml.DocumentElement.AppendChild(element3);
+                tabXml.DocumentElement.AppendChild(groupsElement);
             }
-            element3.SetAttribute("Id", str3 + ".Groups");
-            int num2 = 0;
+            groupsElement.SetAttribute("Id", tabId + ".Groups");
+            int groupNumber = 0;
             SPList contextList = null;
             if (SPContext.Current.List != null)
             {
@@ -671,165 +671,165 @@ namespace ZentaRel.RenmeTo
                     }
                 }
             }
-            foreach (RibbonItem.GroupInfo info in list6)
+            foreach (RibbonItem.GroupInfo info in groups)
             {
-                num2++;
-                IOrderedEnumerable<RibbonItem> enumerable = from ri in sorteds[info.Name]
+                groupNumber++;
+                IOrderedEnumerable<RibbonItem> enumerable = from ri in itemsByGroup[info.Name]
                     orderby ri.Size, (ri.Sequence == 0) ? 0x270f : ri.Sequence, ri.Title
                     select ri;
-                string name = str3 + ".Groups.HelpGroup" + num2;
-                XmlElement element4 = tabXml.CreateElement("Group");
-                element3.AppendChild(element4);
-                element4.SetAttribute("Id", name);
-                element4.SetAttribute("Title", info.Name);
-                element4.SetAttribute("Sequence", (num2 * 5).ToString(CultureInfo.InvariantCulture));
-                element4.SetAttribute("Template", str3 + ".Groups.HelpGroupTemplate");
-                XmlElement element5 = tabXml.CreateElement("MaxSize");
-                newChild.AppendChild(element5);
-                element5.SetAttribute("Id", str3 + ".Scaling.MaxSize");
-                element5.SetAttribute("Sequence", (num2 * 5).ToString(CultureInfo.InvariantCulture));
-                element5.SetAttribute("GroupId", name);
-                element5.SetAttribute("Size", "LargeMediumSmall");
-                XmlElement element6 = tabXml.CreateElement("Scale");
-                newChild.AppendChild(element6);
-                element6.SetAttribute("Id", str3 + ".Scaling.Scale");
-                element6.SetAttribute("Sequence", (num2 * 5).ToString(CultureInfo.InvariantCulture));
-                element6.SetAttribute("GroupId", name);
-                element6.SetAttribute("Size", "Popup");
-                XmlElement element7 = tabXml.CreateElement("Controls");
-                element4.AppendChild(element7);
-                element7.SetAttribute("Id", name + ".Controls");
-                int num3 = 0;
+                string groupId = tabId + ".Groups.HelpGroup" + groupNumber;
+                XmlElement groupElement = tabXml.CreateElement("Group");
+                groupsElement.AppendChild(groupElement);
+                groupElement.SetAttribute("Id", groupId);
+                groupElement.SetAttribute("Title", info.Name);
+                groupElement.SetAttribute("Sequence", (groupNumber * 5).ToString(CultureInfo.InvariantCulture));
+                groupElement.SetAttribute("Template", tabId + ".Groups.HelpGroupTemplate");
+                XmlElement maxSize = tabXml.CreateElement("MaxSize");
+                scaling.AppendChild(maxSize);
+                maxSize.SetAttribute("Id", tabId + ".Scaling.MaxSize");
+                maxSize.SetAttribute("Sequence", (groupNumber * 5).ToString(CultureInfo.InvariantCulture));
+                maxSize.SetAttribute("GroupId", groupId);
+                maxSize.SetAttribute("Size", "LargeMediumSmall");
+                XmlElement scale = tabXml.CreateElement("Scale");
+                scaling.AppendChild(scale);
+                scale.SetAttribute("Id", tabId + ".Scaling.Scale");
+                scale.SetAttribute("Sequence", (groupNumber * 5).ToString(CultureInfo.InvariantCulture));
+                scale.SetAttribute("GroupId", groupId);
+                scale.SetAttribute("Size", "Popup");
+                XmlElement controls = tabXml.CreateElement("Controls");
+                groupElement.AppendChild(controls);
+                controls.SetAttribute("Id", groupId + ".Controls");
+                int buttonNumber = 0;
                 bool isExpired = !LicenseManagement.IsNotExpired(license);
-                bool flag4 = (addEditGroup && (from r in enumerable
+                bool isEditGroup = (addEditGroup && (from r in enumerable
                     where r.Viewer == "[EDIT MODE]"
                     select r).Any<RibbonItem>()) ? true : false;
                 foreach (RibbonItem item in enumerable)
                 {
-                    if (!(flag4 || ignorePermissionCheck) && !HasPermissions(contextList, item, defaultLocale))
+                    if (!(isEditGroup || ignorePermissionCheck) && !HasPermissions(contextList, item, defaultLocale))
                     {
                         continue;
                     }
-                    num3++;
-                    XmlElement element8 = tabXml.CreateElement("Button");
-                    element7.AppendChild(element8);
-                    string str8 = name + ".Controls.RenmeToButton" + num3;
-                    element8.SetAttribute("Id", str8);
-                    element8.SetAttribute("Command", str8 + ".Command");
-                    element8.SetAttribute("Sequence", (num3 * 5).ToString(CultureInfo.InvariantCulture));
-                    element8.SetAttribute("ToolTipTitle", item.Title);
-                    element8.SetAttribute("ToolTipDescription", item.Description);
-                    element8.SetAttribute("LabelText", item.Title);
-                    element8.SetAttribute("TemplateAlias", item.Size);
-                    element8.SetAttribute("Image16by16", item.Icon);
-                    element8.SetAttribute("Image32by32", item.Icon);
+                    buttonNumber++;
+                    XmlElement button = tabXml.CreateElement("Button");
+                    controls.AppendChild(button);
+                    string buttonId = groupId + ".Controls.RenmeToButton" + buttonNumber;
+                    button.SetAttribute("Id", buttonId);
+                    button.SetAttribute("Command", buttonId + ".Command");
+                    button.SetAttribute("Sequence", (buttonNumber * 5).ToString(CultureInfo.InvariantCulture));
+                    button.SetAttribute("ToolTipTitle", item.Title);
+                    button.SetAttribute("ToolTipDescription", item.Description);
+                    button.SetAttribute("LabelText", item.Title);
+                    button.SetAttribute("TemplateAlias", item.Size);
+                    button.SetAttribute("Image16by16", item.Icon);
+                    button.SetAttribute("Image32by32", item.Icon);
                     if (isExpired)
                     {
                         if (license.IsTrial)
                         {
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("alert('{0}');", GeneralUtilities.GetResourceString("TrialPeriodExpiredMessage").Replace("'", @"\'")), "true"));
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("alert('{0}');", GeneralUtilities.GetResourceString("TrialPeriodExpiredMessage").Replace("'", @"\'")), "true"));
                         }
                         else
                         {
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("alert('{0}');", GeneralUtilities.GetResourceString("LicenseExpiredMessage").Replace("'", @"\'")), "true"));
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("alert('{0}');", GeneralUtilities.GetResourceString("LicenseExpiredMessage").Replace("'", @"\'")), "true"));
                         }
                     }
                     else
                     {
                         list.Add(item);
-                        bool flag5 = false;
+                        bool canEdit = false;
                         if (isInEditMode)
                         {
                             if (((editInfo.LocalProviderList != null) && (item.RibbonProviderListId == editInfo.LocalProviderList.ID)) && editInfo.CanEditLocalProviderList())
                             {
-                                flag5 = true;
+                                canEdit = true;
                             }
                             else if (((editInfo.WebAppProviderList != null) && (item.RibbonProviderListId == editInfo.WebAppProviderList.ID)) && editInfo.CanEditWebAppProviderList())
                             {
-                                flag5 = true;
+                                canEdit = true;
                             }
                             else if (((editInfo.FarmProviderList != null) && (item.RibbonProviderListId == editInfo.FarmProviderList.ID)) && editInfo.CanEditFarmProviderList())
                             {
-                                flag5 = true;
+                                canEdit = true;
                             }
                         }
-                        string str9 = item.FilterValue;
-                        if (str9.Contains("RegularExpression"))
+                        string filterValue = item.FilterValue;
+                        if (filterValue.Contains("RegularExpression"))
                         {
-                            str9 = str9.Replace("RegularExpression;", "").Replace(";RegularExpression", "").TrimEnd(new char[] { ';' });
-                            string input = item.RegularExpressionHelpTabFilterValue;
-                            if (!string.IsNullOrEmpty(input))
+                            filterValue = filterValue.Replace("RegularExpression;", "").Replace(";RegularExpression", "").TrimEnd(new char[] { ';' });
+                            string pattern = item.RegularExpressionHelpTabFilterValue;
+                            if (!string.IsNullOrEmpty(pattern))
                             {
-                                string text = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
-                                bool flag6 = false;
+                                string currentUrl = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
+                                bool isMatch = false;
                                 try
                                 {
-                                    Regex regex = new Regex(input, RegexOptions.IgnoreCase);
-                                    flag6 = regex.IsMatch(text);
+                                    Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
+                                    isMatch = regex.IsMatch(currentUrl);
                                 }
                                 catch (Exception exception)
                                 {
-                                    LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process the regular expression. Pattern: " + input + "; Source: " + text, exception);
+                                    LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process the regular expression. Pattern: " + pattern + "; Source: " + currentUrl, exception);
                                 }
-                                if (flag6)
+                                if (isMatch)
                                 {
-                                    str9 = str9 + ";RegularExpression;";
+                                    filterValue = filterValue + ";RegularExpression;";
                                 }
                             }
                         }
-                        string str11 = "RenmeToLogActivity(\"{0}\", \"{1}\", \"{2}\", \"{3}\", \"{4}\", \"{5}\", \"{6}\", \"{7}\", \"{8}\", \"{9}\", \"{10}\");";
-                        object[] objArray = new object[11];
-                        objArray[0] = SPHttpUtility.HtmlEncode(SPContext.Current.Site.MakeFullUrl(HttpContext.Current.Request.RawUrl));
-                        objArray[1] = item.RibbonProviderWebApplicationId.ToString();
-                        objArray[2] = item.RibbonProviderSiteId.ToString();
-                        objArray[3] = item.RibbonProviderWebId.ToString();
-                        objArray[4] = item.RibbonProviderListId.ToString();
-                        objArray[5] = item.RibbonProviderItemId;
-                        objArray[6] = item.UniqueId.ToString();
-                        objArray[7] = item.Locale;
-                        objArray[8] = str9;
-                        objArray[9] = "";
-                        objArray[10] = "Ribbon";
-                        string str12 = string.Format(str11, objArray);
+                        string logActivityFormat = "RenmeToLogActivity(\"{0}\", \"{1}\", \"{2}\", \"{3}\", \"{4}\", \"{5}\", \"{6}\", \"{7}\", \"{8}\", \"{9}\", \"{10}\");";
+                        object[] logActivityArgs = new object[11];
+                        logActivityArgs[0] = SPHttpUtility.HtmlEncode(SPContext.Current.Site.MakeFullUrl(HttpContext.Current.Request.RawUrl));
+                        logActivityArgs[1] = item.RibbonProviderWebApplicationId.ToString();
+                        logActivityArgs[2] = item.RibbonProviderSiteId.ToString();
+                        logActivityArgs[3] = item.RibbonProviderWebId.ToString();
+                        logActivityArgs[4] = item.RibbonProviderListId.ToString();
+                        logActivityArgs[5] = item.RibbonProviderItemId;
+                        logActivityArgs[6] = item.UniqueId.ToString();
+                        logActivityArgs[7] = item.Locale;
+                        logActivityArgs[8] = filterValue;
+                        logActivityArgs[9] = "";
+                        logActivityArgs[10] = "Ribbon";
+                        string logActivity = string.Format(logActivityFormat, logActivityArgs);
                         if (!LicenseManagement.IsAnalyticsSuported(license))
                         {
-                            str12 = string.Empty;
+                            logActivity = string.Empty;
                         }
                         if (item.Viewer == "[EDIT MODE]")
                         {
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.toggleHelpTabEditMode();", new object[0]), "true"));
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.toggleHelpTabEditMode();", new object[0]), "true"));
                         }
                         else if ((item.Viewer == "[ADD LOCAL]") && (editInfo.LocalProviderList != null))
                         {
-                            string str13 = SPUrlUtility.CombineUrl(editInfo.LocalProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", str13), "true"));
+                            string addUrl = SPUrlUtility.CombineUrl(editInfo.LocalProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", addUrl), "true"));
                         }
                         else if ((item.Viewer == "[ADD WEBAPP]") && (editInfo.WebAppProviderList != null))
                         {
-                            string str14 = SPUrlUtility.CombineUrl(editInfo.WebAppProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", str14), "true"));
+                            string addUrl = SPUrlUtility.CombineUrl(editInfo.WebAppProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", addUrl), "true"));
                         }
                         else if ((item.Viewer == "[ADD FARM]") && (editInfo.FarmProviderList != null))
                         {
-                            string str15 = SPUrlUtility.CombineUrl(editInfo.FarmProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", str15), "true"));
+                            string addUrl = SPUrlUtility.CombineUrl(editInfo.FarmProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", addUrl), "true"));
                         }
-                        else if (((isInEditMode && flag5) && ((item.RibbonProviderWebUrl != null) && (item.RibbonProviderWebUrl.Length > 0))) && (item.RibbonProviderWebUrl != string.Empty))
+                        else if (((isInEditMode && canEdit) && ((item.RibbonProviderWebUrl != null) && (item.RibbonProviderWebUrl.Length > 0))) && (item.RibbonProviderWebUrl != string.Empty))
                         {
-                            string str16 = SPUrlUtility.CombineUrl(item.RibbonProviderWebUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=edit&id=" + item.RibbonProviderItemId);
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.editHelpTabItem('{0}');", str16), "true"));
+                            string editUrl = SPUrlUtility.CombineUrl(item.RibbonProviderWebUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=edit&id=" + item.RibbonProviderItemId);
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.editHelpTabItem('{0}');", editUrl), "true"));
                         }
                         else if (item.Viewer.ToLower() == "image")
                         {
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeToOpenImage(\"{0}?ItemId={1}&ListId={2}&WebId={3}&SiteId={4}&Locale={5}&IsDlg={8}\", \"{7}\", {6});{9}", new object[] { SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/MediaPage.aspx"), HttpUtility.UrlEncode(item.RibbonProviderItemId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderListId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderWebId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderSiteId.ToString()), item.Locale, item.ShowInNewWindow.ToString().ToLower(), HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(item.Title)), item.ShowInNewWindow ? "0&PopOut=true" : "1", str12 }), "true"));
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeToOpenImage(\"{0}?ItemId={1}&ListId={2}&WebId={3}&SiteId={4}&Locale={5}&IsDlg={8}\", \"{7}\", {6});{9}", new object[] { SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/MediaPage.aspx"), HttpUtility.UrlEncode(item.RibbonProviderItemId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderListId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderWebId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderSiteId.ToString()), item.Locale, item.ShowInNewWindow.ToString().ToLower(), HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(item.Title)), item.ShowInNewWindow ? "0&PopOut=true" : "1", logActivity }), "true"));
                         }
                         else if ((item.Viewer.ToLower() == "document") || (item.Viewer.ToLower() == "webpage"))
                         {
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeToOpenPageOrDocument(\"{0}\", \"{1}\", {2});{3}", new object[] { HttpUtility.JavaScriptStringEncode(item.Link), HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(item.Title)), item.ShowInNewWindow.ToString().ToLower(), str12 }), "true"));
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeToOpenPageOrDocument(\"{0}\", \"{1}\", {2});{3}", new object[] { HttpUtility.JavaScriptStringEncode(item.Link), HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(item.Title)), item.ShowInNewWindow.ToString().ToLower(), logActivity }), "true"));
                         }
                         else
                         {
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeToCallMediaPage(\"{0}?ItemId={1}&ListId={2}&WebId={3}&SiteId={4}&Locale={5}&IsDlg={8}\", \"{7}\", {6});{9}", new object[] { SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/MediaPage.aspx"), HttpUtility.UrlEncode(item.RibbonProviderItemId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderListId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderWebId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderSiteId.ToString()), item.Locale, item.ShowInNewWindow.ToString().ToLower(), EncodeTitle(item.Title), item.ShowInNewWindow ? "0&PopOut=true" : "1", str12 }), "true"));
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeToCallMediaPage(\"{0}?ItemId={1}&ListId={2}&WebId={3}&SiteId={4}&Locale={5}&IsDlg={8}\", \"{7}\", {6});{9}", new object[] { SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/MediaPage.aspx"), HttpUtility.UrlEncode(item.RibbonProviderItemId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderListId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderWebId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderSiteId.ToString()), item.Locale, item.ShowInNewWindow.ToString().ToLower(), EncodeTitle(item.Title), item.ShowInNewWindow ? "0&PopOut=true" : "1", logActivity }), "true"));
                         }
                     }
                 }
