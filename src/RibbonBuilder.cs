@@ -851,14 +851,14 @@ namespace ZentaRel.RenmeTo
         {
             int defaultLocale = GeneralUtilities.GetDefaultLocale();
             int version = 0x7e0;
-            string str = null;
+            string json = null;
             Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary = new Dictionary<int, SortedDictionary<string, List<RibbonItem>>>();
             string key = string.Format("{0}HelpItems::RemoteItems", "RenmeTo::");
             if (HttpContext.Current != null)
             {
-                str = HttpContext.Current.Cache[key] as string;
+                json = HttpContext.Current.Cache[key] as string;
             }
-            if (string.IsNullOrEmpty(str))
+            if (string.IsNullOrEmpty(json))
             {
                 try
                 {
@@ -869,7 +869,7 @@ namespace ZentaRel.RenmeTo
                         using (WebResponse response = request.GetResponse())
                         using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                         {
-                            str = reader.ReadToEnd();
+                            json = reader.ReadToEnd();
                         }
                     }
                     finally
@@ -887,13 +887,13 @@ namespace ZentaRel.RenmeTo
                 }
                 if (HttpContext.Current != null)
                 {
-                    if (!string.IsNullOrEmpty(str))
+                    if (!string.IsNullOrEmpty(json))
                     {
                         if (HttpContext.Current.Cache[key] != null)
                         {
                             HttpContext.Current.Cache.Remove(key);
                         }
-                        HttpContext.Current.Cache.Add(key, str, null, DateTime.Now.AddHours(8.0), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
+                        HttpContext.Current.Cache.Add(key, json, null, DateTime.Now.AddHours(8.0), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
                     }
                     else if (HttpContext.Current.Cache[key] != null)
                     {
@@ -902,7 +902,7 @@ namespace ZentaRel.RenmeTo
                 }
             }
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            RemoteHelpItem[] collection = serializer.Deserialize<RemoteHelpItem[]>(str);
+            RemoteHelpItem[] remoteItems = serializer.Deserialize<RemoteHelpItem[]>(json);
             List<string> filterValues = GetFilterValues(customFilterValues, false);
             if (ignoreContextualFilter)
             {
@@ -917,52 +917,52 @@ namespace ZentaRel.RenmeTo
                 filterValues.AddRange(customFilterValues);
             }
             dictionary.Add(defaultLocale, new SortedDictionary<string, List<RibbonItem>>());
-            var groups = from itemGroup in (from item in collection
+            var groups = from itemGroup in (from item in remoteItems
                     where item.RenmeToScope.Any<string>(s => filterValues.Contains<string>(s, StringComparer.InvariantCultureIgnoreCase))
                     select item).GroupBy<RemoteHelpItem, string>(item => item.RenmeToGroup)
                 select new { Group = itemGroup.Key, Items = itemGroup };
             foreach (var group in groups)
             {
-                List<RibbonItem> list5 = new List<RibbonItem>();
-                dictionary[defaultLocale].Add(group.Group, list5);
-                foreach (RemoteHelpItem item2 in group.Items)
+                List<RibbonItem> groupItems = new List<RibbonItem>();
+                dictionary[defaultLocale].Add(group.Group, groupItems);
+                foreach (RemoteHelpItem remoteItem in group.Items)
                 {
                     try
                     {
-                        RibbonItem item3 = new RibbonItem();
-                        item3.Description = item2.RenmeToDescription;
-                        item3.Group = item2.RenmeToGroup;
-                        item3.GroupSequence = item2.RenmeToGroupSequence;
-                        item3.Icon = item2.RenmeToIcon;
-                        item3.Link = item2.RenmeToMedia;
-                        item3.Locale = defaultLocale;
-                        item3.ShowInNewWindow = item2.RenmeToShowInNewWindow;
-                        item3.UniqueId = new Guid(item2.RenmeToSourceId);
-                        item3.Viewer = item2.RenmeToViewer;
-                        item3.Title = item2.Title;
-                        item3.RibbonProviderItemId = item2.Id;
-                        item3.Size = item2.RenmeToSize;
-                        item3.RibbonProviderListId = Guid.Empty;
-                        item3.RibbonProviderSiteId = Guid.Empty;
-                        item3.RibbonProviderWebApplicationId = Guid.Empty;
-                        item3.RibbonProviderWebId = Guid.Empty;
-                        item3.Metadata = item2.RenmeToMetadataXml;
-                        SPFieldMultiChoiceValue value2 = new SPFieldMultiChoiceValue();
-                        foreach (string str4 in item2.RenmeToScope)
+                        RibbonItem ribbonItem = new RibbonItem();
+                        ribbonItem.Description = remoteItem.RenmeToDescription;
+                        ribbonItem.Group = remoteItem.RenmeToGroup;
+                        ribbonItem.GroupSequence = remoteItem.RenmeToGroupSequence;
+                        ribbonItem.Icon = remoteItem.RenmeToIcon;
+                        ribbonItem.Link = remoteItem.RenmeToMedia;
+                        ribbonItem.Locale = defaultLocale;
+                        ribbonItem.ShowInNewWindow = remoteItem.RenmeToShowInNewWindow;
+                        ribbonItem.UniqueId = new Guid(remoteItem.RenmeToSourceId);
+                        ribbonItem.Viewer = remoteItem.RenmeToViewer;
+                        ribbonItem.Title = remoteItem.Title;
+                        ribbonItem.RibbonProviderItemId = remoteItem.Id;
+                        ribbonItem.Size = remoteItem.RenmeToSize;
+                        ribbonItem.RibbonProviderListId = Guid.Empty;
+                        ribbonItem.RibbonProviderSiteId = Guid.Empty;
+                        ribbonItem.RibbonProviderWebApplicationId = Guid.Empty;
+                        ribbonItem.RibbonProviderWebId = Guid.Empty;
+                        ribbonItem.Metadata = remoteItem.RenmeToMetadataXml;
+                        SPFieldMultiChoiceValue scopeValues = new SPFieldMultiChoiceValue();
+                        foreach (string scopeName in remoteItem.RenmeToScope)
                         {
-                            value2.Add(str4);
+                            scopeValues.Add(scopeName);
                         }
-                        item3.Scope = value2.ToString();
-                        item3.Permissions = item2.RenmeToPermissions.ToList<string>();
-                        list5.Add(item3);
-                        if ((((item3.Viewer.ToLower() == "silverlight") || (item3.Viewer.ToLower() == "image")) || (item3.Viewer.ToLower() == "defaultvideo")) && (HttpContext.Current.Request.Url.Scheme == "http"))
+                        ribbonItem.Scope = scopeValues.ToString();
+                        ribbonItem.Permissions = remoteItem.RenmeToPermissions.ToList<string>();
+                        groupItems.Add(ribbonItem);
+                        if ((((ribbonItem.Viewer.ToLower() == "silverlight") || (ribbonItem.Viewer.ToLower() == "image")) || (ribbonItem.Viewer.ToLower() == "defaultvideo")) && (HttpContext.Current.Request.Url.Scheme == "http"))
                         {
-                            item3.Link = item3.Link.Replace("https://", "http://");
+                            ribbonItem.Link = ribbonItem.Link.Replace("https://", "http://");
                         }
                     }
                     catch (Exception exception2)
                     {
-                        LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process remote help item: " + item2.RenmeToSourceId, exception2);
+                        LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process remote help item: " + remoteItem.RenmeToSourceId, exception2);
                     }
                 }
             }
@@ -975,51 +975,51 @@ namespace ZentaRel.RenmeTo
             {
                 throw new SPException(GeneralUtilities.GetResourceString("License_GenericInvalid"));
             }
-            SPList list = null;
-            SPList list2 = null;
+            SPList localProviderList = null;
+            SPList webAppProviderList = null;
             using (SPSite site = new SPSite(SPContext.Current.Site.ID, SPContext.Current.Site.Zone))
             {
-                list = SettingsUtilities.GetRenmeToHelpProviderList(site);
-                list2 = SettingsUtilities.GetRenmeToHelpProviderWebApplicationHubList(site);
+                localProviderList = SettingsUtilities.GetRenmeToHelpProviderList(site);
+                webAppProviderList = SettingsUtilities.GetRenmeToHelpProviderWebApplicationHubList(site);
             }
             SPList farmProviderList = null;
             if ((license.LicenseType != LicenseType.Express) && (license.LicenseType != LicenseType.ExpressTrial))
             {
                 farmProviderList = SettingsUtilities.GetRenmeToHelpProviderFarmHubList();
-                if (((farmProviderList != null) && (list2 != null)) && ((farmProviderList.ID == list2.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(list2)))
+                if (((farmProviderList != null) && (webAppProviderList != null)) && ((farmProviderList.ID == webAppProviderList.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(webAppProviderList)))
                 {
                     farmProviderList = null;
                 }
-                if (((list2 != null) && (list != null)) && ((list2.ID == list.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(list)))
+                if (((webAppProviderList != null) && (localProviderList != null)) && ((webAppProviderList.ID == localProviderList.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(localProviderList)))
                 {
-                    list2 = null;
+                    webAppProviderList = null;
                 }
-                if (((farmProviderList != null) && (list != null)) && ((list2 == null) && ((farmProviderList.ID == list.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(list))))
+                if (((farmProviderList != null) && (localProviderList != null)) && ((webAppProviderList == null) && ((farmProviderList.ID == localProviderList.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(localProviderList))))
                 {
                     farmProviderList = null;
                 }
             }
-            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary = null;
-            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary2 = null;
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> farmItems = null;
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> webAppItems = null;
             Dictionary<int, SortedDictionary<string, List<RibbonItem>>> ribbonItems = null;
-            if (list != null)
+            if (localProviderList != null)
             {
-                ribbonItems = GetItems(list, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
+                ribbonItems = GetItems(localProviderList, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
             }
             if ((license.LicenseType != LicenseType.Express) && (license.LicenseType != LicenseType.ExpressTrial))
             {
-                if (list2 != null)
+                if (webAppProviderList != null)
                 {
-                    dictionary2 = GetItems(list2, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
+                    webAppItems = GetItems(webAppProviderList, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
                 }
                 if (farmProviderList != null)
                 {
-                    dictionary = GetItems(farmProviderList, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
+                    farmItems = GetItems(farmProviderList, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
                 }
             }
             Dictionary<int, SortedDictionary<string, List<RibbonItem>>> mergedRibbonItems = new Dictionary<int, SortedDictionary<string, List<RibbonItem>>>();
-            MergeRibbonItems(mergedRibbonItems, dictionary);
-            MergeRibbonItems(mergedRibbonItems, dictionary2);
+            MergeRibbonItems(mergedRibbonItems, farmItems);
+            MergeRibbonItems(mergedRibbonItems, webAppItems);
             MergeRibbonItems(mergedRibbonItems, ribbonItems);
             return mergedRibbonItems;
         }
@@ -1028,27 +1028,27 @@ namespace ZentaRel.RenmeTo
         {
             if (ribbonItems != null)
             {
-                foreach (int num in ribbonItems.Keys)
+                foreach (int locale in ribbonItems.Keys)
                 {
-                    if (ribbonItems[num] != null)
+                    if (ribbonItems[locale] != null)
                     {
-                        if (!mergedRibbonItems.ContainsKey(num))
+                        if (!mergedRibbonItems.ContainsKey(locale))
                         {
-                            mergedRibbonItems.Add(num, new SortedDictionary<string, List<RibbonItem>>());
+                            mergedRibbonItems.Add(locale, new SortedDictionary<string, List<RibbonItem>>());
                         }
-                        foreach (string str in ribbonItems[num].Keys)
+                        foreach (string groupName in ribbonItems[locale].Keys)
                         {
-                            if (ribbonItems[num][str] != null)
+                            if (ribbonItems[locale][groupName] != null)
                             {
-                                if (!mergedRibbonItems[num].ContainsKey(str))
+                                if (!mergedRibbonItems[locale].ContainsKey(groupName))
                                 {
-                                    mergedRibbonItems[num].Add(str, new List<RibbonItem>());
+                                    mergedRibbonItems[locale].Add(groupName, new List<RibbonItem>());
                                 }
-                                foreach (RibbonItem item in ribbonItems[num][str])
+                                foreach (RibbonItem item in ribbonItems[locale][groupName])
                                 {
-                                    if ((from ri in mergedRibbonItems[num][str] select ri).All<RibbonItem>(ri => ri.UniqueId != item.UniqueId))
+                                    if ((from ri in mergedRibbonItems[locale][groupName] select ri).All<RibbonItem>(ri => ri.UniqueId != item.UniqueId))
                                     {
-                                        mergedRibbonItems[num][str].Add(item);
+                                        mergedRibbonItems[locale][groupName].Add(item);
                                     }
                                 }
                             }
@@ -1072,51 +1072,51 @@ namespace ZentaRel.RenmeTo
             List<string> standardListPermissions = RibbonItem.GetStandardListPermissions(locale).Keys.ToList<string>();
             List<string> standardPersonalPermissions = RibbonItem.GetStandardPersonalPermissions(locale).Keys.ToList<string>();
             List<string> standardSiteSettingsPermissions = RibbonItem.GetStandardSiteSettingsPermissions(locale).Keys.ToList<string>();
-            List<string> list4 = new List<string>();
+            List<string> permissionsToCheck = new List<string>();
             if (permissions.Contains("AnyListPermission"))
             {
-                list4.AddRange(standardListPermissions);
+                permissionsToCheck.AddRange(standardListPermissions);
             }
             if (permissions.Contains("AnyPersonalPermission"))
             {
-                list4.AddRange(standardPersonalPermissions);
+                permissionsToCheck.AddRange(standardPersonalPermissions);
             }
             if (permissions.Contains("AnySiteSettingPermission"))
             {
-                list4.AddRange(standardSiteSettingsPermissions);
+                permissionsToCheck.AddRange(standardSiteSettingsPermissions);
             }
             if (permissions.Contains("AnyListSettingPermission"))
             {
-                if (!list4.Contains("ManageAlerts"))
+                if (!permissionsToCheck.Contains("ManageAlerts"))
                 {
-                    list4.Add("ManageAlerts");
+                    permissionsToCheck.Add("ManageAlerts");
                 }
-                if (!list4.Contains("ManagePermissions"))
+                if (!permissionsToCheck.Contains("ManagePermissions"))
                 {
-                    list4.Add("ManagePermissions");
+                    permissionsToCheck.Add("ManagePermissions");
                 }
-                if (permissions.Contains("AnyListPermission") && !list4.Contains("AddAndCustomizePages"))
+                if (permissions.Contains("AnyListPermission") && !permissionsToCheck.Contains("AddAndCustomizePages"))
                 {
-                    list4.Add("AddAndCustomizePages");
+                    permissionsToCheck.Add("AddAndCustomizePages");
                 }
-                if (permissions.Contains("AnySiteSettingPermission") && !list4.Contains("ManageLists"))
+                if (permissions.Contains("AnySiteSettingPermission") && !permissionsToCheck.Contains("ManageLists"))
                 {
-                    list4.Add("ManageLists");
+                    permissionsToCheck.Add("ManageLists");
                 }
             }
-            foreach (string str in permissions)
+            foreach (string permission in permissions)
             {
-                if (((((str != "AnyListPermission") && (str != "AnyListSettingPermission")) && ((str != "AnyPersonalPermission") && (str != "AnySiteSettingPermission"))) && !list4.Contains(str)) && !list4.Contains(str))
+                if (((((permission != "AnyListPermission") && (permission != "AnyListSettingPermission")) && ((permission != "AnyPersonalPermission") && (permission != "AnySiteSettingPermission"))) && !permissionsToCheck.Contains(permission)) && !permissionsToCheck.Contains(permission))
                 {
-                    list4.Add(str);
+                    permissionsToCheck.Add(permission);
                 }
             }
             bool flag = false;
-            foreach (string str2 in list4)
+            foreach (string permissionName in permissionsToCheck)
             {
                 try
                 {
-                    flag = SPContext.Current.Web.DoesUserHavePermissions((SPBasePermissions)Enum.Parse(typeof(SPBasePermissions), str2));
+                    flag = SPContext.Current.Web.DoesUserHavePermissions((SPBasePermissions)Enum.Parse(typeof(SPBasePermissions), permissionName));
                     if (flag)
                     {
                         break;
@@ -1134,8 +1134,8 @@ namespace ZentaRel.RenmeTo
         {
             if (HttpContext.Current != null)
             {
-                int num;
-                bool flag = SettingsUtilities.GetHelpProviderListCacheSettings(list, out num);
+                int cacheMinutes;
+                bool flag = SettingsUtilities.GetHelpProviderListCacheSettings(list, out cacheMinutes);
                 if (flag)
                 {
                     if (string.IsNullOrEmpty(filterValue))
@@ -1146,7 +1146,7 @@ namespace ZentaRel.RenmeTo
                     string key = string.Format("{0}HelpItems::{1}::{2}", "RenmeTo::", list.ID, filterValue.ToLower());
                     if ((ribbonItems != null) && (HttpContext.Current.Cache[key] == null))
                     {
-                        HttpContext.Current.Cache.Add(key, ribbonItems, null, DateTime.Now.AddMinutes((double)num), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
+                        HttpContext.Current.Cache.Add(key, ribbonItems, null, DateTime.Now.AddMinutes((double)cacheMinutes), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
                     }
                     else if ((ribbonItems != null) && (HttpContext.Current.Cache[key] != null))
                     {
@@ -1187,31 +1187,31 @@ namespace ZentaRel.RenmeTo
             }
             filterValues.Add("");
             builder.Append("<Where>");
-            int num = 0;
-            int num2 = 0;
+            int openOrCount = 0;
+            int valueIndex = 0;
             if (filterValues.Count > 1)
             {
                 builder.Append("<Or>");
-                num++;
+                openOrCount++;
             }
-            foreach (string str in filterValues)
+            foreach (string filterValue in filterValues)
             {
-                if (string.IsNullOrEmpty(str))
+                if (string.IsNullOrEmpty(filterValue))
                 {
                     builder.Append("<IsNull><FieldRef Name='RenmeToScope' /></IsNull>");
                 }
                 else
                 {
-                    builder.AppendFormat("<Eq><FieldRef Name='RenmeToScope' /><Value Type='Choice'>{0}</Value></Eq>", SecurityElement.Escape(str));
+                    builder.AppendFormat("<Eq><FieldRef Name='RenmeToScope' /><Value Type='Choice'>{0}</Value></Eq>", SecurityElement.Escape(filterValue));
                 }
-                if (num2 < (filterValues.Count - 2))
+                if (valueIndex < (filterValues.Count - 2))
                 {
                     builder.Append("<Or>");
-                    num++;
+                    openOrCount++;
                 }
-                num2++;
+                valueIndex++;
             }
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < openOrCount; i++)
             {
                 builder.Append("</Or>");
             }
@@ -1243,21 +1243,21 @@ namespace ZentaRel.RenmeTo
                 filterValues.AddRange(customFilterValues);
             }
             filterValues.Sort();
-            string str = string.Join("||", filterValues.ToArray());
+            string filterKey = string.Join("||", filterValues.ToArray());
             if (isTargetInlineHelp)
             {
-                str = "||isTargetInlineHelp||";
+                filterKey = "||isTargetInlineHelp||";
             }
-            LoggingService.LogMessage(LoggingCategories.RibbonBuilder, string.Format("Using filter value \"{1}\" for help provider list \"{0}\".", list.ID, str));
-            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary2 = GetRibbonItemsFromCache(list, str);
-            if (dictionary2 != null)
+            LoggingService.LogMessage(LoggingCategories.RibbonBuilder, string.Format("Using filter value \"{1}\" for help provider list \"{0}\".", list.ID, filterKey));
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> cachedItems = GetRibbonItemsFromCache(list, filterKey);
+            if (cachedItems != null)
             {
-                LoggingService.LogMessage(LoggingCategories.RibbonBuilder, string.Format("Using cached help items for help provider list \"{0}\" and filter \"{1}\".", list.ID, str));
+                LoggingService.LogMessage(LoggingCategories.RibbonBuilder, string.Format("Using cached help items for help provider list \"{0}\" and filter \"{1}\".", list.ID, filterKey));
                 if (isTargetInlineHelp)
                 {
-                    return dictionary2;
+                    return cachedItems;
                 }
-                return FilterByRegex(dictionary2, filterValues, customFilterValues, ignoreContextualFilter);
+                return FilterByRegex(cachedItems, filterValues, customFilterValues, ignoreContextualFilter);
             }
             if (isTargetInlineHelp)
             {
@@ -1267,58 +1267,58 @@ namespace ZentaRel.RenmeTo
             {
                 query.Query = GetRenmeToScopeQuery(filterValues, customFilterValues, ignoreContextualFilter);
             }
-            bool flag = (((filterValues.Count == 1) && (filterValues[0] == "RegularExpression")) && !isTargetInlineHelp) || (((filterValues.Count == 1) && (filterValues[0] == "RegularExpressionInlineHelp")) && isTargetInlineHelp);
+            bool isRegularExpressionOnly = (((filterValues.Count == 1) && (filterValues[0] == "RegularExpression")) && !isTargetInlineHelp) || (((filterValues.Count == 1) && (filterValues[0] == "RegularExpressionInlineHelp")) && isTargetInlineHelp);
             foreach (SPListItem item in list.GetItems(query))
             {
-                string str2 = "";
+                string metadataXml = "";
                 if (item[list.Fields.GetFieldByInternalName("RenmeToMetadataXml").Id] != null)
                 {
-                    str2 = item[list.Fields.GetFieldByInternalName("RenmeToMetadataXml").Id].ToString();
+                    metadataXml = item[list.Fields.GetFieldByInternalName("RenmeToMetadataXml").Id].ToString();
                 }
-                if ((!ignoreContextualFilter && flag) && string.IsNullOrEmpty(str2))
+                if ((!ignoreContextualFilter && isRegularExpressionOnly) && string.IsNullOrEmpty(metadataXml))
                 {
                     continue;
                 }
-                string str3 = "";
+                string scope = "";
                 if (item[list.Fields.GetFieldByInternalName("RenmeToScope").Id] != null)
                 {
-                    str3 = item[list.Fields.GetFieldByInternalName("RenmeToScope").Id].ToString();
+                    scope = item[list.Fields.GetFieldByInternalName("RenmeToScope").Id].ToString();
                 }
-                if (!isTargetInlineHelp && string.IsNullOrEmpty(str3))
+                if (!isTargetInlineHelp && string.IsNullOrEmpty(scope))
                 {
                     continue;
                 }
-                string str4 = "";
+                string selector = "";
                 if (item[list.Fields.GetFieldByInternalName("RenmeToSelector").Id] != null)
                 {
-                    str4 = item[list.Fields.GetFieldByInternalName("RenmeToSelector").Id].ToString();
+                    selector = item[list.Fields.GetFieldByInternalName("RenmeToSelector").Id].ToString();
                 }
-                if (isTargetInlineHelp && string.IsNullOrEmpty(str4))
+                if (isTargetInlineHelp && string.IsNullOrEmpty(selector))
                 {
                     continue;
                 }
-                List<RibbonItem> list2 = RibbonItem.GetRibbonItems(item, isTargetInlineHelp, defaultLocale);
-                if (list2 != null)
+                List<RibbonItem> itemRibbonItems = RibbonItem.GetRibbonItems(item, isTargetInlineHelp, defaultLocale);
+                if (itemRibbonItems != null)
                 {
-                    foreach (RibbonItem item2 in list2)
+                    foreach (RibbonItem ribbonItem in itemRibbonItems)
                     {
-                        item2.FilterValue = string.Join(";", filterValues.ToArray());
-                        if (!ribbonItems.ContainsKey(item2.Locale))
+                        ribbonItem.FilterValue = string.Join(";", filterValues.ToArray());
+                        if (!ribbonItems.ContainsKey(ribbonItem.Locale))
                         {
-                            ribbonItems.Add(item2.Locale, new SortedDictionary<string, List<RibbonItem>>());
+                            ribbonItems.Add(ribbonItem.Locale, new SortedDictionary<string, List<RibbonItem>>());
                         }
-                        if (!ribbonItems[item2.Locale].ContainsKey(item2.Group))
+                        if (!ribbonItems[ribbonItem.Locale].ContainsKey(ribbonItem.Group))
                         {
-                            ribbonItems[item2.Locale].Add(item2.Group, new List<RibbonItem>());
+                            ribbonItems[ribbonItem.Locale].Add(ribbonItem.Group, new List<RibbonItem>());
                         }
-                        if ((from ri in ribbonItems[item2.Locale][item2.Group] select ri).All<RibbonItem>(ri => ri.UniqueId != item2.UniqueId))
+                        if ((from ri in ribbonItems[ribbonItem.Locale][ribbonItem.Group] select ri).All<RibbonItem>(ri => ri.UniqueId != ribbonItem.UniqueId))
                         {
-                            ribbonItems[item2.Locale][item2.Group].Add(item2);
+                            ribbonItems[ribbonItem.Locale][ribbonItem.Group].Add(ribbonItem);
                         }
                     }
                 }
             }
-            SaveRibbonItemsToCache(ribbonItems, list, str);
+            SaveRibbonItemsToCache(ribbonItems, list, filterKey);
             if (isTargetInlineHelp)
             {
                 return ribbonItems;
@@ -1333,62 +1333,62 @@ namespace ZentaRel.RenmeTo
                 return ribbonItems;
             }
             Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary = new Dictionary<int, SortedDictionary<string, List<RibbonItem>>>();
-            foreach (int num in ribbonItems.Keys)
+            foreach (int locale in ribbonItems.Keys)
             {
-                foreach (string str in ribbonItems[num].Keys)
+                foreach (string groupName in ribbonItems[locale].Keys)
                 {
-                    foreach (RibbonItem item in ribbonItems[num][str])
+                    foreach (RibbonItem item in ribbonItems[locale][groupName])
                     {
-                        bool flag3;
-                        string input = item.RegularExpressionHelpTabFilterValue;
-                        if (string.IsNullOrEmpty(input))
+                        bool isMatch;
+                        string pattern = item.RegularExpressionHelpTabFilterValue;
+                        if (string.IsNullOrEmpty(pattern))
                         {
-                            flag3 = true;
+                            isMatch = true;
                         }
                         else
                         {
-                            string text = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
-                            flag3 = false;
+                            string currentUrl = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
+                            isMatch = false;
                             try
                             {
-                                Regex regex = new Regex(input, RegexOptions.IgnoreCase);
-                                flag3 = regex.IsMatch(text);
+                                Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
+                                isMatch = regex.IsMatch(currentUrl);
                             }
                             catch (Exception exception)
                             {
-                                LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process the regular expression. Pattern: " + input + "; Source: " + text, exception);
+                                LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process the regular expression. Pattern: " + pattern + "; Source: " + currentUrl, exception);
                             }
                         }
                         if (ignoreContextualFilter && (customFilterValues.Count == 0))
                         {
-                            flag3 = true;
+                            isMatch = true;
                         }
-                        if (!flag3)
+                        if (!isMatch)
                         {
                             if (ignoreContextualFilter)
                             {
-                                foreach (string str2 in customFilterValues)
+                                foreach (string customFilterValue in customFilterValues)
                                 {
-                                    if (item.Scope.ToLowerInvariant().Contains(";#" + str2.ToLowerInvariant() + ";#"))
+                                    if (item.Scope.ToLowerInvariant().Contains(";#" + customFilterValue.ToLowerInvariant() + ";#"))
                                     {
-                                        flag3 = true;
+                                        isMatch = true;
                                         break;
                                     }
                                 }
                             }
                             else
                             {
-                                foreach (string str3 in filterValues)
+                                foreach (string filterValue in filterValues)
                                 {
-                                    if (((str3 != "RegularExpression") && (str3 != "RegularExpressionInlineHelp")) && item.Scope.ToLowerInvariant().Contains(";#" + str3.ToLowerInvariant() + ";#"))
+                                    if (((filterValue != "RegularExpression") && (filterValue != "RegularExpressionInlineHelp")) && item.Scope.ToLowerInvariant().Contains(";#" + filterValue.ToLowerInvariant() + ";#"))
                                     {
-                                        flag3 = true;
+                                        isMatch = true;
                                         break;
                                     }
                                 }
                             }
                         }
-                        if (flag3)
+                        if (isMatch)
                         {
                             if (!dictionary.ContainsKey(item.Locale))
                             {
@@ -1430,64 +1430,64 @@ namespace ZentaRel.RenmeTo
                     }
                     else
                     {
-                        string str = SPContext.Current.List.BaseTemplate.ToString();
+                        string listScope = SPContext.Current.List.BaseTemplate.ToString();
                         int baseTemplateId = (int)SPContext.Current.List.BaseTemplate;
                         if (SPContext.Current.List.BaseTemplate == SPListTemplateType.WebPageLibrary)
                         {
                             if ((SPContext.Current.ContextPageInfo != null) && ((SPContext.Current.ViewContext == null) || (SPContext.Current.ViewContext.View == null)))
                             {
-                                str = "WebPage";
+                                listScope = "WebPage";
                             }
                         }
                         else if (baseTemplateId == PublishingPagesLibraryTemplateId)
                         {
-                            str = "PublishingPagesLibrary";
+                            listScope = "PublishingPagesLibrary";
                             if ((SPContext.Current.ContextPageInfo != null) && ((SPContext.Current.ViewContext == null) || (SPContext.Current.ViewContext.View == null)))
                             {
-                                str = "PublishingPage";
+                                listScope = "PublishingPage";
                             }
                         }
                         else if (SPContext.Current.List.BaseTemplate == SPListTemplateType.SlideLibrary)
                         {
-                            str = "SlideLibrary";
+                            listScope = "SlideLibrary";
                         }
                         else if (SPContext.Current.List.BaseTemplate == SPListTemplateType.PromotedLinks)
                         {
-                            str = "PromotedLinks";
+                            listScope = "PromotedLinks";
                         }
                         else if (baseTemplateId == CommunityCategoriesTemplateId)
                         {
-                            str = "CommunityCategories";
+                            listScope = "CommunityCategories";
                         }
                         else if (baseTemplateId == CommunityMembersTemplateId)
                         {
-                            str = "CommunityMembers";
+                            listScope = "CommunityMembers";
                         }
                         else if (baseTemplateId == CommunityReportsTemplateId)
                         {
-                            str = "CommunityReportsList";
+                            listScope = "CommunityReportsList";
                         }
                         else if ((SPContext.Current.List.BaseTemplate == SPListTemplateType.DiscussionBoard) && (SPContext.Current.Web.WebTemplate.ToLowerInvariant() == "community"))
                         {
-                            str = "CommunityDiscussionBoard";
+                            listScope = "CommunityDiscussionBoard";
                         }
                         else if (((SPContext.Current.List.BaseTemplate == SPListTemplateType.GenericList) && (SPContext.Current.Web.WebTemplate.ToLowerInvariant() == "community")) && (SPContext.Current.List.RootFolder.Name == "Badges"))
                         {
-                            str = "CommunityBadges";
+                            listScope = "CommunityBadges";
                         }
                         else
                         {
                             list.Add(((int)SPContext.Current.List.BaseTemplate).ToString());
                         }
-                        if (str == "Announcements")
+                        if (listScope == "Announcements")
                         {
-                            str = "AnnouncementList";
+                            listScope = "AnnouncementList";
                         }
-                        else if (str == "TasksWithTimelineAndHierarchy")
+                        else if (listScope == "TasksWithTimelineAndHierarchy")
                         {
-                            str = "Tasks";
+                            listScope = "Tasks";
                         }
-                        list.Add(str);
+                        list.Add(listScope);
                     }
                 }
                 else if (IsLayoutsPageMatch("settings.aspx"))
