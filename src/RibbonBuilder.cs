@@ -64,8 +64,7 @@ namespace ZentaRel.RenmeTo
             {
                 throw new SPException(GeneralUtilities.GetResourceString("License_GenericInvalid"));
             }
-            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> items = null;
-            items = GetItems(license, null, true, true);
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> items = GetItems(license, null, true, true);
             if ((items == null) || (items.Count == 0))
             {
                 return null;
@@ -284,7 +283,7 @@ namespace ZentaRel.RenmeTo
                     select ri;
                 bool isEditGroup = (addEditGroup && (from r in enumerable
                     where r.Viewer == "[EDIT MODE]"
-                    select r).Any<RibbonItem>()) ? true : false;
+                    select r).Any<RibbonItem>());
                 foreach (RibbonItem ribbonItem in enumerable)
                 {
                     if (!(isEditGroup || ignorePermissionCheck) && !HasPermissions(contextList, ribbonItem, defaultLocale))
@@ -364,7 +363,7 @@ namespace ZentaRel.RenmeTo
                         SetHyperlinkButtonAttributes(license, ribbonItem, buttonControl);
                         if (ribbonItem.Viewer == "[EDIT MODE]")
                         {
-                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.toggleHelpTabEditMode(); return false;", new object[0]);
+                            buttonControl.Attributes["onclick"] = "RenmeTo.Ribbon.PageComponent.instance.toggleHelpTabEditMode(); return false;";
                         }
                         else if ((ribbonItem.Viewer == "[ADD LOCAL]") && (editInfo.LocalProviderList != null))
                         {
@@ -703,7 +702,7 @@ namespace ZentaRel.RenmeTo
                 bool isExpired = !LicenseManagement.IsNotExpired(license);
                 bool isEditGroup = (addEditGroup && (from r in enumerable
                     where r.Viewer == "[EDIT MODE]"
-                    select r).Any<RibbonItem>()) ? true : false;
+                    select r).Any<RibbonItem>());
                 foreach (RibbonItem item in enumerable)
                 {
                     if (!(isEditGroup || ignorePermissionCheck) && !HasPermissions(contextList, item, defaultLocale))
@@ -797,7 +796,7 @@ namespace ZentaRel.RenmeTo
                         }
                         if (item.Viewer == "[EDIT MODE]")
                         {
-                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.toggleHelpTabEditMode();", new object[0]), "true"));
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", "RenmeTo.Ribbon.PageComponent.instance.toggleHelpTabEditMode();", "true"));
                         }
                         else if ((item.Viewer == "[ADD LOCAL]") && (editInfo.LocalProviderList != null))
                         {
@@ -1135,8 +1134,7 @@ namespace ZentaRel.RenmeTo
             if (HttpContext.Current != null)
             {
                 int cacheMinutes;
-                bool flag = SettingsUtilities.GetHelpProviderListCacheSettings(list, out cacheMinutes);
-                if (flag)
+                if (SettingsUtilities.GetHelpProviderListCacheSettings(list, out cacheMinutes))
                 {
                     if (string.IsNullOrEmpty(filterValue))
                     {
@@ -1146,7 +1144,7 @@ namespace ZentaRel.RenmeTo
                     string key = string.Format("{0}HelpItems::{1}::{2}", "RenmeTo::", list.ID, filterValue.ToLower());
                     if ((ribbonItems != null) && (HttpContext.Current.Cache[key] == null))
                     {
-                        HttpContext.Current.Cache.Add(key, ribbonItems, null, DateTime.Now.AddMinutes((double)cacheMinutes), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
+                        HttpContext.Current.Cache.Add(key, ribbonItems, null, DateTime.Now.AddMinutes(cacheMinutes), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
                     }
                     else if ((ribbonItems != null) && (HttpContext.Current.Cache[key] != null))
                     {
