@@ -29,27 +29,27 @@ namespace ZentaRel.RenmeTo
 
         private static string FixLargeText(string text)
         {
-            string str;
-            string str2 = "<br />";
+            string html;
+            string lineBreak = "<br />";
             int index = text.LastIndexOf("\x200b\x200b");
-            int num2 = text.LastIndexOf(' ');
+            int spaceIndex = text.LastIndexOf(' ');
             if (index != -1)
             {
-                str = HttpUtility.HtmlEncode(text.Substring(0, index)) + str2;
+                html = HttpUtility.HtmlEncode(text.Substring(0, index)) + lineBreak;
                 if (index < text.Length)
                 {
-                    str = str + HttpUtility.HtmlEncode(text.Substring(index + 2));
+                    html = html + HttpUtility.HtmlEncode(text.Substring(index + 2));
                 }
-                return str;
+                return html;
             }
-            if (num2 != -1)
+            if (spaceIndex != -1)
             {
-                str = HttpUtility.HtmlEncode(text.Substring(0, num2)) + str2;
-                if (num2 < text.Length)
+                html = HttpUtility.HtmlEncode(text.Substring(0, spaceIndex)) + lineBreak;
+                if (spaceIndex < text.Length)
                 {
-                    str = str + HttpUtility.HtmlEncode(text.Substring(num2 + 1));
+                    html = html + HttpUtility.HtmlEncode(text.Substring(spaceIndex + 1));
                 }
-                return str;
+                return html;
             }
             return HttpUtility.HtmlEncode(text);
         }
@@ -64,8 +64,7 @@ namespace ZentaRel.RenmeTo
             {
                 throw new SPException(GeneralUtilities.GetResourceString("License_GenericInvalid"));
             }
-            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> items = null;
-            items = GetItems(license, null, true, true);
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> items = GetItems(license, null, true, true);
             if ((items == null) || (items.Count == 0))
             {
                 return null;
@@ -80,34 +79,34 @@ namespace ZentaRel.RenmeTo
             {
                 return null;
             }
-            List<RibbonItem.GroupInfo> list3 = GetPrioritizedGroups(positions);
-            List<RibbonItem> list4 = new List<RibbonItem>();
-            foreach (List<RibbonItem> list5 in positions.Values)
+            List<RibbonItem.GroupInfo> groups = GetPrioritizedGroups(positions);
+            List<RibbonItem> allItems = new List<RibbonItem>();
+            foreach (List<RibbonItem> groupItems in positions.Values)
             {
-                list4.AddRange(list5);
+                allItems.AddRange(groupItems);
             }
             positions.Clear();
-            positions.Add("", list4);
-            list3.Clear();
-            RibbonItem.GroupInfo item = new RibbonItem.GroupInfo {
+            positions.Add("", allItems);
+            groups.Clear();
+            RibbonItem.GroupInfo singleGroup = new RibbonItem.GroupInfo {
                 Name = "",
                 Sequence = 1
             };
-            list3.Add(item);
-            List<InlineHelpItem> list6 = new List<InlineHelpItem>();
-            int num2 = 0;
+            groups.Add(singleGroup);
+            List<InlineHelpItem> inlineHelpItems = new List<InlineHelpItem>();
+            int itemId = 0;
             bool isInEditMode = SettingsUtilities.IsInEditMode();
-            foreach (RibbonItem item2 in from ri in positions[""]
+            foreach (RibbonItem ribbonItem in from ri in positions[""]
                 orderby ri.Size, (ri.Sequence == 0) ? 0x270f : ri.Sequence, ri.Title
                 select ri)
             {
-                if (HasPermissions(null, item2, defaultLocale))
+                if (HasPermissions(null, ribbonItem, defaultLocale))
                 {
-                    bool flag2;
-                    string input = item2.RegularExpressionInlineHelpFilterValue;
-                    if (string.IsNullOrEmpty(input))
+                    bool isMatch;
+                    string pattern = ribbonItem.RegularExpressionInlineHelpFilterValue;
+                    if (string.IsNullOrEmpty(pattern))
                     {
-                        flag2 = true;
+                        isMatch = true;
                     }
                     else
                     {
@@ -115,52 +114,52 @@ namespace ZentaRel.RenmeTo
                         {
                             source = HttpContext.Current.Request.UrlReferrer.ToString();
                         }
-                        flag2 = false;
+                        isMatch = false;
                         if (!string.IsNullOrEmpty(source))
                         {
                             try
                             {
-                                Regex regex = new Regex(input, RegexOptions.IgnoreCase);
-                                flag2 = regex.IsMatch(source);
+                                Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
+                                isMatch = regex.IsMatch(source);
                             }
                             catch (Exception exception)
                             {
-                                LoggingService.LogError(LoggingCategories.Analytics, "Unable to process the regular expression. Pattern: " + input + "; Source: " + source, exception);
+                                LoggingService.LogError(LoggingCategories.Analytics, "Unable to process the regular expression. Pattern: " + pattern + "; Source: " + source, exception);
                             }
                         }
                     }
-                    if (flag2)
+                    if (isMatch)
                     {
-                        num2++;
-                        InlineHelpItem item3 = new InlineHelpItem(item2) {
-                            Id = num2
+                        itemId++;
+                        InlineHelpItem inlineHelpItem = new InlineHelpItem(ribbonItem) {
+                            Id = itemId
                         };
-                        bool flag3 = false;
+                        bool canEdit = false;
                         if (isInEditMode)
                         {
                             EditInfo editInfo = SettingsUtilities.GetEditInfo();
-                            if (((editInfo.LocalProviderList != null) && (item2.RibbonProviderListId == editInfo.LocalProviderList.ID)) && editInfo.CanEditLocalProviderList())
+                            if (((editInfo.LocalProviderList != null) && (ribbonItem.RibbonProviderListId == editInfo.LocalProviderList.ID)) && editInfo.CanEditLocalProviderList())
                             {
-                                flag3 = true;
+                                canEdit = true;
                             }
-                            else if (((editInfo.WebAppProviderList != null) && (item2.RibbonProviderListId == editInfo.WebAppProviderList.ID)) && editInfo.CanEditWebAppProviderList())
+                            else if (((editInfo.WebAppProviderList != null) && (ribbonItem.RibbonProviderListId == editInfo.WebAppProviderList.ID)) && editInfo.CanEditWebAppProviderList())
                             {
-                                flag3 = true;
+                                canEdit = true;
                             }
-                            else if (((editInfo.FarmProviderList != null) && (item2.RibbonProviderListId == editInfo.FarmProviderList.ID)) && editInfo.CanEditFarmProviderList())
+                            else if (((editInfo.FarmProviderList != null) && (ribbonItem.RibbonProviderListId == editInfo.FarmProviderList.ID)) && editInfo.CanEditFarmProviderList())
                             {
-                                flag3 = true;
+                                canEdit = true;
                             }
                         }
-                        if (flag3 && !string.IsNullOrEmpty(item3.EditUrl))
+                        if (canEdit && !string.IsNullOrEmpty(inlineHelpItem.EditUrl))
                         {
-                            item3.Editable = true;
+                            inlineHelpItem.Editable = true;
                         }
-                        list6.Add(item3);
+                        inlineHelpItems.Add(inlineHelpItem);
                     }
                 }
             }
-            return list6;
+            return inlineHelpItems;
         }
 
         public static HtmlGenericControl GetRibbonHtml(License license, List<string> customFilterValues, List<string> groupsFilter, bool ignorePermissionCheck, bool ignoreContextualFilter, bool noGrouping, out List<RibbonItem> loadedRibbonItems)
@@ -184,32 +183,32 @@ namespace ZentaRel.RenmeTo
             {
                 return null;
             }
-            SortedDictionary<string, List<RibbonItem>> sorteds = dictionary[defaultLocale];
+            SortedDictionary<string, List<RibbonItem>> itemsByGroup = dictionary[defaultLocale];
             if ((groupsFilter != null) && (groupsFilter.Count > 0))
             {
-                foreach (string str in sorteds.Keys.ToList<string>())
+                foreach (string groupKey in itemsByGroup.Keys.ToList<string>())
                 {
-                    if (!groupsFilter.Contains<string>(str, StringComparer.InvariantCultureIgnoreCase))
+                    if (!groupsFilter.Contains<string>(groupKey, StringComparer.InvariantCultureIgnoreCase))
                     {
-                        string groupName = (from k in sorteds.Keys
-                            where k.ToLowerInvariant() == str.ToLowerInvariant()
+                        string groupName = (from k in itemsByGroup.Keys
+                            where k.ToLowerInvariant() == groupKey.ToLowerInvariant()
                             select k).FirstOrDefault<string>();
-                        sorteds.Remove(groupName);
+                        itemsByGroup.Remove(groupName);
                     }
                 }
             }
-            if (sorteds.Count == 0)
+            if (itemsByGroup.Count == 0)
             {
                 return null;
             }
             EditInfo editInfo = SettingsUtilities.GetEditInfo();
             bool isInEditMode = SettingsUtilities.IsInEditMode();
             bool addEditGroup = ((editInfo.CanEditLocalProviderList() || editInfo.CanEditWebAppProviderList()) || editInfo.CanEditFarmProviderList());
-            AddEditButtons(defaultLocale, sorteds, editInfo, isInEditMode, addEditGroup);
-            List<RibbonItem.GroupInfo> list3 = GetPrioritizedGroups(sorteds);
-            HtmlGenericControl child = new HtmlGenericControl("ul");
-            child.Attributes.Add("class", "ms-cui-tabBody ms-cui-tabBody-or");
-            child.Attributes.Add("style", "height:auto");
+            AddEditButtons(defaultLocale, itemsByGroup, editInfo, isInEditMode, addEditGroup);
+            List<RibbonItem.GroupInfo> groups = GetPrioritizedGroups(itemsByGroup);
+            HtmlGenericControl tabBody = new HtmlGenericControl("ul");
+            tabBody.Attributes.Add("class", "ms-cui-tabBody ms-cui-tabBody-or");
+            tabBody.Attributes.Add("style", "height:auto");
             SPList contextList = null;
             if (SPContext.Current.List != null)
             {
@@ -221,132 +220,132 @@ namespace ZentaRel.RenmeTo
                     }
                 }
             }
-            int num2 = 0;
+            int groupNumber = 0;
             if (noGrouping)
             {
-                List<RibbonItem> collection = new List<RibbonItem>();
-                foreach (List<RibbonItem> list2 in sorteds.Values)
+                List<RibbonItem> allItems = new List<RibbonItem>();
+                foreach (List<RibbonItem> groupItems in itemsByGroup.Values)
                 {
-                    collection.AddRange(list2);
+                    allItems.AddRange(groupItems);
                 }
-                sorteds.Clear();
-                sorteds.Add("", collection);
-                list3.Clear();
-                RibbonItem.GroupInfo item = new RibbonItem.GroupInfo {
+                itemsByGroup.Clear();
+                itemsByGroup.Add("", allItems);
+                groups.Clear();
+                RibbonItem.GroupInfo singleGroup = new RibbonItem.GroupInfo {
                     Name = "",
                     Sequence = 1
                 };
-                list3.Add(item);
+                groups.Add(singleGroup);
             }
-            foreach (RibbonItem.GroupInfo info2 in list3)
+            foreach (RibbonItem.GroupInfo groupInfo in groups)
             {
-                num2++;
-                string str3 = "Ribbon_RenmeTo_HelpWebPart_Groups_HelpGroup" + num2;
-                HtmlGenericControl control2 = new HtmlGenericControl("li");
-                child.Controls.Add(control2);
-                control2.Attributes.Add("id", str3);
-                control2.Attributes.Add("class", "ms-cui-group");
-                control2.Attributes.Add("style", "height:auto; text-align: left;padding:10px;");
-                HtmlGenericControl control3 = new HtmlGenericControl("span");
-                control2.Controls.Add(control3);
-                control3.Attributes.Add("class", "ms-cui-groupContainer");
-                HtmlGenericControl control4 = new HtmlGenericControl("span");
-                control3.Controls.Add(control4);
-                control4.Attributes.Add("class", "ms-cui-groupBody");
-                control4.Attributes.Add("style", "height:auto; text-align:left");
+                groupNumber++;
+                string groupId = "Ribbon_RenmeTo_HelpWebPart_Groups_HelpGroup" + groupNumber;
+                HtmlGenericControl groupControl = new HtmlGenericControl("li");
+                tabBody.Controls.Add(groupControl);
+                groupControl.Attributes.Add("id", groupId);
+                groupControl.Attributes.Add("class", "ms-cui-group");
+                groupControl.Attributes.Add("style", "height:auto; text-align: left;padding:10px;");
+                HtmlGenericControl groupContainer = new HtmlGenericControl("span");
+                groupControl.Controls.Add(groupContainer);
+                groupContainer.Attributes.Add("class", "ms-cui-groupContainer");
+                HtmlGenericControl groupBody = new HtmlGenericControl("span");
+                groupContainer.Controls.Add(groupBody);
+                groupBody.Attributes.Add("class", "ms-cui-groupBody");
+                groupBody.Attributes.Add("style", "height:auto; text-align:left");
                 if (!noGrouping)
                 {
-                    HtmlGenericControl control5 = new HtmlGenericControl("span");
-                    control3.Controls.Add(control5);
-                    control5.Attributes.Add("title", info2.Name);
-                    control5.Attributes.Add("class", "ms-cui-groupTitle");
-                    control5.Attributes.Add("style", "border-top:solid 1px gray;");
-                    control5.InnerText = info2.Name;
+                    HtmlGenericControl groupTitle = new HtmlGenericControl("span");
+                    groupContainer.Controls.Add(groupTitle);
+                    groupTitle.Attributes.Add("title", groupInfo.Name);
+                    groupTitle.Attributes.Add("class", "ms-cui-groupTitle");
+                    groupTitle.Attributes.Add("style", "border-top:solid 1px gray;");
+                    groupTitle.InnerText = groupInfo.Name;
                 }
-                HtmlGenericControl control6 = new HtmlGenericControl("span");
-                control4.Controls.Add(control6);
-                control6.Attributes.Add("class", "ms-cui-layout");
-                List<HtmlGenericControl> list4 = new List<HtmlGenericControl>();
-                List<HtmlGenericControl> list5 = new List<HtmlGenericControl>();
-                List<HtmlGenericControl> list6 = new List<HtmlGenericControl>();
-                int num3 = 0;
+                HtmlGenericControl layout = new HtmlGenericControl("span");
+                groupBody.Controls.Add(layout);
+                layout.Attributes.Add("class", "ms-cui-layout");
+                List<HtmlGenericControl> largeButtons = new List<HtmlGenericControl>();
+                List<HtmlGenericControl> mediumButtons = new List<HtmlGenericControl>();
+                List<HtmlGenericControl> smallButtons = new List<HtmlGenericControl>();
+                int buttonNumber = 0;
                 List<RibbonItem> ribbonItems = null;
                 if (noGrouping)
                 {
-                    ribbonItems = sorteds[""];
+                    ribbonItems = itemsByGroup[""];
                 }
                 else
                 {
-                    ribbonItems = sorteds[info2.Name];
+                    ribbonItems = itemsByGroup[groupInfo.Name];
                 }
                 IOrderedEnumerable<RibbonItem> enumerable = from ri in ribbonItems
                     orderby ri.Size, (ri.Sequence == 0) ? 0x270f : ri.Sequence, ri.Title
                     select ri;
-                bool flag2 = (addEditGroup && (from r in enumerable
+                bool isEditGroup = (addEditGroup && (from r in enumerable
                     where r.Viewer == "[EDIT MODE]"
-                    select r).Any<RibbonItem>()) ? true : false;
-                foreach (RibbonItem item3 in enumerable)
+                    select r).Any<RibbonItem>());
+                foreach (RibbonItem ribbonItem in enumerable)
                 {
-                    if (!(flag2 || ignorePermissionCheck) && !HasPermissions(contextList, item3, defaultLocale))
+                    if (!(isEditGroup || ignorePermissionCheck) && !HasPermissions(contextList, ribbonItem, defaultLocale))
                     {
                         continue;
                     }
-                    loadedRibbonItems.Add(item3);
-                    bool flag3 = false;
+                    loadedRibbonItems.Add(ribbonItem);
+                    bool canEdit = false;
                     if (isInEditMode)
                     {
-                        if (((editInfo.LocalProviderList != null) && (item3.RibbonProviderListId == editInfo.LocalProviderList.ID)) && editInfo.CanEditLocalProviderList())
+                        if (((editInfo.LocalProviderList != null) && (ribbonItem.RibbonProviderListId == editInfo.LocalProviderList.ID)) && editInfo.CanEditLocalProviderList())
                         {
-                            flag3 = true;
+                            canEdit = true;
                         }
-                        else if (((editInfo.WebAppProviderList != null) && (item3.RibbonProviderListId == editInfo.WebAppProviderList.ID)) && editInfo.CanEditWebAppProviderList())
+                        else if (((editInfo.WebAppProviderList != null) && (ribbonItem.RibbonProviderListId == editInfo.WebAppProviderList.ID)) && editInfo.CanEditWebAppProviderList())
                         {
-                            flag3 = true;
+                            canEdit = true;
                         }
-                        else if (((editInfo.FarmProviderList != null) && (item3.RibbonProviderListId == editInfo.FarmProviderList.ID)) && editInfo.CanEditFarmProviderList())
+                        else if (((editInfo.FarmProviderList != null) && (ribbonItem.RibbonProviderListId == editInfo.FarmProviderList.ID)) && editInfo.CanEditFarmProviderList())
                         {
-                            flag3 = true;
+                            canEdit = true;
                         }
                     }
-                    num3++;
+                    buttonNumber++;
                     HtmlGenericControl buttonControl = new HtmlGenericControl("a");
-                    HtmlGenericControl control8 = new HtmlGenericControl("span");
-                    HtmlGenericControl control9 = new HtmlGenericControl("span");
-                    HtmlGenericControl control10 = new HtmlGenericControl("span");
-                    HtmlGenericControl control11 = new HtmlGenericControl("img");
-                    buttonControl.Controls.Add(control8);
-                    control8.Controls.Add(control10);
-                    control10.Controls.Add(control11);
-                    string str7 = str3 + "_Controls_RenmeToButton" + num3;
-                    buttonControl.Attributes.Add("id", str7);
-                    control9.InnerText = item3.Title;
-                    control11.Attributes.Add("src", item3.Icon);
-                    control11.Attributes.Add("border", "0");
-                    if (item3.Size == "Large")
+                    HtmlGenericControl iconContainer = new HtmlGenericControl("span");
+                    HtmlGenericControl label = new HtmlGenericControl("span");
+                    HtmlGenericControl imageContainer = new HtmlGenericControl("span");
+                    HtmlGenericControl image = new HtmlGenericControl("img");
+                    buttonControl.Controls.Add(iconContainer);
+                    iconContainer.Controls.Add(imageContainer);
+                    imageContainer.Controls.Add(image);
+                    string buttonId = groupId + "_Controls_RenmeToButton" + buttonNumber;
+                    buttonControl.Attributes.Add("id", buttonId);
+                    label.InnerText = ribbonItem.Title;
+                    image.Attributes.Add("src", ribbonItem.Icon);
+                    image.Attributes.Add("border", "0");
+                    if (ribbonItem.Size == "Large")
                     {
                         buttonControl.Attributes.Add("class", "ms-cui-ctl-large");
-                        control8.Attributes.Add("class", "ms-cui-ctl-largeIconContainer");
-                        control9.Attributes.Add("class", "ms-cui-ctl-largelabel");
-                        control9.InnerHtml = FixLargeText(item3.Title);
-                        control10.Attributes.Add("class", "ms-cui-img-32by32 ms-cui-img-cont-float");
-                        buttonControl.Controls.Add(control9);
-                        list4.Add(buttonControl);
+                        iconContainer.Attributes.Add("class", "ms-cui-ctl-largeIconContainer");
+                        label.Attributes.Add("class", "ms-cui-ctl-largelabel");
+                        label.InnerHtml = FixLargeText(ribbonItem.Title);
+                        imageContainer.Attributes.Add("class", "ms-cui-img-32by32 ms-cui-img-cont-float");
+                        buttonControl.Controls.Add(label);
+                        largeButtons.Add(buttonControl);
                     }
-                    else if (item3.Size == "Medium")
+                    else if (ribbonItem.Size == "Medium")
                     {
                         buttonControl.Attributes.Add("class", "ms-cui-ctl-medium");
-                        control8.Attributes.Add("class", "ms-cui-ctl-iconContainer");
-                        control9.Attributes.Add("class", "ms-cui-ctl-mediumlabel");
-                        control10.Attributes.Add("class", "ms-cui-img-16by16 ms-cui-img-cont-float");
-                        buttonControl.Controls.Add(control9);
-                        list5.Add(buttonControl);
+                        iconContainer.Attributes.Add("class", "ms-cui-ctl-iconContainer");
+                        label.Attributes.Add("class", "ms-cui-ctl-mediumlabel");
+                        imageContainer.Attributes.Add("class", "ms-cui-img-16by16 ms-cui-img-cont-float");
+                        buttonControl.Controls.Add(label);
+                        mediumButtons.Add(buttonControl);
                     }
                     else
                     {
                         buttonControl.Attributes.Add("class", "ms-cui-ctl");
-                        control8.Attributes.Add("class", "ms-cui-ctl-iconContainer");
-                        control10.Attributes.Add("class", "ms-cui-img-16by16 ms-cui-img-cont-float");
-                        list6.Add(buttonControl);
+                        iconContainer.Attributes.Add("class", "ms-cui-ctl-iconContainer");
+                        imageContainer.Attributes.Add("class", "ms-cui-img-16by16 ms-cui-img-cont-float");
+                        smallButtons.Add(buttonControl);
                     }
                     if (!LicenseManagement.IsNotExpired(license))
                     {
@@ -361,106 +360,106 @@ namespace ZentaRel.RenmeTo
                     }
                     else
                     {
-                        SetHyperlinkButtonAttributes(license, item3, buttonControl);
-                        if (item3.Viewer == "[EDIT MODE]")
+                        SetHyperlinkButtonAttributes(license, ribbonItem, buttonControl);
+                        if (ribbonItem.Viewer == "[EDIT MODE]")
                         {
-                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.toggleHelpTabEditMode(); return false;", new object[0]);
+                            buttonControl.Attributes["onclick"] = "RenmeTo.Ribbon.PageComponent.instance.toggleHelpTabEditMode(); return false;";
                         }
-                        else if ((item3.Viewer == "[ADD LOCAL]") && (editInfo.LocalProviderList != null))
+                        else if ((ribbonItem.Viewer == "[ADD LOCAL]") && (editInfo.LocalProviderList != null))
                         {
-                            string str8 = SPUrlUtility.CombineUrl(editInfo.LocalProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
-                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", str8);
+                            string addUrl = SPUrlUtility.CombineUrl(editInfo.LocalProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", addUrl);
                         }
-                        else if ((item3.Viewer == "[ADD WEBAPP]") && (editInfo.WebAppProviderList != null))
+                        else if ((ribbonItem.Viewer == "[ADD WEBAPP]") && (editInfo.WebAppProviderList != null))
                         {
-                            string str9 = SPUrlUtility.CombineUrl(editInfo.WebAppProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
-                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", str9);
+                            string addUrl = SPUrlUtility.CombineUrl(editInfo.WebAppProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", addUrl);
                         }
-                        else if ((item3.Viewer == "[ADD FARM]") && (editInfo.FarmProviderList != null))
+                        else if ((ribbonItem.Viewer == "[ADD FARM]") && (editInfo.FarmProviderList != null))
                         {
-                            string str10 = SPUrlUtility.CombineUrl(editInfo.FarmProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
-                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", str10);
+                            string addUrl = SPUrlUtility.CombineUrl(editInfo.FarmProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}'); return false;", addUrl);
                         }
-                        else if (isInEditMode && flag3)
+                        else if (isInEditMode && canEdit)
                         {
-                            if (!string.IsNullOrEmpty(item3.RibbonProviderWebUrl))
+                            if (!string.IsNullOrEmpty(ribbonItem.RibbonProviderWebUrl))
                             {
-                                string str11 = SPUrlUtility.CombineUrl(item3.RibbonProviderWebUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=edit&id=" + item3.RibbonProviderItemId);
-                                buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.editHelpTabItem('{0}'); return false;", str11);
+                                string editUrl = SPUrlUtility.CombineUrl(ribbonItem.RibbonProviderWebUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=edit&id=" + ribbonItem.RibbonProviderItemId);
+                                buttonControl.Attributes["onclick"] = string.Format("RenmeTo.Ribbon.PageComponent.instance.editHelpTabItem('{0}'); return false;", editUrl);
                             }
                         }
                     }
                 }
-                if (list4.Count > 0)
+                if (largeButtons.Count > 0)
                 {
-                    HtmlGenericControl control12 = new HtmlGenericControl("span");
-                    control6.Controls.Add(control12);
-                    control12.Attributes.Add("class", "ms-cui-section");
-                    HtmlGenericControl control13 = new HtmlGenericControl("span");
-                    control12.Controls.Add(control13);
-                    control13.Attributes.Add("class", "ms-cui-row-onerow");
-                    foreach (HtmlGenericControl control14 in list4)
+                    HtmlGenericControl largeSection = new HtmlGenericControl("span");
+                    layout.Controls.Add(largeSection);
+                    largeSection.Attributes.Add("class", "ms-cui-section");
+                    HtmlGenericControl largeRow = new HtmlGenericControl("span");
+                    largeSection.Controls.Add(largeRow);
+                    largeRow.Attributes.Add("class", "ms-cui-row-onerow");
+                    foreach (HtmlGenericControl largeButton in largeButtons)
                     {
-                        control13.Controls.Add(control14);
+                        largeRow.Controls.Add(largeButton);
                     }
                 }
-                if (list5.Count > 0)
+                if (mediumButtons.Count > 0)
                 {
-                    HtmlGenericControl control15 = null;
-                    foreach (HtmlGenericControl control16 in list5)
+                    HtmlGenericControl mediumSection = null;
+                    foreach (HtmlGenericControl mediumButton in mediumButtons)
                     {
-                        if ((control15 == null) || (control15.Controls.Count >= 3))
+                        if ((mediumSection == null) || (mediumSection.Controls.Count >= 3))
                         {
-                            control15 = new HtmlGenericControl("span");
-                            control6.Controls.Add(control15);
-                            control15.Attributes.Add("class", "ms-cui-section");
+                            mediumSection = new HtmlGenericControl("span");
+                            layout.Controls.Add(mediumSection);
+                            mediumSection.Attributes.Add("class", "ms-cui-section");
                         }
-                        HtmlGenericControl control17 = new HtmlGenericControl("span");
-                        control15.Controls.Add(control17);
-                        control17.Attributes.Add("class", "ms-cui-row");
-                        control17.Controls.Add(control16);
+                        HtmlGenericControl mediumRow = new HtmlGenericControl("span");
+                        mediumSection.Controls.Add(mediumRow);
+                        mediumRow.Attributes.Add("class", "ms-cui-row");
+                        mediumRow.Controls.Add(mediumButton);
                     }
-                    if (control15 != null)
+                    if (mediumSection != null)
                     {
-                        while (control15.Controls.Count < 3)
+                        while (mediumSection.Controls.Count < 3)
                         {
-                            HtmlGenericControl control18 = new HtmlGenericControl("span");
-                            control15.Controls.Add(control18);
-                            control18.Attributes.Add("class", "ms-cui-row");
+                            HtmlGenericControl emptyRow = new HtmlGenericControl("span");
+                            mediumSection.Controls.Add(emptyRow);
+                            emptyRow.Attributes.Add("class", "ms-cui-row");
                         }
                     }
                 }
-                if (list6.Count > 0)
+                if (smallButtons.Count > 0)
                 {
-                    HtmlGenericControl control19 = null;
-                    foreach (HtmlGenericControl control20 in list6)
+                    HtmlGenericControl smallSection = null;
+                    foreach (HtmlGenericControl smallButton in smallButtons)
                     {
-                        if ((control19 == null) || (control19.Controls.Count >= 3))
+                        if ((smallSection == null) || (smallSection.Controls.Count >= 3))
                         {
-                            control19 = new HtmlGenericControl("span");
-                            control6.Controls.Add(control19);
-                            control19.Attributes.Add("class", "ms-cui-section");
+                            smallSection = new HtmlGenericControl("span");
+                            layout.Controls.Add(smallSection);
+                            smallSection.Attributes.Add("class", "ms-cui-section");
                         }
-                        HtmlGenericControl control21 = new HtmlGenericControl("span");
-                        control19.Controls.Add(control21);
-                        control21.Attributes.Add("class", "ms-cui-row");
-                        control21.Controls.Add(control20);
+                        HtmlGenericControl smallRow = new HtmlGenericControl("span");
+                        smallSection.Controls.Add(smallRow);
+                        smallRow.Attributes.Add("class", "ms-cui-row");
+                        smallRow.Controls.Add(smallButton);
                     }
-                    if (control19 != null)
+                    if (smallSection != null)
                     {
-                        while (control19.Controls.Count < 3)
+                        while (smallSection.Controls.Count < 3)
                         {
-                            HtmlGenericControl control22 = new HtmlGenericControl("span");
-                            control19.Controls.Add(control22);
-                            control22.Attributes.Add("class", "ms-cui-row");
+                            HtmlGenericControl emptyRow = new HtmlGenericControl("span");
+                            smallSection.Controls.Add(emptyRow);
+                            emptyRow.Attributes.Add("class", "ms-cui-row");
                         }
                     }
                 }
             }
-            return child;
+            return tabBody;
         }
 
-        private static void AddEditButtons(int locale, SortedDictionary<string, List<RibbonItem>> ribbonItemsByLocale, EditInfo editInfo, bool isInEditMode, bool addEditGroup)
+        private static void AddEditButtons(int locale, SortedDictionary<string, List<RibbonItem>> itemsByGroup, EditInfo editInfo, bool isInEditMode, bool addEditGroup)
         {
             if (!addEditGroup)
             {
@@ -486,7 +485,7 @@ namespace ZentaRel.RenmeTo
             {
                 editItems.Add(CreateEditButton(groupLabel, locale, "Edit_RibbonTab_AddLocalButtonTitle", "Edit_RibbonTab_AddLocalButtonDescription", "[ADD LOCAL]", "Medium", smallIcon, "1"));
             }
-            ribbonItemsByLocale.Add(groupLabel, editItems);
+            itemsByGroup.Add(groupLabel, editItems);
         }
 
         private static RibbonItem CreateEditButton(string groupLabel, int locale, string titleKey, string descriptionKey, string viewer, string size, string icon, string sequence)
@@ -614,52 +613,52 @@ namespace ZentaRel.RenmeTo
             {
                 return list;
             }
-            SortedDictionary<string, List<RibbonItem>> sorteds = dictionary[defaultLocale];
+            SortedDictionary<string, List<RibbonItem>> itemsByGroup = dictionary[defaultLocale];
             if ((groupsFilter != null) && (groupsFilter.Count > 0))
             {
-                foreach (string str in sorteds.Keys.ToList<string>())
+                foreach (string groupKey in itemsByGroup.Keys.ToList<string>())
                 {
-                    if (!groupsFilter.Contains<string>(str, StringComparer.InvariantCultureIgnoreCase))
+                    if (!groupsFilter.Contains<string>(groupKey, StringComparer.InvariantCultureIgnoreCase))
                     {
-                        string groupName = (from k in sorteds.Keys
-                            where k.ToLowerInvariant() == str.ToLowerInvariant()
+                        string groupName = (from k in itemsByGroup.Keys
+                            where k.ToLowerInvariant() == groupKey.ToLowerInvariant()
                             select k).FirstOrDefault<string>();
-                        sorteds.Remove(groupName);
+                        itemsByGroup.Remove(groupName);
                     }
                 }
             }
-            if (sorteds.Count == 0)
+            if (itemsByGroup.Count == 0)
             {
                 return list;
             }
             EditInfo editInfo = SettingsUtilities.GetEditInfo();
             bool isInEditMode = SettingsUtilities.IsInEditMode();
             bool addEditGroup = ((editInfo.CanEditLocalProviderList() || editInfo.CanEditWebAppProviderList()) || editInfo.CanEditFarmProviderList());
-            AddEditButtons(defaultLocale, sorteds, editInfo, isInEditMode, addEditGroup);
-            List<RibbonItem.GroupInfo> list6 = GetPrioritizedGroups(sorteds);
+            AddEditButtons(defaultLocale, itemsByGroup, editInfo, isInEditMode, addEditGroup);
+            List<RibbonItem.GroupInfo> groups = GetPrioritizedGroups(itemsByGroup);
             tabXml = new XmlDocument();
-            string str3 = "Ribbon.RenmeTo.HelpTab" + context;
+            string tabId = "Ribbon.RenmeTo.HelpTab" + context;
             string innerText = null;
-            string str6 = null;
-            SettingsUtilities.GetTabLabelDesc(license, (uint)defaultLocale, out innerText, out str6);
-            tabXml.LoadXml("<Tab Id=\"" + str3 + "\" Sequence=\"5005\"></Tab>");
+            string tabDescription = null;
+            SettingsUtilities.GetTabLabelDesc(license, (uint)defaultLocale, out innerText, out tabDescription);
+            tabXml.LoadXml("<Tab Id=\"" + tabId + "\" Sequence=\"5005\"></Tab>");
             tabXml.DocumentElement.SetAttribute("Title", innerText);
-            tabXml.DocumentElement.SetAttribute("Description", string.Format("{0} (Version: {1})", str6, LicenseManagement.GetLicenseInfo(license, false)));
+            tabXml.DocumentElement.SetAttribute("Description", string.Format("{0} (Version: {1})", tabDescription, LicenseManagement.GetLicenseInfo(license, false)));
             groupTemplateXml = new XmlDocument();
-            groupTemplateXml.LoadXml("\r\n      <GroupTemplate Id=\"" + str3 + ".Groups.HelpGroupTemplate\">\r\n        <Layout Title=\"LargeMediumSmall\">\r\n          <OverflowSection Type=\"OneRow\" TemplateAlias=\"Large\" DisplayMode=\"Large\"/>\r\n          <OverflowSection Type=\"ThreeRow\" TemplateAlias=\"Medium\" DisplayMode=\"Medium\"/>\r\n          <OverflowSection Type=\"ThreeRow\" TemplateAlias=\"Small\" DisplayMode=\"Small\"/>\r\n        </Layout>\r\n        <Layout Title=\"Popup\" LayoutTitle=\"LargeMediumSmall\" />\r\n      </GroupTemplate>\r\n");
-            XmlElement newChild = tabXml.CreateElement("Scaling");
+            groupTemplateXml.LoadXml("\r\n      <GroupTemplate Id=\"" + tabId + ".Groups.HelpGroupTemplate\">\r\n        <Layout Title=\"LargeMediumSmall\">\r\n          <OverflowSection Type=\"OneRow\" TemplateAlias=\"Large\" DisplayMode=\"Large\"/>\r\n          <OverflowSection Type=\"ThreeRow\" TemplateAlias=\"Medium\" DisplayMode=\"Medium\"/>\r\n          <OverflowSection Type=\"ThreeRow\" TemplateAlias=\"Small\" DisplayMode=\"Small\"/>\r\n        </Layout>\r\n        <Layout Title=\"Popup\" LayoutTitle=\"LargeMediumSmall\" />\r\n      </GroupTemplate>\r\n");
+            XmlElement scaling = tabXml.CreateElement("Scaling");
             if (tabXml.DocumentElement != null)
             {
-                tabXml.DocumentElement.AppendChild(newChild);
+                tabXml.DocumentElement.AppendChild(scaling);
             }
-            newChild.SetAttribute("Id", str3 + ".Scaling");
-            XmlElement element3 = tabXml.CreateElement("Groups");
+            scaling.SetAttribute("Id", tabId + ".Scaling");
+            XmlElement groupsElement = tabXml.CreateElement("Groups");
             if (tabXml.DocumentElement != null)
             {
-                tabXml.DocumentElement.AppendChild(element3);
+                tabXml.DocumentElement.AppendChild(groupsElement);
             }
-            element3.SetAttribute("Id", str3 + ".Groups");
-            int num2 = 0;
+            groupsElement.SetAttribute("Id", tabId + ".Groups");
+            int groupNumber = 0;
             SPList contextList = null;
             if (SPContext.Current.List != null)
             {
@@ -671,165 +670,165 @@ namespace ZentaRel.RenmeTo
                     }
                 }
             }
-            foreach (RibbonItem.GroupInfo info in list6)
+            foreach (RibbonItem.GroupInfo info in groups)
             {
-                num2++;
-                IOrderedEnumerable<RibbonItem> enumerable = from ri in sorteds[info.Name]
+                groupNumber++;
+                IOrderedEnumerable<RibbonItem> enumerable = from ri in itemsByGroup[info.Name]
                     orderby ri.Size, (ri.Sequence == 0) ? 0x270f : ri.Sequence, ri.Title
                     select ri;
-                string name = str3 + ".Groups.HelpGroup" + num2;
-                XmlElement element4 = tabXml.CreateElement("Group");
-                element3.AppendChild(element4);
-                element4.SetAttribute("Id", name);
-                element4.SetAttribute("Title", info.Name);
-                element4.SetAttribute("Sequence", (num2 * 5).ToString(CultureInfo.InvariantCulture));
-                element4.SetAttribute("Template", str3 + ".Groups.HelpGroupTemplate");
-                XmlElement element5 = tabXml.CreateElement("MaxSize");
-                newChild.AppendChild(element5);
-                element5.SetAttribute("Id", str3 + ".Scaling.MaxSize");
-                element5.SetAttribute("Sequence", (num2 * 5).ToString(CultureInfo.InvariantCulture));
-                element5.SetAttribute("GroupId", name);
-                element5.SetAttribute("Size", "LargeMediumSmall");
-                XmlElement element6 = tabXml.CreateElement("Scale");
-                newChild.AppendChild(element6);
-                element6.SetAttribute("Id", str3 + ".Scaling.Scale");
-                element6.SetAttribute("Sequence", (num2 * 5).ToString(CultureInfo.InvariantCulture));
-                element6.SetAttribute("GroupId", name);
-                element6.SetAttribute("Size", "Popup");
-                XmlElement element7 = tabXml.CreateElement("Controls");
-                element4.AppendChild(element7);
-                element7.SetAttribute("Id", name + ".Controls");
-                int num3 = 0;
+                string groupId = tabId + ".Groups.HelpGroup" + groupNumber;
+                XmlElement groupElement = tabXml.CreateElement("Group");
+                groupsElement.AppendChild(groupElement);
+                groupElement.SetAttribute("Id", groupId);
+                groupElement.SetAttribute("Title", info.Name);
+                groupElement.SetAttribute("Sequence", (groupNumber * 5).ToString(CultureInfo.InvariantCulture));
+                groupElement.SetAttribute("Template", tabId + ".Groups.HelpGroupTemplate");
+                XmlElement maxSize = tabXml.CreateElement("MaxSize");
+                scaling.AppendChild(maxSize);
+                maxSize.SetAttribute("Id", tabId + ".Scaling.MaxSize");
+                maxSize.SetAttribute("Sequence", (groupNumber * 5).ToString(CultureInfo.InvariantCulture));
+                maxSize.SetAttribute("GroupId", groupId);
+                maxSize.SetAttribute("Size", "LargeMediumSmall");
+                XmlElement scale = tabXml.CreateElement("Scale");
+                scaling.AppendChild(scale);
+                scale.SetAttribute("Id", tabId + ".Scaling.Scale");
+                scale.SetAttribute("Sequence", (groupNumber * 5).ToString(CultureInfo.InvariantCulture));
+                scale.SetAttribute("GroupId", groupId);
+                scale.SetAttribute("Size", "Popup");
+                XmlElement controls = tabXml.CreateElement("Controls");
+                groupElement.AppendChild(controls);
+                controls.SetAttribute("Id", groupId + ".Controls");
+                int buttonNumber = 0;
                 bool isExpired = !LicenseManagement.IsNotExpired(license);
-                bool flag4 = (addEditGroup && (from r in enumerable
+                bool isEditGroup = (addEditGroup && (from r in enumerable
                     where r.Viewer == "[EDIT MODE]"
-                    select r).Any<RibbonItem>()) ? true : false;
+                    select r).Any<RibbonItem>());
                 foreach (RibbonItem item in enumerable)
                 {
-                    if (!(flag4 || ignorePermissionCheck) && !HasPermissions(contextList, item, defaultLocale))
+                    if (!(isEditGroup || ignorePermissionCheck) && !HasPermissions(contextList, item, defaultLocale))
                     {
                         continue;
                     }
-                    num3++;
-                    XmlElement element8 = tabXml.CreateElement("Button");
-                    element7.AppendChild(element8);
-                    string str8 = name + ".Controls.RenmeToButton" + num3;
-                    element8.SetAttribute("Id", str8);
-                    element8.SetAttribute("Command", str8 + ".Command");
-                    element8.SetAttribute("Sequence", (num3 * 5).ToString(CultureInfo.InvariantCulture));
-                    element8.SetAttribute("ToolTipTitle", item.Title);
-                    element8.SetAttribute("ToolTipDescription", item.Description);
-                    element8.SetAttribute("LabelText", item.Title);
-                    element8.SetAttribute("TemplateAlias", item.Size);
-                    element8.SetAttribute("Image16by16", item.Icon);
-                    element8.SetAttribute("Image32by32", item.Icon);
+                    buttonNumber++;
+                    XmlElement button = tabXml.CreateElement("Button");
+                    controls.AppendChild(button);
+                    string buttonId = groupId + ".Controls.RenmeToButton" + buttonNumber;
+                    button.SetAttribute("Id", buttonId);
+                    button.SetAttribute("Command", buttonId + ".Command");
+                    button.SetAttribute("Sequence", (buttonNumber * 5).ToString(CultureInfo.InvariantCulture));
+                    button.SetAttribute("ToolTipTitle", item.Title);
+                    button.SetAttribute("ToolTipDescription", item.Description);
+                    button.SetAttribute("LabelText", item.Title);
+                    button.SetAttribute("TemplateAlias", item.Size);
+                    button.SetAttribute("Image16by16", item.Icon);
+                    button.SetAttribute("Image32by32", item.Icon);
                     if (isExpired)
                     {
                         if (license.IsTrial)
                         {
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("alert('{0}');", GeneralUtilities.GetResourceString("TrialPeriodExpiredMessage").Replace("'", @"\'")), "true"));
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("alert('{0}');", GeneralUtilities.GetResourceString("TrialPeriodExpiredMessage").Replace("'", @"\'")), "true"));
                         }
                         else
                         {
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("alert('{0}');", GeneralUtilities.GetResourceString("LicenseExpiredMessage").Replace("'", @"\'")), "true"));
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("alert('{0}');", GeneralUtilities.GetResourceString("LicenseExpiredMessage").Replace("'", @"\'")), "true"));
                         }
                     }
                     else
                     {
                         list.Add(item);
-                        bool flag5 = false;
+                        bool canEdit = false;
                         if (isInEditMode)
                         {
                             if (((editInfo.LocalProviderList != null) && (item.RibbonProviderListId == editInfo.LocalProviderList.ID)) && editInfo.CanEditLocalProviderList())
                             {
-                                flag5 = true;
+                                canEdit = true;
                             }
                             else if (((editInfo.WebAppProviderList != null) && (item.RibbonProviderListId == editInfo.WebAppProviderList.ID)) && editInfo.CanEditWebAppProviderList())
                             {
-                                flag5 = true;
+                                canEdit = true;
                             }
                             else if (((editInfo.FarmProviderList != null) && (item.RibbonProviderListId == editInfo.FarmProviderList.ID)) && editInfo.CanEditFarmProviderList())
                             {
-                                flag5 = true;
+                                canEdit = true;
                             }
                         }
-                        string str9 = item.FilterValue;
-                        if (str9.Contains("RegularExpression"))
+                        string filterValue = item.FilterValue;
+                        if (filterValue.Contains("RegularExpression"))
                         {
-                            str9 = str9.Replace("RegularExpression;", "").Replace(";RegularExpression", "").TrimEnd(new char[] { ';' });
-                            string input = item.RegularExpressionHelpTabFilterValue;
-                            if (!string.IsNullOrEmpty(input))
+                            filterValue = filterValue.Replace("RegularExpression;", "").Replace(";RegularExpression", "").TrimEnd(new char[] { ';' });
+                            string pattern = item.RegularExpressionHelpTabFilterValue;
+                            if (!string.IsNullOrEmpty(pattern))
                             {
-                                string text = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
-                                bool flag6 = false;
+                                string currentUrl = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
+                                bool isMatch = false;
                                 try
                                 {
-                                    Regex regex = new Regex(input, RegexOptions.IgnoreCase);
-                                    flag6 = regex.IsMatch(text);
+                                    Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
+                                    isMatch = regex.IsMatch(currentUrl);
                                 }
                                 catch (Exception exception)
                                 {
-                                    LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process the regular expression. Pattern: " + input + "; Source: " + text, exception);
+                                    LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process the regular expression. Pattern: " + pattern + "; Source: " + currentUrl, exception);
                                 }
-                                if (flag6)
+                                if (isMatch)
                                 {
-                                    str9 = str9 + ";RegularExpression;";
+                                    filterValue = filterValue + ";RegularExpression;";
                                 }
                             }
                         }
-                        string str11 = "RenmeToLogActivity(\"{0}\", \"{1}\", \"{2}\", \"{3}\", \"{4}\", \"{5}\", \"{6}\", \"{7}\", \"{8}\", \"{9}\", \"{10}\");";
-                        object[] objArray = new object[11];
-                        objArray[0] = SPHttpUtility.HtmlEncode(SPContext.Current.Site.MakeFullUrl(HttpContext.Current.Request.RawUrl));
-                        objArray[1] = item.RibbonProviderWebApplicationId.ToString();
-                        objArray[2] = item.RibbonProviderSiteId.ToString();
-                        objArray[3] = item.RibbonProviderWebId.ToString();
-                        objArray[4] = item.RibbonProviderListId.ToString();
-                        objArray[5] = item.RibbonProviderItemId;
-                        objArray[6] = item.UniqueId.ToString();
-                        objArray[7] = item.Locale;
-                        objArray[8] = str9;
-                        objArray[9] = "";
-                        objArray[10] = "Ribbon";
-                        string str12 = string.Format(str11, objArray);
+                        string logActivityFormat = "RenmeToLogActivity(\"{0}\", \"{1}\", \"{2}\", \"{3}\", \"{4}\", \"{5}\", \"{6}\", \"{7}\", \"{8}\", \"{9}\", \"{10}\");";
+                        object[] logActivityArgs = new object[11];
+                        logActivityArgs[0] = SPHttpUtility.HtmlEncode(SPContext.Current.Site.MakeFullUrl(HttpContext.Current.Request.RawUrl));
+                        logActivityArgs[1] = item.RibbonProviderWebApplicationId.ToString();
+                        logActivityArgs[2] = item.RibbonProviderSiteId.ToString();
+                        logActivityArgs[3] = item.RibbonProviderWebId.ToString();
+                        logActivityArgs[4] = item.RibbonProviderListId.ToString();
+                        logActivityArgs[5] = item.RibbonProviderItemId;
+                        logActivityArgs[6] = item.UniqueId.ToString();
+                        logActivityArgs[7] = item.Locale;
+                        logActivityArgs[8] = filterValue;
+                        logActivityArgs[9] = "";
+                        logActivityArgs[10] = "Ribbon";
+                        string logActivity = string.Format(logActivityFormat, logActivityArgs);
                         if (!LicenseManagement.IsAnalyticsSuported(license))
                         {
-                            str12 = string.Empty;
+                            logActivity = string.Empty;
                         }
                         if (item.Viewer == "[EDIT MODE]")
                         {
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.toggleHelpTabEditMode();", new object[0]), "true"));
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", "RenmeTo.Ribbon.PageComponent.instance.toggleHelpTabEditMode();", "true"));
                         }
                         else if ((item.Viewer == "[ADD LOCAL]") && (editInfo.LocalProviderList != null))
                         {
-                            string str13 = SPUrlUtility.CombineUrl(editInfo.LocalProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", str13), "true"));
+                            string addUrl = SPUrlUtility.CombineUrl(editInfo.LocalProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", addUrl), "true"));
                         }
                         else if ((item.Viewer == "[ADD WEBAPP]") && (editInfo.WebAppProviderList != null))
                         {
-                            string str14 = SPUrlUtility.CombineUrl(editInfo.WebAppProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", str14), "true"));
+                            string addUrl = SPUrlUtility.CombineUrl(editInfo.WebAppProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", addUrl), "true"));
                         }
                         else if ((item.Viewer == "[ADD FARM]") && (editInfo.FarmProviderList != null))
                         {
-                            string str15 = SPUrlUtility.CombineUrl(editInfo.FarmProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", str15), "true"));
+                            string addUrl = SPUrlUtility.CombineUrl(editInfo.FarmProviderList.ParentWeb.Url, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=add");
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.addHelpTabItem('{0}');", addUrl), "true"));
                         }
-                        else if (((isInEditMode && flag5) && ((item.RibbonProviderWebUrl != null) && (item.RibbonProviderWebUrl.Length > 0))) && (item.RibbonProviderWebUrl != string.Empty))
+                        else if (((isInEditMode && canEdit) && ((item.RibbonProviderWebUrl != null) && (item.RibbonProviderWebUrl.Length > 0))) && (item.RibbonProviderWebUrl != string.Empty))
                         {
-                            string str16 = SPUrlUtility.CombineUrl(item.RibbonProviderWebUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=edit&id=" + item.RibbonProviderItemId);
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.editHelpTabItem('{0}');", str16), "true"));
+                            string editUrl = SPUrlUtility.CombineUrl(item.RibbonProviderWebUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/ManageRenmeToHelpItem.aspx?mode=edit&id=" + item.RibbonProviderItemId);
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeTo.Ribbon.PageComponent.instance.editHelpTabItem('{0}');", editUrl), "true"));
                         }
                         else if (item.Viewer.ToLower() == "image")
                         {
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeToOpenImage(\"{0}?ItemId={1}&ListId={2}&WebId={3}&SiteId={4}&Locale={5}&IsDlg={8}\", \"{7}\", {6});{9}", new object[] { SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/MediaPage.aspx"), HttpUtility.UrlEncode(item.RibbonProviderItemId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderListId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderWebId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderSiteId.ToString()), item.Locale, item.ShowInNewWindow.ToString().ToLower(), HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(item.Title)), item.ShowInNewWindow ? "0&PopOut=true" : "1", str12 }), "true"));
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeToOpenImage(\"{0}?ItemId={1}&ListId={2}&WebId={3}&SiteId={4}&Locale={5}&IsDlg={8}\", \"{7}\", {6});{9}", new object[] { SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/MediaPage.aspx"), HttpUtility.UrlEncode(item.RibbonProviderItemId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderListId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderWebId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderSiteId.ToString()), item.Locale, item.ShowInNewWindow.ToString().ToLower(), HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(item.Title)), item.ShowInNewWindow ? "0&PopOut=true" : "1", logActivity }), "true"));
                         }
                         else if ((item.Viewer.ToLower() == "document") || (item.Viewer.ToLower() == "webpage"))
                         {
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeToOpenPageOrDocument(\"{0}\", \"{1}\", {2});{3}", new object[] { HttpUtility.JavaScriptStringEncode(item.Link), HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(item.Title)), item.ShowInNewWindow.ToString().ToLower(), str12 }), "true"));
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeToOpenPageOrDocument(\"{0}\", \"{1}\", {2});{3}", new object[] { HttpUtility.JavaScriptStringEncode(item.Link), HttpUtility.JavaScriptStringEncode(HttpUtility.HtmlEncode(item.Title)), item.ShowInNewWindow.ToString().ToLower(), logActivity }), "true"));
                         }
                         else
                         {
-                            ribbonCommands.Add(new SPRibbonCommand(str8 + ".Command", string.Format("RenmeToCallMediaPage(\"{0}?ItemId={1}&ListId={2}&WebId={3}&SiteId={4}&Locale={5}&IsDlg={8}\", \"{7}\", {6});{9}", new object[] { SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/MediaPage.aspx"), HttpUtility.UrlEncode(item.RibbonProviderItemId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderListId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderWebId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderSiteId.ToString()), item.Locale, item.ShowInNewWindow.ToString().ToLower(), EncodeTitle(item.Title), item.ShowInNewWindow ? "0&PopOut=true" : "1", str12 }), "true"));
+                            ribbonCommands.Add(new SPRibbonCommand(buttonId + ".Command", string.Format("RenmeToCallMediaPage(\"{0}?ItemId={1}&ListId={2}&WebId={3}&SiteId={4}&Locale={5}&IsDlg={8}\", \"{7}\", {6});{9}", new object[] { SPUrlUtility.CombineUrl(SPContext.Current.Site.ServerRelativeUrl, GeneralUtilities.GetLayoutsFolder() + "ZentaRel.RenmeTo/MediaPage.aspx"), HttpUtility.UrlEncode(item.RibbonProviderItemId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderListId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderWebId.ToString()), HttpUtility.UrlEncode(item.RibbonProviderSiteId.ToString()), item.Locale, item.ShowInNewWindow.ToString().ToLower(), EncodeTitle(item.Title), item.ShowInNewWindow ? "0&PopOut=true" : "1", logActivity }), "true"));
                         }
                     }
                 }
@@ -851,14 +850,14 @@ namespace ZentaRel.RenmeTo
         {
             int defaultLocale = GeneralUtilities.GetDefaultLocale();
             int version = 0x7e0;
-            string str = null;
+            string json = null;
             Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary = new Dictionary<int, SortedDictionary<string, List<RibbonItem>>>();
             string key = string.Format("{0}HelpItems::RemoteItems", "RenmeTo::");
             if (HttpContext.Current != null)
             {
-                str = HttpContext.Current.Cache[key] as string;
+                json = HttpContext.Current.Cache[key] as string;
             }
-            if (string.IsNullOrEmpty(str))
+            if (string.IsNullOrEmpty(json))
             {
                 try
                 {
@@ -869,7 +868,7 @@ namespace ZentaRel.RenmeTo
                         using (WebResponse response = request.GetResponse())
                         using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                         {
-                            str = reader.ReadToEnd();
+                            json = reader.ReadToEnd();
                         }
                     }
                     finally
@@ -887,13 +886,13 @@ namespace ZentaRel.RenmeTo
                 }
                 if (HttpContext.Current != null)
                 {
-                    if (!string.IsNullOrEmpty(str))
+                    if (!string.IsNullOrEmpty(json))
                     {
                         if (HttpContext.Current.Cache[key] != null)
                         {
                             HttpContext.Current.Cache.Remove(key);
                         }
-                        HttpContext.Current.Cache.Add(key, str, null, DateTime.Now.AddHours(8.0), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
+                        HttpContext.Current.Cache.Add(key, json, null, DateTime.Now.AddHours(8.0), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
                     }
                     else if (HttpContext.Current.Cache[key] != null)
                     {
@@ -902,7 +901,7 @@ namespace ZentaRel.RenmeTo
                 }
             }
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            RemoteHelpItem[] collection = serializer.Deserialize<RemoteHelpItem[]>(str);
+            RemoteHelpItem[] remoteItems = serializer.Deserialize<RemoteHelpItem[]>(json);
             List<string> filterValues = GetFilterValues(customFilterValues, false);
             if (ignoreContextualFilter)
             {
@@ -917,52 +916,52 @@ namespace ZentaRel.RenmeTo
                 filterValues.AddRange(customFilterValues);
             }
             dictionary.Add(defaultLocale, new SortedDictionary<string, List<RibbonItem>>());
-            var groups = from itemGroup in (from item in collection
+            var groups = from itemGroup in (from item in remoteItems
                     where item.RenmeToScope.Any<string>(s => filterValues.Contains<string>(s, StringComparer.InvariantCultureIgnoreCase))
                     select item).GroupBy<RemoteHelpItem, string>(item => item.RenmeToGroup)
                 select new { Group = itemGroup.Key, Items = itemGroup };
             foreach (var group in groups)
             {
-                List<RibbonItem> list5 = new List<RibbonItem>();
-                dictionary[defaultLocale].Add(group.Group, list5);
-                foreach (RemoteHelpItem item2 in group.Items)
+                List<RibbonItem> groupItems = new List<RibbonItem>();
+                dictionary[defaultLocale].Add(group.Group, groupItems);
+                foreach (RemoteHelpItem remoteItem in group.Items)
                 {
                     try
                     {
-                        RibbonItem item3 = new RibbonItem();
-                        item3.Description = item2.RenmeToDescription;
-                        item3.Group = item2.RenmeToGroup;
-                        item3.GroupSequence = item2.RenmeToGroupSequence;
-                        item3.Icon = item2.RenmeToIcon;
-                        item3.Link = item2.RenmeToMedia;
-                        item3.Locale = defaultLocale;
-                        item3.ShowInNewWindow = item2.RenmeToShowInNewWindow;
-                        item3.UniqueId = new Guid(item2.RenmeToSourceId);
-                        item3.Viewer = item2.RenmeToViewer;
-                        item3.Title = item2.Title;
-                        item3.RibbonProviderItemId = item2.Id;
-                        item3.Size = item2.RenmeToSize;
-                        item3.RibbonProviderListId = Guid.Empty;
-                        item3.RibbonProviderSiteId = Guid.Empty;
-                        item3.RibbonProviderWebApplicationId = Guid.Empty;
-                        item3.RibbonProviderWebId = Guid.Empty;
-                        item3.Metadata = item2.RenmeToMetadataXml;
-                        SPFieldMultiChoiceValue value2 = new SPFieldMultiChoiceValue();
-                        foreach (string str4 in item2.RenmeToScope)
+                        RibbonItem ribbonItem = new RibbonItem();
+                        ribbonItem.Description = remoteItem.RenmeToDescription;
+                        ribbonItem.Group = remoteItem.RenmeToGroup;
+                        ribbonItem.GroupSequence = remoteItem.RenmeToGroupSequence;
+                        ribbonItem.Icon = remoteItem.RenmeToIcon;
+                        ribbonItem.Link = remoteItem.RenmeToMedia;
+                        ribbonItem.Locale = defaultLocale;
+                        ribbonItem.ShowInNewWindow = remoteItem.RenmeToShowInNewWindow;
+                        ribbonItem.UniqueId = new Guid(remoteItem.RenmeToSourceId);
+                        ribbonItem.Viewer = remoteItem.RenmeToViewer;
+                        ribbonItem.Title = remoteItem.Title;
+                        ribbonItem.RibbonProviderItemId = remoteItem.Id;
+                        ribbonItem.Size = remoteItem.RenmeToSize;
+                        ribbonItem.RibbonProviderListId = Guid.Empty;
+                        ribbonItem.RibbonProviderSiteId = Guid.Empty;
+                        ribbonItem.RibbonProviderWebApplicationId = Guid.Empty;
+                        ribbonItem.RibbonProviderWebId = Guid.Empty;
+                        ribbonItem.Metadata = remoteItem.RenmeToMetadataXml;
+                        SPFieldMultiChoiceValue scopeValues = new SPFieldMultiChoiceValue();
+                        foreach (string scopeName in remoteItem.RenmeToScope)
                         {
-                            value2.Add(str4);
+                            scopeValues.Add(scopeName);
                         }
-                        item3.Scope = value2.ToString();
-                        item3.Permissions = item2.RenmeToPermissions.ToList<string>();
-                        list5.Add(item3);
-                        if ((((item3.Viewer.ToLower() == "silverlight") || (item3.Viewer.ToLower() == "image")) || (item3.Viewer.ToLower() == "defaultvideo")) && (HttpContext.Current.Request.Url.Scheme == "http"))
+                        ribbonItem.Scope = scopeValues.ToString();
+                        ribbonItem.Permissions = remoteItem.RenmeToPermissions.ToList<string>();
+                        groupItems.Add(ribbonItem);
+                        if ((((ribbonItem.Viewer.ToLower() == "silverlight") || (ribbonItem.Viewer.ToLower() == "image")) || (ribbonItem.Viewer.ToLower() == "defaultvideo")) && (HttpContext.Current.Request.Url.Scheme == "http"))
                         {
-                            item3.Link = item3.Link.Replace("https://", "http://");
+                            ribbonItem.Link = ribbonItem.Link.Replace("https://", "http://");
                         }
                     }
                     catch (Exception exception2)
                     {
-                        LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process remote help item: " + item2.RenmeToSourceId, exception2);
+                        LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process remote help item: " + remoteItem.RenmeToSourceId, exception2);
                     }
                 }
             }
@@ -975,51 +974,51 @@ namespace ZentaRel.RenmeTo
             {
                 throw new SPException(GeneralUtilities.GetResourceString("License_GenericInvalid"));
             }
-            SPList list = null;
-            SPList list2 = null;
+            SPList localProviderList = null;
+            SPList webAppProviderList = null;
             using (SPSite site = new SPSite(SPContext.Current.Site.ID, SPContext.Current.Site.Zone))
             {
-                list = SettingsUtilities.GetRenmeToHelpProviderList(site);
-                list2 = SettingsUtilities.GetRenmeToHelpProviderWebApplicationHubList(site);
+                localProviderList = SettingsUtilities.GetRenmeToHelpProviderList(site);
+                webAppProviderList = SettingsUtilities.GetRenmeToHelpProviderWebApplicationHubList(site);
             }
             SPList farmProviderList = null;
             if ((license.LicenseType != LicenseType.Express) && (license.LicenseType != LicenseType.ExpressTrial))
             {
                 farmProviderList = SettingsUtilities.GetRenmeToHelpProviderFarmHubList();
-                if (((farmProviderList != null) && (list2 != null)) && ((farmProviderList.ID == list2.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(list2)))
+                if (((farmProviderList != null) && (webAppProviderList != null)) && ((farmProviderList.ID == webAppProviderList.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(webAppProviderList)))
                 {
                     farmProviderList = null;
                 }
-                if (((list2 != null) && (list != null)) && ((list2.ID == list.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(list)))
+                if (((webAppProviderList != null) && (localProviderList != null)) && ((webAppProviderList.ID == localProviderList.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(localProviderList)))
                 {
-                    list2 = null;
+                    webAppProviderList = null;
                 }
-                if (((farmProviderList != null) && (list != null)) && ((list2 == null) && ((farmProviderList.ID == list.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(list))))
+                if (((farmProviderList != null) && (localProviderList != null)) && ((webAppProviderList == null) && ((farmProviderList.ID == localProviderList.ID) || !SettingsUtilities.GetHelpProviderListsInheritsHub(localProviderList))))
                 {
                     farmProviderList = null;
                 }
             }
-            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary = null;
-            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary2 = null;
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> farmItems = null;
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> webAppItems = null;
             Dictionary<int, SortedDictionary<string, List<RibbonItem>>> ribbonItems = null;
-            if (list != null)
+            if (localProviderList != null)
             {
-                ribbonItems = GetItems(list, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
+                ribbonItems = GetItems(localProviderList, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
             }
             if ((license.LicenseType != LicenseType.Express) && (license.LicenseType != LicenseType.ExpressTrial))
             {
-                if (list2 != null)
+                if (webAppProviderList != null)
                 {
-                    dictionary2 = GetItems(list2, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
+                    webAppItems = GetItems(webAppProviderList, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
                 }
                 if (farmProviderList != null)
                 {
-                    dictionary = GetItems(farmProviderList, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
+                    farmItems = GetItems(farmProviderList, customFilterValues, ignoreContextualFilter, isTargetInlineHelp);
                 }
             }
             Dictionary<int, SortedDictionary<string, List<RibbonItem>>> mergedRibbonItems = new Dictionary<int, SortedDictionary<string, List<RibbonItem>>>();
-            MergeRibbonItems(mergedRibbonItems, dictionary);
-            MergeRibbonItems(mergedRibbonItems, dictionary2);
+            MergeRibbonItems(mergedRibbonItems, farmItems);
+            MergeRibbonItems(mergedRibbonItems, webAppItems);
             MergeRibbonItems(mergedRibbonItems, ribbonItems);
             return mergedRibbonItems;
         }
@@ -1028,27 +1027,27 @@ namespace ZentaRel.RenmeTo
         {
             if (ribbonItems != null)
             {
-                foreach (int num in ribbonItems.Keys)
+                foreach (int locale in ribbonItems.Keys)
                 {
-                    if (ribbonItems[num] != null)
+                    if (ribbonItems[locale] != null)
                     {
-                        if (!mergedRibbonItems.ContainsKey(num))
+                        if (!mergedRibbonItems.ContainsKey(locale))
                         {
-                            mergedRibbonItems.Add(num, new SortedDictionary<string, List<RibbonItem>>());
+                            mergedRibbonItems.Add(locale, new SortedDictionary<string, List<RibbonItem>>());
                         }
-                        foreach (string str in ribbonItems[num].Keys)
+                        foreach (string groupName in ribbonItems[locale].Keys)
                         {
-                            if (ribbonItems[num][str] != null)
+                            if (ribbonItems[locale][groupName] != null)
                             {
-                                if (!mergedRibbonItems[num].ContainsKey(str))
+                                if (!mergedRibbonItems[locale].ContainsKey(groupName))
                                 {
-                                    mergedRibbonItems[num].Add(str, new List<RibbonItem>());
+                                    mergedRibbonItems[locale].Add(groupName, new List<RibbonItem>());
                                 }
-                                foreach (RibbonItem item in ribbonItems[num][str])
+                                foreach (RibbonItem item in ribbonItems[locale][groupName])
                                 {
-                                    if ((from ri in mergedRibbonItems[num][str] select ri).All<RibbonItem>(ri => ri.UniqueId != item.UniqueId))
+                                    if ((from ri in mergedRibbonItems[locale][groupName] select ri).All<RibbonItem>(ri => ri.UniqueId != item.UniqueId))
                                     {
-                                        mergedRibbonItems[num][str].Add(item);
+                                        mergedRibbonItems[locale][groupName].Add(item);
                                     }
                                 }
                             }
@@ -1072,51 +1071,51 @@ namespace ZentaRel.RenmeTo
             List<string> standardListPermissions = RibbonItem.GetStandardListPermissions(locale).Keys.ToList<string>();
             List<string> standardPersonalPermissions = RibbonItem.GetStandardPersonalPermissions(locale).Keys.ToList<string>();
             List<string> standardSiteSettingsPermissions = RibbonItem.GetStandardSiteSettingsPermissions(locale).Keys.ToList<string>();
-            List<string> list4 = new List<string>();
+            List<string> permissionsToCheck = new List<string>();
             if (permissions.Contains("AnyListPermission"))
             {
-                list4.AddRange(standardListPermissions);
+                permissionsToCheck.AddRange(standardListPermissions);
             }
             if (permissions.Contains("AnyPersonalPermission"))
             {
-                list4.AddRange(standardPersonalPermissions);
+                permissionsToCheck.AddRange(standardPersonalPermissions);
             }
             if (permissions.Contains("AnySiteSettingPermission"))
             {
-                list4.AddRange(standardSiteSettingsPermissions);
+                permissionsToCheck.AddRange(standardSiteSettingsPermissions);
             }
             if (permissions.Contains("AnyListSettingPermission"))
             {
-                if (!list4.Contains("ManageAlerts"))
+                if (!permissionsToCheck.Contains("ManageAlerts"))
                 {
-                    list4.Add("ManageAlerts");
+                    permissionsToCheck.Add("ManageAlerts");
                 }
-                if (!list4.Contains("ManagePermissions"))
+                if (!permissionsToCheck.Contains("ManagePermissions"))
                 {
-                    list4.Add("ManagePermissions");
+                    permissionsToCheck.Add("ManagePermissions");
                 }
-                if (permissions.Contains("AnyListPermission") && !list4.Contains("AddAndCustomizePages"))
+                if (permissions.Contains("AnyListPermission") && !permissionsToCheck.Contains("AddAndCustomizePages"))
                 {
-                    list4.Add("AddAndCustomizePages");
+                    permissionsToCheck.Add("AddAndCustomizePages");
                 }
-                if (permissions.Contains("AnySiteSettingPermission") && !list4.Contains("ManageLists"))
+                if (permissions.Contains("AnySiteSettingPermission") && !permissionsToCheck.Contains("ManageLists"))
                 {
-                    list4.Add("ManageLists");
+                    permissionsToCheck.Add("ManageLists");
                 }
             }
-            foreach (string str in permissions)
+            foreach (string permission in permissions)
             {
-                if (((((str != "AnyListPermission") && (str != "AnyListSettingPermission")) && ((str != "AnyPersonalPermission") && (str != "AnySiteSettingPermission"))) && !list4.Contains(str)) && !list4.Contains(str))
+                if (((((permission != "AnyListPermission") && (permission != "AnyListSettingPermission")) && ((permission != "AnyPersonalPermission") && (permission != "AnySiteSettingPermission"))) && !permissionsToCheck.Contains(permission)) && !permissionsToCheck.Contains(permission))
                 {
-                    list4.Add(str);
+                    permissionsToCheck.Add(permission);
                 }
             }
             bool flag = false;
-            foreach (string str2 in list4)
+            foreach (string permissionName in permissionsToCheck)
             {
                 try
                 {
-                    flag = SPContext.Current.Web.DoesUserHavePermissions((SPBasePermissions)Enum.Parse(typeof(SPBasePermissions), str2));
+                    flag = SPContext.Current.Web.DoesUserHavePermissions((SPBasePermissions)Enum.Parse(typeof(SPBasePermissions), permissionName));
                     if (flag)
                     {
                         break;
@@ -1134,9 +1133,8 @@ namespace ZentaRel.RenmeTo
         {
             if (HttpContext.Current != null)
             {
-                int num;
-                bool flag = SettingsUtilities.GetHelpProviderListCacheSettings(list, out num);
-                if (flag)
+                int cacheMinutes;
+                if (SettingsUtilities.GetHelpProviderListCacheSettings(list, out cacheMinutes))
                 {
                     if (string.IsNullOrEmpty(filterValue))
                     {
@@ -1146,7 +1144,7 @@ namespace ZentaRel.RenmeTo
                     string key = string.Format("{0}HelpItems::{1}::{2}", "RenmeTo::", list.ID, filterValue.ToLower());
                     if ((ribbonItems != null) && (HttpContext.Current.Cache[key] == null))
                     {
-                        HttpContext.Current.Cache.Add(key, ribbonItems, null, DateTime.Now.AddMinutes((double)num), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
+                        HttpContext.Current.Cache.Add(key, ribbonItems, null, DateTime.Now.AddMinutes(cacheMinutes), System.Web.Caching.Cache.NoSlidingExpiration, System.Web.Caching.CacheItemPriority.Normal, null);
                     }
                     else if ((ribbonItems != null) && (HttpContext.Current.Cache[key] != null))
                     {
@@ -1187,31 +1185,31 @@ namespace ZentaRel.RenmeTo
             }
             filterValues.Add("");
             builder.Append("<Where>");
-            int num = 0;
-            int num2 = 0;
+            int openOrCount = 0;
+            int valueIndex = 0;
             if (filterValues.Count > 1)
             {
                 builder.Append("<Or>");
-                num++;
+                openOrCount++;
             }
-            foreach (string str in filterValues)
+            foreach (string filterValue in filterValues)
             {
-                if (string.IsNullOrEmpty(str))
+                if (string.IsNullOrEmpty(filterValue))
                 {
                     builder.Append("<IsNull><FieldRef Name='RenmeToScope' /></IsNull>");
                 }
                 else
                 {
-                    builder.AppendFormat("<Eq><FieldRef Name='RenmeToScope' /><Value Type='Choice'>{0}</Value></Eq>", SecurityElement.Escape(str));
+                    builder.AppendFormat("<Eq><FieldRef Name='RenmeToScope' /><Value Type='Choice'>{0}</Value></Eq>", SecurityElement.Escape(filterValue));
                 }
-                if (num2 < (filterValues.Count - 2))
+                if (valueIndex < (filterValues.Count - 2))
                 {
                     builder.Append("<Or>");
-                    num++;
+                    openOrCount++;
                 }
-                num2++;
+                valueIndex++;
             }
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < openOrCount; i++)
             {
                 builder.Append("</Or>");
             }
@@ -1243,21 +1241,21 @@ namespace ZentaRel.RenmeTo
                 filterValues.AddRange(customFilterValues);
             }
             filterValues.Sort();
-            string str = string.Join("||", filterValues.ToArray());
+            string filterKey = string.Join("||", filterValues.ToArray());
             if (isTargetInlineHelp)
             {
-                str = "||isTargetInlineHelp||";
+                filterKey = "||isTargetInlineHelp||";
             }
-            LoggingService.LogMessage(LoggingCategories.RibbonBuilder, string.Format("Using filter value \"{1}\" for help provider list \"{0}\".", list.ID, str));
-            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary2 = GetRibbonItemsFromCache(list, str);
-            if (dictionary2 != null)
+            LoggingService.LogMessage(LoggingCategories.RibbonBuilder, string.Format("Using filter value \"{1}\" for help provider list \"{0}\".", list.ID, filterKey));
+            Dictionary<int, SortedDictionary<string, List<RibbonItem>>> cachedItems = GetRibbonItemsFromCache(list, filterKey);
+            if (cachedItems != null)
             {
-                LoggingService.LogMessage(LoggingCategories.RibbonBuilder, string.Format("Using cached help items for help provider list \"{0}\" and filter \"{1}\".", list.ID, str));
+                LoggingService.LogMessage(LoggingCategories.RibbonBuilder, string.Format("Using cached help items for help provider list \"{0}\" and filter \"{1}\".", list.ID, filterKey));
                 if (isTargetInlineHelp)
                 {
-                    return dictionary2;
+                    return cachedItems;
                 }
-                return FilterByRegex(dictionary2, filterValues, customFilterValues, ignoreContextualFilter);
+                return FilterByRegex(cachedItems, filterValues, customFilterValues, ignoreContextualFilter);
             }
             if (isTargetInlineHelp)
             {
@@ -1267,58 +1265,58 @@ namespace ZentaRel.RenmeTo
             {
                 query.Query = GetRenmeToScopeQuery(filterValues, customFilterValues, ignoreContextualFilter);
             }
-            bool flag = (((filterValues.Count == 1) && (filterValues[0] == "RegularExpression")) && !isTargetInlineHelp) || (((filterValues.Count == 1) && (filterValues[0] == "RegularExpressionInlineHelp")) && isTargetInlineHelp);
+            bool isRegularExpressionOnly = (((filterValues.Count == 1) && (filterValues[0] == "RegularExpression")) && !isTargetInlineHelp) || (((filterValues.Count == 1) && (filterValues[0] == "RegularExpressionInlineHelp")) && isTargetInlineHelp);
             foreach (SPListItem item in list.GetItems(query))
             {
-                string str2 = "";
+                string metadataXml = "";
                 if (item[list.Fields.GetFieldByInternalName("RenmeToMetadataXml").Id] != null)
                 {
-                    str2 = item[list.Fields.GetFieldByInternalName("RenmeToMetadataXml").Id].ToString();
+                    metadataXml = item[list.Fields.GetFieldByInternalName("RenmeToMetadataXml").Id].ToString();
                 }
-                if ((!ignoreContextualFilter && flag) && string.IsNullOrEmpty(str2))
+                if ((!ignoreContextualFilter && isRegularExpressionOnly) && string.IsNullOrEmpty(metadataXml))
                 {
                     continue;
                 }
-                string str3 = "";
+                string scope = "";
                 if (item[list.Fields.GetFieldByInternalName("RenmeToScope").Id] != null)
                 {
-                    str3 = item[list.Fields.GetFieldByInternalName("RenmeToScope").Id].ToString();
+                    scope = item[list.Fields.GetFieldByInternalName("RenmeToScope").Id].ToString();
                 }
-                if (!isTargetInlineHelp && string.IsNullOrEmpty(str3))
+                if (!isTargetInlineHelp && string.IsNullOrEmpty(scope))
                 {
                     continue;
                 }
-                string str4 = "";
+                string selector = "";
                 if (item[list.Fields.GetFieldByInternalName("RenmeToSelector").Id] != null)
                 {
-                    str4 = item[list.Fields.GetFieldByInternalName("RenmeToSelector").Id].ToString();
+                    selector = item[list.Fields.GetFieldByInternalName("RenmeToSelector").Id].ToString();
                 }
-                if (isTargetInlineHelp && string.IsNullOrEmpty(str4))
+                if (isTargetInlineHelp && string.IsNullOrEmpty(selector))
                 {
                     continue;
                 }
-                List<RibbonItem> list2 = RibbonItem.GetRibbonItems(item, isTargetInlineHelp, defaultLocale);
-                if (list2 != null)
+                List<RibbonItem> itemRibbonItems = RibbonItem.GetRibbonItems(item, isTargetInlineHelp, defaultLocale);
+                if (itemRibbonItems != null)
                 {
-                    foreach (RibbonItem item2 in list2)
+                    foreach (RibbonItem ribbonItem in itemRibbonItems)
                     {
-                        item2.FilterValue = string.Join(";", filterValues.ToArray());
-                        if (!ribbonItems.ContainsKey(item2.Locale))
+                        ribbonItem.FilterValue = string.Join(";", filterValues.ToArray());
+                        if (!ribbonItems.ContainsKey(ribbonItem.Locale))
                         {
-                            ribbonItems.Add(item2.Locale, new SortedDictionary<string, List<RibbonItem>>());
+                            ribbonItems.Add(ribbonItem.Locale, new SortedDictionary<string, List<RibbonItem>>());
                         }
-                        if (!ribbonItems[item2.Locale].ContainsKey(item2.Group))
+                        if (!ribbonItems[ribbonItem.Locale].ContainsKey(ribbonItem.Group))
                         {
-                            ribbonItems[item2.Locale].Add(item2.Group, new List<RibbonItem>());
+                            ribbonItems[ribbonItem.Locale].Add(ribbonItem.Group, new List<RibbonItem>());
                         }
-                        if ((from ri in ribbonItems[item2.Locale][item2.Group] select ri).All<RibbonItem>(ri => ri.UniqueId != item2.UniqueId))
+                        if ((from ri in ribbonItems[ribbonItem.Locale][ribbonItem.Group] select ri).All<RibbonItem>(ri => ri.UniqueId != ribbonItem.UniqueId))
                         {
-                            ribbonItems[item2.Locale][item2.Group].Add(item2);
+                            ribbonItems[ribbonItem.Locale][ribbonItem.Group].Add(ribbonItem);
                         }
                     }
                 }
             }
-            SaveRibbonItemsToCache(ribbonItems, list, str);
+            SaveRibbonItemsToCache(ribbonItems, list, filterKey);
             if (isTargetInlineHelp)
             {
                 return ribbonItems;
@@ -1333,62 +1331,62 @@ namespace ZentaRel.RenmeTo
                 return ribbonItems;
             }
             Dictionary<int, SortedDictionary<string, List<RibbonItem>>> dictionary = new Dictionary<int, SortedDictionary<string, List<RibbonItem>>>();
-            foreach (int num in ribbonItems.Keys)
+            foreach (int locale in ribbonItems.Keys)
             {
-                foreach (string str in ribbonItems[num].Keys)
+                foreach (string groupName in ribbonItems[locale].Keys)
                 {
-                    foreach (RibbonItem item in ribbonItems[num][str])
+                    foreach (RibbonItem item in ribbonItems[locale][groupName])
                     {
-                        bool flag3;
-                        string input = item.RegularExpressionHelpTabFilterValue;
-                        if (string.IsNullOrEmpty(input))
+                        bool isMatch;
+                        string pattern = item.RegularExpressionHelpTabFilterValue;
+                        if (string.IsNullOrEmpty(pattern))
                         {
-                            flag3 = true;
+                            isMatch = true;
                         }
                         else
                         {
-                            string text = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
-                            flag3 = false;
+                            string currentUrl = SPUrlUtility.CombineUrl(HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority), HttpContext.Current.Request.RawUrl);
+                            isMatch = false;
                             try
                             {
-                                Regex regex = new Regex(input, RegexOptions.IgnoreCase);
-                                flag3 = regex.IsMatch(text);
+                                Regex regex = new Regex(pattern, RegexOptions.IgnoreCase);
+                                isMatch = regex.IsMatch(currentUrl);
                             }
                             catch (Exception exception)
                             {
-                                LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process the regular expression. Pattern: " + input + "; Source: " + text, exception);
+                                LoggingService.LogError(LoggingCategories.RibbonBuilder, "Unable to process the regular expression. Pattern: " + pattern + "; Source: " + currentUrl, exception);
                             }
                         }
                         if (ignoreContextualFilter && (customFilterValues.Count == 0))
                         {
-                            flag3 = true;
+                            isMatch = true;
                         }
-                        if (!flag3)
+                        if (!isMatch)
                         {
                             if (ignoreContextualFilter)
                             {
-                                foreach (string str2 in customFilterValues)
+                                foreach (string customFilterValue in customFilterValues)
                                 {
-                                    if (item.Scope.ToLowerInvariant().Contains(";#" + str2.ToLowerInvariant() + ";#"))
+                                    if (item.Scope.ToLowerInvariant().Contains(";#" + customFilterValue.ToLowerInvariant() + ";#"))
                                     {
-                                        flag3 = true;
+                                        isMatch = true;
                                         break;
                                     }
                                 }
                             }
                             else
                             {
-                                foreach (string str3 in filterValues)
+                                foreach (string filterValue in filterValues)
                                 {
-                                    if (((str3 != "RegularExpression") && (str3 != "RegularExpressionInlineHelp")) && item.Scope.ToLowerInvariant().Contains(";#" + str3.ToLowerInvariant() + ";#"))
+                                    if (((filterValue != "RegularExpression") && (filterValue != "RegularExpressionInlineHelp")) && item.Scope.ToLowerInvariant().Contains(";#" + filterValue.ToLowerInvariant() + ";#"))
                                     {
-                                        flag3 = true;
+                                        isMatch = true;
                                         break;
                                     }
                                 }
                             }
                         }
-                        if (flag3)
+                        if (isMatch)
                         {
                             if (!dictionary.ContainsKey(item.Locale))
                             {
@@ -1430,64 +1428,64 @@ namespace ZentaRel.RenmeTo
                     }
                     else
                     {
-                        string str = SPContext.Current.List.BaseTemplate.ToString();
+                        string listScope = SPContext.Current.List.BaseTemplate.ToString();
                         int baseTemplateId = (int)SPContext.Current.List.BaseTemplate;
                         if (SPContext.Current.List.BaseTemplate == SPListTemplateType.WebPageLibrary)
                         {
                             if ((SPContext.Current.ContextPageInfo != null) && ((SPContext.Current.ViewContext == null) || (SPContext.Current.ViewContext.View == null)))
                             {
-                                str = "WebPage";
+                                listScope = "WebPage";
                             }
                         }
                         else if (baseTemplateId == PublishingPagesLibraryTemplateId)
                         {
-                            str = "PublishingPagesLibrary";
+                            listScope = "PublishingPagesLibrary";
                             if ((SPContext.Current.ContextPageInfo != null) && ((SPContext.Current.ViewContext == null) || (SPContext.Current.ViewContext.View == null)))
                             {
-                                str = "PublishingPage";
+                                listScope = "PublishingPage";
                             }
                         }
                         else if (SPContext.Current.List.BaseTemplate == SPListTemplateType.SlideLibrary)
                         {
-                            str = "SlideLibrary";
+                            listScope = "SlideLibrary";
                         }
                         else if (SPContext.Current.List.BaseTemplate == SPListTemplateType.PromotedLinks)
                         {
-                            str = "PromotedLinks";
+                            listScope = "PromotedLinks";
                         }
                         else if (baseTemplateId == CommunityCategoriesTemplateId)
                         {
-                            str = "CommunityCategories";
+                            listScope = "CommunityCategories";
                         }
                         else if (baseTemplateId == CommunityMembersTemplateId)
                         {
-                            str = "CommunityMembers";
+                            listScope = "CommunityMembers";
                         }
                         else if (baseTemplateId == CommunityReportsTemplateId)
                         {
-                            str = "CommunityReportsList";
+                            listScope = "CommunityReportsList";
                         }
                         else if ((SPContext.Current.List.BaseTemplate == SPListTemplateType.DiscussionBoard) && (SPContext.Current.Web.WebTemplate.ToLowerInvariant() == "community"))
                         {
-                            str = "CommunityDiscussionBoard";
+                            listScope = "CommunityDiscussionBoard";
                         }
                         else if (((SPContext.Current.List.BaseTemplate == SPListTemplateType.GenericList) && (SPContext.Current.Web.WebTemplate.ToLowerInvariant() == "community")) && (SPContext.Current.List.RootFolder.Name == "Badges"))
                         {
-                            str = "CommunityBadges";
+                            listScope = "CommunityBadges";
                         }
                         else
                         {
                             list.Add(((int)SPContext.Current.List.BaseTemplate).ToString());
                         }
-                        if (str == "Announcements")
+                        if (listScope == "Announcements")
                         {
-                            str = "AnnouncementList";
+                            listScope = "AnnouncementList";
                         }
-                        else if (str == "TasksWithTimelineAndHierarchy")
+                        else if (listScope == "TasksWithTimelineAndHierarchy")
                         {
-                            str = "Tasks";
+                            listScope = "Tasks";
                         }
-                        list.Add(str);
+                        list.Add(listScope);
                     }
                 }
                 else if (IsLayoutsPageMatch("settings.aspx"))
