@@ -264,10 +264,10 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             
             if (itemToBeUpdated[itemToBeUpdated.Fields.GetFieldByInternalName("RenmeToXml").Id] != null)
             {
-                string digitalGuidingValue = itemToBeUpdated[itemToBeUpdated.Fields.GetFieldByInternalName("RenmeToXml").Id].ToString();
+                string renmeToXml = itemToBeUpdated[itemToBeUpdated.Fields.GetFieldByInternalName("RenmeToXml").Id].ToString();
 
                 XmlDocument xmlDoc = new XmlDocument();
-                xmlDoc.LoadXml(digitalGuidingValue);
+                xmlDoc.LoadXml(renmeToXml);
 
                 // the item is only saved when a change was actually made to the XML document,
                 // in other words, when a locale item was copied.
