@@ -157,19 +157,18 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             
             if (IsValid)
             {
-                bool exportAllLocales = this.allLocalesCheckBox.Checked;
+                bool localeChosen = this.allLocalesCheckBox.Checked;
                 
-                if (!exportAllLocales)
+                if (!localeChosen)
                 {
-                    // A single selected locale is enough to go on; the flag now means "some locale
-                    // chosen" rather than "all locales".
+                    // Besides "all locales", a single selected locale is enough to go on.
                     if (this.localesCheckBoxList.Items.Cast<ListItem>().Any(item => item.Selected))
                     {
-                        exportAllLocales = true;
+                        localeChosen = true;
                     }
                 }
 
-                if (!exportAllLocales)
+                if (!localeChosen)
                 {
                     this.pageError.Text = GeneralUtilities.GetResourceString("ExportRenmeToHelpItems_AtLeastOneLocaleRequiredError");
                     return;
