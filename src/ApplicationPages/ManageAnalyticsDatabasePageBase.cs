@@ -240,9 +240,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                 return null;
 
             var parameters = SPDatabaseParameters.FromConnectionString(connectionString, SPDatabaseParameterOptions.None);
-            var database = new SPDatabase(parameters);
-
-            return database;
+            return new SPDatabase(parameters);
         }
 
         private SPDatabase GetExistingWarehouseDatabase()
@@ -252,9 +250,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                 return null;
 
             var parameters = SPDatabaseParameters.FromConnectionString(connectionString, SPDatabaseParameterOptions.None);
-            var database = new SPDatabase(parameters);
-
-            return database;
+            return new SPDatabase(parameters);
         }
 
         /// <summary>
@@ -347,8 +343,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                 // access to them.
                 Database.GrantAccessToWebApplications();
 
-                string destination = "/generalapplicationsettings.aspx";
-                longOp.End(destination);
+                longOp.End("/generalapplicationsettings.aspx");
             }
         }
 
