@@ -63,8 +63,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
             farmHubUrlTextBox.Text = SettingsUtilities.GetRenmeToHelpProviderFarmHubSiteUrl();
             
-            var webApps = GetWebApplications();
-            webApplicationsRepeater.DataSource = webApps;
+            webApplicationsRepeater.DataSource = GetWebApplications();
             webApplicationsRepeater.DataBind();
         }
 
@@ -73,8 +72,6 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             var formControl = e.Item.FindControl("webAppFormControl") as InputFormControl;
             if (formControl == null)
                 return;
-
-            var hubUrlTextBox = formControl.FindControl("webAppHubUrlTextBox") as InputFormTextBox;
         }
 
         /// <summary>
@@ -177,8 +174,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                             SaveSettings();
                         });
 
-                        string destination = "/generalapplicationsettings.aspx";
-                        longOp.End(destination);
+                        longOp.End("/generalapplicationsettings.aspx");
                     }
                 }
             }
@@ -326,12 +322,12 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
                         var webAppUrl = webAppFormControl.LabelText;
                         // Throws if no listed web application has the row's label URL.
-                        var webAp = webApps.First(w => w.WebAppUrl == webAppUrl).WebApp;
+                        var webApp = webApps.First(w => w.WebAppUrl == webAppUrl).WebApp;
                         
                         var url = hubTextBox.Text;
                         if (string.IsNullOrEmpty(url))
                         {
-                            var hubSiteUrl = SettingsUtilities.GetRenmeToHelpProviderWebApplicationHubSiteUrl(webAp);
+                            var hubSiteUrl = SettingsUtilities.GetRenmeToHelpProviderWebApplicationHubSiteUrl(webApp);
                             if (!string.IsNullOrEmpty(hubSiteUrl))
                             {
                                 using (var site = new SPSite(hubSiteUrl))
@@ -341,12 +337,12 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                                         DisableRibbonProviderFeature(site);
                                     }
 
-                                    SettingsUtilities.SetRenmeToHelpProviderWebApplicationHubSiteUrl(webAp, null);
+                                    SettingsUtilities.SetRenmeToHelpProviderWebApplicationHubSiteUrl(webApp, null);
                                 }
                             }
                             else
                             {
-                                SettingsUtilities.SetRenmeToHelpProviderWebApplicationHubSiteUrl(webAp, null);
+                                SettingsUtilities.SetRenmeToHelpProviderWebApplicationHubSiteUrl(webApp, null);
                             }
                         }
                         else
@@ -356,7 +352,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                                 try
                                 {
                                     EnableRibbonProviderFeature(site, false);
-                                    SettingsUtilities.SetRenmeToHelpProviderWebApplicationHubSiteUrl(webAp, site);
+                                    SettingsUtilities.SetRenmeToHelpProviderWebApplicationHubSiteUrl(webApp, site);
                                 }
                                 catch (Exception x)
                                 {
@@ -375,7 +371,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
         /// </summary>
         private void EnableRibbonProviderFeature(SPSite site, bool force)
         {
-            Guid featureId = new Guid("e4af74b6-7610-4499-adfe-e3eab45b6450");
+            Guid featureId = new Guid(Constants.FeatureIdHelpProvider);
             if (site.Features[featureId] == null || force)
             {
                 site.Features.Add(featureId, force);
@@ -384,7 +380,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
         private void DisableRibbonProviderFeature(SPSite site)
         {
-            Guid featureId = new Guid("e4af74b6-7610-4499-adfe-e3eab45b6450");
+            Guid featureId = new Guid(Constants.FeatureIdHelpProvider);
             if (site.Features[featureId] != null)
             {
                 site.Features.Remove(featureId);
