@@ -107,11 +107,11 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             {
                 // ViewState holds the ID as an invariant-culture string. A missing or empty value
                 // means no item is loaded, and the getter returns -1, the "add" marker.
-                var obj = ViewState["ListItemId"];
+                var storedValue = ViewState["ListItemId"];
 
-                if (obj != null)
+                if (storedValue != null)
                 {
-                    var id = (string)obj;
+                    var id = (string)storedValue;
                     if (!string.IsNullOrEmpty(id))
                         return int.Parse(id, CultureInfo.InvariantCulture);
                 }
@@ -154,11 +154,11 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             {
                 // Returns Add when nothing is stored yet, which is the state before OnLoad copies
                 // the query-string mode on the first request.
-                var obj = ViewState["UIMode"];
+                var storedValue = ViewState["UIMode"];
 
-                if (obj != null)
+                if (storedValue != null)
                 {
-                    return PageUIModeFromString((string)obj);
+                    return PageUIModeFromString((string)storedValue);
                 }
 
                 return PageUIMode.Add;
@@ -224,8 +224,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             // and the controls registered below, which need it during their own initialization.
             if (ScriptManager.GetCurrent(Page) == null)
             {
-                var scriptManager = new ScriptManager();
-                Page.Form.Controls.AddAt(0, scriptManager);
+                Page.Form.Controls.AddAt(0, new ScriptManager());
             }
 
             var current = ScriptManager.GetCurrent(Page);
@@ -249,13 +248,13 @@ namespace ZentaRel.RenmeTo.ApplicationPages
         {
             base.CreateChildControls();
 
-            var mode = GeneralUtilities.GetSharePointSku();
+            var sku = GeneralUtilities.GetSharePointSku();
 
-            // The asset pickers are only built on SKUs other than StandardServer2010. If building
+            // The asset pickers are only built on SKUs other than Standard. If building
             // one fails, the selector is set to null and its placeholder emptied, so the page
             // still renders without that picker, and DisableEditing checks for null before using
             // it.
-            if (mode != GeneralUtilities.SharePointSku.Standard)
+            if (sku != GeneralUtilities.SharePointSku.Standard)
             {
                 try
                 {
@@ -834,15 +833,15 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                 // longer description when one exists.
                 foreach (KeyValuePair<string, string> pair in from p in RibbonItem.GetStandardListPermissions(defaultLocale) orderby p.Key select p)
                 {
-                    string descriptionPair = pair.Value;
+                    string description = pair.Value;
                     if (permissionDescriptions.ContainsKey(pair.Key))
                     {
-                        descriptionPair = permissionDescriptions[pair.Key];
+                        description = permissionDescriptions[pair.Key];
                     }
 
                     var item = new ListItem(pair.Value, pair.Key);
                     item.Selected = true;
-                    item.Attributes.Add("title", descriptionPair);
+                    item.Attributes.Add("title", description);
                     this.listPermissionsCheckBoxList.Items.Add(item);
                 }
             }
@@ -851,15 +850,15 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             {
                 foreach (KeyValuePair<string, string> pair in from p in RibbonItem.GetStandardPersonalPermissions(defaultLocale) orderby p.Key select p)
                 {
-                    string descriptionPair = pair.Value;
+                    string description = pair.Value;
                     if (permissionDescriptions.ContainsKey(pair.Key))
                     {
-                        descriptionPair = permissionDescriptions[pair.Key];
+                        description = permissionDescriptions[pair.Key];
                     }
 
                     var item = new ListItem(pair.Value, pair.Key);
                     item.Selected = true;
-                    item.Attributes.Add("title", descriptionPair);
+                    item.Attributes.Add("title", description);
                     this.personalPermissionsCheckBoxList.Items.Add(item);
                 }
             }
@@ -868,15 +867,15 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             {
                 foreach (KeyValuePair<string, string> pair in from p in RibbonItem.GetStandardSiteSettingsPermissions(defaultLocale) orderby p.Key select p)
                 {
-                    string descriptionPair = pair.Value;
+                    string description = pair.Value;
                     if (permissionDescriptions.ContainsKey(pair.Key))
                     {
-                        descriptionPair = permissionDescriptions[pair.Key];
+                        description = permissionDescriptions[pair.Key];
                     }
 
                     var item = new ListItem(pair.Value, pair.Key);
                     item.Selected = true;
-                    item.Attributes.Add("title", descriptionPair);
+                    item.Attributes.Add("title", description);
                     this.siteSettingsPermissionsCheckBoxList.Items.Add(item);
                 }
             }
@@ -900,8 +899,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             // current user may not be allowed to read.
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
-                var dir = GeneralUtilities.GetGenericSetupPath(@"TEMPLATE\Images\ZentaRel.RenmeTo\RibbonIcons");
-                var directoryInfo = new DirectoryInfo(dir);
+                var directoryInfo = new DirectoryInfo(GeneralUtilities.GetGenericSetupPath(@"TEMPLATE\Images\ZentaRel.RenmeTo\RibbonIcons"));
                 // Sorts 16x16 files first, then 32x32, then the rest, each group by name. For
                 // example, "a_32x32.png" sorts as "2_a_32x32.png", which comes after
                 // "1_z_16x16.png".
@@ -1034,9 +1032,9 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             listPermissionsAlwaysShowCheckBox.Checked = alwaysListPermission;
             listPermissionsCheckBoxList.Enabled = !alwaysListPermission;
 
-            bool alwaysPersonalAlways = personalPermissionsAlwaysShowCheckBox.Checked || personalPermissionsCheckBoxList.Items.Cast<ListItem>().All(permItem => permItem.Selected);
-            personalPermissionsAlwaysShowCheckBox.Checked = alwaysPersonalAlways;
-            personalPermissionsCheckBoxList.Enabled = !alwaysPersonalAlways;
+            bool alwaysPersonalPermission = personalPermissionsAlwaysShowCheckBox.Checked || personalPermissionsCheckBoxList.Items.Cast<ListItem>().All(permItem => permItem.Selected);
+            personalPermissionsAlwaysShowCheckBox.Checked = alwaysPersonalPermission;
+            personalPermissionsCheckBoxList.Enabled = !alwaysPersonalPermission;
 
             bool alwaysShowSiteSettingsList = siteSettingsPermissionsAlwaysShowCheckBox.Checked || siteSettingsPermissionsCheckBoxList.Items.Cast<ListItem>().All(permItem => permItem.Selected);
             siteSettingsPermissionsAlwaysShowCheckBox.Checked = alwaysShowSiteSettingsList;
@@ -1051,7 +1049,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                 }
             }
 
-            if (alwaysPersonalAlways)
+            if (alwaysPersonalPermission)
             {
                 foreach (ListItem permissionItem in personalPermissionsCheckBoxList.Items)
                 {
@@ -1700,7 +1698,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                     {
                         // The pattern is compiled once only to catch syntax errors before saving.
                         // The inline-help pattern is not checked this way.
-                        var dummyRegex = new Regex(regexScopeValue, RegexOptions.IgnoreCase);
+                        new Regex(regexScopeValue, RegexOptions.IgnoreCase);
                     }
                     catch (Exception ex)
                     {
@@ -2013,20 +2011,20 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             this.sizeDropDownList.Enabled = false;
             this.iconUrlTextBox.Enabled = false;
 
-            var mode = GeneralUtilities.GetSharePointSku();
+            var sku = GeneralUtilities.GetSharePointSku();
 
-            if (mode != GeneralUtilities.SharePointSku.Standard)
+            if (sku != GeneralUtilities.SharePointSku.Standard)
             {
                 try
                 {
                     // Null checks are needed because CreateChildControls sets these to null when
                     // building them fails.
-                    if (this.iconAssetUrlSelector != null && this.iconAssetUrlSelector != null)
+                    if (this.iconAssetUrlSelector != null)
                     {
                         this.iconAssetUrlSelector.Enabled = false;
                     }
 
-                    if (this.linkAssetUrlSelector != null && this.linkAssetUrlSelector != null)
+                    if (this.linkAssetUrlSelector != null)
                     {
                         this.linkAssetUrlSelector.Enabled = false;
                     }
