@@ -90,8 +90,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                 {
                     // Enum.Parse also accepts numeric strings, so a value such as "2" selects
                     // ByScope. Names that do not match any member are ignored by the empty catch.
-                    var viewType = Enum.Parse(typeof (ViewType), value, true);
-                    _currentView = (ViewType) viewType;
+                    _currentView = (ViewType) Enum.Parse(typeof (ViewType), value, true);
                 }
                 catch (ArgumentException)
                 {
@@ -221,8 +220,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             // use it.
             if (System.Web.UI.ScriptManager.GetCurrent(Page) == null)
             {
-                var scriptManager = new System.Web.UI.ScriptManager();
-                Page.Form.Controls.AddAt(0, scriptManager);
+                Page.Form.Controls.AddAt(0, new System.Web.UI.ScriptManager());
             }
             System.Web.UI.ScriptManager.GetCurrent(Page).RegisterAsyncPostBackControl(this.refreshButton);
 
