@@ -132,7 +132,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 					// Original gets a placeholder when the Group attribute is empty, but New keeps
 					// the raw empty value, so the text box starts blank rather than showing the
 					// placeholder.
-					var originalGroup2 = originalGroup;
+					var rawGroup = originalGroup;
 					// This placeholder is the lookup key for items with no group, and it must
 					// match the literal compared in RenameOkButtonClick.
 					if (String.IsNullOrEmpty(originalGroup))
@@ -142,19 +142,19 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 					// A missing or unparsable GroupSequence leaves 0, meaning no order set.
 					Int32.TryParse(el.GetAttribute("GroupSequence"), out groupSequence);
 
-					var strLoc = el.GetAttribute("Locale");
-					var loc = 0;
+					var localeAttribute = el.GetAttribute("Locale");
+					var locale = 0;
 					// A missing or unparsable Locale falls back to 0.
-					if (!String.IsNullOrEmpty(strLoc))
-						Int32.TryParse(strLoc, out loc);
+					if (!String.IsNullOrEmpty(localeAttribute))
+						Int32.TryParse(localeAttribute, out locale);
 
-					if (!replacements.ContainsKey(loc))
-						replacements.Add(loc, new List<GroupReplacement>());
+					if (!replacements.ContainsKey(locale))
+						replacements.Add(locale, new List<GroupReplacement>());
 
 					// Groups are deduplicated per locale by Original, so the first item seen
 					// decides the initial sequence for the whole group.
-					if (!replacements[loc].Any(gr => gr.Original == originalGroup))
-						replacements[loc].Add(new GroupReplacement() {Original = originalGroup, New = originalGroup2, Sequence = groupSequence});
+					if (!replacements[locale].Any(gr => gr.Original == originalGroup))
+						replacements[locale].Add(new GroupReplacement() {Original = originalGroup, New = rawGroup, Sequence = groupSequence});
 				}
 			}
 
@@ -269,9 +269,9 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 			// This must use the same ordering as OnPreRender, because row i is assumed to show the
 			// i-th group of this sort. A zero sequence sorts as 9999, and ties fall back to the
 			// name: sequences 2, 0, 1 give the order 1, 2, 0.
-			var r = replacements[_previousLcid].OrderBy(gp => (gp.Sequence == 0) ? 9999 : gp.Sequence).ThenBy(gp => gp.Original).ToList();
+			var orderedReplacements = replacements[_previousLcid].OrderBy(gp => (gp.Sequence == 0) ? 9999 : gp.Sequence).ThenBy(gp => gp.Original).ToList();
 
-			for (var i = 0; i < r.Count(); i++)
+			for (var i = 0; i < orderedReplacements.Count(); i++)
 			{
 				TableRow row = null;
 				foreach (TableRow tableRow in groupsTable.Rows)
@@ -297,14 +297,14 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 				var gr = replacements[_previousLcid].First(gp => SPHttpUtility.HtmlEncode(gp.Original) == originalLabel.Text);
 				gr.New = newTextBox.Text.Trim();
 
-				var ss = 0;
+				var sequence = 0;
 				// A blank or non-numeric entry resets the sequence to 0, which sorts last and
 				// renders as an empty box.
 				gr.Sequence = 0;
 				if (!String.IsNullOrEmpty(sequenceTextbox.Text)
-				    && Int32.TryParse(sequenceTextbox.Text, out ss))
+				    && Int32.TryParse(sequenceTextbox.Text, out sequence))
 				{
-					gr.Sequence = ss;
+					gr.Sequence = sequence;
 				}
 			}
 
@@ -331,9 +331,9 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 				return;
 			}
 
-			var r = replacements[locale].OrderBy(gp => (gp.Sequence == 0) ? 9999 : gp.Sequence).ThenBy(gp => gp.Original).ToList();
+			var orderedReplacements = replacements[locale].OrderBy(gp => (gp.Sequence == 0) ? 9999 : gp.Sequence).ThenBy(gp => gp.Original).ToList();
 
-			for (var i = 0; i < r.Count(); i++)
+			for (var i = 0; i < orderedReplacements.Count(); i++)
 			{
 				TableRow row = null;
 				foreach (TableRow tableRow in groupsTable.Rows)
@@ -352,10 +352,10 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 					if (originalLabel == null || newTextBox == null || sequenceTextBox == null)
 						continue;
 
-					originalLabel.Text = SPHttpUtility.HtmlEncode(r[i].Original);
-					newTextBox.Text = r[i].New;
-					if (r[i].Sequence > 0)
-						sequenceTextBox.Text = r[i].Sequence.ToString();
+					originalLabel.Text = SPHttpUtility.HtmlEncode(orderedReplacements[i].Original);
+					newTextBox.Text = orderedReplacements[i].New;
+					if (orderedReplacements[i].Sequence > 0)
+						sequenceTextBox.Text = orderedReplacements[i].Sequence.ToString();
 					else
 						sequenceTextBox.Text = "";
 
@@ -406,19 +406,19 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 						{
 							var group = el.GetAttribute("Group"); //Original group
 							
-							var strLoc = el.GetAttribute("Locale");
-							var loc = 0;
-							if (!String.IsNullOrEmpty(strLoc))
-								Int32.TryParse(strLoc, out loc);
+							var localeAttribute = el.GetAttribute("Locale");
+							var locale = 0;
+							if (!String.IsNullOrEmpty(localeAttribute))
+								Int32.TryParse(localeAttribute, out locale);
 
-							if (!currentReplacements.ContainsKey(loc))
+							if (!currentReplacements.ContainsKey(locale))
 								continue;
 
-							var adapter = currentReplacements[loc];
+							var localeReplacements = currentReplacements[locale];
 
 							GroupReplacement replaceWith = null;
 							// The placeholder entry matches items whose Group is missing or empty.
-							foreach (var gr in adapter.Where(gr => gr.Original == group || (gr.Original == "<empty>" && String.IsNullOrEmpty(group))))
+							foreach (var gr in localeReplacements.Where(gr => gr.Original == group || (gr.Original == "<empty>" && String.IsNullOrEmpty(group))))
 							{
 								replaceWith = gr;
 								break;
