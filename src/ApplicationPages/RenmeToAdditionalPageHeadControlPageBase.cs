@@ -122,8 +122,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                 }
 
                 id++;
-                var inlineHelpItem = new InlineHelpItem(ribbonItem) { Id = id };
-                inlineHelpItems.Add(inlineHelpItem);
+                inlineHelpItems.Add(new InlineHelpItem(ribbonItem) { Id = id });
             }
 
             var serializer = new JavaScriptSerializer();
@@ -168,7 +167,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
         {
             var ribbonItems = new List<RibbonItem>();
 
-            // Express and Deprecated licenses only get a ribbon on a help provider site. Anywhere
+            // Express and ExpressTrial licenses only get a ribbon on a help provider site. Anywhere
             // else an empty list is returned and the error is logged.
             if (license.LicenseType == LicenseType.Express || license.LicenseType == LicenseType.ExpressTrial)
             {
@@ -321,10 +320,10 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             var script = new StringBuilder();
             script.Append("function RenmeToCallMediaPage(link, windowTitle, newWindow) {");
             script.Append(" if (!newWindow) {");
-            script.Append("     var options = { url: link, title: 'RenmeTo Training: ' + windowTitle, allowMaximize: true, showClose: true, width: " + 575 + ", height: " + 475 + " };");
+            script.Append("     var options = { url: link, title: 'RenmeTo Training: ' + windowTitle, allowMaximize: true, showClose: true, width: " + Constants.DefaultMediaPageWidth + ", height: " + Constants.DefaultMediaPageHeight + " };");
             script.Append("     SP.SOD.execute('sp.ui.dialog.js', 'SP.UI.ModalDialog.showModalDialog', options);");
             script.Append(" } else {");
-            script.AppendFormat("     window.open(link, '_blank', 'width={0},height={1},resizable=yes,menubar=no,status=no,titlebar=yes,toolbar=no,directories=no,location=no');", 575, 475);
+            script.AppendFormat("     window.open(link, '_blank', 'width={0},height={1},resizable=yes,menubar=no,status=no,titlebar=yes,toolbar=no,directories=no,location=no');", Constants.DefaultMediaPageWidth, Constants.DefaultMediaPageHeight);
             script.Append(" }");
             script.Append("}\r\n");
 
@@ -344,7 +343,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             script.Append("     var options = { url: link, title: 'RenmeTo Training: ' + windowTitle, allowMaximize: true, showClose: true, height: (window.innerHeight * .6) };");
             script.Append("     SP.SOD.execute('sp.ui.dialog.js', 'SP.UI.ModalDialog.showModalDialog', options);");
             script.Append(" } else {");
-            script.AppendFormat("     window.open(link, '_blank', 'width={0},height={1},resizable=yes,scrollbars=yes,menubar=no,status=no,titlebar=yes,toolbar=no,directories=no,location=no');", 575, 475);
+            script.AppendFormat("     window.open(link, '_blank', 'width={0},height={1},resizable=yes,scrollbars=yes,menubar=no,status=no,titlebar=yes,toolbar=no,directories=no,location=no');", Constants.DefaultMediaPageWidth, Constants.DefaultMediaPageHeight);
             script.Append(" }");
             script.Append("}\r\n");
 
