@@ -47,8 +47,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             // throw.
             if (ScriptManager.GetCurrent(Page) == null)
             {
-                var sm = new ScriptManager();
-                Page.Form.Controls.AddAt(0, sm);
+                Page.Form.Controls.AddAt(0, new ScriptManager());
             }
         }
 
@@ -65,8 +64,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
 
             if (Page.IsPostBack == false)
             {
-                var option = SettingsUtilities.GetIsInlineHelpEnabledSetting(Site);
-                selectorsEnabledCheckBox.Checked = option;
+                selectorsEnabledCheckBox.Checked = SettingsUtilities.GetIsInlineHelpEnabledSetting(Site);
 
                 // If no hub list exists, the setting counts as enabled. The web application hub is
                 // checked first, and its disabled state returns before the farm hub is ever looked
