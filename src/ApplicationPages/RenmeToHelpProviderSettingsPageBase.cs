@@ -378,8 +378,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                 // Returns whether caching is on and gives the duration as an out value; it is
                 // written with the invariant culture so int.TryParse on save reads it back the
                 // same way.
-                bool cachingEnabled = SettingsUtilities.GetHelpProviderListCacheSettings(helpProvider, out cacheDurationInMinutes);
-                this.cachingEnabledCheckBox.Checked = cachingEnabled;
+                this.cachingEnabledCheckBox.Checked = SettingsUtilities.GetHelpProviderListCacheSettings(helpProvider, out cacheDurationInMinutes);
                 this.cacheDurationTextBox.Text = cacheDurationInMinutes.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
                 string defaultIconSetting;
@@ -514,8 +513,8 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                         if ((this.copyFarmHubCheckBox.Visible && this.copyFarmHubCheckBox.Checked) 
                             || (this.copyWebHubCheckBox.Visible && this.copyWebHubCheckBox.Checked))
                         {                            
-                            int labelsAdded = 0;
-                            int labelsUpdated = 0;                                
+                            int addedCount = 0;
+                            int updatedCount = 0;                                
 
                             try
                             {
@@ -531,8 +530,8 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                                         // from each are added together.
                                         ExportImportUtilities.Import(helpProvider, xmlDoc, false, null, out int itemsAdded, out int itemsUpdated);
 
-                                        labelsAdded += itemsAdded;
-                                        labelsUpdated += itemsUpdated;
+                                        addedCount += itemsAdded;
+                                        updatedCount += itemsUpdated;
                                     }
                                 }
 
@@ -545,8 +544,8 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                                         XmlDocument xmlDoc = ExportImportUtilities.ExportAsXml(webList, null, null);
                                         ExportImportUtilities.Import(helpProvider, xmlDoc, false, null, out int itemsAdded, out int itemsUpdated);
 
-                                        labelsAdded += itemsAdded;
-                                        labelsUpdated += itemsUpdated;
+                                        addedCount += itemsAdded;
+                                        updatedCount += itemsUpdated;
                                     }
                                 }
 
@@ -562,7 +561,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                             // The success message is shown by script and then the browser goes to
                             // settings, because a server redirect would stop the alert from being
                             // seen.
-                            javaScriptStringBuilder.AppendFormat("alert('The copy operation completed successfullly ({0} items added, {1} items changed).');", labelsAdded, labelsUpdated);
+                            javaScriptStringBuilder.AppendFormat("alert('The copy operation completed successfullly ({0} items added, {1} items changed).');", addedCount, updatedCount);
                             javaScriptStringBuilder.AppendFormat("window.location.href='{0}';", SPUrlUtility.CombineUrl(this.Site.ServerRelativeUrl, GeneralUtilities.GetLayoutsFolder() + "settings.aspx"));
                             this.Page.ClientScript.RegisterStartupScript(this.GetType(), "Finished", javaScriptStringBuilder.ToString(), true);
 
@@ -652,27 +651,27 @@ namespace ZentaRel.RenmeTo.ApplicationPages
             List<int> itemsToBeDeleted = new List<int>();
             // An item is treated as copied from the hub when the hub holds an item with the same
             // RenmeToUniqueId; the value is XML-escaped before it goes into the CAML query.
-            Guid bundleIdField = localList.Fields.GetFieldByInternalName("RenmeToUniqueId").Id;
+            Guid uniqueIdFieldId = localList.Fields.GetFieldByInternalName("RenmeToUniqueId").Id;
 
             foreach (SPListItem item in localList.Items)
             {
-                if (item[bundleIdField] != null)
+                if (item[uniqueIdFieldId] != null)
                 {
-                    string loadBalancedId = item[bundleIdField].ToString();
+                    string uniqueId = item[uniqueIdFieldId].ToString();
 
-                    if (!string.IsNullOrEmpty(loadBalancedId))
+                    if (!string.IsNullOrEmpty(uniqueId))
                     {
-                        SPQuery loadBalancedQuery = new SPQuery
+                        SPQuery uniqueIdQuery = new SPQuery
                         {
-                            Query = string.Format("<Where><Eq><FieldRef Name='RenmeToUniqueId' /><Value Type='Text'>{0}</Value></Eq></Where>", SecurityElement.Escape(loadBalancedId)),
+                            Query = string.Format("<Where><Eq><FieldRef Name='RenmeToUniqueId' /><Value Type='Text'>{0}</Value></Eq></Where>", SecurityElement.Escape(uniqueId)),
                             RowLimit = 1
                         };
                         
-                        SPListItemCollection inheritedListItem = inheritedList.GetItems(loadBalancedQuery);
+                        SPListItemCollection inheritedListItems = inheritedList.GetItems(uniqueIdQuery);
 
-                        if (inheritedListItem != null)
+                        if (inheritedListItems != null)
                         {
-                            if (inheritedListItem.Count > 0)
+                            if (inheritedListItems.Count > 0)
                             {
                                 itemsToBeDeleted.Add(item.ID);
                             }
@@ -688,8 +687,7 @@ namespace ZentaRel.RenmeTo.ApplicationPages
                 localList.Items.GetItemById(itemId).Recycle();
             }
 
-            deletedItems = itemsToBeDeleted.Count;
-            return deletedItems;
+            return itemsToBeDeleted.Count;
         }
     }
 }
